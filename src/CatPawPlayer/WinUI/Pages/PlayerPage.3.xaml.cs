@@ -1,0 +1,302 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using App.Configuration;
+using CatPawPlayer.WinUI.Models;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
+namespace CatPawPlayer.WinUI.Pages;
+
+public sealed partial class PlayerPage : Page
+{
+    private async Task PlayCurrentEpisodeAsync()
+    {
+        // Both are required later, so the `!` on _playlist below is safe only because of this
+        // early return.
+        if (_playlist == null || _currentEpisode == null) return;
+
+        // 重置跳过/切换状态
+        _introSkipped = false;
+        // Reset skip state before the new episode resolves, so the previous episode's intro/outro
+        // points are never applied to it.
+        _outroSkipped = false;
+        _currentSkipPair = null;
+        ApplySkipSettings();
+        RefreshPlaybackAsync();
+
+        // 显示加载状态
+        LoadingOverlay.Visibility = Visibility.Visible;
+        LoadingText.Text = ResourceHelper.GetString("Player_Parsing");
+
+        PlayResult result;
+        try
+        {
+            result = await App.CatVod.PlayAsync(_playlist!, SourceTitle, _currentEpisode.Url);
+        }
+        catch (Exception ex)
+        {
+            // A thrown error becomes a result with ErrorMessage set, so the validity check below
+            // shows the warning bar instead of the exception escaping.
+            result = new PlayResult { Parse = 0, Url = ResourceHelper.GetString("Player_ParseFailed"), ErrorMessage = ex.Message };
+        }
+
+        // Header and danmaku URL are stored before validation, so after a failure they hold this
+        // episode's values, not the last one's.
+        SourceSubtitle = result.Url;
+        _currentPlayHeader = result.Header;
+        _currentDanmakuUrl = result.DanmakuUrl;
+        _episodeHasFailed = false;  // 重置失败标记
+
+        // URL 有效性校验
+        if (string.IsNullOrEmpty(SourceSubtitle) ||
+            SourceSubtitle.StartsWith(ResourceHelper.GetString("Url_ParseResult")) ||
+            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Failed") ) ||
+            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Timeout")) ||
+            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Retry")) ||
+            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Invalid")) ||
+            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Lock") ) ||
+            !string.IsNullOrEmpty(result.ErrorMessage))
+        {
+            LoadingOverlay.Visibility = Visibility.Collapsed;
+
+            ErrorBar.Severity = InfoBarSeverity.Warning;
+            ErrorBar.Title = ResourceHelper.GetString("Player_PlayFailed");
+            ErrorBar.Message = !string.IsNullOrEmpty(result.ErrorMessage)
+                ? $"{ResourceHelper.GetString("Player_ErrorDetailsFormat")}{result.ErrorMessage}"
+                : ResourceHelper.GetString("Player_PlayFailedMsg");
+
+            var actionBtn = new Button { Content = ResourceHelper.GetString("Player_GoToConfigCenter"), Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
+            ErrorBar.ActionButton = actionBtn;
+            // The button opens settings on the sources tab, since failed resolution is handled
+            // there.
+            actionBtn.Click += (s, _) =>
+            {
+                var nav = new MainWindow.NavigateToSettingsEventArgs { TargetTag = "SourcesTab" };
+                MainWindow.Instance.Navigate(nav);
+            };
+            ErrorBar.IsOpen = true;
+            return;
+        }
+
+        ReloadDanmakuSourceAsync();
+
+        // A missing setting means LibVLC, and any name that matches neither branch below also
+        // falls through to LibVLC.
+        var engine = App.Settings.GetCurrent().InternalPlayerEngine ?? "LibVLC";
+
+        // Engine names compare case-insensitively.
+        if (engine.Equals("Windows MediaPlayer", StringComparison.OrdinalIgnoreCase))
+        {
+            // Only this path hides the loading overlay here; the MPV and LibVLC paths return with
+            // it still visible.
+            StartPlayback();
+            LoadingOverlay.Visibility = Visibility.Collapsed;
+            RefreshOverlay();
+            return;
+        }
+        else if (engine.Equals("MPV", StringComparison.OrdinalIgnoreCase))
+        {
+            InitMpvEngineAsync();
+            return;
+        }
+
+        // 默认使用 LibVLC 播放器
+        InitPlayerEngineAsync();
+    }
+
+    /// <summary>加载弹幕（所有模式统一）</summary>
+    private async Task LoadDanmakuAsync()
+    {
+        var settings = App.Settings.GetCurrent();
+        DanmakuEnabled = settings.EnableDanmaku;
+        DanmakuOpacity = settings.DanmakuOpacity;
+        DanmakuFontSize = settings.DanmakuFontSize;
+        // A null area setting falls back to "1.00".
+        LastChannelKey = settings.DanmakuArea ?? "1.00";
+        DanmakuScale = settings.DanmakuSpeed;
+        AutoHideControls = settings.DanmakuAvoidTopBar;
+        _danmakuFilterTop = settings.DanmakuFilterTop;
+        _danmakuFilterBottom = settings.DanmakuFilterBottom;
+        _danmakuFilterColor = settings.DanmakuFilterColor;
+
+        // Display settings are queued to the UI thread before the early return, so they apply even
+        // when danmaku is off or no episode is loaded.
+        _ = DispatcherQueue.TryEnqueue(ApplyOpacityAndRefresh);
+
+        if (!DanmakuEnabled || _currentVideoDetail == null || _currentEpisode == null)
+        {
+            _ = DispatcherQueue.TryEnqueue(ReapplySettingsAsync);
+            return;
+        }
+
+        try
+        {
+            // A null preference means LocalApiFirstThenDandan.
+            var sourcePreference = settings.DanmakuSourcePreference ?? "LocalApiFirstThenDandan";
+
+            var danmakuList = new List<DanmakuComment>();
+            var fetchedDanmaku = new List<DanmakuComment>();
+
+            // 优先尝试：直接通过视频播放链接（danmakuUrl）获取弹幕
+            if (!string.IsNullOrWhiteSpace(_currentDanmakuUrl) && sourcePreference != "LocalApiOnly")
+            {
+                fetchedDanmaku = await DanmakuEngine.FetchByUrlAsync(_currentDanmakuUrl);
+            }
+
+            // DandanOnly uses only the URL result, so it is empty when there is no danmaku URL.
+            if (sourcePreference == "DandanOnly")
+            {
+                danmakuList = fetchedDanmaku;
+            }
+            else if (sourcePreference == "LocalApiFirstThenDandan")
+            {
+                // The API sources are queried only when the URL fetch returned nothing.
+                if (fetchedDanmaku.Count > 0)
+                {
+                    danmakuList = fetchedDanmaku;
+                }
+                else
+                {
+                    var result = await DanmakuEngine.FetchAllAsync(
+                        _currentVideoDetail.VodName, _currentEpisode.Name,
+                        settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
+                    danmakuList = result.Items;
+                }
+            }
+            else if (sourcePreference == "BothCombined")
+            {
+                var result = await DanmakuEngine.FetchAllAsync(
+                    _currentVideoDetail.VodName, _currentEpisode.Name,
+                    settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
+                // Both lists are appended without removing duplicates; the sort below sets the
+                // final order.
+                danmakuList.AddRange(fetchedDanmaku);
+                danmakuList.AddRange(result.Items);
+            }
+            else // LocalApiOnly
+            {
+                var result = await DanmakuEngine.FetchAllAsync(
+                    _currentVideoDetail.VodName, _currentEpisode.Name,
+                    settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
+                danmakuList = result.Items;
+            }
+
+            // 对弹幕按时间排序
+            if (danmakuList.Count > 0)
+            {
+                // Comments are sorted by Time ascending, and IsRendered is cleared so each one can
+                // be drawn again for this load.
+                DanmakuItems = danmakuList.OrderBy(d => d.Time).ToList();
+                foreach (var dm in DanmakuItems) dm.IsRendered = false;
+            }
+            else
+            {
+                DanmakuItems = new List<DanmakuComment>();
+            }
+
+            _ = DispatcherQueue.TryEnqueue(RunLayoutPass);
+        }
+        catch (Exception)
+        {
+            // 静默失败，不影响播放
+        }
+    }
+
+    /// <summary>加载片头片尾</summary>
+    private async Task LoadIntroOutroAsync()
+    {
+        if (_currentVideoDetail == null || _currentEpisode == null) return;
+        try
+        {
+            var settings = App.Settings.GetCurrent();
+            var pair = await App.IntroOutro.GetSkipSegmentAsync(_currentVideoDetail, _currentEpisode, _fragmentUrlMap, settings);
+            _currentSkipPair = pair;
+
+            // The progress bar is redrawn on the UI thread so it shows the new skip segment.
+            DispatcherQueue.TryEnqueue(RefreshProgressBar);
+        }
+        catch (Exception) { }
+    }
+
+    /// <summary>
+    /// 导入外部文件，通过 LibVLCSharp 的 AddSlave 接口动态挂载
+    /// </summary>
+    private async void OnImportAudioClicked(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var picker = new Windows.Storage.Pickers.FileOpenPicker();
+            picker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.VideosLibrary;
+            picker.FileTypeFilter.Add(".mp3");
+            picker.FileTypeFilter.Add(".aac");
+            picker.FileTypeFilter.Add(".m4a");
+            picker.FileTypeFilter.Add(".ac3");
+
+            // Without the main window, the picker is not tied to a window handle.
+            var hwnd = MainWindow.Instance != null
+                ? WinRT.Interop.WindowNative.GetWindowHandle(MainWindow.Instance)
+                : IntPtr.Zero;
+            if (hwnd != IntPtr.Zero)
+                WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
+
+            var file = await picker.PickSingleFileAsync();
+            if (file != null)
+            {
+                string path = file.Path;
+                // The file is handed to whichever engines exist, MPV and LibVLC alike.
+                _mpvPlayer?.SendCommand(ResourceHelper.GetString("Mpv_AddTrackCommand"), new object[] { path, ResourceHelper.GetString("Player_ImportAudioSummary") });
+                if (_mediaPlayer != null)
+                {
+                    _mediaPlayer.AddSlave(LibVLCSharp.Shared.MediaSlaveType.Subtitle, path, true);
+                }
+
+                // 展示自定义轨道源
+                if (AudioTrackCombo != null)
+                {
+                    var comboItem = new ComboBoxItem
+                    {
+                        Content = $"🎵 {file.Name}",
+                        Tag = path,
+                        IsSelected = true
+                    };
+                    AudioTrackCombo!.Items.Add(comboItem);
+                    AudioTrackCombo.SelectedItem = comboItem;
+                }
+            }
+        }
+        catch (Exception) { }
+        // The overlay refreshes even when the pick was cancelled or threw.
+        RefreshOverlay();
+    }
+
+    /// <summary>以当前播放位置标记片头</summary>
+    private async void OnMarkIntroClick(object sender, RoutedEventArgs e)
+    {
+        if (_currentVideoDetail == null || _currentEpisode == null) return;
+        // A negative position is clamped to 0, so a mark is never before the start; for example,
+        // -0.4 s becomes 0.
+        double delaySeconds = Math.Max(0d, _currentPosition);
+        var pair = await App.IntroOutro.MarkIntroAsync(_currentVideoDetail, _currentEpisode, delaySeconds);
+        _currentSkipPair = pair;
+        // Skip settings are reapplied right after storing the new pair, so the mark takes effect
+        // without reloading the episode.
+        ApplySkipSettings();
+        ShowToast(ResourceHelper.GetString("Player_Toast_MarkPrefix") + FormatTime(delaySeconds) + ResourceHelper.GetString("Player_Toast_MarkIntroSuffix"));
+        RefreshOverlay();
+    }
+
+    /// <summary>以当前播放位置标记片尾</summary>
+    private async void OnMarkOutroClick(object sender, RoutedEventArgs e)
+    {
+        if (_currentVideoDetail == null || _currentEpisode == null) return;
+        // Same clamp as for the intro mark.
+        double delaySeconds = Math.Max(0d, _currentPosition);
+        var pair = await App.IntroOutro.MarkOutroAsync(_currentVideoDetail, _currentEpisode, delaySeconds, _fragmentUrlMap);
+        _currentSkipPair = pair;
+        ApplySkipSettings();
+        ShowToast(ResourceHelper.GetString("Player_Toast_MarkPrefix") + FormatTime(delaySeconds) + ResourceHelper.GetString("Player_Toast_MarkOutroSuffix"));
+        RefreshOverlay();
+    }
+}

@@ -1,0 +1,644 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.UI;
+using Microsoft.UI.Input;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml.Navigation;
+using WinRT.Interop;
+using Windows.Graphics;
+using Button = Microsoft.UI.Xaml.Controls.Button;
+using Path = System.IO.Path;
+using Slider = Microsoft.UI.Xaml.Controls.Slider;
+using Canvas = Microsoft.UI.Xaml.Controls.Canvas;
+using CatPawPlayer.WinUI;
+using CatPawPlayer.WinUI.Models;
+using CatPawPlayer.WinUI.Utils;
+using Windows.Media.Playback;
+using global::LibVLCSharp.Shared;
+using App.Configuration;
+
+namespace CatPawPlayer.WinUI.Pages;
+
+public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
+{
+    private static bool IsInitialized = false;
+
+    private readonly static Random random = new();
+
+    // ==================== 事件处理 ====================
+
+    /// <summary>控制栏隐藏计时器 — 触摸面板可见时不隐藏</summary>
+    private void OnHideControlsTimeout(object? sender, object e)
+    {
+        ControlsHideTimer.Stop();
+
+        // While the controls are locked, they stay in their current state and the timer simply
+        // stops.
+        if (!_isLocked)
+        {
+            // 任一触摸面板可见时不隐藏
+            if (VolumeControlPanel?.Visibility == Visibility.Visible ||
+                BrightnessControlPanel?.Visibility == Visibility.Visible ||
+                ProgressTimePanel?.Visibility == Visibility.Visible ||
+                LockMenuBorder?.Visibility == Visibility.Visible)
+            {
+                return;
+            }
+            ControlOverlay.Visibility = Visibility.Collapsed;
+            UpdateHitTestRegions();
+            if (ParentWindowHandle != IntPtr.Zero)
+                SetCursor(IntPtr.Zero);  // 隐藏光标
+        }
+    }
+
+    /// <summary>横幅隐藏计时器 — 隐藏横幅，锁定时刷新命中区域</summary>
+    private void OnSecondaryHideTimeout(object? sender, object e)
+    {
+        BannerTimer.Stop();
+        if (BannerBorder != null) BannerBorder.Visibility = Visibility.Collapsed;
+        // Hit-test regions are refreshed only in locked mode, where the banner is among the few
+        // visible elements that take input.
+        if (_isLocked)
+        {
+            UpdateHitTestRegions();
+        }
+    }
+
+    /// <summary>覆盖面板隐藏计时器</summary>
+    private void OnPanelHideTimeout(object? sender, object e)
+    {
+        OverlayHideTimer.Stop();
+        if (OverlayPanelBorder != null) OverlayPanelBorder.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>时间更新计时器 — 刷新系统时间显示</summary>
+    private void OnClockTick(object? sender, object e)
+    {
+        if (TimeTextBlock != null)
+        {
+            TimeTextBlock.Text = DateTime.Now.ToString(Resources2.LocalizedStrings.GetSystemTimeFormat());
+        }
+        RefreshNetworkSpeed();
+        RefreshBatteryStatus();
+    }
+
+    private void ScheduleRefresh()
+    {
+        DispatcherQueue.TryEnqueue(RefreshView);
+    }
+
+    /// <summary>音量按钮 — 调出音量 Flyout</summary>
+    private void ShowVolumeFlyout()
+    {
+        VolumeButton.Flyout?.ShowAt(VolumeButton);
+    }
+
+    /// <summary>返回主窗口</summary>
+    private void ReturnToMainWindow()
+    {
+        // Full screen is toggled before the player is released, so the window returns to normal
+        // before playback resources go away.
+        MainWindow.Instance?.ToggleFullScreen();
+        ReleasePlayer();
+    }
+
+    /// <summary>显示控制栏并重启隐藏计时器</summary>
+    private void ShowControls()
+    {
+        if (ControlOverlay != null && ControlOverlay.Visibility != Visibility.Visible)
+            ControlOverlay.Visibility = Visibility.Visible;
+        UpdateHitTestRegions();
+        if (ParentWindowHandle != IntPtr.Zero)
+            SetCursor(LoadCursor(IntPtr.Zero, 32512));  // 恢复箭头光标
+
+        // Stopping before starting restarts the countdown from full length on every call, rather
+        // than continuing an already running interval.
+        ControlsHideTimer.Stop();
+        ControlsHideTimer.Start();
+    }
+
+    private bool MatchesHistoryItem(HistoryItem item)
+    {
+        return item.VodId == _currentVod.VodId && DetailPage.MatchesEpisode(item.EpName, _currentEpisode);
+    }
+
+    /// <summary>探测流信息并在 UI 线程填充</summary>
+    private async Task LoadMetadataAsync()
+    {
+        try
+        {
+            var state = new MetadataState();
+            state.player = this;
+            state.metadata = await StreamProber.ProbeAsync(SourceSubtitle, _headers,
+                string.Concat(_currentVod?.VodName, Resources2.LocalizedStrings.TitleSeparator(), _currentEpisode?.DisplayTitle));
+            // A null probe result leaves the stream info unchanged. Any exception from probing is
+            // swallowed, so a failed probe never interrupts playback.
+            if (state.metadata != null)
+            {
+                DispatcherQueue.TryEnqueue(state.FillStreamInfo);
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    private void OnSourceChanged(object? sender, EventArgs e)
+    {
+        DispatcherQueue.TryEnqueue(RefreshPlaybackInfo);
+    }
+
+    private void RefreshPlaybackInfo()
+    {
+        if (_isClosing)
+        {
+            return;
+        }
+        if (!string.IsNullOrEmpty(SourceSubtitle))
+        {
+            // Reloading only happens while the length is still unknown or playback is within the
+            // first 2 seconds; later, the page keeps the current session and falls through to the
+            // warning below.
+            if (_durationSecs == 0 || _currentMediaPosition < 2)
+            {
+                ResetPlayback();
+                StartPlayback();
+                return;
+            }
+        }
+        // This is reached only when the source is non-empty and the early reload above did not
+        // run, so the warning marks a source change that arrived mid-playback.
+        if (!string.IsNullOrEmpty(SourceSubtitle))
+        {
+            StatusInfoBar.Severity = InfoBarSeverity.Warning;
+            StatusInfoBar.Title = Resources2.LocalizedStrings.RefreshUnavailableTitle();
+            StatusInfoBar.Message = Resources2.LocalizedStrings.RefreshUnavailableMessage();
+            StatusInfoBar.IsOpen = true;
+        }
+    }
+
+    /// <summary>等待播放引擎就绪后订阅其事件</summary>
+    private async Task SubscribePlayerEventsAsync()
+    {
+        // Events are subscribed only if the engine becomes ready within 8000 ms; on timeout, none
+        // of the handlers below are attached and no progress, state or end-of-media updates reach
+        // the page.
+        if (await _playerEngine.WaitForReadyAsync(8000))
+        {
+            // Settings are reapplied on the UI thread, because this continuation may not run
+            // there.
+            DispatcherQueue.TryEnqueue(ReapplySettingsAsync);
+            _playerEngine.PositionChanged += OnPositionChanged;
+            _playerEngine.CachePositionChanged += OnCachePositionChanged;
+            _playerEngine.CacheSpeedChanged += OnCacheSpeedChanged;
+            _playerEngine.PlaybackStateChanged += OnPlaybackStateChanged;
+            _playerEngine.VideoParamsChanged += OnVideoParamsChanged;
+            _playerEngine.TrackListChanged += OnTrackListChanged;
+            _playerEngine.StreamDetailsUpdated += OnStreamDetailsUpdated;
+            _playerEngine.MediaEnded += OnMediaEnded;
+        }
+    }
+
+    // ==================== 播放引擎回调处理 ====================
+
+    private void OnPositionChanged(double position, double duration)
+    {
+        var update = new PositionUpdate();
+        update.player = this;
+        update.position = position;
+        update.duration = duration;
+        DispatcherQueue.TryEnqueue(update.UpdateProgress);
+    }
+
+    private void OnCachePositionChanged(double cacheSec)
+    {
+        var updater = new CacheBarUpdater();
+        updater.player = this;
+        updater.position = cacheSec;
+        DispatcherQueue.TryEnqueue(updater.UpdateCacheBar);
+    }
+
+    private void OnCacheSpeedChanged(double speed)
+    {
+        var update = new CacheSpeedUpdate();
+        update.player = this;
+        update.position = speed;
+        DispatcherQueue.TryEnqueue(update.SyncPosition);
+    }
+
+    private void OnPlaybackStateChanged(bool isPlaying)
+    {
+        var updater = new PlayGlyphUpdater();
+        updater.player = this;
+        updater.playing = isPlaying;
+        DispatcherQueue.TryEnqueue(updater.UpdatePlayGlyph);
+    }
+
+    private void OnVideoParamsChanged(VideoInfo videoParams)
+    {
+        var updater = new ResolutionLabelUpdater();
+        updater.player = this;
+        updater.videoInfo = videoParams;
+        // 记录原始视频分辨率
+        if (updater.videoInfo.Width > 0 && updater.videoInfo.Height > 0)
+        {
+            ReferenceWidth = updater.videoInfo.Width;
+            ReferenceHeight = updater.videoInfo.Height;
+        }
+        DispatcherQueue.TryEnqueue(updater.UpdateResolutionLabels);
+    }
+
+    private void OnTrackListChanged(List<TrackInfo> trackList)
+    {
+        var applier = new PlaylistApplier();
+        applier.player = this;
+        applier.items = trackList;
+        DispatcherQueue.TryEnqueue(applier.ApplyPlaylist);
+    }
+
+    private void OnStreamDetailsUpdated(string codecText, string resolutionText, string frameRateText, string bitrateText, string dynamicRange, string dynamicRangeText)
+    {
+        var updater = new InfoLabelUpdater();
+        updater.player = this;
+        updater.codecText = codecText;
+        updater.resolutionText = resolutionText;
+        updater.frameRateText = frameRateText;
+        updater.bitrateText = bitrateText;
+        updater.dynamicRangeText = dynamicRangeText;
+        updater.dynamicRange = dynamicRange;
+        DispatcherQueue.TryEnqueue(updater.ApplyInfoLabels);
+    }
+
+    private void OnMediaEnded()
+    {
+        DispatcherQueue.TryEnqueue(HandleMediaEnded);
+    }
+
+    private void HandleMediaEnded()
+    {
+        // Live streams have no next part, so reaching the end does not advance.
+        if (_isLive)
+        {
+            return;
+        }
+        NextPart();
+    }
+
+    /// <summary>重新探测流信息并在 UI 线程填充详情</summary>
+    private async Task ApplyStreamMetadataAsync()
+    {
+        try
+        {
+            var filler = new StreamDetailsFiller();
+            filler.player = this;
+            filler.metadata = await StreamProber.ProbeAsync(SourceSubtitle, _headers,
+                string.Concat(_currentVod?.VodName, Resources2.LocalizedStrings.TitleSeparator(), _currentEpisode?.DisplayTitle));
+            if (filler.metadata != null)
+            {
+                DispatcherQueue.TryEnqueue(filler.FillStreamDetails);
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    // ==================== VLC 回调处理 ====================
+
+    private void OnBufferingStarted(object? sender, EventArgs e)
+    {
+        DispatcherQueue.TryEnqueue(ShowPlayingState);
+    }
+
+    private void ShowPlayingState()
+    {
+        _isPaused = false;
+        PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PauseGlyph();
+        _loadingOverlay.Visibility = Visibility.Collapsed;
+
+        // 恢复播放进度
+        if (_resumePosition > 5)
+        {
+            // The resume point is held in seconds, but the player's Time is in milliseconds; for
+            // example, 93.5 s becomes 93500 ms. The fraction is truncated by the cast.
+            long resumeMs = (long)(_resumePosition * 1000);
+            // Clearing this before seeking means a later buffering-start event will not seek back
+            // to the same point again. Positions of 5 seconds or less are never restored.
+            _resumePosition = 0;
+            _vlcPlayer.Time = resumeMs;
+        }
+        UpdateHitTestRegions();
+        EnumerateTopWindows();
+        ReapplySettingsAsync();
+    }
+
+    private void OnPlaybackPaused(object? sender, EventArgs e)
+    {
+        DispatcherQueue.TryEnqueue(ShowPausedState);
+    }
+
+    private void ShowPausedState()
+    {
+        _isPaused = true;
+        PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PlayGlyph();
+    }
+
+    private void OnPauseRequested(object? sender, EventArgs e)
+    {
+        DispatcherQueue.TryEnqueue(ShowPausedGlyph);
+    }
+
+    private void ShowPausedGlyph()
+    {
+        _isPaused = true;
+        PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PlayGlyph();
+    }
+
+    private void OnStopRequested(object? sender, EventArgs e)
+    {
+        DispatcherQueue.TryEnqueue(HandleStopRequested);
+    }
+
+    private void HandleStopRequested()
+    {
+        // A stop request is treated like the end of the media and moves on to the next part.
+        NextPart();
+    }
+
+    private void OnErrorRaised(object? sender, EventArgs e)
+    {
+        DispatcherQueue.TryEnqueue(ShowErrorInfo);
+    }
+
+    private void ShowErrorInfo()
+    {
+        _loadingOverlay.Visibility = Visibility.Collapsed;
+        StatusInfoBar.Severity = InfoBarSeverity.Error;
+        StatusInfoBar.Title = Resources2.LocalizedStrings.PlaybackErrorTitle();
+        StatusInfoBar.Message = Resources2.LocalizedStrings.PlaybackErrorMessage();
+        StatusInfoBar.IsOpen = true;
+    }
+
+    private void OnBuffering(object? sender, MediaPlayerBufferingEventArgs e)
+    {
+        var update = new BufferingUpdate();
+        update.player = this;
+        update.bufferingArgs = e;
+        DispatcherQueue.TryEnqueue(update.UpdateBuffering);
+    }
+
+    private void OnTimeChanged(object? sender, MediaPlayerTimeChangedEventArgs e)
+    {
+        var handler = new TimeChangedHandler();
+        handler.Owner = this;
+        handler.TimeArgs = e;
+        DispatcherQueue.TryEnqueue(handler.UpdateTimeline);
+    }
+
+    private void OnLengthChanged(object? sender, MediaPlayerLengthChangedEventArgs e)
+    {
+        var handler = new LengthChangedHandler();
+        handler.Owner = this;
+        handler.LengthArgs = e;
+        DispatcherQueue.TryEnqueue(handler.ApplyLength);
+    }
+
+    private bool EnqueueRefreshTask(Task task)
+    {
+        return DispatcherQueue.TryEnqueue(RefreshControls);
+    }
+
+    private void RefreshControls()
+    {
+        UpdateHitTestRegions();
+        EnumerateTopWindows();
+    }
+
+    private bool EnqueueLayoutUpdate(Task task)
+    {
+        return DispatcherQueue.TryEnqueue(EnumerateTopWindows);
+    }
+
+    private bool EnqueueSeekRefresh(Task task)
+    {
+        return DispatcherQueue.TryEnqueue(EnumerateTopWindows);
+    }
+
+    private bool EnqueueVolumeRefresh(Task task)
+    {
+        return DispatcherQueue.TryEnqueue(EnumerateTopWindows);
+    }
+
+    private bool EnqueueHideCheck(Task task)
+    {
+        return DispatcherQueue.TryEnqueue(CheckAutoHide);
+    }
+
+    private bool EnqueueProgressRefresh(Task task)
+    {
+        return DispatcherQueue.TryEnqueue(CheckAutoHide);
+    }
+
+    private void StopPendingTimer(object? sender, object e)
+    {
+        // This is a one-shot timer: it is stopped and dropped on its first tick, so settings are
+        // reapplied exactly once.
+        _pendingTimer?.Stop();
+        _pendingTimer = null;
+        ReapplySettingsAsync();
+    }
+
+    /// <summary>应用弹幕透明度并刷新弹幕状态</summary>
+    private void ApplyOpacityAndRefresh()
+    {
+        if (DanmakuCanvas != null)
+        {
+            // Opacity is set on the canvas only when it exists, but the danmaku state and status
+            // text are refreshed either way.
+            DanmakuCanvas.Opacity = DanmakuOpacity;
+        }
+        ApplyDanmakuState();
+        UpdateDanmakuStatusText();
+    }
+
+    private void RunLayoutPass()
+    {
+        UpdateDanmakuStatusText();
+        ReapplySettingsAsync();
+    }
+
+    // ==========================================
+    //  系统媒体播放器回调处理
+    // ==========================================
+
+    private void OnMediaOpened(Windows.Media.Playback.MediaPlayer sender, object args)
+    {
+        DispatcherQueue.TryEnqueue(UpdateMediaInfo);
+    }
+
+    private void UpdateMediaInfo()
+    {
+        _loadingOverlay.Visibility = Visibility.Collapsed;
+        _durationSecs = _vlc.PlaybackSession.NaturalDuration.TotalSeconds;
+        TotalTimeTextBlock.Text = FormatTime(_durationSecs);
+
+        // 立即更新分辨率显示
+        if (_vlc?.PlaybackSession != null)
+        {
+            var w = _vlc.PlaybackSession.NaturalVideoWidth;
+            var h = _vlc.PlaybackSession.NaturalVideoHeight;
+            // A height of 0 means the video size is not known yet, so the previous label is kept.
+            // The switch value w is used only in the fallback text; each tier is chosen by height
+            // alone, so 1920×1080 and 1440×1080 both get the 1080P label.
+            if (h > 0)
+                ResolutionTextBlock.Text = w switch
+                {
+                    _ when h >= 2160 => Resources2.LocalizedStrings.Resolution4K(),
+                    _ when h >= 1440 => Resources2.LocalizedStrings.Resolution2K(),
+                    _ when h >= 1080 => Resources2.LocalizedStrings.Resolution1080P(),
+                    _ when h >= 720 => Resources2.LocalizedStrings.Resolution720P(),
+                    _ => $"{w}{Resources2.LocalizedStrings.ResolutionSeparator()}{h}",
+                };
+
+            // 恢复播放进度
+            if (_currentMediaPosition > 5 && _currentMediaPosition < _durationSecs)
+            {
+                _vlc.PlaybackSession.Position = TimeSpan.FromSeconds(_currentMediaPosition);
+            }
+        }
+    }
+
+    private void OnMediaFailed(Windows.Media.Playback.MediaPlayer sender, MediaPlayerFailedEventArgs args)
+    {
+        var update = new MediaFailedUpdate();
+        update.Owner = this;
+        update.ErrorArgs = args;
+        DispatcherQueue.TryEnqueue(update.ShowPlaybackError);
+    }
+
+    private void OnPlayerEnded(Windows.Media.Playback.MediaPlayer sender, object args)
+    {
+        DispatcherQueue.TryEnqueue(HandlePlayerEnded);
+    }
+
+    private void HandlePlayerEnded()
+    {
+        if (_isLive)
+        {
+            return;
+        }
+        NextPart();
+    }
+
+    private void OnSessionStateChanged(MediaPlaybackSession sender, object args)
+    {
+        DispatcherQueue.TryEnqueue(UpdatePlaybackState);
+    }
+
+    private void UpdatePlaybackState()
+    {
+        MediaPlaybackState state = _vlc.PlaybackSession.PlaybackState;
+        if (state == MediaPlaybackState.Playing)
+        {
+            _isPaused = false;
+            PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PauseGlyph();
+            _loadingOverlay.Visibility = Visibility.Collapsed;
+            return;
+        }
+        if (state == MediaPlaybackState.Paused)
+        {
+            _isPaused = true;
+            PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PlayGlyph();
+        }
+    }
+
+    private void OnSessionPositionChanged(MediaPlaybackSession sender, object args)
+    {
+        var applier = new ProgressApplier();
+        applier.Owner = this;
+        applier.Session = sender;
+        DispatcherQueue.TryEnqueue(applier.ApplyDownloadProgress);
+    }
+
+    /// <summary>播放会话计时器 — 刷新时间、进度、缓存与弹幕</summary>
+    private void OnSessionTick(object? sender, object e)
+    {
+        if (_vlc == null || _vlc.PlaybackSession == null)
+        {
+            return;
+        }
+        MediaPlaybackSession session = _vlc.PlaybackSession;
+        // Time, progress, danmaku and history updates only happen while playing, so a paused or
+        // buffering session leaves the last shown values in place.
+        if (session.PlaybackState != MediaPlaybackState.Playing)
+        {
+            return;
+        }
+        double position = session.Position.TotalSeconds;
+        double duration = session.NaturalDuration.TotalSeconds;
+        _currentMediaPosition = position;
+        // A zero duration, seen while the stream length is still unknown or for live sources, must
+        // not overwrite a known duration; otherwise the total time and the slider percentage would
+        // be lost.
+        if (duration > 0)
+        {
+            _durationSecs = duration;
+        }
+        CurrentTimeTextBlock.Text = FormatTime(position);
+        TotalTimeTextBlock.Text = FormatTime(_durationSecs);
+        if (!_isUpdatingProgress && _durationSecs > 0)
+        {
+            _isUpdatingProgress = true;
+            // The slider runs from 0 to 100 as a percentage; for example, 300 s into a 1200 s
+            // video sets it to 25. The flag is raised around the assignment so the slider's own
+            // change handler can tell this update apart from a user drag, and it skips the update
+            // while a drag is in progress.
+            ProgressSlider.Value = position / _durationSecs * 100;
+            _isUpdatingProgress = false;
+        }
+        if (_durationSecs > 0)
+        {
+            // DownloadProgress is a fraction from 0 to 1; it is scaled to the bar's 0–100 range
+            // and clamped so that out-of-range values cannot overflow the bar.
+            CacheProgressBar.Value = Math.Clamp(session.DownloadProgress * 100, 0, 100);
+        }
+        RenderDanmakuAt(position);
+        TryPreloadNext(position, _durationSecs);
+        CheckSkipMarkers(position);
+
+        // 每 5 秒保存一次进度
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        // With the tick running more often than this, history is written at most once per 5000 ms
+        // wall-clock interval. The first tick after start saves at once when the last save time is
+        // still 0.
+        if (now - _lastProgressSaveTime > 5000)
+        {
+            _lastProgressSaveTime = now;
+            SaveHistoryProgress();
+        }
+    }
+
+    private void RefreshProgressBar()
+    {
+        ApplySkipSettings();
+        CheckSkipMarkers(_currentMediaPosition);
+    }
+
+    /// <summary>信息面板隐藏计时器</summary>
+    private void OnInfoPanelHide(object? sender, object e)
+    {
+        _infoPanelTimer?.Stop();
+        if (InfoPanelBorder != null)
+        {
+            InfoPanelBorder.Visibility = Visibility.Collapsed;
+        }
+        UpdateHitTestRegions();
+    }
+}

@@ -1,0 +1,168 @@
+using App.Configuration;
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using CatPawPlayer.WinUI.Controls;
+using CatPawPlayer.WinUI.Models;
+using CatPawPlayer.WinUI.Services;
+using CatPawPlayer.WinUI.ViewModels;
+using CatPawPlayer.WinUI.VlcBridge;
+using CatPawPlayer.WinUI.Views;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
+using Microsoft.Win32;
+using Microsoft.Windows.ApplicationModel.DynamicDependency;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+using System.Net.Http;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace CatPawPlayer.WinUI.Pages;
+
+public sealed partial class SettingsPage : Page
+{
+    /// <summary>
+    /// Checks the server address and login on the form and shows the result in HistoryInfoBar. The
+    /// test button is disabled while the check runs and is enabled again once it returns.
+    /// </summary>
+    private async void OnTestMediaServerConnection()
+    {
+        // The address is read from ApiSecretBox. A blank or whitespace-only value stops here with
+        // a warning, and no request is made.
+        string text = ApiSecretBox.Text?.Trim() ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            HistoryInfoBar.Severity = InfoBarSeverity.Warning;
+            HistoryInfoBar.Title = (Localization.IsEnglish ? "Incomplete information!" : "信息不完整!");
+            HistoryInfoBar.Message = (Localization.IsEnglish ? "Please fill in at least the address." : "请至少填写地址。");
+            HistoryInfoBar.IsOpen = true;
+            return;
+        }
+        EndpointTestButton.IsEnabled = false;
+        HistoryInfoBar.Severity = InfoBarSeverity.Informational;
+        HistoryInfoBar.Title = (Localization.IsEnglish ? "Connecting..." : "正在连接");
+        HistoryInfoBar.Message = (Localization.IsEnglish ? "Please wait..." : "请稍候……");
+        HistoryInfoBar.IsOpen = true;
+        // With nothing selected, the server type falls back to a default label, so the branch
+        // below always receives a string.
+        string text2 = (EndpointCombo.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? Resources2.LocalizedStrings.VT();
+        MediaServerConfig config = new MediaServerConfig
+        {
+            ServerType = text2,
+            Url = text,
+            Name = (ApiKeyBox.Text?.Trim() ?? string.Empty),
+            Username = (NicknameBox.Text?.Trim() ?? string.Empty),
+            Password = (TokenBox.Password ?? string.Empty),
+            AccessToken = (EndpointBox.Text?.Trim() ?? string.Empty)
+        };
+        bool success;
+        string message;
+        int code;
+        string serviceName;
+        string serverName;
+        string accessToken;
+        // The server type decides which of two singletons runs the test. Both return a tuple of
+        // the same shape, so the fields are copied into shared locals.
+        if (text2 == Resources2.LocalizedStrings.Vt())
+        {
+            var (successService, messageService, codeService, serviceNameService, serverNameService, _, accessTokenService) = await MediaServerService.Instance.TestConnection(config);
+            success = successService;
+            message = messageService;
+            code = codeService;
+            serviceName = serviceNameService;
+            serverName = serverNameService;
+            accessToken = accessTokenService;
+        }
+        else
+        {
+            var (successClient, messageClient, codeClient, serviceNameClient, serverNameClient, _, accessTokenClient) = await MediaServerClient.Instance.TestConnectionAsync(config);
+            success = successClient;
+            message = messageClient;
+            code = codeClient;
+            serviceName = serviceNameClient;
+            serverName = serverNameClient;
+            accessToken = accessTokenClient;
+        }
+        EndpointTestButton.IsEnabled = true;
+        if (success)
+        {
+            HistoryInfoBar.Severity = InfoBarSeverity.Success;
+            HistoryInfoBar.Title = (Localization.IsEnglish ? "Connection successful!" : "连接成功!");
+            HistoryInfoBar.Message = (Localization.IsEnglish
+                ? $"{Resources2.LocalizedStrings.aeP()}{code}{Resources2.LocalizedStrings.aei()}{serviceName}{Resources2.LocalizedStrings.aep()}{serverName}"
+                : $"{Resources2.LocalizedStrings.aeO()}{code}{Resources2.LocalizedStrings.aeh()}{serviceName}{Resources2.LocalizedStrings.aeo()}{serverName}");
+            // On success, only empty fields are filled from the reply. The name and token the user
+            // has already typed are kept.
+            if (string.IsNullOrWhiteSpace(ApiKeyBox.Text) && !string.IsNullOrWhiteSpace(serverName))
+            {
+                ApiKeyBox.Text = serverName;
+            }
+            if (!string.IsNullOrEmpty(accessToken) && string.IsNullOrEmpty(EndpointBox.Text))
+            {
+                EndpointBox.Text = accessToken;
+            }
+        }
+        else
+        {
+            // On failure, the message from the service is shown unchanged.
+            HistoryInfoBar.Severity = InfoBarSeverity.Error;
+            HistoryInfoBar.Title = (Localization.IsEnglish ? "Connection failed!" : "连接失败!");
+            HistoryInfoBar.Message = message;
+        }
+        HistoryInfoBar.IsOpen = true;
+    }
+
+    /// <summary>
+    /// Saves the external-player switch and shows the panel that matches it. Does nothing while
+    /// IsUpdating is set, so filling the controls from settings does not write the settings back.
+    /// </summary>
+    private async void OnMediaServerExternalPlayerChanged()
+    {
+        if (IsUpdating)
+        {
+            return;
+        }
+        // The settings are read, changed and written back as a whole.
+        AppSettings v = App.Settings.d();
+        v.UseExternalMpv = MinimizeToggle.IsOn;
+        App.Settings.A(v);
+        RetryPanel.Visibility = MinimizeToggle.IsOn ? Visibility.Collapsed : Visibility.Visible;
+        TimeoutPanel.Visibility = MinimizeToggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
+        if (MinimizeToggle.IsOn)
+        {
+            string externalPlayerBackendKey = GetSelectedPlayerType();
+            string externalPreferredPath = v.GetPlayerPath(externalPlayerBackendKey);
+            // Looks for the external player only when the stored path is blank or points to a file
+            // that no longer exists.
+            if (string.IsNullOrWhiteSpace(externalPreferredPath) || !File.Exists(externalPreferredPath))
+            {
+                // Yields first, so the toggle change and panel switch can finish before the search
+                // starts.
+                await Task.Yield();
+                await ApplyAsync(externalPlayerBackendKey);
+            }
+        }
+    }
+
+    private async void OnShowDisclaimerDialog()
+    {
+        try
+        {
+            // The dialog needs this page's XamlRoot to open in the right window.
+            DisclaimerDialog dialog = new DisclaimerDialog(false)
+            {
+                XamlRoot = ((FrameworkElement)this).XamlRoot
+            };
+            await dialog.ShowAsync();
+        }
+        catch (Exception)
+        {
+        }
+    }
+}

@@ -1,0 +1,608 @@
+using System;
+using System.Globalization;
+using App.Configuration;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Media;
+
+namespace CatPawPlayer.WinUI.Pages
+{
+    public sealed partial class SettingsPage : global::Microsoft.UI.Xaml.Controls.Page, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    {
+
+        private void OnPreloadPercentSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // Handlers return while IsUpdating is set, so filling controls from stored settings
+            // does not write those same values back.
+            if (IsUpdating) return;
+            // The Tag is parsed with the invariant culture, so a value like "0.9" reads the same
+            // under any system locale. An item whose Tag does not parse leaves the setting
+            // unchanged.
+            if (ThreadsCombo?.SelectedItem is ComboBoxItem item
+                && double.TryParse(item.Tag?.ToString(),
+                    NumberStyles.Float, CultureInfo.InvariantCulture, out var val))
+            {
+                var s = App.Settings.Load();
+                s.PreloadNextEpisodePercent = val;
+                App.Settings.Save(s);
+            }
+        }
+
+        private void OnApiSettingsTextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var path = TimeoutBox.Text.Trim();
+            // The path is stored per player type, so each type keeps its own path.
+            var playerType = GetSelectedPlayerType();
+            var s = App.Settings.Load();
+            s.SetPlayerPath(playerType, path);
+            App.Settings.Save(s);
+
+            // The file status is refreshed on every edit to reflect the new path.
+            UpdateFileStatus(path, playerType);
+        }
+
+        private void OnOpenHelpClicked(object sender, RoutedEventArgs e)
+        {
+            var playerType = GetSelectedPlayerType();
+            var engine = ResolvePlayerEngine(playerType);
+            MpvLauncher.OpenInExternalPlayer(Resources2.LocalizedStrings.VG(), engine + Resources2.LocalizedStrings.Vg(), null);
+        }
+
+        private void OnMetadataProviderSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var selected = QualityOptions.SelectedItem as RadioButton;
+            if (selected == null) return;
+            // A missing Tag is stored as "light".
+            var provider = selected.Tag?.ToString() ?? "light";
+            var s = App.Settings.Load();
+            s.MetadataProvider = provider;
+            App.Settings.Save(s);
+            // The extra panel shows only when the provider equals the localized key, compared
+            // case-insensitively.
+            QualityPanel.Visibility = string.Equals(provider, Resources2.LocalizedStrings.Qy(), StringComparison.OrdinalIgnoreCase)
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+        }
+
+        private void OnTmdbApiKeyTextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.TmdbApiKey = UserAgentBox!.Text?.Trim();
+            App.Settings.Save(s);
+        }
+
+        private void OnApiBaseUrlSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var item = SubtitleCombo!.SelectedItem as ComboBoxItem;
+            // If no list item is selected, the combo's typed text is used instead.
+            ApplyTmdbApiBaseUrl(item?.Content?.ToString() ?? SubtitleCombo!.Text);
+        }
+
+        private void OnApiBaseUrlApplyClicked(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            ApplyTmdbApiBaseUrl(SubtitleCombo!.Text);
+        }
+
+        private void OnApiBaseUrlSubmitted(ComboBox sender, ComboBoxTextSubmittedEventArgs args)
+        {
+            if (IsUpdating) return;
+            ApplyTmdbApiBaseUrl(args.Text);
+        }
+
+        private void ApplyTmdbApiBaseUrl(string? url)
+        {
+            var s = App.Settings.Load();
+            // A null, empty or whitespace-only URL resets to the default base URL rather than
+            // storing an empty one.
+            var trimmed = url?.Trim() ?? "";
+            if (string.IsNullOrEmpty(trimmed))
+                trimmed = "https://movie.douban.com";
+            s.TmdbApiBaseUrl = trimmed;
+            App.Settings.Save(s);
+        }
+
+        // ============ 弹幕设置事件处理 ============
+
+        private void OnDanmakuToggled(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+
+            var s = App.Settings.Load();
+            s.EnableDanmaku = PrefetchToggle.IsOn;
+            App.Settings.Save(s);
+
+            // The danmaku detail panel follows the toggle state.
+            NotifyTitlePanel!.Visibility = PrefetchToggle.IsOn
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// No IsUpdating check here, because this runs only from a button. Clearing the boxes can
+        /// raise their TextChanged handlers, and the reset then saves empty values anyway.
+        /// </summary>
+        private void OnResetDanmakuApiClicked(object sender, RoutedEventArgs e)
+        {
+            CacheDirBox!.Text = string.Empty;
+            CacheLimitBox!.Text = string.Empty;
+            var s = App.Settings.Load();
+            s.DanmakuApiName = string.Empty;
+            s.DanmakuApiUrl = string.Empty;
+            App.Settings.Save(s);
+            // After a reset the status shows "未配置" (not configured).
+            VolumeValueText!.Text = "未配置";
+        }
+
+        private void OnDanmakuApiNameChanged(object sender, TextChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.DanmakuApiName = CacheDirBox.Text?.Trim() ?? string.Empty;
+            App.Settings.Save(s);
+        }
+
+        private void OnDanmakuApiUrlChanged(object sender, TextChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.DanmakuApiUrl = CacheLimitBox.Text?.Trim() ?? string.Empty;
+            App.Settings.Save(s);
+            // 更新当前显示
+            VolumeValueText!.Text = string.Empty;
+        }
+
+        private void OnDanmakuApiName2Changed(object sender, TextChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.DanmakuApiName2 = BitrateBox.Text?.Trim() ?? string.Empty;
+            App.Settings.Save(s);
+        }
+
+        private void OnDanmakuApiUrl2Changed(object sender, TextChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.DanmakuApiUrl2 = BufferBox.Text?.Trim() ?? string.Empty;
+            App.Settings.Save(s);
+            // Editing the second URL clears its status label.
+            BitrateLabel!.Text = string.Empty;
+        }
+
+        private void OnDanmakuOpacityChanged(object sender, Microsoft.UI.Xaml.Controls.Primitives.RangeBaseValueChangedEventArgs e)
+        {
+            // 始终更新标签显示
+            if (VolumeLabel != null)
+                VolumeLabel.Text = $"{(int)e.NewValue}%";
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            // 转换为0.1-1.0
+            s.DanmakuOpacity = Math.Clamp(e.NewValue / 100.0, 0.1, 1.0);
+            App.Settings.Save(s);
+        }
+
+        private void OnDanmakuFontSizeChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            //解析字体大小
+            if (FontCombo!.SelectedItem is ComboBoxItem item && 
+                int.TryParse(item.Tag?.ToString(), out var size))
+            {
+                var s = App.Settings.Load();
+                s.DanmakuFontSize = size;
+                App.Settings.Save(s);
+            }
+        }
+
+        private void OnDanmakuAreaChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            //解析弹幕区域
+            if (RegionCombo!.SelectedItem is ComboBoxItem item && item.Tag != null)
+            {
+                var s = App.Settings.Load();
+                // A Tag whose ToString returns null falls back to "full".
+                s.DanmakuArea = item.Tag.ToString() ?? "full";
+                App.Settings.Save(s);
+            }
+        }
+
+        private void OnDanmakuSpeedChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            //解析弹幕速度
+            if (LanguageCombo!.SelectedItem is ComboBoxItem item && 
+                double.TryParse(item.Tag?.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var speed))
+            {
+                var s = App.Settings.Load();
+                s.DanmakuSpeed = speed;
+                App.Settings.Save(s);
+            }
+        }
+
+        private void OnDanmakuFilterClicked(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            var s = App.Settings.Load();
+            // All three filters are written together on each click, so each stored flag matches
+            // its checkbox. An indeterminate box counts as false.
+            s.DanmakuFilterTop = ExportTagsCheck.IsChecked == true;
+            s.DanmakuFilterBottom = ExportHistoryCheck.IsChecked == true;
+            s.DanmakuFilterColor = ExportSettingsCheck.IsChecked == true;
+            App.Settings.Save(s);
+        }
+
+        private void OnDanmakuSourceChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            // 解析弹幕源偏好
+            if (CacheSizeCombo!.SelectedItem is ComboBoxItem item && item.Tag is string pref)
+            {
+                var s = App.Settings.Load();
+                s.DanmakuSourcePreference = pref;
+                App.Settings.Save(s);
+            }
+        }
+
+        private void OnSubtitlesToggled(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            var s = App.Settings.Load();
+            s.EnableSubtitles = NotifySoundToggle.IsOn;
+            App.Settings.Save(s);
+
+            // 根据开关状态显示/隐藏字幕设置面板
+            NotifyPanel!.Visibility = NotifySoundToggle.IsOn 
+                ? Visibility.Visible 
+                : Visibility.Collapsed;
+        }
+
+        private void OnSubtitleFontSizeChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            //解析字体大小
+            if (NotifyDurationCombo!.SelectedItem is ComboBoxItem item && 
+                int.TryParse(item.Tag?.ToString(), out var size))
+            {
+                var s = App.Settings.Load();
+                s.SubtitleFontSize = size;
+                App.Settings.Save(s);
+            }
+        }
+
+        private void OnSubtitleColorChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            //解析文本色彩
+            if (NotifyCombo!.SelectedItem is ComboBoxItem item && item.Tag is string color)
+            {
+                var s = App.Settings.Load();
+                s.SubtitleColor = color;
+                App.Settings.Save(s);
+            }
+        }
+
+        // ============ 跳过片头片尾设置事件 ===========
+
+        private void OnAutoSkipIntroToggled(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            var s = App.Settings.Load();
+            s.AutoSkipIntro = ConfirmDeleteToggle!.IsOn;
+            App.Settings.Save(s);
+        }
+
+        private void OnAutoSkipOutroToggled(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            var s = App.Settings.Load();
+            s.AutoSkipOutro = ShowHiddenToggle!.IsOn;
+            App.Settings.Save(s);
+        }
+
+        private void OnIntroOutroDatabaseChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            
+            //解析片头片尾数据库
+            if (SortCombo!.SelectedItem is ComboBoxItem item && item.Tag != null)
+            {
+                var s = App.Settings.Load();
+                // A Tag whose ToString returns null falls back to "local".
+                s.IntroOutroDatabase = item.Tag.ToString() ?? "local";
+                App.Settings.Save(s);
+            }
+        }
+
+        private void OnThemeChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var selected = SortOptions!.SelectedItem as RadioButton;
+            if (selected == null) return;
+            // A missing Tag means "light". The theme is saved before it is applied to the main
+            // window, which may be absent.
+            var key = selected.Tag?.ToString() ?? "light";
+            var s = App.Settings.Load();
+            s.Theme = key;
+            App.Settings.Save(s);
+            MainWindow.Instance?.ApplyTheme(key);
+        }
+
+
+        private void OnLanguageChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+
+            // "ZH" is the default. A selected radio's string Tag wins. Otherwise index 1 maps to
+            // "EN".
+            string lang = "ZH";
+            var selectedRadio = TagModeOptions!.SelectedItem as RadioButton;
+            if (selectedRadio is not null && selectedRadio.Tag is string tagStr)
+            {
+                lang = tagStr;
+            }
+            else if (TagModeOptions!.SelectedIndex == 1)
+            {
+                lang = "EN";
+            }
+            
+            // 直接更新RadioButton的IsChecked状态，确保UI同步
+            if (TagModeAllOption is not null)
+            {
+                TagModeAllOption.IsChecked = (lang == "ZH");
+            }
+            if (TagModeAnyOption is not null)
+            {
+                TagModeAnyOption.IsChecked = (lang == "EN");
+            }
+            
+            // 保存设置
+            var s = App.Settings.Load();
+            // The setting is saved and the language applied only when it actually changes, which
+            // avoids a reload on a redundant selection.
+            if (s.Language != lang)
+            {
+                s.Language = lang;
+                App.Settings.Save(s);
+                Localization.ApplyLanguage(lang);
+            }
+        }
+
+        private void OnAccentColorClicked(object sender, RoutedEventArgs e)
+        {
+            Button? button = sender as Button;
+            if (button != null)
+            {
+                string? color = button!.Tag as string;
+                if (color != null)
+                {
+                    var settings = App.Settings.Load();
+                    settings.AccentColor = color;
+                    App.Settings.Save(settings);
+                    ApplyAccentColor(color);
+                    MainWindow.Instance?.ApplyAccentColor(color);
+                    // The app icon selection is redrawn using the stored icon style, so its
+                    // highlight stays in step after the accent change.
+                    UpdateAppIconStyleSelection(settings.AppIconStyle);
+                }
+            }
+        }
+
+        private void ApplyAccentColor(string color)
+        {
+            // A null or blank colour is treated as white.
+            color = (color ?? "").Trim();
+            if (string.IsNullOrEmpty(color)) color = "white";
+            bool isWhite = string.Equals(color, "white", StringComparison.OrdinalIgnoreCase);
+            bool isBlack = string.Equals(color, "black", StringComparison.OrdinalIgnoreCase);
+            bool isRed = string.Equals(color, "red", StringComparison.OrdinalIgnoreCase);
+            bool isBlue = string.Equals(color, "blue", StringComparison.OrdinalIgnoreCase);
+            bool isGreen = string.Equals(color, "green", StringComparison.OrdinalIgnoreCase);
+            bool isYellow = string.Equals(color, "yellow", StringComparison.OrdinalIgnoreCase);
+            // An unrecognised colour name falls back to the white selection, so exactly one check
+            // icon is always visible.
+            if (!isWhite && !isBlack && !isRed && !isBlue && !isGreen && !isYellow) isWhite = true;
+
+            if (TagAddIcon is not null) TagAddIcon.Visibility = isWhite ? Visibility.Visible : Visibility.Collapsed;
+            if (TagCancelIcon is not null) TagCancelIcon.Visibility = isBlack ? Visibility.Visible : Visibility.Collapsed;
+            if (TagSaveIcon is not null) TagSaveIcon.Visibility = isRed ? Visibility.Visible : Visibility.Collapsed;
+            if (TagClearIcon is not null) TagClearIcon.Visibility = isBlue ? Visibility.Visible : Visibility.Collapsed;
+            if (TagRemoveIcon is not null) TagRemoveIcon.Visibility = isGreen ? Visibility.Visible : Visibility.Collapsed;
+            if (TagEditIcon is not null) TagEditIcon.Visibility = isYellow ? Visibility.Visible : Visibility.Collapsed;
+
+            // The selected swatch gets an opaque white border that is 2.5 thick. The others get
+            // half-transparent white (alpha 128) that is 2.0 thick.
+            var selectedBrush = new SolidColorBrush(Colors.White);
+            var unselectedBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(128, 255, 255, 255));
+
+            if (TagAddButton is not null)
+            {
+                TagAddButton.BorderBrush = isWhite ? selectedBrush : unselectedBrush;
+                TagAddButton.BorderThickness = isWhite ? new Thickness(2.5) : new Thickness(2.0);
+            }
+            if (TagRemoveButton is not null)
+            {
+                TagRemoveButton.BorderBrush = isBlack ? selectedBrush : unselectedBrush;
+                TagRemoveButton.BorderThickness = isBlack ? new Thickness(2.5) : new Thickness(2.0);
+            }
+            if (TagClearButton is not null)
+            {
+                TagClearButton.BorderBrush = isRed ? selectedBrush : unselectedBrush;
+                TagClearButton.BorderThickness = isRed ? new Thickness(2.5) : new Thickness(2.0);
+            }
+            if (TagSaveButton is not null)
+            {
+                TagSaveButton.BorderBrush = isBlue ? selectedBrush : unselectedBrush;
+                TagSaveButton.BorderThickness = isBlue ? new Thickness(2.5) : new Thickness(2.0);
+            }
+            if (TagCancelButton is not null)
+            {
+                TagCancelButton.BorderBrush = isGreen ? selectedBrush : unselectedBrush;
+                TagCancelButton.BorderThickness = isGreen ? new Thickness(2.5) : new Thickness(2.0);
+            }
+            if (TagEditButton is not null)
+            {
+                TagEditButton.BorderBrush = isYellow ? selectedBrush : unselectedBrush;
+                TagEditButton.BorderThickness = isYellow ? new Thickness(2.5) : new Thickness(2.0);
+            }
+        }
+
+        private void OnAppIconStyleClicked(object sender, RoutedEventArgs e)
+        {
+            Button? button = sender as Button;
+            if (button != null)
+            {
+                string? style = button!.Tag as string;
+                if (style != null)
+                {
+                    // The icon style is persisted through its own setter instead of the Load/Save
+                    // pair used elsewhere.
+                    App.Settings.SetAppIconStyle(style);
+                    UpdateAppIconStyleSelection(style);
+                    MainWindow.Instance?.ApplyWindowIcon(style);
+                }
+            }
+        }
+
+        private void UpdateAppIconStyleSelection(string style)
+        {
+            // Null or empty means "color". Other values are lower-cased so the comparisons below
+            // are case-insensitive. A style that matches none of the four hides every icon.
+            style = string.IsNullOrEmpty(style) ? "color" : style.ToLowerInvariant();
+            LicenseIcon.Visibility = (style == "color") ? Visibility.Visible : Visibility.Collapsed;
+            VersionIcon.Visibility = (style == "black") ? Visibility.Visible : Visibility.Collapsed;
+            AboutIcon.Visibility = (style == "light") ? Visibility.Visible : Visibility.Collapsed;
+            ShareIcon.Visibility = (style == "white") ? Visibility.Visible : Visibility.Collapsed;
+
+            // 更新Border高亮
+            var accentBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources!["SystemControlHighlightAccentBrush"];
+            var defaultBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources!["SystemControlForegroundBaseMediumBrush"];
+
+            OpenLogButton.BorderBrush = style == "color" ? accentBrush : defaultBrush;
+            OpenLogButton.BorderThickness = style == "color" ? new Thickness(2) : new Thickness(1);
+
+            OpenFolderButton.BorderBrush = style == "black" ? accentBrush : defaultBrush;
+            OpenFolderButton.BorderThickness = style == "black" ? new Thickness(2) : new Thickness(1);
+
+            ResetButton.BorderBrush = style == "light" ? accentBrush : defaultBrush;
+            ResetButton.BorderThickness = style == "light" ? new Thickness(2) : new Thickness(1);
+
+            ShareButton.BorderBrush = style == "white" ? accentBrush : defaultBrush;
+            ShareButton.BorderThickness = style == "white" ? new Thickness(2) : new Thickness(1);
+        }
+
+        private void OnShowCardSubtitleToggled(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.ShowCardSubtitle = LowLatencyToggle!.IsOn;
+            App.Settings.Save(s);
+            // The in-memory App flag is updated alongside the saved setting before listeners are
+            // notified, so they read the new value.
+            App.ShowCardSubtitle = LowLatencyToggle.IsOn;
+            App.OnShowCardSubtitleChanged();
+        }
+
+        private void OnShowCardBadgeToggled(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.ShowCardBadge = VsyncToggle!.IsOn;
+            App.Settings.Save(s);
+            App.ShowCardBadge = VsyncToggle.IsOn;
+            App.OnShowCardBadgeChanged();
+        }
+
+        private void OnShowHeroBannerToggled(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.ShowHeroBanner = HardwareDecodeToggle!.IsOn;
+            App.Settings.Save(s);
+            App.ShowHeroBanner = HardwareDecodeToggle.IsOn;
+            // The source picker is shown only while the banner is enabled.
+            HeroBannerSourcePanel!.Visibility = HardwareDecodeToggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
+            App.OnHeroBannerChanged();
+        }
+
+        private void OnHeroBannerSourceChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var item = DecoderCombo!.SelectedItem as ComboBoxItem;
+            if (item != null)
+            {
+                string? source = item!.Tag as string;
+                if (source != null)
+                {
+                    var s = App.Settings.Load();
+                    s.HeroBannerSource = source;
+                    App.Settings.Save(s);
+                    // The in-memory source is set before the change notification, so listeners see
+                    // the new source.
+                    App.HeroBannerSource = source;
+                    App.OnHeroBannerChanged();
+                }
+            }
+        }
+
+        private void OnShowEpisodeOverviewToggled(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.ShowEpisodeOverview = ResumeToggle!.IsOn;
+            App.Settings.Save(s);
+        }
+
+        private void OnUseTmdbLogoToggled(object sender, RoutedEventArgs e)
+        {
+            if (IsUpdating) return;
+            var s = App.Settings.Load();
+            s.UseTmdbLogo = AutoPlayToggle!.IsOn;
+            App.Settings.Save(s);
+            App.OnTmdbLogoChanged();
+        }
+
+        public void ExpandAndScrollIntoView()
+        {
+            // Expanding comes first so the scroll target is measured against the expanded layout.
+            if (RefreshExpander != null)
+            {
+                RefreshExpander.IsExpanded = true;
+                try
+                {
+                    // TransformToVisual can throw while the expander is not yet in the visual tree
+                    // or is still laying out after expanding. The empty catch makes scrolling
+                    // best-effort, and loading below still runs.
+                    var refPos = RefreshExpander.TransformToVisual(PageScroller).TransformPoint(new Windows.Foundation.Point(0, 0));
+                    // Scroll so the expander's top sits 20 pixels below the viewport top: current
+                    // offset plus the expander's Y relative to the scroller, minus 20. For
+                    // example, offset 300 and relative Y 450 give a target of 730.
+                    double target = PageScroller.VerticalOffset + refPos.Y - 20;
+                    PageScroller.ChangeView(null, target, null, false);
+                }
+                catch { }
+                // This is called without awaiting, so the method returns before the page data
+                // finishes loading.
+                LoadPageAsync();
+            }
+        }
+    }
+
+}

@@ -1,0 +1,944 @@
+using CatPawPlayer.WinUI.Controls;
+using Microsoft.UI.Input;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Documents;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.Media;
+using Newtonsoft.Json;
+using Windows.System;
+using System.Runtime.InteropServices.WindowsRuntime;
+using Windows.UI;
+using WinRT;
+
+#pragma warning disable CS8603
+
+namespace CatPawPlayer.WinUI.Pages;
+
+public sealed partial class SettingsPage : Page, IComponentConnector
+{
+    /// <summary>
+    /// Called once per connection id while the page's markup loads, with that element as the
+    /// target. Each id must match the one in the markup. An id with no case falls through and is
+    /// ignored. Calling it twice for the same id adds each handler a second time, because handlers
+    /// are added with +=.
+    /// </summary>
+    public void Connect(int connectionId, object target)
+    {
+        // Each case either stores the element in a named field, adds handlers, or both. Where a
+        // case does both, the field is set first, so the control is already reachable through its
+        // field by the time any of its events can fire.
+        switch (connectionId)
+        {
+            // Ids 3, 4 and 5 add handlers without storing a field. These handlers can only tell
+            // which control raised the event from the sender argument.
+            case 3:
+                // As<T> is the C#/WinRT cast. It fails rather than giving null when the element is
+                // not of type T, so the markup element type has to stay in step with the type
+                // named here.
+                target.As<ToggleSwitch>().Toggled += OnIconSourceToggled;
+                break;
+            case 4:
+                target.As<Button>().Click += OnIconSourceToggledAsync;
+                break;
+            case 5:
+                target.As<Button>().Click += OnIconSourceRemoveClicked;
+                break;
+            case 7:
+                PageScroller = target.As<ScrollViewer>();
+                break;
+            case 8:
+                HeaderText = target.As<TextBlock>();
+                break;
+            case 9:
+                GeneralPanel = target.As<StackPanel>();
+                break;
+            case 10:
+                PlaybackPanel = target.As<StackPanel>();
+                break;
+            case 11:
+                NetworkPanel = target.As<StackPanel>();
+                break;
+            case 12:
+                target.As<Button>().Click += OnSyncClickedAsync;
+                break;
+            case 13:
+                PlaybackHintText = target.As<TextBlock>();
+                // An editable combo box wired three ways. A new selection, losing focus and
+                // submitting typed text can all arrive for one edit, so the handlers may run more
+                // than once for a single value.
+                break;
+            case 14:
+                // TextChanged fires on every keystroke and also when the text is set from code.
+                // Filling this box while loading settings therefore also runs the handler.
+                GeneralBorder = target.As<Border>();
+                break;
+            case 15:
+                PlaybackBorder = target.As<Border>();
+                break;
+            case 16:
+                ContentPanel = target.As<Border>();
+                break;
+            case 17:
+                GeneralExpander = target.As<Expander>();
+                break;
+            case 18:
+                CopyTip = target.As<TeachingTip>();
+                break;
+            case 19:
+                ThemeLabel = target.As<TextBlock>();
+                break;
+            case 20:
+                ThemeHintText = target.As<TextBlock>();
+                break;
+            case 21:
+                LanguageLabel = target.As<TextBlock>();
+                break;
+            case 22:
+                LanguageHintText = target.As<TextBlock>();
+                break;
+            case 23:
+                // Ids 89 to 92 all route Click to one handler. That handler must use the sender to
+                // tell the four buttons apart, and adding another button to the group means
+                // handling its sender there too.
+                CacheLabel = target.As<TextBlock>();
+                break;
+            case 24:
+                target.As<Button>().Click += OnOpenHelpClicked2;
+                break;
+            case 25:
+                target.As<Button>().Click += OnCopyLinkClicked;
+                break;
+            case 26:
+                target.As<Button>().Click += OnOpenProjectLinkClicked;
+                break;
+            case 27:
+                target.As<Button>().Click += OnOpenFeedbackClicked;
+                break;
+            case 28:
+                ClearCacheButton = target.As<Button>();
+                ClearCacheButton.Click += OnOpenCachedFileClicked;
+                break;
+            case 29:
+                CacheProgressBar = target.As<ProgressBar>();
+                // Ids 109 to 114 share one Click handler in the same way. It tells the six buttons
+                // apart only by sender.
+                break;
+            case 30:
+                CacheStatusText = target.As<TextBlock>();
+                break;
+            case 31:
+                CheckUpdateButton = target.As<Button>();
+                CheckUpdateButton.Click += OnCancelDownloadClicked;
+                break;
+            case 32:
+                UpdateStatusText2 = target.As<TextBlock>();
+                break;
+            case 33:
+                UpdateDetailText = target.As<TextBlock>();
+                // The group raises SelectionChanged, and its two options (ids 123 and 124) also
+                // raise Checked with their own handlers. One user choice can therefore run both
+                // the group handler and an option handler, in an order the code here does not fix.
+                break;
+            case 34:
+                UpdatePanel = target.As<StackPanel>();
+                break;
+            // Only the group is wired here. The options at ids 127 to 129 are stored without
+            // handlers, so a change of choice is seen solely through SelectionChanged.
+            case 35:
+                ExportButton = target.As<Button>();
+                ExportButton.Click += OnImportClickedAsync;
+                break;
+            case 36:
+                ExportStatusText = target.As<TextBlock>();
+                break;
+            case 37:
+                ExportHintText = target.As<TextBlock>();
+                break;
+            case 38:
+                ImportButton = target.As<Button>();
+                ImportButton.Click += OnCopyNotesClicked;
+                break;
+            case 39:
+                ImportIcon = target.As<FontIcon>();
+                break;
+            case 40:
+                ImportStatusText = target.As<TextBlock>();
+                break;
+            case 41:
+                ImportHintText = target.As<TextBlock>();
+                break;
+            case 42:
+                // Ids 150 to 152 send both Checked and Unchecked to one handler, so it runs on
+                // every change and has to read IsChecked to learn the new state. The Indeterminate
+                // event is not subscribed.
+                ProxyLabel = target.As<TextBlock>();
+                break;
+            case 43:
+                ProxyHintText = target.As<TextBlock>();
+                break;
+            case 44:
+                // ValueChanged fires for changes made from code as well as by the user. Setting
+                // the initial value on load runs the handler once before any user input.
+                ProxyTestButton = target.As<Button>();
+                ProxyTestButton.Click += OnCheckUpdateClicked;
+                break;
+            case 45:
+                ProxyTestIcon = target.As<FontIcon>();
+                // Ids 161 and 162 use TextChanged, so their handlers see each partial entry. Text
+                // that cannot be parsed yet passes through these handlers while the user is still
+                // typing.
+                break;
+            case 46:
+                // The button beside the text boxes has its own Click handler. Nothing here ties
+                // the text handlers to the button, so each must stand on its own.
+                ProxyStatusText = target.As<TextBlock>();
+                break;
+            case 47:
+                ProxyDetailText = target.As<TextBlock>();
+                break;
+            case 48:
+                ProxyBorder = target.As<Border>();
+                break;
+            case 49:
+                QualityLabel = target.As<TextBlock>();
+                break;
+            case 50:
+                QualityHintText = target.As<TextBlock>();
+                break;
+            case 51:
+                QualityOptions = target.As<RadioButtons>();
+                QualityOptions.SelectionChanged += OnMetadataProviderSelectionChanged;
+                // Like the other text boxes, this one reports every keystroke, including text set
+                // from code.
+                break;
+            case 52:
+                QualityPanel = target.As<StackPanel>();
+                break;
+            case 53:
+                AutoPlayToggle = target.As<ToggleSwitch>();
+                AutoPlayToggle.Toggled += OnUseTmdbLogoToggled;
+                break;
+            case 54:
+                AutoPlayLabel = target.As<TextBlock>();
+                break;
+            case 55:
+                AutoPlayHint = target.As<TextBlock>();
+                break;
+            case 56:
+                ResumeToggle = target.As<ToggleSwitch>();
+                // Ids 196 and 211 share one Click handler, so that handler runs for either button.
+                ResumeToggle.Toggled += OnShowEpisodeOverviewToggled;
+                break;
+            case 57:
+                ResumeLabel = target.As<TextBlock>();
+                break;
+            // Ids 201 to 205 add handlers without keeping fields, like ids 3 to 5. The sender
+            // argument is the only link back to the control that raised the event.
+            case 58:
+                ResumeHintText = target.As<TextBlock>();
+                break;
+            case 59:
+                SubtitleLabel = target.As<TextBlock>();
+                break;
+            case 60:
+                SubtitleCombo = target.As<NoWheelComboBox>();
+                SubtitleCombo.SelectionChanged += OnApiBaseUrlSelectionChanged;
+                SubtitleCombo.LostFocus += OnApiBaseUrlApplyClicked;
+                SubtitleCombo.TextSubmitted += OnApiBaseUrlSubmitted;
+                break;
+            case 61:
+                SubtitleHintText = target.As<TextBlock>();
+                break;
+            case 62:
+                // The password box gets no handler. Its contents are only read when code elsewhere
+                // asks for them.
+                UserAgentBox = target.As<TextBox>();
+                UserAgentBox.TextChanged += OnTmdbApiKeyTextChanged;
+                // Ids 219 and 220 add separate Click handlers. The endpoint, token, nickname and
+                // key boxes around them (ids 216 to 223) are stored without handlers, so their
+                // values are only read when a handler runs.
+                break;
+            case 63:
+                ThemeLightOption = target.As<RadioButton>();
+                break;
+            case 64:
+                ThemeDarkOption = target.As<RadioButton>();
+                break;
+            case 65:
+                ThemeSystemOption = target.As<RadioButton>();
+                // ItemClick is only raised when the list's IsItemClickEnabled is true in the
+                // markup. Otherwise this handler never runs. The same holds for the lists at ids
+                // 247 and 250.
+                break;
+            case 66:
+                ScaleLabel = target.As<TextBlock>();
+                // Ids 231 to 233 and 252 to 255 add handlers without keeping fields. The handlers
+                // get their context only from the sender, for example through its DataContext.
+                break;
+            case 67:
+                // Handlers whose names end in Async are attached as ordinary event handlers. Any
+                // exception they leave unhandled surfaces on the UI thread's dispatcher rather
+                // than returning here.
+                ScaleHintText = target.As<TextBlock>();
+                break;
+            case 68:
+                RefreshLabel = target.As<TextBlock>();
+                break;
+            case 69:
+                RefreshExpander = target.As<Expander>();
+                RefreshExpander.Expanding += OnExpanderExpandingAsync;
+                break;
+            case 70:
+                RefreshButton = target.As<Button>();
+                RefreshButton.Click += OnReloadClicked;
+                break;
+            case 71:
+                RestoreButton = target.As<Button>();
+                RestoreButton.Click += OnOpenSiteClicked;
+                break;
+            case 72:
+                RestoreStatusText = target.As<TextBlock>();
+                break;
+            case 73:
+                RestoreHintText = target.As<TextBlock>();
+                break;
+            case 74:
+                RootGrid = target.As<Grid>();
+                break;
+            case 75:
+                LoadingRing = target.As<ProgressRing>();
+                break;
+            case 76:
+                LoadingText = target.As<TextBlock>();
+                break;
+            case 77:
+                LoadingPanel = target.As<StackPanel>();
+                break;
+            case 78:
+                DecoderLabel = target.As<TextBlock>();
+                break;
+            case 79:
+                DecoderCombo = target.As<NoWheelComboBox>();
+                DecoderCombo.SelectionChanged += OnHeroBannerSourceChanged;
+                break;
+            case 80:
+                HardwareDecodeToggle = target.As<ToggleSwitch>();
+                HardwareDecodeToggle.Toggled += OnShowHeroBannerToggled;
+                break;
+            case 81:
+                HardwareDecodeLabel = target.As<TextBlock>();
+                break;
+            case 82:
+                HardwareDecodeHint = target.As<TextBlock>();
+                break;
+            case 83:
+                VsyncToggle = target.As<ToggleSwitch>();
+                VsyncToggle.Toggled += OnShowCardBadgeToggled;
+                break;
+            case 84:
+                VsyncLabel = target.As<TextBlock>();
+                break;
+            case 85:
+                VsyncHintText = target.As<TextBlock>();
+                break;
+            case 86:
+                LowLatencyToggle = target.As<ToggleSwitch>();
+                LowLatencyToggle.Toggled += OnShowCardSubtitleToggled;
+                break;
+            case 87:
+                LowLatencyLabel = target.As<TextBlock>();
+                break;
+            case 88:
+                LowLatencyHint = target.As<TextBlock>();
+                break;
+            case 89:
+                OpenLogButton = target.As<Button>();
+                OpenLogButton.Click += OnAppIconStyleClicked;
+                break;
+            case 90:
+                OpenFolderButton = target.As<Button>();
+                OpenFolderButton.Click += OnAppIconStyleClicked;
+                break;
+            case 91:
+                ResetButton = target.As<Button>();
+                ResetButton.Click += OnAppIconStyleClicked;
+                break;
+            case 92:
+                ShareButton = target.As<Button>();
+                ShareButton.Click += OnAppIconStyleClicked;
+                break;
+            case 93:
+                ShareLabel = target.As<TextBlock>();
+                break;
+            case 94:
+                ShareHintText = target.As<TextBlock>();
+                break;
+            case 95:
+                ShareIcon = target.As<FontIcon>();
+                break;
+            case 96:
+                AboutLabel = target.As<TextBlock>();
+                break;
+            case 97:
+                AboutHintText = target.As<TextBlock>();
+                break;
+            case 98:
+                AboutIcon = target.As<FontIcon>();
+                break;
+            case 99:
+                VersionLabel = target.As<TextBlock>();
+                break;
+            case 100:
+                VersionText = target.As<TextBlock>();
+                break;
+            case 101:
+                VersionIcon = target.As<FontIcon>();
+                break;
+            case 102:
+                LicenseLabel = target.As<TextBlock>();
+                break;
+            case 103:
+                LicenseText = target.As<TextBlock>();
+                break;
+            case 104:
+                LicenseIcon = target.As<FontIcon>();
+                break;
+            case 105:
+                ContactLabel = target.As<TextBlock>();
+                break;
+            case 106:
+                ContactText = target.As<TextBlock>();
+                break;
+            case 107:
+                ContactHintText = target.As<TextBlock>();
+                break;
+            case 108:
+                TagsPanel = target.As<SimpleWrapPanel>();
+                break;
+            case 109:
+                TagAddButton = target.As<Button>();
+                TagAddButton.Click += OnAccentColorClicked;
+                break;
+            case 110:
+                TagRemoveButton = target.As<Button>();
+                TagRemoveButton.Click += OnAccentColorClicked;
+                break;
+            case 111:
+                TagClearButton = target.As<Button>();
+                TagClearButton.Click += OnAccentColorClicked;
+                break;
+            case 112:
+                TagSaveButton = target.As<Button>();
+                TagSaveButton.Click += OnAccentColorClicked;
+                break;
+            case 113:
+                TagCancelButton = target.As<Button>();
+                TagCancelButton.Click += OnAccentColorClicked;
+                break;
+            case 114:
+                TagEditButton = target.As<Button>();
+                TagEditButton.Click += OnAccentColorClicked;
+                break;
+            case 115:
+                TagEditIcon = target.As<FontIcon>();
+                break;
+            case 116:
+                TagRemoveIcon = target.As<FontIcon>();
+                break;
+            case 117:
+                TagClearIcon = target.As<FontIcon>();
+                break;
+            case 118:
+                TagSaveIcon = target.As<FontIcon>();
+                break;
+            case 119:
+                TagCancelIcon = target.As<FontIcon>();
+                break;
+            case 120:
+                TagAddIcon = target.As<FontIcon>();
+                break;
+            case 121:
+                TagLabel = target.As<TextBlock>();
+                break;
+            case 122:
+                TagModeOptions = target.As<RadioButtons>();
+                TagModeOptions.SelectionChanged += OnLanguageChanged;
+                break;
+            case 123:
+                TagModeAllOption = target.As<RadioButton>();
+                TagModeAllOption.Checked += OnLanguageEnglishChecked;
+                break;
+            case 124:
+                TagModeAnyOption = target.As<RadioButton>();
+                TagModeAnyOption.Checked += OnLanguageSecondaryChecked;
+                break;
+            case 125:
+                TagModeLabel = target.As<TextBlock>();
+                break;
+            case 126:
+                SortOptions = target.As<RadioButtons>();
+                SortOptions.SelectionChanged += OnThemeChanged;
+                break;
+            case 127:
+                SortNameOption = target.As<RadioButton>();
+                break;
+            case 128:
+                SortDateOption = target.As<RadioButton>();
+                break;
+            case 129:
+                SortSizeOption = target.As<RadioButton>();
+                break;
+            case 130:
+                SortLabel = target.As<TextBlock>();
+                break;
+            case 131:
+                SortHintText = target.As<TextBlock>();
+                break;
+            case 132:
+                SortCombo = target.As<NoWheelComboBox>();
+                SortCombo.SelectionChanged += OnIntroOutroDatabaseChanged;
+                break;
+            case 133:
+                ShowHiddenToggle = target.As<ToggleSwitch>();
+                ShowHiddenToggle.Toggled += OnAutoSkipOutroToggled;
+                break;
+            case 134:
+                ShowHiddenLabel = target.As<TextBlock>();
+                break;
+            case 135:
+                ShowHiddenHint = target.As<TextBlock>();
+                break;
+            case 136:
+                ConfirmDeleteToggle = target.As<ToggleSwitch>();
+                ConfirmDeleteToggle.Toggled += OnAutoSkipIntroToggled;
+                break;
+            case 137:
+                ConfirmDeleteLabel = target.As<TextBlock>();
+                break;
+            case 138:
+                ConfirmDeleteHint = target.As<TextBlock>();
+                break;
+            case 139:
+                NotifyLabel = target.As<TextBlock>();
+                break;
+            case 140:
+                NotifyPanel = target.As<StackPanel>();
+                break;
+            case 141:
+                NotifyHintText = target.As<TextBlock>();
+                break;
+            case 142:
+                NotifyCombo = target.As<NoWheelComboBox>();
+                NotifyCombo.SelectionChanged += OnSubtitleColorChanged;
+                break;
+            case 143:
+                NotifyDurationLabel = target.As<TextBlock>();
+                break;
+            case 144:
+                NotifyDurationCombo = target.As<NoWheelComboBox>();
+                NotifyDurationCombo.SelectionChanged += OnSubtitleFontSizeChanged;
+                break;
+            case 145:
+                NotifySoundToggle = target.As<ToggleSwitch>();
+                NotifySoundToggle.Toggled += OnSubtitlesToggled;
+                break;
+            case 146:
+                NotifySoundLabel = target.As<TextBlock>();
+                break;
+            case 147:
+                NotifySoundHint = target.As<TextBlock>();
+                break;
+            case 148:
+                NotifyTitleLabel = target.As<TextBlock>();
+                break;
+            case 149:
+                NotifyTitlePanel = target.As<StackPanel>();
+                break;
+            case 150:
+                ExportTagsCheck = target.As<CheckBox>();
+                ExportTagsCheck.Checked += OnDanmakuFilterClicked;
+                ExportTagsCheck.Unchecked += OnDanmakuFilterClicked;
+                break;
+            case 151:
+                ExportHistoryCheck = target.As<CheckBox>();
+                ExportHistoryCheck.Checked += OnDanmakuFilterClicked;
+                ExportHistoryCheck.Unchecked += OnDanmakuFilterClicked;
+                break;
+            case 152:
+                ExportSettingsCheck = target.As<CheckBox>();
+                ExportSettingsCheck.Checked += OnDanmakuFilterClicked;
+                ExportSettingsCheck.Unchecked += OnDanmakuFilterClicked;
+                break;
+            case 153:
+                LanguageCombo = target.As<NoWheelComboBox>();
+                LanguageCombo.SelectionChanged += OnDanmakuSpeedChanged;
+                break;
+            case 154:
+                RegionCombo = target.As<NoWheelComboBox>();
+                RegionCombo.SelectionChanged += OnDanmakuAreaChanged;
+                break;
+            case 155:
+                FontCombo = target.As<NoWheelComboBox>();
+                FontCombo.SelectionChanged += OnDanmakuFontSizeChanged;
+                break;
+            case 156:
+                VolumeSlider = target.As<Slider>();
+                VolumeSlider.ValueChanged += OnDanmakuOpacityChanged;
+                break;
+            case 157:
+                VolumeLabel = target.As<TextBlock>();
+                break;
+            case 158:
+                VolumeValueText = target.As<TextBlock>();
+                break;
+            case 159:
+                VolumeHintText = target.As<TextBlock>();
+                break;
+            case 160:
+                BitrateLabel = target.As<TextBlock>();
+                break;
+            case 161:
+                BitrateBox = target.As<TextBox>();
+                BitrateBox.TextChanged += OnDanmakuApiName2Changed;
+                break;
+            case 162:
+                BufferBox = target.As<TextBox>();
+                BufferBox.TextChanged += OnDanmakuApiUrl2Changed;
+                break;
+            case 163:
+                BufferApplyButton = target.As<Button>();
+                BufferApplyButton.Click += OnRefreshClickedAsync;
+                break;
+            case 164:
+                CacheDirBox = target.As<TextBox>();
+                CacheDirBox.TextChanged += OnDanmakuApiNameChanged;
+                break;
+            case 165:
+                CacheLimitBox = target.As<TextBox>();
+                CacheLimitBox.TextChanged += OnDanmakuApiUrlChanged;
+                break;
+            case 166:
+                CacheBrowseButton = target.As<Button>();
+                CacheBrowseButton.Click += OnTestDanmakuClickedAsync;
+                break;
+            case 167:
+                CacheLimitLabel = target.As<TextBlock>();
+                break;
+            case 168:
+                CacheClearButton = target.As<Button>();
+                CacheClearButton.Click += OnResetDanmakuApiClicked;
+                break;
+            case 169:
+                CacheLimitHint = target.As<TextBlock>();
+                break;
+            case 170:
+                CacheSizeCombo = target.As<NoWheelComboBox>();
+                CacheSizeCombo.SelectionChanged += OnDanmakuSourceChanged;
+                break;
+            case 171:
+                PrefetchToggle = target.As<ToggleSwitch>();
+                PrefetchToggle.Toggled += OnDanmakuToggled;
+                break;
+            case 172:
+                PrefetchLabel = target.As<TextBlock>();
+                break;
+            case 173:
+                PrefetchHintText = target.As<TextBlock>();
+                break;
+            case 174:
+                RetryLabel = target.As<TextBlock>();
+                break;
+            case 175:
+                RetryPanel = target.As<StackPanel>();
+                break;
+            case 176:
+                TimeoutPanel = target.As<StackPanel>();
+                break;
+            case 177:
+                TimeoutLabel = target.As<TextBlock>();
+                break;
+            case 178:
+                TimeoutApplyButton = target.As<Button>();
+                TimeoutApplyButton.Click += OnOpenHelpClicked;
+                break;
+            case 179:
+                TimeoutHintText = target.As<TextBlock>();
+                break;
+            case 180:
+                TimeoutBox = target.As<TextBox>();
+                TimeoutBox.TextChanged += OnApiSettingsTextChanged;
+                break;
+            case 181:
+                TimeoutResetButton = target.As<Button>();
+                TimeoutResetButton.Click += OnHandleButtonClickAsync;
+                break;
+            case 182:
+                UnitLabel = target.As<TextBlock>();
+                break;
+            case 183:
+                UnitCombo = target.As<NoWheelComboBox>();
+                UnitCombo.SelectionChanged += OnPreloadPercentSelectionStarted;
+                break;
+            case 184:
+                ThreadsLabel = target.As<TextBlock>();
+                break;
+            case 185:
+                ThreadsCombo = target.As<NoWheelComboBox>();
+                ThreadsCombo.SelectionChanged += OnPreloadPercentSelectionChanged;
+                break;
+            case 186:
+                PriorityCombo = target.As<NoWheelComboBox>();
+                PriorityCombo.SelectionChanged += OnPlayerCacheSizeSelectionChanged;
+                break;
+            case 187:
+                PriorityLabel = target.As<TextBlock>();
+                break;
+            case 188:
+                StartupToggle = target.As<ToggleSwitch>();
+                StartupToggle.Toggled += OnPlayerCacheToggled;
+                break;
+            case 189:
+                StartupLabel = target.As<TextBlock>();
+                break;
+            case 190:
+                StartupPageCombo = target.As<NoWheelComboBox>();
+                StartupPageCombo.SelectionChanged += OnPlayerEngineSelectionChanged;
+                break;
+            case 191:
+                MinimizeToggle = target.As<ToggleSwitch>();
+                MinimizeToggle.Toggled += HandleClickAsync;
+                break;
+            case 192:
+                MinimizeLabel = target.As<TextBlock>();
+                break;
+            case 193:
+                MinimizeHintText = target.As<TextBlock>();
+                break;
+            case 194:
+                AdvancedExpander = target.As<Expander>();
+                break;
+            case 195:
+                AdvancedLabel = target.As<TextBlock>();
+                break;
+            case 196:
+                AdvancedResetButton = target.As<Button>();
+                AdvancedResetButton.Click += OnRefreshServersClicked;
+                break;
+            case 197:
+                AdvancedSaveButton = target.As<Button>();
+                AdvancedSaveButton.Click += OnResetServersClicked;
+                break;
+            case 198:
+                HistoryList = target.As<ListView>();
+                break;
+            case 201:
+                target.As<ToggleSwitch>().Toggled += OnServerToggled;
+                break;
+            case 202:
+                target.As<Button>().Click += OnServerMenuRequested;
+                break;
+            case 203:
+                target.As<Button>().Click += OnServerToggledAsync;
+                break;
+            case 204:
+                target.As<Button>().Click += OnEditServerClicked;
+                break;
+            case 205:
+                target.As<Button>().Click += OnRemoveServerClicked;
+                break;
+            case 206:
+                HistoryLabel = target.As<TextBlock>();
+                break;
+            case 207:
+                HistoryHintText = target.As<TextBlock>();
+                break;
+            case 208:
+                HistoryInfoBar = target.As<InfoBar>();
+                break;
+            case 209:
+                HistorySearchBox = target.As<TextBox>();
+                HistorySearchBox.TextChanged += OnIconUrlChanged;
+                break;
+            case 210:
+                HistoryClearButton = target.As<Button>();
+                HistoryClearButton.Click += OnTestConnectionClicked;
+                break;
+            case 211:
+                HistoryExportButton = target.As<Button>();
+                HistoryExportButton.Click += OnRefreshServersClicked;
+                break;
+            case 212:
+                HistoryImportButton = target.As<Button>();
+                HistoryImportButton.Click += OnImportServersClicked;
+                break;
+            case 213:
+                HistoryRefreshButton = target.As<Button>();
+                HistoryRefreshButton.Click += OnExportServersClicked;
+                break;
+            case 214:
+                HistoryDeleteButton = target.As<Button>();
+                HistoryDeleteButton.Click += OnClearIconUrlClicked;
+                break;
+            case 215:
+                AvatarImage = target.As<Image>();
+                break;
+            case 216:
+                NicknameBox = target.As<TextBox>();
+                break;
+            case 217:
+                TokenBox = target.As<PasswordBox>();
+                break;
+            case 218:
+                EndpointBox = target.As<TextBox>();
+                break;
+            case 219:
+                EndpointTestButton = target.As<Button>();
+                EndpointTestButton.Click += OnSyncMediaClickedAsync;
+                break;
+            case 220:
+                EndpointSaveButton = target.As<Button>();
+                EndpointSaveButton.Click += OnInitializedAsync;
+                break;
+            case 221:
+                EndpointCombo = target.As<ComboBox>();
+                EndpointCombo.SelectionChanged += OnLanguageChanged2;
+                break;
+            case 222:
+                ApiKeyBox = target.As<TextBox>();
+                break;
+            case 223:
+                ApiSecretBox = target.As<TextBox>();
+                break;
+            case 224:
+                ApiLabel = target.As<TextBlock>();
+                break;
+            case 225:
+                ApiHintText = target.As<TextBlock>();
+                break;
+            case 226:
+                ApiExpander = target.As<Expander>();
+                break;
+            case 227:
+                ProfileLabel = target.As<TextBlock>();
+                break;
+            case 228:
+                ProfileList = target.As<ListView>();
+                ProfileList.ItemClick += OnLiveSourceClickedAsync;
+                break;
+            case 231:
+                target.As<RadioButton>().Click += OnSettingsChangedAsync;
+                break;
+            case 232:
+                target.As<Button>().Click += OnAuthClickedAsync;
+                break;
+            case 233:
+                target.As<Button>().Click += OnHealthCheckClickedAsync;
+                break;
+            case 234:
+                ProfileHintText = target.As<TextBlock>();
+                break;
+            case 235:
+                BackupLabel = target.As<TextBlock>();
+                break;
+            case 236:
+                BackupInfoBar = target.As<InfoBar>();
+                break;
+            case 237:
+                BackupPathBox = target.As<TextBox>();
+                break;
+            case 238:
+                BackupNameBox = target.As<TextBox>();
+                break;
+            case 239:
+                BackupCreateButton = target.As<Button>();
+                BackupCreateButton.Click += OnResetClicked;
+                break;
+            case 240:
+                BackupRestoreButton = target.As<Button>();
+                BackupRestoreButton.Click += OnRemoveSourceClicked;
+                break;
+            case 241:
+                SidebarLabel = target.As<TextBlock>();
+                break;
+            case 242:
+                SidebarToggleButton = target.As<Button>();
+                SidebarToggleButton.Click += OnLogoutClickedAsync;
+                break;
+            case 243:
+                SidebarHintText = target.As<TextBlock>();
+                break;
+            case 244:
+                SidebarExpander = target.As<Expander>();
+                break;
+            case 245:
+                ShortcutExpander = target.As<Expander>();
+                break;
+            case 246:
+                ShortcutLabel = target.As<TextBlock>();
+                break;
+            case 247:
+                ShortcutList = target.As<ListView>();
+                ShortcutList.ItemClick += OnSiteItemClicked;
+                break;
+            case 249:
+                ShortcutHintText = target.As<TextBlock>();
+                break;
+            case 250:
+                ThemeList = target.As<ListView>();
+                ThemeList.ItemClick += OnSubscriptionItemClickedAsync;
+                break;
+            case 252:
+                target.As<RadioButton>().Click += OnSelectionChangedAsync;
+                break;
+            case 253:
+                target.As<Button>().Click += OnClearCacheClickedAsync;
+                break;
+            case 254:
+                target.As<Button>().Click += OnAddSourceClickedAsync;
+                break;
+            case 255:
+                target.As<Button>().Click += OnExportClickedAsync;
+                break;
+            case 256:
+                ThemeLabelText = target.As<TextBlock>();
+                break;
+            case 257:
+                ThemeHintLabel = target.As<TextBlock>();
+                break;
+            case 258:
+                ThemeInfoBar = target.As<InfoBar>();
+                break;
+            case 259:
+                ThemePathBox = target.As<TextBox>();
+                break;
+            case 260:
+                ThemeNameBox = target.As<TextBox>();
+                break;
+            case 261:
+                ThemeApplyButton = target.As<Button>();
+                ThemeApplyButton.Click += OnDeleteClickedAsync;
+                break;
+            case 262:
+                ThemeResetButton = target.As<Button>();
+                ThemeResetButton.Click += OnActionClickedAsync;
+                break;
+            case 263:
+                ThemeStatusLabel = target.As<TextBlock>();
+                break;
+            case 264:
+                ThemeExportButton = target.As<Button>();
+                ThemeExportButton.Click += OnTestClickedAsync;
+                break;
+            case 265:
+                ThemeDetailLabel = target.As<TextBlock>();
+                break;
+        }
+        // Set after every call, whatever the id, including ids with no case. It only shows that at
+        // least one connection has happened, not that every named field has been assigned.
+        IsInitialized = true;
+    }
+}
