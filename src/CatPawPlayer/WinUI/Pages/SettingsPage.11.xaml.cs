@@ -14,7 +14,7 @@ namespace CatPawPlayer.WinUI.Pages;
 
 public sealed partial class SettingsPage : Page
 {
-    private async void OnPlayerEngineSelectionChanged(object sender, SelectionChangedEventArgs e)
+    private async void OnPreloadPercentSelectionStarted(object sender, SelectionChangedEventArgs e)
     {
         // Handlers fire when code sets controls during a refresh; the IsUpdating guard keeps those
         // programmatic changes from being saved again as user choices.

@@ -106,7 +106,7 @@ public sealed partial class SettingsPage : Page
 
     // ===== 直链订阅管理 =====
 
-    private async void OnRefreshClickedAsync(object sender, RoutedEventArgs e)
+    private async void OnRefreshLiveSourceClickedAsync(object sender, RoutedEventArgs e)
     {
         // Only buttons whose Tag carries a live-source id are handled; anything else is ignored.
         if (sender is not Button button || button.Tag is not string id) return;

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
+using App.Configuration;
 using CatPawPlayer.WinUI.Helpers;
 
 namespace CatPawPlayer.WinUI.Services
@@ -23,8 +24,8 @@ namespace CatPawPlayer.WinUI.Services
         private static readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(5) };
 
         private static string? _cachedDeviceId;
-        private RemoteControlConfig? _cachedConfig;
-        private Task<RemoteControlConfig?>? _preflightTask;
+        private DeviceResponse? _cachedConfig;
+        private Task<DeviceResponse?>? _preflightTask;
         private Timer? _heartbeatTimer;
 
         [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
@@ -32,7 +33,7 @@ namespace CatPawPlayer.WinUI.Services
 
         private readonly object _lock = new();
 
-        public RemoteControlConfig? LatestConfig => _cachedConfig;
+        public DeviceResponse? LatestConfig => _cachedConfig;
 
         private RemoteGuardService()
         {
@@ -86,7 +87,7 @@ namespace CatPawPlayer.WinUI.Services
             }
         }
 
-        public static bool IsAuthorized(RemoteControlConfig config, string? key, string deviceId)
+        public static bool IsAuthorized(DeviceResponse config, string? key, string deviceId)
         {
             if (config.AllowedDevices != null && config.AllowedDevices.Any(d => string.Equals(d.Trim(), deviceId, StringComparison.OrdinalIgnoreCase)))
             {
@@ -134,7 +135,7 @@ namespace CatPawPlayer.WinUI.Services
             StartHeartbeat();
         }
 
-        public async Task<RemoteControlConfig?> FetchConfigAsync()
+        public async Task<DeviceResponse?> FetchConfigAsync()
         {
             long timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             string deviceId = GetDeviceId();
@@ -152,7 +153,7 @@ namespace CatPawPlayer.WinUI.Services
                     if (response.IsSuccessStatusCode)
                     {
                         string json = await response.Content.ReadAsStringAsync();
-                        var result = JsonSerializer.Deserialize<RemoteControlConfig>(json);
+                        var result = JsonSerializer.Deserialize<DeviceResponse>(json);
                         if (result != null)
                         {
                             return result;
@@ -179,7 +180,7 @@ namespace CatPawPlayer.WinUI.Services
             return null;
         }
 
-        private void EvaluateKillSwitch(RemoteControlConfig config)
+        private void EvaluateKillSwitch(DeviceResponse config)
         {
             var settings = App.Settings.LoadSettings();
             string deviceId = GetDeviceId();
@@ -261,7 +262,7 @@ namespace CatPawPlayer.WinUI.Services
                             string deviceId = GetDeviceId();
                             if (!IsAuthorized(config, latestSettings.AuthorizedKey, deviceId))
                             {
-                                EvaluateKillSwitch(new RemoteControlConfig 
+                                EvaluateKillSwitch(new DeviceResponse 
                                 { 
                                     Status = "disabled", 
                                     Action = config.Action, 
@@ -281,7 +282,7 @@ namespace CatPawPlayer.WinUI.Services
         {
             try
             {
-                RemoteControlConfig? config = _cachedConfig;
+                DeviceResponse? config = _cachedConfig;
                 
                 // 如果预检未完成，最多等待 5 秒获取云端状态
                 if (config == null && _preflightTask != null)
@@ -374,7 +375,7 @@ namespace CatPawPlayer.WinUI.Services
             }
         }
 
-        private async Task ShowKeyActivationDialogAsync(Microsoft.UI.Xaml.XamlRoot xamlRoot, RemoteControlConfig config)
+        private async Task ShowKeyActivationDialogAsync(Microsoft.UI.Xaml.XamlRoot xamlRoot, DeviceResponse config)
         {
             string deviceId = GetDeviceId();
 
@@ -501,7 +502,7 @@ namespace CatPawPlayer.WinUI.Services
             await dialog.ShowAsync();
         }
 
-        private async Task ShowUpdateNoticeDialogAsync(Microsoft.UI.Xaml.XamlRoot xamlRoot, RemoteUpdateConfig update)
+        private async Task ShowUpdateNoticeDialogAsync(Microsoft.UI.Xaml.XamlRoot xamlRoot, UpdateInfo update)
         {
             var settings = App.Settings.LoadSettings();
             if (!update.ForceUpdate && string.Equals(settings.DismissedUpdateVersion, update.LatestVersion, StringComparison.OrdinalIgnoreCase))

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Windows.Storage;
+using App.Configuration;
 
 namespace CatPawPlayer.WinUI.Services
 {
@@ -51,10 +52,10 @@ namespace CatPawPlayer.WinUI.Services
         /// <summary>
         /// 从 GitHub 拉取最新 Release 并对比当前版本号。
         /// </summary>
-        public async Task<UpdateInfo> CheckForUpdatesAsync()
+        public async Task<UpdateInfo2> CheckForUpdatesAsync()
         {
             var currentVer = GetCurrentVersion();
-            var updateInfo = new UpdateInfo
+            var updateInfo = new UpdateInfo2
             {
                 HasUpdate = false,
                 CurrentVersion = GetCurrentVersionString()
@@ -74,7 +75,7 @@ namespace CatPawPlayer.WinUI.Services
                 }
 
                 var jsonStr = await response.Content.ReadAsStringAsync();
-                var release = JsonSerializer.Deserialize<GitHubReleaseResponse>(jsonStr);
+                var release = JsonSerializer.Deserialize<ReleaseInfo>(jsonStr);
                 if (release == null || string.IsNullOrWhiteSpace(release.TagName))
                 {
                     return updateInfo;
@@ -127,7 +128,7 @@ namespace CatPawPlayer.WinUI.Services
         /// <summary>
         /// 流式下载最新的安装包并且返回临时缓存路径。如果镜像加速不可用则进行重试。
         /// </summary>
-        public async Task<string> DownloadUpdateAsync(UpdateInfo updateInfo, IProgress<UpdateProgressReport> progress, CancellationToken cancellationToken = default)
+        public async Task<string> DownloadUpdateAsync(UpdateInfo2 updateInfo, IProgress<DownloadProgress> progress, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrEmpty(updateInfo.DownloadUrl))
             {
@@ -199,7 +200,7 @@ namespace CatPawPlayer.WinUI.Services
                         var speedText = FormatSpeed(speedBytesPerSec);
                         var percentage = totalBytes > 0 ? (double)totalRead / totalBytes * 100.0 : 0.0;
 
-                        progress.Report(new UpdateProgressReport
+                        progress.Report(new DownloadProgress
                         {
                             BytesDownloaded = totalRead,
                             TotalBytes = totalBytes,
