@@ -45,7 +45,7 @@ namespace App.Configuration
         {
             try
             {
-                var settings = CatPawPlayer.WinUI.App.Settings.Load();
+                var settings = CatPawPlayer.WinUI.App.Settings.LoadSettings();
                 if (!string.IsNullOrEmpty(settings.DeviceId)) return settings.DeviceId;
             }
             catch { }

@@ -101,7 +101,7 @@ namespace App.Configuration
         {
             try
             {
-                var settings = CatPawPlayer.WinUI.App.Settings.d();
+                var settings = CatPawPlayer.WinUI.App.Settings.LoadSettings();
                 // A null player type in settings falls back to a default type string.
                 string type = settings.ExternalPlayerType ?? Resources2.LocalizedStrings.OV();
                 string customPath = settings.GetPlayerPath(type);
@@ -168,7 +168,7 @@ namespace App.Configuration
                 string portableScriptDir = Path.Combine(Path.GetDirectoryName(exePath) ?? Resources2.LocalizedStrings.av(), Resources2.LocalizedStrings.Ov());
 
                 // 根据设置动态应用缓存参数
-                var settings = CatPawPlayer.WinUI.App.Settings.d();
+                var settings = CatPawPlayer.WinUI.App.Settings.LoadSettings();
                 // These defaults stay in use when the player cache is disabled. Otherwise one of
                 // three tiers below replaces them.
                 string cacheMb   = Resources2.LocalizedStrings.OW();
@@ -672,7 +672,7 @@ namespace App.Configuration
                                     matchedItem.SubUrl = CatPawPlayer.WinUI.App.ActiveSubUrl;
                                     
                                     // History is saved only when an entry was matched and updated.
-                                    CatPawPlayer.WinUI.App.Settings.A(CatPawPlayer.WinUI.App.History, CatPawPlayer.WinUI.App.ActiveSubUrl);
+                                    CatPawPlayer.WinUI.App.Settings.SaveHistory(CatPawPlayer.WinUI.App.History, CatPawPlayer.WinUI.App.ActiveSubUrl);
                                 }
                             }
 
@@ -702,7 +702,7 @@ namespace App.Configuration
                                         if (match.Success) clearvodId = match.Groups[1].Value;
 
                                         if (isFuntv)
-                                            MediaServerService.Instance.ReportPlaybackProgress(clearvodKey, clearvodId, elapsedSeconds, 0, Resources2.LocalizedStrings.aeR());
+                                            MediaServerClient.Instance.ReportPlaybackProgressAsync(clearvodKey, clearvodId, elapsedSeconds);
                                         else
                                             MediaServerClient.Instance.ReportPlaybackProgressAsync(clearvodKey, clearvodId, elapsedSeconds);
                                     }
