@@ -17,6 +17,7 @@ namespace CatPawPlayer.Stubs
             StubServer server = args[0] switch
             {
                 "vod" => new VodStub(args[1], port),
+                "live" => new LiveStub(args[1], port),
                 _ => null,
             };
             if (server == null)
