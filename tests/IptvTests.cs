@@ -23,15 +23,6 @@ namespace CatPawPlayer.Tests
         private static readonly string PlaylistFile = Path.Combine(AppContext.BaseDirectory, "data", "live.m3u");
         private static string ChannelsCacheFile => Path.Combine(LocalDataStore.DataDirectory, LocalizedStrings.TE());
 
-        static IptvTests()
-        {
-            // LocalDataStore's folder comes from LocalApplicationData; it must exist before the
-            // store is first touched.
-            string dir = Path.Combine(Path.GetTempPath(), "catpaw-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
-        }
-
         /// <summary>Saves the sources, makes the last one active and removes any channel cache.</summary>
         private static void UseLiveSources(params string[] urls)
         {
