@@ -16,6 +16,7 @@ namespace CatPawPlayer.Stubs
             int port = args.Length > 2 ? int.Parse(args[2]) : 0;
             StubServer server = args[0] switch
             {
+                "media" => new MediaServerStub(args[1], port),
                 _ => null,
             };
             if (server == null)
