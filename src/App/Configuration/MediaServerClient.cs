@@ -305,8 +305,6 @@ namespace App.Configuration
             var srvId = source.Ext ?? source.Key.Replace("media__", "");
             // An id of the form "聚合媒体:<server>:<item>" picks the server and item; with only one
             // colon the item part is taken and the server stays the one from the source.
-            // MapToVodItem builds ids with "/" after the server id, so such an id splits into two
-            // parts here and the whole "<server>/<item>" text becomes the item id.
             if (vodId.StartsWith("聚合媒体:")) { var parts = vodId.Split(':'); if (parts.Length >= 3) { srvId = parts[1]; vodId = parts[2]; } else if (parts.Length == 2) vodId = parts[1]; }
             var server = FindServerConfig(srvId);
             if (server == null) return null;
@@ -492,7 +490,7 @@ namespace App.Configuration
 
             var vod = new VodItem
             {
-                VodId = "聚合媒体:" + server.Id + "/" + itemId,
+                VodId = "聚合媒体:" + server.Id + ":" + itemId,
                 VodName = item["Name"]?.ToString() ?? "",
                 VodPic = posterUrl,
                 VodBackdrop = backdropUrl,
