@@ -17,6 +17,7 @@ namespace CatPawPlayer.Stubs
             StubServer server = args[0] switch
             {
                 "media" => new MediaServerStub(args[1], port),
+                "tmdb" => new TmdbStub(args[1], port),
                 _ => null,
             };
             if (server == null)
