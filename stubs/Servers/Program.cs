@@ -18,6 +18,7 @@ namespace CatPawPlayer.Stubs
             {
                 "media" => new MediaServerStub(args[1], port),
                 "tmdb" => new TmdbStub(args[1], port),
+                "danmaku" => new DanmakuStub(args[1], port),
                 _ => null,
             };
             if (server == null)
