@@ -18,6 +18,9 @@ namespace CatPawPlayer.Stubs
             {
                 "vod" => new VodStub(args[1], port),
                 "live" => new LiveStub(args[1], port),
+                "media" => new MediaServerStub(args[1], port),
+                "tmdb" => new TmdbStub(args[1], port),
+                "danmaku" => new DanmakuStub(args[1], port),
                 _ => null,
             };
             if (server == null)
