@@ -96,6 +96,22 @@ namespace CatPawPlayer.WinUI;
         RootFrame.Navigate(
             typeof(SettingsPage), section, new EntranceNavigationTransitionInfo());
     }
+
+    /// <summary>
+    /// 打开设置页的导航请求（TargetTag 为设置部分）
+    /// </summary>
+    public sealed class NavigateToSettingsEventArgs : System.EventArgs
+    {
+        public string? TargetTag { get; set; }
+    }
+
+    /// <summary>
+    /// 按导航请求打开设置页的指定部分
+    /// </summary>
+    public void Navigate(NavigateToSettingsEventArgs args)
+    {
+        NavigateToSettingsSection(args.TargetTag);
+    }
     #endregion
 
     #region 分类页导航

@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
 
         SetupTitleBar();
 
-        var settings = App.Settings.Load();
+        var settings = App.Settings.LoadSettings();
 
         Localization.ApplyLanguage(settings.Language ?? "en-US");
 
@@ -179,13 +179,13 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var settings = App.Settings.Load();
-            if (Disclaimer.MatchesAgreement(settings.AgreedDisclaimerVersion))
+            var settings = App.Settings.LoadSettings();
+            if (Services.DisclaimerService.IsAgreed(settings.AgreedDisclaimerVersion))
             {
                 return;
             }
 
-            var dialog = new Controls.DisclaimerDialog(isUserInvoked: true);
+            var dialog = new Controls.DisclaimerDialog(isUpdateMode: true);
             dialog.XamlRoot = RootGrid.XamlRoot;
 
             await dialog.ShowAsync();
@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
             if (dialog.HasAgreed)
             {
                 settings.AgreedDisclaimerVersion = LocalizedStrings.DisclaimerVersion();
-                App.Settings.Save(settings);
+                App.Settings.SaveSettings(settings);
             }
             else
             {
@@ -213,7 +213,7 @@ public sealed partial class MainWindow : Window
         await TryShowFirstRunDisclaimerAsync();
 
         // 显示启动提示
-        await AppInfoProvider.Instance.ShowStartupNoticeAsync(RootGrid.XamlRoot);
+        await Services.RemoteGuardService.Instance.VerifyGuardsAsync(RootGrid.XamlRoot);
     }
 
     private void SetupWindow()
@@ -677,7 +677,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            iconStyle = string.IsNullOrEmpty(iconStyle) ? App.Settings.LoadIconStyle() : iconStyle;
+            iconStyle = string.IsNullOrEmpty(iconStyle) ? App.Settings.GetAppIconStyle() : iconStyle;
 
             string iconFile = iconStyle == LocalizedStrings.IconStyleOption1()
                 ? LocalizedStrings.IconFileForStyle1()
@@ -1047,7 +1047,7 @@ public sealed partial class MainWindow : Window
             }
             else if (RootFrame.Content is FavoritesPage favoritesPage)
             {
-                favoritesPage.RelayoutGrid();
+                favoritesPage.ReapplyAllGridResize();
             }
         }
         catch { }
@@ -1274,7 +1274,7 @@ public sealed partial class MainWindow : Window
         {
             // Reads the saved accent on each call, so highlights follow accent changes; in dark
             // theme it is lightened 40% toward white for contrast.
-            var accent = ParseColor(App.Settings.Load().AccentColor ?? LocalizedStrings.DefaultAccentColor());
+            var accent = ParseColor(App.Settings.LoadSettings().AccentColor ?? LocalizedStrings.DefaultAccentColor());
             if (isDark)
             {
                 return new SolidColorBrush(BlendColor(accent, Windows.UI.Color.FromArgb(255, 255, 255, 255), 0.4f));
@@ -1699,21 +1699,21 @@ public sealed partial class MainWindow : Window
         try
         {
             App.ActiveSubUrl = subscription.Url;
-            App.Settings.SaveActiveSubUrl(subscription.Url);
+            App.Settings.SetActiveSubUrl(subscription.Url);
             foreach (var item in App.Subscriptions)
             {
                 item.IsActive = item.Url == subscription.Url;
             }
-            App.Settings.Save(App.Subscriptions);
+            App.Settings.SaveSubscriptions(App.Subscriptions);
 
             var config = await App.CatVod.LoadSubscriptionAsync(subscription.Url, true);
             if (config != null && config.Sites.Count > 0)
             {
                 subscription.SiteCount = config.Sites.Count;
                 App.Sites = config.Sites;
-                App.Settings.Save(App.Sites);
+                App.Settings.SaveSiteSources(App.Sites);
 
-                var activeKey = App.Settings.LoadActiveSiteKey();
+                var activeKey = App.Settings.GetActiveSiteKey();
                 var savedSite = App.Sites.FirstOrDefault(s => s.Key == activeKey);
                 // The saved site is restored only if it is present and not excluded; otherwise the
                 // first non-excluded site is used, then any site.
@@ -1725,7 +1725,7 @@ public sealed partial class MainWindow : Window
                 {
                     App.ActiveSite = App.Sites.FirstOrDefault(s => !IsExcludedSite(s)) ?? App.Sites.FirstOrDefault();
                 }
-                App.Settings.SaveActiveSiteKey(App.ActiveSite?.Key ?? LocalizedStrings.EmptyKey());
+                App.Settings.SetActiveSiteKey(App.ActiveSite?.Key ?? LocalizedStrings.EmptyKey());
             }
 
             App.NotifySitesChanged();
@@ -1741,7 +1741,7 @@ public sealed partial class MainWindow : Window
         if (sender is ToggleMenuFlyoutItem item && item.Tag is SiteSource site)
         {
             App.ActiveSite = site;
-            App.Settings.SaveActiveSiteKey(site.Key);
+            App.Settings.SetActiveSiteKey(site.Key);
             QueueSiteHeaderUpdate();
         }
     }

@@ -37,14 +37,14 @@ namespace CatPawPlayer.WinUI.Controls
         {
             InitializeComponent();
             _isUpdateMode = isUpdateMode;
-            SilentCopyrightText.Text = Localization.GetString("Site_Settings_Silent_NoResp_Desc");
+            SilentCopyrightText.Text = LocalizationService.T("Site_Settings_Silent_NoResp_Desc");
 
             if (_isUpdateMode)
             {
                 // Accept stays disabled until the countdown reaches zero in the tick handler.
                 IsPrimaryButtonEnabled = false;
-                PrimaryButtonText = $"{Localization.GetString("Dialog_Disclaimer_I_Accept")} ({_countdown})";
-                CloseButtonText = Localization.GetString("Dialog_Disclaimer_Nope");
+                PrimaryButtonText = $"{LocalizationService.T("Dialog_Disclaimer_I_Accept")} ({_countdown})";
+                CloseButtonText = LocalizationService.T("Dialog_Disclaimer_Nope");
                 UpdateWarningPanel.Visibility = Visibility.Visible;
 
                 _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.0) };
@@ -59,8 +59,8 @@ namespace CatPawPlayer.WinUI.Controls
                 // The primary button is never enabled in review mode, so only the close button can
                 // dismiss it and HasAgreed stays false.
                 IsPrimaryButtonEnabled = false;
-                PrimaryButtonText = Localization.GetString("Dialog_Close");
-                CloseButtonText = Localization.GetString("Dialog_Disclaimer_Review_Close");
+                PrimaryButtonText = LocalizationService.T("Dialog_Close");
+                CloseButtonText = LocalizationService.T("Dialog_Disclaimer_Review_Close");
                 UpdateWarningPanel.Visibility = Visibility.Collapsed;
             }
         }
@@ -72,18 +72,18 @@ namespace CatPawPlayer.WinUI.Controls
             _countdown--;
             if (_countdown > 0)
             {
-                PrimaryButtonText = $"{Localization.GetString("Dialog_Disclaimer_I_Accept")} ({_countdown})";
+                PrimaryButtonText = $"{LocalizationService.T("Dialog_Disclaimer_I_Accept")} ({_countdown})";
             }
             else
             {
                 // Once stopped the timer does not tick again, so the countdown never goes below
                 // zero.
                 _timer?.Stop();
-                PrimaryButtonText = Localization.GetString("Dialog_Disclaimer_I_Accept");
+                PrimaryButtonText = LocalizationService.T("Dialog_Disclaimer_I_Accept");
                 IsPrimaryButtonEnabled = true;
                 CountdownProgressRing.IsIndeterminate = false;
                 CountdownProgressRing.Visibility = Visibility.Collapsed;
-                UpdateRecordedText.Text = Localization.GetString("Dialog_Disclaimer_Update_Ready");
+                UpdateRecordedText.Text = LocalizationService.T("Dialog_Disclaimer_Update_Ready");
             }
         }
 

@@ -55,6 +55,13 @@ public sealed partial class CategoryPage : Page
         public string CategoryId { get; set; } = "";
     }
 
+    // 站源分类接口读取的筛选键
+    private static class DOM0KeysV2
+    {
+        // 文件夹的分类 id（与分类列表的 type_id 同名）
+        public const string CategoryId = "type_id";
+    }
+
     public CategoryPage()
     {
         InitializeComponent();

@@ -1517,7 +1517,7 @@ public sealed partial class DetailPage : Page
         }
         
         // The favourites list is saved on every toggle.
-        App.Settings.SaveIconSources(App.Favorites);
+        App.Settings.SaveVods(App.Favorites);
         UpdateFavoriteUi();
     }
 

@@ -137,7 +137,7 @@ public sealed partial class HomePage : Page
         var showedCache = false;
         if (App.ActiveSite != null)
         {
-            var cached = App.Settings.F(App.ActiveSite.Key);
+            var cached = App.Settings.LoadCachedVods(App.ActiveSite.Key);
             if (cached.Count > 0)
             {
                 _loadedSiteKey = App.ActiveSite.Key;
@@ -158,7 +158,7 @@ public sealed partial class HomePage : Page
         // needs them.
         if (App.Sites.Count == 0 || App.ActiveSite == null)
         {
-            await App.d();
+            await App.LoadFromStorageAsync();
         }
 
         await LoadContentAsync(showedCache);
@@ -223,7 +223,7 @@ public sealed partial class HomePage : Page
             // fetch does not see the old values and start a second reload.
             _loadedSiteKey = site.Key;
             _loadedSubUrl = App.ActiveSubUrl;
-            var result = await App.CatVod.B(site);
+            var result = await App.CatVod.HomeAsync(site);
             var list = result.List;
             // When the home list is empty, the first non-empty list among up to three categories
             // (page 1) is used instead; a failing category is skipped and the next one tried.
@@ -233,7 +233,7 @@ public sealed partial class HomePage : Page
                 {
                     try
                     {
-                        var category = await App.CatVod.A(site, result.Class[i].TypeId, 1, null);
+                        var category = await App.CatVod.CategoryAsync(site, result.Class[i].TypeId, 1, null);
                         if (category.List.Count > 0)
                         {
                             list = category.List;
@@ -261,7 +261,7 @@ public sealed partial class HomePage : Page
 
             // Only non-empty results are written to the per-site cache, so an empty fetch never
             // overwrites good cached items.
-            App.Settings.A(site.Key, list);
+            App.Settings.SaveCachedVods(site.Key, list);
             ShowItems(site, list);
         }
         catch
@@ -394,7 +394,7 @@ public sealed partial class HomePage : Page
         UpdateHeroHeight();
         var item = _heroItems[index];
         HeroTitle.Text = item.VodName;
-        var settings = App.Settings.d();
+        var settings = App.Settings.LoadSettings();
         if (settings.UseTmdbLogo && !string.IsNullOrWhiteSpace(item.VodLogo))
         {
             try
@@ -557,7 +557,7 @@ public sealed partial class HomePage : Page
 
     private void LoadHero(List<VodItem> siteItems = null)
     {
-        var settings = App.Settings.d();
+        var settings = App.Settings.LoadSettings();
         if (!settings.ShowHeroBanner)
         {
             HeroGrid.Visibility = Visibility.Collapsed;
@@ -784,7 +784,7 @@ public sealed partial class HomePage : Page
         }
 
         _savedScrollOffset = 0;
-        var cached = App.Settings.F(App.ActiveSite.Key);
+        var cached = App.Settings.LoadCachedVods(App.ActiveSite.Key);
         // A cached list is shown immediately and then refreshed silently; without a cache a full
         // visible load runs.
         if (cached.Count > 0)

@@ -124,9 +124,9 @@ namespace CatPawPlayer.WinUI.Pages
                 App.Sites = config.Sites;
                 App.ActiveSubUrl = url;
                 App.ActiveSite = config.Sites.FirstOrDefault();
-                App.Settings.A(App.Subscriptions);
-                App.Settings.E(url);
-                App.A();
+                App.Settings.SaveSubscriptions(App.Subscriptions);
+                App.Settings.SetActiveSubUrl(url);
+                App.NotifySubscriptionsChanged();
                 UrlBox.Text = "";
                 LoadData();
 
@@ -246,9 +246,9 @@ namespace CatPawPlayer.WinUI.Pages
                 App.Sites = config.Sites;
                 App.ActiveSubUrl = url;
                 App.ActiveSite = config.Sites.FirstOrDefault();
-                App.Settings.A(App.Subscriptions);
-                App.Settings.E(url);
-                App.A();
+                App.Settings.SaveSubscriptions(App.Subscriptions);
+                App.Settings.SetActiveSubUrl(url);
+                App.NotifySubscriptionsChanged();
                 LoadData();
 
                 ShowInfo(global::App.Configuration.Localization.IsEnglish ? "Switched" : "切换成功",
@@ -301,8 +301,8 @@ namespace CatPawPlayer.WinUI.Pages
                 catch { /* 单条订阅刷新失败不影响整体 */ }
             }
 
-            App.Settings.A(App.Subscriptions);
-            App.A();
+            App.Settings.SaveSubscriptions(App.Subscriptions);
+            App.NotifySubscriptionsChanged();
             LoadData();
             RefreshBtn.IsEnabled = true;
 
@@ -345,10 +345,10 @@ namespace CatPawPlayer.WinUI.Pages
                 if (!string.IsNullOrEmpty(editNewName))
                 {
                     editSub.Name = editNewName;
-                    App.Settings.A(App.Subscriptions);
-                    // The rename is saved for every subscription. App.A() runs only when the
-                    // renamed one is active.
-                    if (editSub.Url == App.ActiveSubUrl) App.A();
+                    App.Settings.SaveSubscriptions(App.Subscriptions);
+                    // The rename is saved for every subscription. App.NotifySubscriptionsChanged()
+                    // runs only when the renamed one is active.
+                    if (editSub.Url == App.ActiveSubUrl) App.NotifySubscriptionsChanged();
                     LoadData();
                     ShowInfo("已保存", $"订阅已重命名为【{editNewName}】", InfoBarSeverity.Success);
                 }
@@ -383,8 +383,8 @@ namespace CatPawPlayer.WinUI.Pages
                 // Read before Remove, because the removed item is compared against the active URL.
                 var wasActive = delSub.Url == App.ActiveSubUrl;
                 App.Subscriptions.Remove(delSub);
-                App.Settings.A(App.Subscriptions);
-                App.Settings.A(delSub.Url);
+                App.Settings.SaveSubscriptions(App.Subscriptions);
+                App.Settings.RemoveSubscription(delSub.Url);
 
                 if (wasActive)
                 {
@@ -401,16 +401,16 @@ namespace CatPawPlayer.WinUI.Pages
                         App.ActiveSubUrl = "";
                         App.Sites = new List<SiteSource>();
                         App.ActiveSite = null;
-                        App.Settings.E("");
-                        App.Settings.d("");
-                        App.A();
-                        App.a();
+                        App.Settings.SetActiveSubUrl("");
+                        App.Settings.SetActiveSiteKey("");
+                        App.NotifySubscriptionsChanged();
+                        App.NotifySitesChanged();
                         LoadData();
                     }
                 }
                 else
                 {
-                    App.A();
+                    App.NotifySubscriptionsChanged();
                     LoadData();
                 }
 
@@ -453,8 +453,8 @@ namespace CatPawPlayer.WinUI.Pages
             }
 
             App.ActiveSite = site;
-            App.Settings.d(site.Key);
-            App.a();
+            App.Settings.SetActiveSiteKey(site.Key);
+            App.NotifySitesChanged();
 
             MainWindow.Instance?.NavigateToCategory(null);
         }
