@@ -116,6 +116,26 @@ namespace CatPawPlayer.Tests
         }
 
         [Fact]
+        public void DisclaimerDialogShowsTheDisclaimerInEitherLanguage()
+        {
+            // The dialog reads its text and its accept button through these keys.
+            var language = LocalizationService.CurrentLanguage;
+            try
+            {
+                foreach (var lang in new[] { LocalizationService.LangZh, LocalizationService.LangEn })
+                {
+                    LocalizationService.SetLanguage(lang);
+                    Assert.EndsWith(DisclaimerService.FullDisclaimerText, LocalizationService.T("Site_Settings_Silent_NoResp_Desc"));
+                    Assert.NotEqual("Dialog_Disclaimer_I_Accept", LocalizationService.T("Dialog_Disclaimer_I_Accept"));
+                }
+            }
+            finally
+            {
+                LocalizationService.SetLanguage(language);
+            }
+        }
+
+        [Fact]
         public void AnyAgreementWithinTheCurrentMajorVersionCounts()
         {
             Assert.True(DisclaimerService.IsAgreed("3.2.1"));

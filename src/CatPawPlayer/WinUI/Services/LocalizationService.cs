@@ -190,6 +190,14 @@ public static class LocalizationService
         { "Set_Disclaimer", "免责声明" },
         { "Set_ViewDisclaimer", "查看使用声明" },
 
+        // Disclaimer dialog
+        { "Site_Settings_Silent_NoResp_Desc", DisclaimerService.HeaderNotice + "\n\n" + DisclaimerService.FullDisclaimerText },
+        { "Dialog_Disclaimer_I_Accept", "我已阅读并同意" },
+        { "Dialog_Disclaimer_Nope", "不同意并退出" },
+        { "Dialog_Disclaimer_Update_Ready", "阅读时间已到，现在可以确认同意" },
+        { "Dialog_Disclaimer_Review_Close", "我知道了" },
+        { "Dialog_Close", "关闭" },
+
         { "Set_Sponsor", "支持作者 (微信 / 支付宝赞助)" },
         { "Set_WeChatPay", "微信赞助支持" },
         { "Set_Alipay", "支付宝赞助支持" },
@@ -365,6 +373,13 @@ public static class LocalizationService
 
         { "Set_Disclaimer", "Disclaimer" },
         { "Set_ViewDisclaimer", "View Disclaimer" },
+
+        // Disclaimer dialog (the disclaimer text exists only in Chinese, so it comes from that table)
+        { "Dialog_Disclaimer_I_Accept", "I Have Read and Agree" },
+        { "Dialog_Disclaimer_Nope", "Decline and Exit" },
+        { "Dialog_Disclaimer_Update_Ready", "You can now accept the disclaimer" },
+        { "Dialog_Disclaimer_Review_Close", "Got It" },
+        { "Dialog_Close", "Close" },
 
         { "Set_Sponsor", "Support the Author (WeChat / Alipay)" },
         { "Set_WeChatPay", "WeChat Pay" },
