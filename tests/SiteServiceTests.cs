@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using App.Configuration;
 using CatPawPlayer.Stubs;
-using CatPawPlayer.WinUI;
+using WinUIApp = CatPawPlayer.WinUI.App;
 using CatPawPlayer.WinUI.Models;
 using Xunit;
 
@@ -19,17 +19,17 @@ namespace CatPawPlayer.Tests
 
         private async Task<SiteSource> LoadDemoSiteAsync()
         {
-            var config = await App.CatVod.LoadSubscriptionAsync(_vod.SubscriptionUrl, true);
-            App.Sites = config.Sites;
-            return App.Sites.First(s => s.Key == "demo");
+            var config = await WinUIApp.CatVod.LoadSubscriptionAsync(_vod.SubscriptionUrl, true);
+            WinUIApp.Sites = config.Sites;
+            return WinUIApp.Sites.First(s => s.Key == "demo");
         }
 
         [Fact]
         public async Task SubscriptionLoadsFromUrlAndFromLocalFile()
         {
-            var fromUrl = await App.CatVod.LoadSubscriptionAsync(_vod.SubscriptionUrl, true);
+            var fromUrl = await WinUIApp.CatVod.LoadSubscriptionAsync(_vod.SubscriptionUrl, true);
             var file = TestData.TempFile("sub.json", "// 本地订阅\n{\"sites\":[{\"key\":\"local\",\"name\":\"本地\",\"type\":1,\"api\":\"" + _vod.BaseUrl + "/api/demo\",\"searchable\":0,\"ext\":{\"k\":1}},]}");
-            var fromFile = await App.CatVod.LoadSubscriptionAsync(SiteService.NormalizeLocalPath("\"" + file + "\""), true);
+            var fromFile = await WinUIApp.CatVod.LoadSubscriptionAsync(SiteService.NormalizeLocalPath("\"" + file + "\""), true);
 
             Assert.Equal(new[] { "demo", "demo2" }, fromUrl.Sites.Select(s => s.Key));
             var local = Assert.Single(fromFile.Sites);
@@ -39,7 +39,7 @@ namespace CatPawPlayer.Tests
         [Fact]
         public async Task UnreadableSubscriptionGivesNoSites()
         {
-            Assert.Null(await App.CatVod.LoadSubscriptionAsync(_vod.BaseUrl + "/missing.json", true));
+            Assert.Null(await WinUIApp.CatVod.LoadSubscriptionAsync(_vod.BaseUrl + "/missing.json", true));
             Assert.Equal(string.Empty, SiteService.NormalizeLocalPath("not a path"));
         }
 
@@ -48,8 +48,8 @@ namespace CatPawPlayer.Tests
         {
             var site = await LoadDemoSiteAsync();
 
-            var home = await App.CatVod.HomeAsync(site);
-            var page2 = await App.CatVod.CategoryAsync(site, "1", 2, new Dictionary<string, string> { ["year"] = "2024", ["area"] = "" });
+            var home = await WinUIApp.CatVod.HomeAsync(site);
+            var page2 = await WinUIApp.CatVod.CategoryAsync(site, "1", 2, new Dictionary<string, string> { ["year"] = "2024", ["area"] = "" });
 
             Assert.Equal(new[] { "电影", "剧集" }, home.Class.Select(c => c.TypeName));
             Assert.Equal("year", Assert.Single(home.Filters["1"]).Key);
@@ -63,8 +63,8 @@ namespace CatPawPlayer.Tests
         {
             var site = await LoadDemoSiteAsync();
 
-            var detail = await App.CatVod.GetDetailAsync(site, "s1");
-            var play = await App.CatVod.GetPlayUrlAsync(site, "线路二", "s1-b2");
+            var detail = await WinUIApp.CatVod.GetDetailAsync(site, "s1");
+            var play = await WinUIApp.CatVod.GetPlayUrlAsync(site, "线路二", "s1-b2");
 
             Assert.Equal(("长街故事", "demo"), (detail.VodName, detail.SiteKey));
             Assert.Equal(2, detail.VodPlayUrl.Split("HX").Length);
@@ -77,8 +77,8 @@ namespace CatPawPlayer.Tests
         {
             var site = await LoadDemoSiteAsync();
 
-            var direct = await App.CatVod.GetPlayUrlAsync(site, "线路一", "http://127.0.0.1:1/v.mp4");
-            var page = await App.CatVod.GetPlayUrlAsync(site, "线路一", "http://127.0.0.1:1/play/7");
+            var direct = await WinUIApp.CatVod.GetPlayUrlAsync(site, "线路一", "http://127.0.0.1:1/v.mp4");
+            var page = await WinUIApp.CatVod.GetPlayUrlAsync(site, "线路一", "http://127.0.0.1:1/play/7");
 
             Assert.Equal(("http://127.0.0.1:1/v.mp4", 0), (direct.Url, direct.Parse));
             Assert.Equal(1, page.Parse);
@@ -90,7 +90,7 @@ namespace CatPawPlayer.Tests
             await LoadDemoSiteAsync();
             var batches = new List<AggregateSearchResult>();
 
-            await App.CatVod.SearchAggregateAsync(App.Sites, "星", r => { lock (batches) batches.Add(r); }, CancellationToken.None);
+            await WinUIApp.CatVod.SearchAggregateAsync(WinUIApp.Sites, "星", r => { lock (batches) batches.Add(r); }, CancellationToken.None);
 
             Assert.Equal(new[] { ("demo", 3), ("demo2", 1) }, batches.OrderBy(b => b.SiteKey).Select(b => (b.SiteKey, b.List.Count)));
             Assert.Equal("演示站二", batches.Single(b => b.SiteKey == "demo2").SiteName);
@@ -104,7 +104,7 @@ namespace CatPawPlayer.Tests
             using var cts = new CancellationTokenSource();
             cts.Cancel();
 
-            await App.CatVod.SearchAggregateAsync(App.Sites, "星", r => batches++, cts.Token);
+            await WinUIApp.CatVod.SearchAggregateAsync(WinUIApp.Sites, "星", r => batches++, cts.Token);
 
             Assert.Equal(0, batches);
         }
@@ -114,14 +114,14 @@ namespace CatPawPlayer.Tests
         {
             var script = System.IO.Path.Combine(AppContext.BaseDirectory, "node", "vod-site.js");
             var file = TestData.TempFile("node-sub.json", "{\"sites\":[{\"key\":\"js\",\"name\":\"脚本站\",\"type\":3,\"api\":\"" + script.Replace("\\", "\\\\") + "\"}]}");
-            var site = Assert.Single((await App.CatVod.LoadSubscriptionAsync(file, true)).Sites);
+            var site = Assert.Single((await WinUIApp.CatVod.LoadSubscriptionAsync(file, true)).Sites);
 
-            var home = await App.CatVod.HomeAsync(site);
+            var home = await WinUIApp.CatVod.HomeAsync(site);
 
             Assert.Equal("m1", home.List[0].VodId);
             var port = new Uri(site.ApiBase).Port;
             Assert.True(IsListening(port));
-            App.NodeHost.Dispose();
+            WinUIApp.NodeHost.Dispose();
             Assert.False(IsListening(port));
         }
 
