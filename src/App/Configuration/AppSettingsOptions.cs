@@ -7,9 +7,9 @@ namespace App.Configuration;
 public static class PlayerType
 {
     public static readonly string MpvYaozhi = Resources2.LocalizedStrings.OV();
-    public const string PotPlayer = "PotPlayer";
-    public const string MpvStandard = "MPV";
-    public const string Vlc = "VLC";
+    public static readonly string PotPlayer = Resources2.LocalizedStrings.Pc();
+    public static readonly string MpvStandard = Resources2.LocalizedStrings.Qx();
+    public static readonly string Vlc = Resources2.LocalizedStrings.Pd();
 }
 
 /// <summary>主题模式。</summary>
