@@ -151,6 +151,12 @@ namespace App.Configuration
         /// </summary>
         public static bool IsEnglish => CurrentLanguage == Resources2.LocalizedStrings.iN();
 
+        /// <summary>
+        /// The server type assumed when the media-server type list has no selection, the same
+        /// fallback the settings form uses when it saves or tests a server.
+        /// </summary>
+        public static string ValueEmptyCarefree => Resources2.LocalizedStrings.VT();
+
     }
 
     /// <summary>

@@ -81,6 +81,7 @@ public class UpdateService
             string tagVersion = release.TagName.TrimStart('v', 'V').Trim();
             if (Version.TryParse(tagVersion, out var remoteVersion))
             {
+                whithNone.Success = true;
                 whithNone.LatestVersion = tagVersion;
                 whithNone.ReleaseTitle = release.Name ?? "v" + tagVersion;
                 whithNone.ReleaseNotes = release.Body ?? "";

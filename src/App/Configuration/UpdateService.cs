@@ -32,6 +32,11 @@ namespace App.Configuration
         public string FileName { get; set; } = "";
         public long FileSizeBytes { get; set; } = 0;
         public DateTime? PublishedAt { get; set; }
+        /// <summary>
+        /// True once the check has read the latest release's version, so a result without an
+        /// update tells an up-to-date answer apart from a failed check.
+        /// </summary>
+        public bool Success { get; set; }
     }
 
     /// <summary>

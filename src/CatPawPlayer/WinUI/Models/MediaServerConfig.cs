@@ -11,6 +11,17 @@ namespace CatPawPlayer.WinUI.Models;
 /// </summary>
 public class MediaServerConfig : INotifyPropertyChanged
 {
+    /// <summary>
+    /// The three server types the settings form offers, in the order of its type list (item 0,
+    /// 1, 2), and the built-in icon of each, as BadgeText and EffectiveIcon use them.
+    /// </summary>
+    public const string EmbyServerType = "Emby";
+    public const string TraktServerType = "Jellyfin";
+    public const string WebDAVServerType = "CMS";
+    public const string EmbyDefaultIconUrl = "ms-appx:///Images/emby.png";
+    public const string TraktDefaultIconUrl = "ms-appx:///Images/jellyfin.png";
+    public const string StandardDefaultIconUrl = "ms-appx:///Images/cms.png";
+
     private DateTime _lastTestedAt;
     /// <summary>
     /// Every new instance gets a fresh GUID in "N" format: 32 hex digits with no hyphens. The Id

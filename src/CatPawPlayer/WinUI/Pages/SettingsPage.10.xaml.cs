@@ -15,12 +15,12 @@ namespace CatPawPlayer.WinUI.Pages;
 public sealed partial class SettingsPage : Page
 {
     /// <summary>
-    /// The async void wrapper lets the load be started from synchronous code. Exceptions from
-    /// LoadPageAsync are not observed by the caller.
+    /// The async void wrapper lets the load be started from the web expander's Expanding event.
+    /// Exceptions from InitializeWebViewAsync are not observed by the caller.
     /// </summary>
-    private async void BeginLoadPage()
+    private async void BeginLoadPage(Expander sender, ExpanderExpandingEventArgs args)
     {
-        await LoadPageAsync();
+        await InitializeWebViewAsync();
     }
 
     private async void OnDeleteSourceClick(object sender, RoutedEventArgs e)
@@ -47,7 +47,7 @@ public sealed partial class SettingsPage : Page
         if (res != ContentDialogResult.Primary) return;
 
         list.RemoveAll(s => s.Id == idStr);
-        App.Settings.SaveIconSources(list);
+        App.Settings.SaveLiveSources(list);
 
         // Compared only after the list is saved. A source that is not the active one needs no
         // channel reload.
@@ -64,7 +64,7 @@ public sealed partial class SettingsPage : Page
                 // then left as it was.
                 try
                 {
-                    var content = await FetchTextAsync(first.Url);
+                    var content = await GetSourceTextAsync(first.Url);
                     var channels = PlaylistParser.ParsePlaylist(content);
                     // The cache file is written under DataDirectory, so the directory must exist
                     // before WriteAllTextAsync.
@@ -128,7 +128,7 @@ public sealed partial class SettingsPage : Page
         // Captured before Remove, because the check needs the item's state before deletion.
         bool wasCurrent = (item.Url == App.ActiveSubUrl);
         App.Subscriptions.Remove(item);
-        App.Settings.SaveIconSources(App.Subscriptions);
+        App.Settings.SaveSubscriptions(App.Subscriptions);
         App.Settings.RemoveSubscription(item.Url);
         if (wasCurrent)
         {
@@ -227,7 +227,7 @@ public sealed partial class SettingsPage : Page
         HistoryInfoBar.IsOpen = true;
     }
 
-    private async void StartDownload()
+    private async void StartDownload(object sender, RoutedEventArgs e)
     {
         if (PageStateStore == null)
             return;

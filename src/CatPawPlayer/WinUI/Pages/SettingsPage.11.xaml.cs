@@ -21,9 +21,9 @@ public sealed partial class SettingsPage : Page
         if (IsUpdating) return;
 
         var type = GetSelectedPlayerType();
-        var settings = App.Settings.Get();
+        var settings = App.Settings.LoadSettings();
         settings.ExternalPlayerType = type;
-        App.Settings.Save(settings);
+        App.Settings.SaveSettings(settings);
         var path = settings.GetPlayerPath(type);
         // IsUpdating is raised around the text assignment so any change handler on TimeoutBox
         // ignores this write instead of treating it as user input.
@@ -143,10 +143,10 @@ public sealed partial class SettingsPage : Page
             var file = await picker.PickSingleFileAsync();
             if (file is null) return;
 
-            var settings = App.Settings.Get();
+            var settings = App.Settings.LoadSettings();
             settings.ExternalPlayerType = type;
             settings.SetPlayerPath(type, file.Path);
-            App.Settings.Save(settings);
+            App.Settings.SaveSettings(settings);
             IsUpdating = true;
             TimeoutBox.Text = file.Path;
             IsUpdating = false;
@@ -196,7 +196,7 @@ public sealed partial class SettingsPage : Page
             }
         }
 
-        App.Settings.Save(App.Subscriptions);
+        App.Settings.SaveSubscriptions(App.Subscriptions);
         App.NotifySubscriptionsChanged();
         RefreshSubscriptionsView();
         ThemeExportButton.IsEnabled = true;
@@ -222,7 +222,7 @@ public sealed partial class SettingsPage : Page
             iconSource.Icons = config.Icons;
             iconSource.IconCount = config.IconCount;
             iconSource.LastUpdated = DateTime.Now;
-            App.Settings.Save(iconSource);
+            App.Settings.UpsertIconSource(iconSource);
             HistoryInfoBar.Severity = InfoBarSeverity.Success;
             HistoryInfoBar.Title = Localization.IsEnglish
                 ? Resources2.LocalizedStrings.IconSourceUpdatedTitleEnglish()

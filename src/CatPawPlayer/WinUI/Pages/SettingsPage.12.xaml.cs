@@ -74,7 +74,7 @@ namespace CatPawPlayer.WinUI.Pages
         }
 
         /// <summary>SaveServerSettings.</summary>
-        private async void SaveServerSettings()
+        private async void SaveServerSettings(object sender, RoutedEventArgs e)
         {
             // Text is trimmed, so a box holding only spaces counts as empty and shows a warning
             // before anything is saved.
@@ -126,18 +126,18 @@ namespace CatPawPlayer.WinUI.Pages
             if (!string.IsNullOrEmpty(token))
                 config.AccessToken = token;
             config.IconUrl = iconUrl;
-            (bool success, string testMessage, int latencyMs, string version, string name, string userId, string token) tuple;
-            // The server type picks which client runs the connection test; both return the same
-            // tuple shape.
+            (bool success, string testMessage, int latencyMs, string name, string version, string userId, string token) tuple;
+            // Both server-type branches run MediaServerClient's connection test and take its tuple
+            // shape.
             if (config.ServerType == Resources2.LocalizedStrings.Vt())
             {
-                tuple = await global::App.Configuration.MediaServerService.Instance.TestConnection(config);
+                tuple = await global::App.Configuration.MediaServerClient.Instance.TestConnectionAsync(config);
             }
             else
             {
                 tuple = await global::App.Configuration.MediaServerClient.Instance.TestConnectionAsync(config);
             }
-            (bool success, string testMessage, int latencyMs, string version, string name, string userId, string token) tuple2 = tuple;
+            (bool success, string testMessage, int latencyMs, string name, string version, string userId, string token) tuple2 = tuple;
             if (tuple2.success)
             {
                 config.LatencyMs = tuple2.latencyMs;
@@ -159,7 +159,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
             // Saved even when the connection test fails; only a successful test fills latency,
             // version, token, user id and a blank name, so a failed test keeps the typed values.
-            App.Settings.SaveMediaServer(config);
+            App.Settings.UpsertMediaServer(config);
             // Reloads from settings after saving so the app-wide server list matches what was
             // stored, then refreshes the header and this page's list.
             App.LoadMediaServersFromSettings();
@@ -295,7 +295,7 @@ namespace CatPawPlayer.WinUI.Pages
             // failure nothing is stored and the import's message is shown as an error.
             if (success && source != null)
             {
-                App.Settings.SaveIconSource(source);
+                App.Settings.UpsertIconSource(source);
                 // iconSources may be null; the source is still saved to settings.
                 iconSources?.Add(source);
                 HistoryInfoBar.Severity = InfoBarSeverity.Success;

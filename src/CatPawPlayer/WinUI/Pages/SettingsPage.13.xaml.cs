@@ -22,7 +22,7 @@ namespace CatPawPlayer.WinUI.Pages
             // The current URL seeds the search text, so the matching icon is preselected below and
             // the text carries over into a reopened picker after a refresh.
             picker.SearchText = currentUrl;
-            var sourceConfigs = App.Settings.GetIconSourceConfigs();
+            var sourceConfigs = App.Settings.LoadIconSources();
             picker.IconItems = IconSourceCatalog.MergeIconSources(sourceConfigs);
 
             picker.SearchBox = new TextBox
@@ -208,6 +208,34 @@ namespace CatPawPlayer.WinUI.Pages
             // configuration.
             await LoadIconSourcesAsync();
             return await PickIconSourceAsync(picker.SearchText);
+        }
+
+        /// <summary>
+        /// Reads every enabled icon source again from its address or file and stores the icons it
+        /// now lists; a source that cannot be read keeps its stored icons. The page's icon-source
+        /// list, when one is shown, is then refilled from the stored sources.
+        /// </summary>
+        private async System.Threading.Tasks.Task LoadIconSourcesAsync()
+        {
+            var sources = App.Settings.LoadIconSources();
+            foreach (var source in sources)
+            {
+                if (!source.IsEnabled || string.IsNullOrWhiteSpace(source.Url)) continue;
+                var (success, config, _) = await IconSourceCatalog.ImportIconSourceAsync(source.Name, source.Url);
+                if (success && config != null)
+                {
+                    source.Icons = config.Icons;
+                    source.LastUpdated = DateTime.Now;
+                    App.Settings.UpsertIconSource(source);
+                }
+            }
+
+            if (IconSourceItems != null)
+            {
+                IconSourceItems.Clear();
+                foreach (var source in App.Settings.LoadIconSources())
+                    IconSourceItems.Add(source);
+            }
         }
     }
 }

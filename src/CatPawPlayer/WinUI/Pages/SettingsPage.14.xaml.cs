@@ -18,7 +18,7 @@ namespace CatPawPlayer.WinUI.Pages;
 
 public sealed partial class SettingsPage : Page
 {
-    private async Task ShowIconSourceDialogAsync()
+    private async void ShowIconSourceDialogAsync(object sender, RoutedEventArgs e)
     {
         var handler = new ConfirmSaveHandler();
         handler.Owner = this;
@@ -195,7 +195,7 @@ public sealed partial class SettingsPage : Page
         {
             try
             {
-                var content = await FetchTextAsync(source.Url);
+                var content = await GetSourceTextAsync(source.Url);
                 var channels = PlaylistParser.ParsePlaylist(content);
                 // An empty parse counts as a failure: the active id, the channel cache and the
                 // live view are left untouched, so a source that yields zero channels never
@@ -226,7 +226,7 @@ public sealed partial class SettingsPage : Page
                 {
                     saved.ChannelCount = channels.Count;
                     saved.UpdatedAt = source.UpdatedAt;
-                    App.Settings.SaveIconSources(savedSources);
+                    App.Settings.SaveLiveSources(savedSources);
                 }
                 // The active id is persisted before the cache file is written, so if the write
                 // throws, the catch resets only the on-screen flags and the stored id already

@@ -41,7 +41,7 @@ public sealed partial class SettingsPage : Page
         {
             // forceRefresh makes the switch re-read the subscription rather than reuse a cached
             // config.
-            var config = await App.CatVod.LoadAsync(url, forceRefresh: true);
+            var config = await App.CatVod.LoadSubscriptionAsync(url, forceRefresh: true);
 
             // A null config or one with zero sites counts as failure: App.Sites and the saved
             // active URL stay untouched, so the player keeps its old site list.
@@ -73,7 +73,7 @@ public sealed partial class SettingsPage : Page
             // first site becomes the default.
             App.ActiveSite = config.Sites.FirstOrDefault();
 
-            App.Settings.SaveIconSources(App.Subscriptions);
+            App.Settings.SaveSubscriptions(App.Subscriptions);
             App.Settings.SetActiveSubUrl(url);
             App.SaveSiteStructure();
 
@@ -126,13 +126,13 @@ public sealed partial class SettingsPage : Page
                 Resources2.LocalizedStrings.aEW() + source.Name + Resources2.LocalizedStrings.aEL(),
                 InfoBarSeverity.Informational);
 
-            var content = await FetchTextAsync(source.Url);
+            var content = await GetSourceTextAsync(source.Url);
             var channels = PlaylistParser.ParsePlaylist(content);
             // Count and timestamp change only after a successful fetch and parse; an exception
             // leaves the saved entry as it was.
             source.ChannelCount = channels.Count;
             source.UpdatedAt = DateTime.Now;
-            App.Settings.SaveIconSources(sources);
+            App.Settings.SaveLiveSources(sources);
 
             var activeId = App.Settings.GetActiveLiveSourceId();
             // The channel cache is written only for the active source, or when none is active yet,
@@ -235,16 +235,16 @@ public sealed partial class SettingsPage : Page
             : Resources2.LocalizedStrings.aeE() + serverConfig.DisplayName + Resources2.LocalizedStrings.aee();
         HistoryInfoBar.IsOpen = true;
 
-        // One server type, matched by its name, is tested through MediaServerService; all others
-        // go through MediaServerClient.
+        // Every server type, including the one matched by name, is tested through
+        // MediaServerClient.
         var result = serverConfig.ServerType == Resources2.LocalizedStrings.Vt()
-            ? await MediaServerService.Instance.TestConnection(serverConfig)
+            ? await MediaServerClient.Instance.TestConnectionAsync(serverConfig)
             : await MediaServerClient.Instance.TestConnectionAsync(serverConfig);
 
         var success = result.Item1;
         var message = result.Item2;
         var latencyMs = result.Item3;
-        var version = result.Item4;
+        var version = result.Item5;
 
         if (success)
         {

@@ -6,9 +6,6 @@ using System.Threading.Tasks;
 using CatPawPlayer.WinUI.Controls;
 using CatPawPlayer.WinUI.Models;
 using CatPawPlayer.WinUI.Services;
-using CatPawPlayer.WinUI.ViewModels;
-using CatPawPlayer.WinUI.VlcBridge;
-using CatPawPlayer.WinUI.Views;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -31,7 +28,7 @@ public sealed partial class SettingsPage : Page
     /// Checks the server address and login on the form and shows the result in HistoryInfoBar. The
     /// test button is disabled while the check runs and is enabled again once it returns.
     /// </summary>
-    private async void OnTestMediaServerConnection()
+    private async void OnTestMediaServerConnection(object sender, RoutedEventArgs e)
     {
         // The address is read from ApiSecretBox. A blank or whitespace-only value stops here with
         // a warning, and no request is made.
@@ -67,11 +64,11 @@ public sealed partial class SettingsPage : Page
         string serviceName;
         string serverName;
         string accessToken;
-        // The server type decides which of two singletons runs the test. Both return a tuple of
-        // the same shape, so the fields are copied into shared locals.
+        // Both server-type branches run MediaServerClient's test, whose tuple gives the server name
+        // before the version; the fields are copied into shared locals.
         if (text2 == Resources2.LocalizedStrings.Vt())
         {
-            var (successService, messageService, codeService, serviceNameService, serverNameService, _, accessTokenService) = await MediaServerService.Instance.TestConnection(config);
+            var (successService, messageService, codeService, serverNameService, serviceNameService, _, accessTokenService) = await MediaServerClient.Instance.TestConnectionAsync(config);
             success = successService;
             message = messageService;
             code = codeService;
@@ -81,7 +78,7 @@ public sealed partial class SettingsPage : Page
         }
         else
         {
-            var (successClient, messageClient, codeClient, serviceNameClient, serverNameClient, _, accessTokenClient) = await MediaServerClient.Instance.TestConnectionAsync(config);
+            var (successClient, messageClient, codeClient, serverNameClient, serviceNameClient, _, accessTokenClient) = await MediaServerClient.Instance.TestConnectionAsync(config);
             success = successClient;
             message = messageClient;
             code = codeClient;
@@ -122,16 +119,16 @@ public sealed partial class SettingsPage : Page
     /// Saves the external-player switch and shows the panel that matches it. Does nothing while
     /// IsUpdating is set, so filling the controls from settings does not write the settings back.
     /// </summary>
-    private async void OnMediaServerExternalPlayerChanged()
+    private async void OnMediaServerExternalPlayerChanged(object sender, RoutedEventArgs e)
     {
         if (IsUpdating)
         {
             return;
         }
         // The settings are read, changed and written back as a whole.
-        AppSettings v = App.Settings.d();
+        AppSettings v = App.Settings.LoadSettings();
         v.UseExternalMpv = MinimizeToggle.IsOn;
-        App.Settings.A(v);
+        App.Settings.SaveSettings(v);
         RetryPanel.Visibility = MinimizeToggle.IsOn ? Visibility.Collapsed : Visibility.Visible;
         TimeoutPanel.Visibility = MinimizeToggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
         if (MinimizeToggle.IsOn)
@@ -150,7 +147,7 @@ public sealed partial class SettingsPage : Page
         }
     }
 
-    private async void OnShowDisclaimerDialog()
+    private async void OnShowDisclaimerDialog(object sender, RoutedEventArgs e)
     {
         try
         {

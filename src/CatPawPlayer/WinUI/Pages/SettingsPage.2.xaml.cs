@@ -77,7 +77,7 @@ namespace CatPawPlayer.WinUI.Pages
             // and mute every handler, so only the version and build steps are wrapped in try.
             IsUpdating = true;
             
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
 
             // 播放器设置
             MinimizeToggle.IsOn = settings.UseExternalMpv;
@@ -427,7 +427,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 if (ProxyLabel != null)
                 {
-                    ProxyLabel.Text = AppInfoProvider.GetBuildInfo();
+                    ProxyLabel.Text = global::CatPawPlayer.WinUI.Services.RemoteGuardService.GetDeviceId();
                 }
             }
             catch { }
@@ -517,7 +517,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 TagModeOptions.SelectedIndex = 0;
             }
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             // Saving and ApplyLanguage run only when the language actually changes, so rechecking
             // the current option does not re-raise the language change.
             if (settings.Language != Resources2.LocalizedStrings.aX())
@@ -535,7 +535,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 TagModeOptions.SelectedIndex = 1;
             }
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             if (settings.Language != Resources2.LocalizedStrings.iN())
             {
                 settings.Language = Resources2.LocalizedStrings.iN();
@@ -550,7 +550,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             // An item without a Tag, or no selection, saves the default engine rather than null.
             var engine = (StartupPageCombo?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.Qx();
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             settings.InternalPlayerEngine = engine;
             App.Settings.SaveSettings(settings);
         }
@@ -559,7 +559,7 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             settings.EnablePlayerCache = StartupToggle.IsOn;
             App.Settings.SaveSettings(settings);
 
@@ -578,7 +578,7 @@ namespace CatPawPlayer.WinUI.Pages
             // No selection saves the default size, so settings never receive a null cache size
             // from this handler.
             var cacheSize = (PriorityCombo?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.OZ();
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             settings.PlayerCacheSize = cacheSize;
             App.Settings.SaveSettings(settings);
         }

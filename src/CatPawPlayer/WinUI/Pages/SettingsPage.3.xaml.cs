@@ -24,9 +24,9 @@ namespace CatPawPlayer.WinUI.Pages
                 && double.TryParse(item.Tag?.ToString(),
                     NumberStyles.Float, CultureInfo.InvariantCulture, out var val))
             {
-                var s = App.Settings.Load();
+                var s = App.Settings.LoadSettings();
                 s.PreloadNextEpisodePercent = val;
-                App.Settings.Save(s);
+                App.Settings.SaveSettings(s);
             }
         }
 
@@ -36,9 +36,9 @@ namespace CatPawPlayer.WinUI.Pages
             var path = TimeoutBox.Text.Trim();
             // The path is stored per player type, so each type keeps its own path.
             var playerType = GetSelectedPlayerType();
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.SetPlayerPath(playerType, path);
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
 
             // The file status is refreshed on every edit to reflect the new path.
             UpdateFileStatus(path, playerType);
@@ -58,9 +58,9 @@ namespace CatPawPlayer.WinUI.Pages
             if (selected == null) return;
             // A missing Tag is stored as "light".
             var provider = selected.Tag?.ToString() ?? "light";
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.MetadataProvider = provider;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
             // The extra panel shows only when the provider equals the localized key, compared
             // case-insensitively.
             QualityPanel.Visibility = string.Equals(provider, Resources2.LocalizedStrings.Qy(), StringComparison.OrdinalIgnoreCase)
@@ -71,9 +71,9 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnTmdbApiKeyTextChanged(object sender, TextChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.TmdbApiKey = UserAgentBox!.Text?.Trim();
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
         }
 
         private void OnApiBaseUrlSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -98,14 +98,14 @@ namespace CatPawPlayer.WinUI.Pages
 
         private void ApplyTmdbApiBaseUrl(string? url)
         {
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             // A null, empty or whitespace-only URL resets to the default base URL rather than
             // storing an empty one.
             var trimmed = url?.Trim() ?? "";
             if (string.IsNullOrEmpty(trimmed))
                 trimmed = "https://movie.douban.com";
             s.TmdbApiBaseUrl = trimmed;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
         }
 
         // ============ 弹幕设置事件处理 ============
@@ -114,9 +114,9 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
 
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.EnableDanmaku = PrefetchToggle.IsOn;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
 
             // The danmaku detail panel follows the toggle state.
             NotifyTitlePanel!.Visibility = PrefetchToggle.IsOn
@@ -132,10 +132,10 @@ namespace CatPawPlayer.WinUI.Pages
         {
             CacheDirBox!.Text = string.Empty;
             CacheLimitBox!.Text = string.Empty;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.DanmakuApiName = string.Empty;
             s.DanmakuApiUrl = string.Empty;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
             // After a reset the status shows "未配置" (not configured).
             VolumeValueText!.Text = "未配置";
         }
@@ -143,17 +143,17 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnDanmakuApiNameChanged(object sender, TextChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.DanmakuApiName = CacheDirBox.Text?.Trim() ?? string.Empty;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
         }
 
         private void OnDanmakuApiUrlChanged(object sender, TextChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.DanmakuApiUrl = CacheLimitBox.Text?.Trim() ?? string.Empty;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
             // 更新当前显示
             VolumeValueText!.Text = string.Empty;
         }
@@ -161,17 +161,17 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnDanmakuApiName2Changed(object sender, TextChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.DanmakuApiName2 = BitrateBox.Text?.Trim() ?? string.Empty;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
         }
 
         private void OnDanmakuApiUrl2Changed(object sender, TextChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.DanmakuApiUrl2 = BufferBox.Text?.Trim() ?? string.Empty;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
             // Editing the second URL clears its status label.
             BitrateLabel!.Text = string.Empty;
         }
@@ -182,10 +182,10 @@ namespace CatPawPlayer.WinUI.Pages
             if (VolumeLabel != null)
                 VolumeLabel.Text = $"{(int)e.NewValue}%";
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             // 转换为0.1-1.0
             s.DanmakuOpacity = Math.Clamp(e.NewValue / 100.0, 0.1, 1.0);
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
         }
 
         private void OnDanmakuFontSizeChanged(object sender, SelectionChangedEventArgs e)
@@ -196,9 +196,9 @@ namespace CatPawPlayer.WinUI.Pages
             if (FontCombo!.SelectedItem is ComboBoxItem item && 
                 int.TryParse(item.Tag?.ToString(), out var size))
             {
-                var s = App.Settings.Load();
+                var s = App.Settings.LoadSettings();
                 s.DanmakuFontSize = size;
-                App.Settings.Save(s);
+                App.Settings.SaveSettings(s);
             }
         }
 
@@ -209,10 +209,10 @@ namespace CatPawPlayer.WinUI.Pages
             //解析弹幕区域
             if (RegionCombo!.SelectedItem is ComboBoxItem item && item.Tag != null)
             {
-                var s = App.Settings.Load();
+                var s = App.Settings.LoadSettings();
                 // A Tag whose ToString returns null falls back to "full".
                 s.DanmakuArea = item.Tag.ToString() ?? "full";
-                App.Settings.Save(s);
+                App.Settings.SaveSettings(s);
             }
         }
 
@@ -224,9 +224,9 @@ namespace CatPawPlayer.WinUI.Pages
             if (LanguageCombo!.SelectedItem is ComboBoxItem item && 
                 double.TryParse(item.Tag?.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var speed))
             {
-                var s = App.Settings.Load();
+                var s = App.Settings.LoadSettings();
                 s.DanmakuSpeed = speed;
-                App.Settings.Save(s);
+                App.Settings.SaveSettings(s);
             }
         }
 
@@ -234,13 +234,13 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             // All three filters are written together on each click, so each stored flag matches
             // its checkbox. An indeterminate box counts as false.
             s.DanmakuFilterTop = ExportTagsCheck.IsChecked == true;
             s.DanmakuFilterBottom = ExportHistoryCheck.IsChecked == true;
             s.DanmakuFilterColor = ExportSettingsCheck.IsChecked == true;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
         }
 
         private void OnDanmakuSourceChanged(object sender, SelectionChangedEventArgs e)
@@ -250,9 +250,9 @@ namespace CatPawPlayer.WinUI.Pages
             // 解析弹幕源偏好
             if (CacheSizeCombo!.SelectedItem is ComboBoxItem item && item.Tag is string pref)
             {
-                var s = App.Settings.Load();
+                var s = App.Settings.LoadSettings();
                 s.DanmakuSourcePreference = pref;
-                App.Settings.Save(s);
+                App.Settings.SaveSettings(s);
             }
         }
 
@@ -260,9 +260,9 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.EnableSubtitles = NotifySoundToggle.IsOn;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
 
             // 根据开关状态显示/隐藏字幕设置面板
             NotifyPanel!.Visibility = NotifySoundToggle.IsOn 
@@ -278,9 +278,9 @@ namespace CatPawPlayer.WinUI.Pages
             if (NotifyDurationCombo!.SelectedItem is ComboBoxItem item && 
                 int.TryParse(item.Tag?.ToString(), out var size))
             {
-                var s = App.Settings.Load();
+                var s = App.Settings.LoadSettings();
                 s.SubtitleFontSize = size;
-                App.Settings.Save(s);
+                App.Settings.SaveSettings(s);
             }
         }
 
@@ -291,9 +291,9 @@ namespace CatPawPlayer.WinUI.Pages
             //解析文本色彩
             if (NotifyCombo!.SelectedItem is ComboBoxItem item && item.Tag is string color)
             {
-                var s = App.Settings.Load();
+                var s = App.Settings.LoadSettings();
                 s.SubtitleColor = color;
-                App.Settings.Save(s);
+                App.Settings.SaveSettings(s);
             }
         }
 
@@ -303,18 +303,18 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.AutoSkipIntro = ConfirmDeleteToggle!.IsOn;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
         }
 
         private void OnAutoSkipOutroToggled(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
             
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.AutoSkipOutro = ShowHiddenToggle!.IsOn;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
         }
 
         private void OnIntroOutroDatabaseChanged(object sender, SelectionChangedEventArgs e)
@@ -324,10 +324,10 @@ namespace CatPawPlayer.WinUI.Pages
             //解析片头片尾数据库
             if (SortCombo!.SelectedItem is ComboBoxItem item && item.Tag != null)
             {
-                var s = App.Settings.Load();
+                var s = App.Settings.LoadSettings();
                 // A Tag whose ToString returns null falls back to "local".
                 s.IntroOutroDatabase = item.Tag.ToString() ?? "local";
-                App.Settings.Save(s);
+                App.Settings.SaveSettings(s);
             }
         }
 
@@ -339,9 +339,9 @@ namespace CatPawPlayer.WinUI.Pages
             // A missing Tag means "light". The theme is saved before it is applied to the main
             // window, which may be absent.
             var key = selected.Tag?.ToString() ?? "light";
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.Theme = key;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
             MainWindow.Instance?.ApplyTheme(key);
         }
 
@@ -374,13 +374,13 @@ namespace CatPawPlayer.WinUI.Pages
             }
             
             // 保存设置
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             // The setting is saved and the language applied only when it actually changes, which
             // avoids a reload on a redundant selection.
             if (s.Language != lang)
             {
                 s.Language = lang;
-                App.Settings.Save(s);
+                App.Settings.SaveSettings(s);
                 Localization.ApplyLanguage(lang);
             }
         }
@@ -393,9 +393,9 @@ namespace CatPawPlayer.WinUI.Pages
                 string? color = button!.Tag as string;
                 if (color != null)
                 {
-                    var settings = App.Settings.Load();
+                    var settings = App.Settings.LoadSettings();
                     settings.AccentColor = color;
-                    App.Settings.Save(settings);
+                    App.Settings.SaveSettings(settings);
                     ApplyAccentColor(color);
                     MainWindow.Instance?.ApplyAccentColor(color);
                     // The app icon selection is redrawn using the stored icon style, so its
@@ -511,9 +511,9 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnShowCardSubtitleToggled(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.ShowCardSubtitle = LowLatencyToggle!.IsOn;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
             // The in-memory App flag is updated alongside the saved setting before listeners are
             // notified, so they read the new value.
             App.ShowCardSubtitle = LowLatencyToggle.IsOn;
@@ -523,9 +523,9 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnShowCardBadgeToggled(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.ShowCardBadge = VsyncToggle!.IsOn;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
             App.ShowCardBadge = VsyncToggle.IsOn;
             App.OnShowCardBadgeChanged();
         }
@@ -533,9 +533,9 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnShowHeroBannerToggled(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.ShowHeroBanner = HardwareDecodeToggle!.IsOn;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
             App.ShowHeroBanner = HardwareDecodeToggle.IsOn;
             // The source picker is shown only while the banner is enabled.
             HeroBannerSourcePanel!.Visibility = HardwareDecodeToggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
@@ -551,9 +551,9 @@ namespace CatPawPlayer.WinUI.Pages
                 string? source = item!.Tag as string;
                 if (source != null)
                 {
-                    var s = App.Settings.Load();
+                    var s = App.Settings.LoadSettings();
                     s.HeroBannerSource = source;
-                    App.Settings.Save(s);
+                    App.Settings.SaveSettings(s);
                     // The in-memory source is set before the change notification, so listeners see
                     // the new source.
                     App.HeroBannerSource = source;
@@ -565,17 +565,17 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnShowEpisodeOverviewToggled(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.ShowEpisodeOverview = ResumeToggle!.IsOn;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
         }
 
         private void OnUseTmdbLogoToggled(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
-            var s = App.Settings.Load();
+            var s = App.Settings.LoadSettings();
             s.UseTmdbLogo = AutoPlayToggle!.IsOn;
-            App.Settings.Save(s);
+            App.Settings.SaveSettings(s);
             App.OnTmdbLogoChanged();
         }
 
@@ -600,7 +600,7 @@ namespace CatPawPlayer.WinUI.Pages
                 catch { }
                 // This is called without awaiting, so the method returns before the page data
                 // finishes loading.
-                LoadPageAsync();
+                InitializeWebViewAsync();
             }
         }
     }

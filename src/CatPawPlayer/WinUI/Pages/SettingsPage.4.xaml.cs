@@ -47,7 +47,7 @@ public sealed partial class SettingsPage : Page
         if (sender is ToggleSwitch toggle && toggle.Tag is MediaServerConfig source)
         {
             source.IsEnabled = toggle.IsOn;
-            App.Settings.UpdateMediaServer(source);
+            App.Settings.UpsertMediaServer(source);
             App.SaveSettings();
             // The header update is only queued, and skipped when no main window instance exists.
             var mainWindow = MainWindow.Instance;
@@ -115,7 +115,7 @@ public sealed partial class SettingsPage : Page
 
             // Deletion is by Id only; the tag on a remove button is a string, unlike the toggle,
             // whose tag is the config object.
-            App.Settings.DeleteMediaServer(sourceId);
+            App.Settings.RemoveMediaServer(sourceId);
             App.SaveSettings();
             var mainWindow = MainWindow.Instance;
             mainWindow?.QueueSiteHeaderUpdate();
@@ -137,7 +137,7 @@ public sealed partial class SettingsPage : Page
         {
             source.IsEnabled = toggle.IsOn;
             // Unlike a server toggle, this does not call SaveSettings or queue a header update.
-            App.Settings.UpdateMediaServerIcon(source);
+            App.Settings.UpsertIconSource(source);
         }
     }
     // 图标源管理
@@ -145,7 +145,7 @@ public sealed partial class SettingsPage : Page
     {
         if (sender is FrameworkElement element && element.Tag is IconSourceConfig iconServer)
         {
-            App.Settings.DeleteMediaServerIcon(iconServer.Id);
+            App.Settings.RemoveIconSource(iconServer.Id);
             // Removes the item from the bound list so the row goes without a full refresh; the
             // null check skips this when the list is not set.
             IconSourceItems?.Remove(iconServer);

@@ -20,6 +20,27 @@ namespace CatPawPlayer.WinUI.Pages;
 
 public sealed partial class SettingsPage : Page, IComponentConnector
 {
+    private bool _contentLoaded;
+    /// <summary>
+    /// Set by Connect once the markup has connected at least one element.
+    /// </summary>
+    private bool IsInitialized;
+
+    /// <summary>
+    /// Loads SettingsPage.xaml once, as XAML-generated code does; the loader calls Connect below
+    /// for every element that carries an x:ConnectionId.
+    /// </summary>
+    public void InitializeComponent()
+    {
+        if (_contentLoaded)
+            return;
+
+        _contentLoaded = true;
+
+        global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///Pages/SettingsPage.xaml");
+        global::Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator, global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
+    }
+
     /// <summary>
     /// Called once per connection id while the page's markup loads, with that element as the
     /// target. Each id must match the one in the markup. An id with no case falls through and is
@@ -42,7 +63,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 target.As<ToggleSwitch>().Toggled += OnIconSourceToggled;
                 break;
             case 4:
-                target.As<Button>().Click += OnIconSourceToggledAsync;
+                target.As<Button>().Click += OnRefreshIconSourceClicked;
                 break;
             case 5:
                 target.As<Button>().Click += OnIconSourceRemoveClicked;
@@ -63,7 +84,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 NetworkPanel = target.As<StackPanel>();
                 break;
             case 12:
-                target.As<Button>().Click += OnSyncClickedAsync;
+                target.As<Button>().Click += OnCheckForUpdatesClicked;
                 break;
             case 13:
                 PlaybackHintText = target.As<TextBlock>();
@@ -150,7 +171,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
             // handlers, so a change of choice is seen solely through SelectionChanged.
             case 35:
                 ExportButton = target.As<Button>();
-                ExportButton.Click += OnImportClickedAsync;
+                ExportButton.Click += StartDownload;
                 break;
             case 36:
                 ExportStatusText = target.As<TextBlock>();
@@ -184,7 +205,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 // ValueChanged fires for changes made from code as well as by the user. Setting
                 // the initial value on load runs the handler once before any user input.
                 ProxyTestButton = target.As<Button>();
-                ProxyTestButton.Click += OnCheckUpdateClicked;
+                ProxyTestButton.Click += BtnCheckUpdate_Click;
                 break;
             case 45:
                 ProxyTestIcon = target.As<FontIcon>();
@@ -290,7 +311,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 69:
                 RefreshExpander = target.As<Expander>();
-                RefreshExpander.Expanding += OnExpanderExpandingAsync;
+                RefreshExpander.Expanding += BeginLoadPage;
                 break;
             case 70:
                 RefreshButton = target.As<Button>();
@@ -611,7 +632,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 163:
                 BufferApplyButton = target.As<Button>();
-                BufferApplyButton.Click += OnRefreshClickedAsync;
+                BufferApplyButton.Click += OnTestDanmakuClickedAsync;
                 break;
             case 164:
                 CacheDirBox = target.As<TextBox>();
@@ -623,7 +644,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 166:
                 CacheBrowseButton = target.As<Button>();
-                CacheBrowseButton.Click += OnTestDanmakuClickedAsync;
+                CacheBrowseButton.Click += OnActionClickedAsync;
                 break;
             case 167:
                 CacheLimitLabel = target.As<TextBlock>();
@@ -674,7 +695,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 181:
                 TimeoutResetButton = target.As<Button>();
-                TimeoutResetButton.Click += OnHandleButtonClickAsync;
+                TimeoutResetButton.Click += OnApplyPlayerTypeClicked;
                 break;
             case 182:
                 UnitLabel = target.As<TextBlock>();
@@ -710,7 +731,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 191:
                 MinimizeToggle = target.As<ToggleSwitch>();
-                MinimizeToggle.Toggled += HandleClickAsync;
+                MinimizeToggle.Toggled += OnMediaServerExternalPlayerChanged;
                 break;
             case 192:
                 MinimizeLabel = target.As<TextBlock>();
@@ -726,11 +747,11 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 196:
                 AdvancedResetButton = target.As<Button>();
-                AdvancedResetButton.Click += OnRefreshServersClicked;
+                AdvancedResetButton.Click += ShowIconSourceDialogAsync;
                 break;
             case 197:
                 AdvancedSaveButton = target.As<Button>();
-                AdvancedSaveButton.Click += OnResetServersClicked;
+                AdvancedSaveButton.Click += OnAddNetworkLinesClicked;
                 break;
             case 198:
                 HistoryList = target.As<ListView>();
@@ -742,7 +763,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 target.As<Button>().Click += OnServerMenuRequested;
                 break;
             case 203:
-                target.As<Button>().Click += OnServerToggledAsync;
+                target.As<Button>().Click += OnTestClickedAsync;
                 break;
             case 204:
                 target.As<Button>().Click += OnEditServerClicked;
@@ -765,19 +786,19 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 210:
                 HistoryClearButton = target.As<Button>();
-                HistoryClearButton.Click += OnTestConnectionClicked;
+                HistoryClearButton.Click += OnPickIconSourceClicked;
                 break;
             case 211:
                 HistoryExportButton = target.As<Button>();
-                HistoryExportButton.Click += OnRefreshServersClicked;
+                HistoryExportButton.Click += ShowIconSourceDialogAsync;
                 break;
             case 212:
                 HistoryImportButton = target.As<Button>();
-                HistoryImportButton.Click += OnImportServersClicked;
+                HistoryImportButton.Click += OnLoadIconPackageClicked;
                 break;
             case 213:
                 HistoryRefreshButton = target.As<Button>();
-                HistoryRefreshButton.Click += OnExportServersClicked;
+                HistoryRefreshButton.Click += OnSaveMediaServerClick;
                 break;
             case 214:
                 HistoryDeleteButton = target.As<Button>();
@@ -797,11 +818,11 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 219:
                 EndpointTestButton = target.As<Button>();
-                EndpointTestButton.Click += OnSyncMediaClickedAsync;
+                EndpointTestButton.Click += OnTestMediaServerConnection;
                 break;
             case 220:
                 EndpointSaveButton = target.As<Button>();
-                EndpointSaveButton.Click += OnInitializedAsync;
+                EndpointSaveButton.Click += SaveServerSettings;
                 break;
             case 221:
                 EndpointCombo = target.As<ComboBox>();
@@ -827,16 +848,16 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 228:
                 ProfileList = target.As<ListView>();
-                ProfileList.ItemClick += OnLiveSourceClickedAsync;
+                ProfileList.ItemClick += OnLiveSourceItemClicked;
                 break;
             case 231:
-                target.As<RadioButton>().Click += OnSettingsChangedAsync;
+                target.As<RadioButton>().Click += OnLiveSourceRadioClicked;
                 break;
             case 232:
-                target.As<Button>().Click += OnAuthClickedAsync;
+                target.As<Button>().Click += OnRefreshLiveSourceClickedAsync;
                 break;
             case 233:
-                target.As<Button>().Click += OnHealthCheckClickedAsync;
+                target.As<Button>().Click += OnDeleteSourceClick;
                 break;
             case 234:
                 ProfileHintText = target.As<TextBlock>();
@@ -855,18 +876,18 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 239:
                 BackupCreateButton = target.As<Button>();
-                BackupCreateButton.Click += OnResetClicked;
+                BackupCreateButton.Click += OnBrowseBackupClicked;
                 break;
             case 240:
                 BackupRestoreButton = target.As<Button>();
-                BackupRestoreButton.Click += OnRemoveSourceClicked;
+                BackupRestoreButton.Click += BtnLoad_Click;
                 break;
             case 241:
                 SidebarLabel = target.As<TextBlock>();
                 break;
             case 242:
                 SidebarToggleButton = target.As<Button>();
-                SidebarToggleButton.Click += OnLogoutClickedAsync;
+                SidebarToggleButton.Click += OnClearCustomChannelsClicked;
                 break;
             case 243:
                 SidebarHintText = target.As<TextBlock>();
@@ -892,16 +913,16 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 ThemeList.ItemClick += OnSubscriptionItemClickedAsync;
                 break;
             case 252:
-                target.As<RadioButton>().Click += OnSelectionChangedAsync;
+                target.As<RadioButton>().Click += HandleClickAsync;
                 break;
             case 253:
-                target.As<Button>().Click += OnClearCacheClickedAsync;
+                target.As<Button>().Click += OnActivateSubscriptionClicked;
                 break;
             case 254:
-                target.As<Button>().Click += OnAddSourceClickedAsync;
+                target.As<Button>().Click += RenameSubscription_Click;
                 break;
             case 255:
-                target.As<Button>().Click += OnExportClickedAsync;
+                target.As<Button>().Click += OnDeleteSubscriptionClick;
                 break;
             case 256:
                 ThemeLabelText = target.As<TextBlock>();
@@ -920,21 +941,33 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 261:
                 ThemeApplyButton = target.As<Button>();
-                ThemeApplyButton.Click += OnDeleteClickedAsync;
+                ThemeApplyButton.Click += OnBrowseThemeClicked;
                 break;
             case 262:
                 ThemeResetButton = target.As<Button>();
-                ThemeResetButton.Click += OnActionClickedAsync;
+                ThemeResetButton.Click += BtnSubLoad_Click;
                 break;
             case 263:
                 ThemeStatusLabel = target.As<TextBlock>();
                 break;
             case 264:
                 ThemeExportButton = target.As<Button>();
-                ThemeExportButton.Click += OnTestClickedAsync;
+                ThemeExportButton.Click += OnRefreshClickedAsync;
                 break;
             case 265:
                 ThemeDetailLabel = target.As<TextBlock>();
+                break;
+            case 266:
+                HeroBannerSourcePanel = target.As<StackPanel>();
+                break;
+            case 267:
+                target.As<Button>().Click += OnShowDisclaimerDialog;
+                break;
+            case 268:
+                target.As<Button>().Click += OnRetryLoadClicked;
+                break;
+            case 269:
+                target.As<StackPanel>().Loaded += OnIconSourcesPanelLoaded;
                 break;
         }
         // Set after every call, whatever the id, including ids with no case. It only shows that at

@@ -326,7 +326,7 @@ namespace CatPawPlayer.WinUI.Pages
         }
 
         /// <summary>
-        /// Each handler changes Config.IconUrl, then saves the config, calls App.D(), queues a
+        /// Each handler changes Config.IconUrl, then saves the config, calls App.LoadMediaServersFromSettings(), queues a
         /// header update and refreshes the server list, in that order.
         /// </summary>
         private sealed class IconHandlers
@@ -343,8 +343,8 @@ namespace CatPawPlayer.WinUI.Pages
                 if (selectedIcon != null)
                 {
                     Config.IconUrl = selectedIcon.Url;
-                    App.Settings.A(Config);
-                    App.D();
+                    App.Settings.UpsertMediaServer(Config);
+                    App.LoadMediaServersFromSettings();
                     MainWindow.Instance?.QueueSiteHeaderUpdate();
                     Page.RefreshMediaServers();
                 }
@@ -356,8 +356,8 @@ namespace CatPawPlayer.WinUI.Pages
                 if (sender is MenuFlyoutItem menuItem && menuItem.Tag is ValueTuple<MediaServerConfig, string> tag)
                 {
                     tag.Item1.IconUrl = tag.Item2;
-                    App.Settings.A(tag.Item1);
-                    App.D();
+                    App.Settings.UpsertMediaServer(tag.Item1);
+                    App.LoadMediaServersFromSettings();
                     MainWindow.Instance?.QueueSiteHeaderUpdate();
                     Page.RefreshMediaServers();
                 }
@@ -389,8 +389,8 @@ namespace CatPawPlayer.WinUI.Pages
                         // stores that copy's path in place of the original file path.
                         string cachedPath = IconSourceCatalog.CacheIconFile(selectedFile.Path, Config.Id);
                         Config.IconUrl = cachedPath;
-                        App.Settings.A(Config);
-                        App.D();
+                        App.Settings.UpsertMediaServer(Config);
+                        App.LoadMediaServersFromSettings();
                         MainWindow.Instance?.QueueSiteHeaderUpdate();
                         Page.RefreshMediaServers();
                     }
@@ -405,8 +405,8 @@ namespace CatPawPlayer.WinUI.Pages
                 if (isFound)
                 {
                     Config.IconUrl = iconUrl;
-                    App.Settings.A(Config);
-                    App.D();
+                    App.Settings.UpsertMediaServer(Config);
+                    App.LoadMediaServersFromSettings();
                     MainWindow.Instance?.QueueSiteHeaderUpdate();
                     Page.RefreshMediaServers();
                 }
@@ -417,10 +417,85 @@ namespace CatPawPlayer.WinUI.Pages
                 // Sets the icon URL to the shared default value, the same one the icon filter uses
                 // for "all sources".
                 Config.IconUrl = Resources2.LocalizedStrings.av();
-                App.Settings.A(Config);
-                App.D();
+                App.Settings.UpsertMediaServer(Config);
+                App.LoadMediaServersFromSettings();
                 MainWindow.Instance?.QueueSiteHeaderUpdate();
                 Page.RefreshMediaServers();
+            }
+        }
+
+        /// <summary>
+        /// Holds one download progress report for the dispatcher; the values are shown the same way
+        /// as the downloader's own progress reports.
+        /// </summary>
+        private sealed class DownloadProgressPresenter
+        {
+            public SettingsPage Owner;
+            public DownloadProgress ProgressInfo;
+
+            internal void ApplyProgress()
+            {
+                Owner.Downloader_OnProgressChanged(Owner, ProgressInfo);
+            }
+        }
+
+        /// <summary>
+        /// State of one update check: the page it runs on and whether the user asked for it.
+        /// </summary>
+        private sealed class VersionStatusPresenter
+        {
+            public SettingsPage Page;
+            public bool IsManualCheck;
+
+            /// <summary>
+            /// Shows that the check failed and gives the check button back, as the button's own
+            /// check does when it throws.
+            /// </summary>
+            internal void ApplyVersionState()
+            {
+                Page.ProxyStatusText.Text = Resources2.LocalizedStrings.ace();
+                Page.ProxyTestButton.IsEnabled = true;
+            }
+        }
+
+        /// <summary>
+        /// Carries the result of an update check to the UI thread.
+        /// </summary>
+        private sealed class UpdateInfoPresenter
+        {
+            public VersionStatusPresenter Owner;
+            public UpdateInfo2 UpdateInfo;
+
+            /// <summary>
+            /// A newer version is always shown and kept for the download; without one, only a
+            /// manual check reports its answer, and only a manual check had disabled the button.
+            /// </summary>
+            internal void ApplyUpdateInfo()
+            {
+                var page = Owner.Page;
+                if (UpdateInfo.HasUpdate)
+                {
+                    page.PageStateStore = UpdateInfo;
+                    page.ProxyBorder.Visibility = Visibility.Visible;
+                    page.QualityLabel.Text = Resources2.LocalizedStrings.acF() + UpdateInfo.LatestVersion;
+                    page.GeneralBorder.Visibility = Visibility.Visible;
+                    page.ExportStatusText.Text = Resources2.LocalizedStrings.acF() + UpdateInfo.LatestVersion;
+                    page.ExportHintText.Text = UpdateInfo.PublishedAt.HasValue
+                        ? Resources2.LocalizedStrings.acf() + UpdateInfo.PublishedAt.Value.ToLocalTime().ToString(Resources2.LocalizedStrings.XE())
+                        : Resources2.LocalizedStrings.av();
+                    page.RenderNotes(UpdateInfo.ReleaseNotes, page.UpdatePanel);
+                    page.ProxyStatusText.Text = Resources2.LocalizedStrings.acG();
+                }
+                else if (Owner.IsManualCheck)
+                {
+                    page.ProxyBorder.Visibility = Visibility.Collapsed;
+                    page.GeneralBorder.Visibility = Visibility.Collapsed;
+                    page.ProxyStatusText.Text = UpdateInfo.Success ? Resources2.LocalizedStrings.acg() : Resources2.LocalizedStrings.Ll();
+                }
+                if (Owner.IsManualCheck)
+                {
+                    page.ProxyTestButton.IsEnabled = true;
+                }
             }
         }
 

@@ -78,7 +78,7 @@ namespace CatPawPlayer.WinUI.Pages
                     LocalizedStrings.acK(),
                     InfoBarSeverity.Informational);
 
-                var body = await FetchTextAsync(url);
+                var body = await GetSourceTextAsync(url);
 
                 var channels = PlaylistParser.ParsePlaylist(body);
 
@@ -144,7 +144,7 @@ namespace CatPawPlayer.WinUI.Pages
                 // The source list and active Id are saved before the channel cache is written; if
                 // the write fails, the catch below reports it while the saved list already holds
                 // the new source.
-                App.Settings.SaveIconSources(sources);
+                App.Settings.SaveLiveSources(sources);
                 App.Settings.SetActiveLiveSourceId(
                     activeSourceId);
 
@@ -219,7 +219,7 @@ namespace CatPawPlayer.WinUI.Pages
             try
             {
                 var config =
-                    await App.CatVod.LoadFromUrlAsync(
+                    await App.CatVod.LoadSubscriptionAsync(
                         url,
                         false);
 
@@ -294,13 +294,13 @@ namespace CatPawPlayer.WinUI.Pages
                 // The subscription list and active URL are saved only after the in-memory state is
                 // updated, so the saved state matches what is shown.
                 App.Settings
-                    .SaveIconSources(
+                    .SaveSubscriptions(
                         App.Subscriptions);
 
                 App.Settings
                     .SetActiveSubUrl(url);
 
-                App.A();
+                App.NotifySubscriptionsChanged();
 
                 if (ThemePathBox != null)
                 {
@@ -340,7 +340,7 @@ namespace CatPawPlayer.WinUI.Pages
             ProxyTestButton.IsEnabled = false;
             try
             {
-                var update = await AppUpdateChecker.CheckForUpdateAsync();
+                var update = await settingsHelper.CheckForUpdateAsync();
                 // The result is applied through the dispatcher so the controls are touched on the
                 // UI thread even if the awaited check resumed elsewhere.
                 DispatcherQueue.TryEnqueue(() =>

@@ -84,7 +84,7 @@ public sealed partial class SettingsPage : Page
                 return;
             }
         }
-        List<MediaServerConfig> mediaServerConfigList = App.Settings.B();
+        List<MediaServerConfig> mediaServerConfigList = App.Settings.LoadMediaServers();
         // The return value counts the line groups found in the text, and the list is filled in
         // place. Settings are only written when at least one group was recognised, so unrecognised
         // text leaves the stored servers untouched.
@@ -94,8 +94,8 @@ public sealed partial class SettingsPage : Page
             // Every server in the list is written back, including entries that were already in it,
             // and then the settings are saved once.
             foreach (MediaServerConfig mediaServerConfig in mediaServerConfigList)
-                App.Settings.A(mediaServerConfig);
-            App.D();
+                App.Settings.UpsertMediaServer(mediaServerConfig);
+            App.LoadMediaServersFromSettings();
             MainWindow.Instance?.QueueSiteHeaderUpdate();
             RefreshMediaServers();
             HistoryInfoBar.Severity = InfoBarSeverity.Success;
@@ -251,7 +251,7 @@ public sealed partial class SettingsPage : Page
                     this.ProxyTestButton.IsEnabled = false;
                     this.ProxyStatusText.Text = "正在检测...";
                 }
-                updatePresenter.UpdateInfo = await this.settingsHelper.B();
+                updatePresenter.UpdateInfo = await this.settingsHelper.CheckForUpdateAsync();
                 // The fetched info is applied through the dispatcher queue, so the presenter
                 // updates controls on the UI thread after the await.
                 this.DispatcherQueue.TryEnqueue(updatePresenter.ApplyUpdateInfo);
@@ -290,8 +290,8 @@ public sealed partial class SettingsPage : Page
             return;
         // The channel list and the stored text are cleared before the cache file is removed. A
         // failed delete is ignored, so the settings are still cleared.
-        App.Settings.A(new List<LiveSourceItem>());
-        App.Settings.e(string.Empty);
+        App.Settings.SaveLiveSources(new List<LiveSourceItem>());
+        App.Settings.SetActiveLiveSourceId(string.Empty);
         try
         {
             if (File.Exists(SettingsPage.CustomChannelsCacheFile))

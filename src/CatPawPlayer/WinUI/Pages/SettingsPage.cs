@@ -13,7 +13,7 @@ namespace CatPawPlayer.WinUI.Pages
                 BrowserView.CoreWebView2.Reload();
                 return;
             }
-            LoadPageAsync();
+            InitializeWebViewAsync();
         }
         private void OnOpenSiteClicked(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
         {
@@ -62,7 +62,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 // The same key is shown in ProxyLabel, when that label exists, and placed on the
                 // clipboard.
-                var key = global::App.Configuration.AppInfoProvider.A();
+                var key = global::CatPawPlayer.WinUI.Services.RemoteGuardService.GetDeviceId();
                 if (ProxyLabel != null)
                 {
                     ProxyLabel.Text = key;
@@ -291,7 +291,7 @@ namespace CatPawPlayer.WinUI.Pages
                     // new site.
                     App.ActiveSite = site;
                     App.Settings.SetActiveSiteKey(site.Key);
-                    App.a();
+                    App.NotifySitesChanged();
                     global::CatPawPlayer.WinUI.MainWindow.Instance?.NavigateToCategory(null);
                 }
             }

@@ -134,6 +134,7 @@ namespace CatPawPlayer.WinUI.Pages
         private StackPanel LoadingPanel;
         private TextBlock DecoderLabel;
         private NoWheelComboBox DecoderCombo;
+        private StackPanel HeroBannerSourcePanel;
         private ToggleSwitch HardwareDecodeToggle;
         private TextBlock HardwareDecodeLabel;
         private TextBlock HardwareDecodeHint;
