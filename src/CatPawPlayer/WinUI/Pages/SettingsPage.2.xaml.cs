@@ -37,6 +37,7 @@ namespace CatPawPlayer.WinUI.Pages
         public SettingsPage()
         {
             this.InitializeComponent();
+            ApplyOptionTags();
             if (ProfileList != null) ProfileList.ItemsSource = liveSourceItems;
             if (HistoryList != null) HistoryList.ItemsSource = mediaServerConfigs;
             if (ThemeList != null) ThemeList.ItemsSource = subscriptionItems;
@@ -67,6 +68,32 @@ namespace CatPawPlayer.WinUI.Pages
             RefreshLiveSources();
             RefreshMediaServers();
             ApplyLocalizedText();
+        }
+
+        /// <summary>
+        /// Gives the options whose values the code holds only as hidden strings their values, at the
+        /// positions LoadSettings selects them by; the markup carries the options with plain values.
+        /// </summary>
+        private void ApplyOptionTags()
+        {
+            SortNameOption.Tag = Resources2.LocalizedStrings.Bb();
+            SortDateOption.Tag = Resources2.LocalizedStrings.BB();
+            TagModeAllOption.Tag = Resources2.LocalizedStrings.aX();
+            TagModeAnyOption.Tag = Resources2.LocalizedStrings.iN();
+            ThemeLightOption.Tag = Resources2.LocalizedStrings.ax();
+            ThemeDarkOption.Tag = Resources2.LocalizedStrings.uV();
+            ThemeSystemOption.Tag = Resources2.LocalizedStrings.Qy();
+            // 外部播放器类型、缓存档位、首页横幅来源、弹幕来源
+            ((ComboBoxItem)UnitCombo.Items[0]).Tag = Resources2.LocalizedStrings.OV();
+            ((ComboBoxItem)UnitCombo.Items[1]).Tag = Resources2.LocalizedStrings.Pc();
+            ((ComboBoxItem)UnitCombo.Items[2]).Tag = Resources2.LocalizedStrings.Qx();
+            ((ComboBoxItem)UnitCombo.Items[3]).Tag = Resources2.LocalizedStrings.Pd();
+            ((ComboBoxItem)PriorityCombo.Items[0]).Tag = Resources2.LocalizedStrings.OZ();
+            ((ComboBoxItem)PriorityCombo.Items[1]).Tag = Resources2.LocalizedStrings.OY();
+            ((ComboBoxItem)PriorityCombo.Items[2]).Tag = Resources2.LocalizedStrings.Oy();
+            ((ComboBoxItem)DecoderCombo.Items[1]).Tag = Resources2.LocalizedStrings.Qg();
+            ((ComboBoxItem)CacheSizeCombo.Items[0]).Tag = Resources2.LocalizedStrings.QZ();
+            ((ComboBoxItem)CacheSizeCombo.Items[1]).Tag = Resources2.LocalizedStrings.UK();
         }
 
         private void LoadSettings()
