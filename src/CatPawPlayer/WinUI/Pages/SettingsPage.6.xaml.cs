@@ -974,4 +974,12 @@ public sealed partial class SettingsPage : Page, IComponentConnector
         // least one connection has happened, not that every named field has been assigned.
         IsInitialized = true;
     }
+
+    /// <summary>
+    /// The markup uses no x:Bind, so no element has a binding connector.
+    /// </summary>
+    public IComponentConnector GetBindingConnector(int connectionId, object target)
+    {
+        return null;
+    }
 }
