@@ -37,6 +37,7 @@ namespace CatPawPlayer.WinUI.Pages
         public SettingsPage()
         {
             this.InitializeComponent();
+            ApplyOptionTags();
             if (ProfileList != null) ProfileList.ItemsSource = liveSourceItems;
             if (HistoryList != null) HistoryList.ItemsSource = mediaServerConfigs;
             if (ThemeList != null) ThemeList.ItemsSource = subscriptionItems;
@@ -69,6 +70,32 @@ namespace CatPawPlayer.WinUI.Pages
             ApplyLocalizedText();
         }
 
+        /// <summary>
+        /// Gives the options whose values the code holds only as hidden strings their values, at the
+        /// positions LoadSettings selects them by; the markup carries the options with plain values.
+        /// </summary>
+        private void ApplyOptionTags()
+        {
+            SortNameOption.Tag = Resources2.LocalizedStrings.Bb();
+            SortDateOption.Tag = Resources2.LocalizedStrings.BB();
+            TagModeAllOption.Tag = Resources2.LocalizedStrings.aX();
+            TagModeAnyOption.Tag = Resources2.LocalizedStrings.iN();
+            ThemeLightOption.Tag = Resources2.LocalizedStrings.ax();
+            ThemeDarkOption.Tag = Resources2.LocalizedStrings.uV();
+            ThemeSystemOption.Tag = Resources2.LocalizedStrings.Qy();
+            // 外部播放器类型、缓存档位、首页横幅来源、弹幕来源
+            ((ComboBoxItem)UnitCombo.Items[0]).Tag = Resources2.LocalizedStrings.OV();
+            ((ComboBoxItem)UnitCombo.Items[1]).Tag = Resources2.LocalizedStrings.Pc();
+            ((ComboBoxItem)UnitCombo.Items[2]).Tag = Resources2.LocalizedStrings.Qx();
+            ((ComboBoxItem)UnitCombo.Items[3]).Tag = Resources2.LocalizedStrings.Pd();
+            ((ComboBoxItem)PriorityCombo.Items[0]).Tag = Resources2.LocalizedStrings.OZ();
+            ((ComboBoxItem)PriorityCombo.Items[1]).Tag = Resources2.LocalizedStrings.OY();
+            ((ComboBoxItem)PriorityCombo.Items[2]).Tag = Resources2.LocalizedStrings.Oy();
+            ((ComboBoxItem)DecoderCombo.Items[1]).Tag = Resources2.LocalizedStrings.Qg();
+            ((ComboBoxItem)CacheSizeCombo.Items[0]).Tag = Resources2.LocalizedStrings.QZ();
+            ((ComboBoxItem)CacheSizeCombo.Items[1]).Tag = Resources2.LocalizedStrings.UK();
+        }
+
         private void LoadSettings()
         {
             // IsUpdating stays true until the last line so that setting IsOn, SelectedIndex and
@@ -77,7 +104,7 @@ namespace CatPawPlayer.WinUI.Pages
             // and mute every handler, so only the version and build steps are wrapped in try.
             IsUpdating = true;
             
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
 
             // 播放器设置
             MinimizeToggle.IsOn = settings.UseExternalMpv;
@@ -427,7 +454,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 if (ProxyLabel != null)
                 {
-                    ProxyLabel.Text = AppInfoProvider.GetBuildInfo();
+                    ProxyLabel.Text = global::CatPawPlayer.WinUI.Services.RemoteGuardService.GetDeviceId();
                 }
             }
             catch { }
@@ -517,7 +544,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 TagModeOptions.SelectedIndex = 0;
             }
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             // Saving and ApplyLanguage run only when the language actually changes, so rechecking
             // the current option does not re-raise the language change.
             if (settings.Language != Resources2.LocalizedStrings.aX())
@@ -535,7 +562,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 TagModeOptions.SelectedIndex = 1;
             }
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             if (settings.Language != Resources2.LocalizedStrings.iN())
             {
                 settings.Language = Resources2.LocalizedStrings.iN();
@@ -550,7 +577,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             // An item without a Tag, or no selection, saves the default engine rather than null.
             var engine = (StartupPageCombo?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.Qx();
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             settings.InternalPlayerEngine = engine;
             App.Settings.SaveSettings(settings);
         }
@@ -559,7 +586,7 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             settings.EnablePlayerCache = StartupToggle.IsOn;
             App.Settings.SaveSettings(settings);
 
@@ -578,7 +605,7 @@ namespace CatPawPlayer.WinUI.Pages
             // No selection saves the default size, so settings never receive a null cache size
             // from this handler.
             var cacheSize = (PriorityCombo?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.OZ();
-            var settings = App.Settings.GetSettings();
+            var settings = App.Settings.LoadSettings();
             settings.PlayerCacheSize = cacheSize;
             App.Settings.SaveSettings(settings);
         }
