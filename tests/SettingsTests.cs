@@ -17,32 +17,9 @@ using LocalizedStrings = Resources2.LocalizedStrings;
 // Inside CatPawPlayer.WinUI, App names the app's App class, as in the app's own files.
 namespace CatPawPlayer.WinUI.Tests
 {
-    [Collection("AppStorage")]
     public class SettingsTests
     {
-        private static readonly string WorkDir;
-
-        static SettingsTests()
-        {
-            // LocalDataStore fixes its folder from LocalApplicationData ($XDG_DATA_HOME) the first
-            // time it is touched, so a temporary folder is set before any test touches App.
-            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            if (string.IsNullOrEmpty(dataHome) || !dataHome.StartsWith(Path.GetTempPath(), StringComparison.Ordinal))
-            {
-                dataHome = Path.Combine(Path.GetTempPath(), "catpaw-tests-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(dataHome);
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            }
-            WorkDir = Path.Combine(Path.GetTempPath(), "catpaw-settings-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(WorkDir);
-        }
-
-        private static string WriteFile(string name, string content)
-        {
-            var path = Path.Combine(WorkDir, name);
-            File.WriteAllText(path, content);
-            return path;
-        }
+        private static string WriteFile(string name, string content) => CatPawPlayer.Tests.TestData.TempFile(name, content);
 
         /// <summary>A playlist in the plain "name,url" form, one line per channel.</summary>
         private static string Playlist(params string[] names)
