@@ -90,7 +90,7 @@ namespace CatPawPlayer.WinUI.Tests
         {
             // BtnSubLoad_Click treats a null config or one without sites as a failed load and
             // stores nothing.
-            var config = await App.CatVod.LoadSubscriptionAsync(Path.Combine(WorkDir, "missing.json"), false);
+            var config = await App.CatVod.LoadSubscriptionAsync(Path.Combine(CatPawPlayer.Tests.TestData.DataHome, "missing.json"), false);
             Assert.True(config == null || config.Sites == null || config.Sites.Count == 0);
         }
 
