@@ -48,6 +48,7 @@ namespace Resources2
         public static string FallbackLogoFile() => nameof(FallbackLogoFile);
         public static string FavoritesTag() => nameof(FavoritesTag);
         public static string FileUriPrefix() => nameof(FileUriPrefix);
+        public static string GS() => nameof(GS);
         public static string GetSystemTimeFormat() => nameof(GetSystemTimeFormat);
         public static string HB() => nameof(HB);
         public static string HQ() => nameof(HQ);

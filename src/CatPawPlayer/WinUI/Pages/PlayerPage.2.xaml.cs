@@ -37,19 +37,19 @@ namespace CatPawPlayer.WinUI.Pages
             // top-offset settings.
             LaneOffsets.Clear();
 
-            var settings = App.Settings.d();
+            var settings = App.Settings.LoadSettings();
             settings.DanmakuAvoidTopBar = AutoHideControls;
             settings.DanmakuFilterTop = danmakuFilterTop;
             settings.DanmakuFilterBottom = danmakuFilterBottom;
             settings.DanmakuFilterColor = danmakuFilterColor;
-            App.Settings.A(settings);
+            App.Settings.SaveSettings(settings);
             ReapplySettingsAsync();
         }
 
         private void PopulatePartComboBox(List<TrackInfo> tracks)
         {
             if (TrackComboBox == null) return;
-            var aT = tracks.Where(r => r.Kind != QK.GS()).ToList();
+            var aT = tracks.Where(r => r.Type != Resources2.LocalizedStrings.GS()).ToList();
             // The previous selection's tag is read before the items are cleared, so the same track
             // can be selected again after the rebuild.
             string aw = (TrackComboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.OG();
@@ -173,7 +173,7 @@ namespace CatPawPlayer.WinUI.Pages
 
             if (DanmakuSourceComboBox != null)
             {
-                string pref = App.Settings.d().DanmakuSourcePreference ?? Resources2.LocalizedStrings.QZ();
+                string pref = App.Settings.LoadSettings().DanmakuSourcePreference ?? Resources2.LocalizedStrings.QZ();
                 for (int i = 0; i < DanmakuSourceComboBox.Items.Count; i++)
                 {
                     var item = DanmakuSourceComboBox.Items[i] as ComboBoxItem;
@@ -190,9 +190,9 @@ namespace CatPawPlayer.WinUI.Pages
 
             // The keyword is filled from the title only when the box is empty, so text the user
             // typed is kept.
-            if (DanmakuKeywordTextBox != null && string.IsNullOrWhiteSpace(DanmakuKeywordTextBox.Text) && currentVod != null)
+            if (DanmakuKeywordTextBox != null && string.IsNullOrWhiteSpace(DanmakuKeywordTextBox.Text) && _currentVod != null)
             {
-                DanmakuKeywordTextBox.Text = currentVod.VodName ?? "";
+                DanmakuKeywordTextBox.Text = _currentVod.VodName ?? "";
             }
         }
 
@@ -200,14 +200,14 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (DanmakuSourceComboBox?.SelectedItem is ComboBoxItem item && item.Tag is string value)
             {
-                var settings = App.Settings.d();
+                var settings = App.Settings.LoadSettings();
                 // The settings are written and the source reloaded only on a real change.
                 // Reselecting the stored value from SyncControlsFromSettings therefore triggers no
                 // reload.
                 if (settings.DanmakuSourcePreference != value)
                 {
                     settings.DanmakuSourcePreference = value;
-                    App.Settings.A(settings);
+                    App.Settings.SaveSettings(settings);
                     ReloadDanmakuSourceAsync();
                 }
             }
@@ -224,7 +224,7 @@ namespace CatPawPlayer.WinUI.Pages
 
             if (DanmakuItems != null && DanmakuItems.Count > 0)
             {
-                var settings = App.Settings.d();
+                var settings = App.Settings.LoadSettings();
                 // The source label depends both on a match id being present and on the preference
                 // being one of two values. Items without a match id always get the other label.
                 string sourceName = !string.IsNullOrEmpty(danmakuMatchId)
@@ -243,7 +243,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (!DanmakuEnabled || DanmakuItems == null || DanmakuItems.Count == 0 || DanmakuCanvas == null) return;
             // The overlay is drawn here only for the built-in player. With VLC, or with a
             // connected external player, this method draws nothing.
-            if (vlcPlayer != null || (externalPlayer != null && externalPlayer.IsConnected)) return;
+            if (_vlcPlayer != null || (_externalPlayer != null && _externalPlayer.IsConnected)) return;
 
             // 跳转后重置已渲染状态
             if (position < ScaleRatio - 2 || position > ScaleRatio + 4)
@@ -317,7 +317,7 @@ namespace CatPawPlayer.WinUI.Pages
                 // A lane with no entry reads as 0, so it counts as free. A lane is free once its
                 // reserved time is at or before the current playback time.
                 LaneOffsets.TryGetValue(lane, out double busyUntil);
-                if (busyUntil <= currentPlaybackTime)
+                if (busyUntil <= _currentMediaPosition)
                     freeLanes.Add(lane);
             }
 
@@ -345,7 +345,7 @@ namespace CatPawPlayer.WinUI.Pages
             double laneBusySeconds = (blockWidth + 70) / pixelsPerSecond;
             // The lane is reserved only until the tail clears the right edge plus a gap, not for
             // the whole crossing. A new comment can therefore enter behind it.
-            LaneOffsets[laneIndex] = currentPlaybackTime + laneBusySeconds;
+            LaneOffsets[laneIndex] = _currentMediaPosition + laneBusySeconds;
 
             var textBlock = new TextBlock
             {
@@ -494,9 +494,9 @@ namespace CatPawPlayer.WinUI.Pages
             DanmakuSpeed = rate;
             SpeedText.Text = rate.ToString(Resources2.LocalizedStrings.Up()) + Resources2.LocalizedStrings.nZ();
 
-            if (vlcPlayer != null)
+            if (_vlcPlayer != null)
             {
-                vlcPlayer.SetRate((float)rate);
+                _vlcPlayer.SetRate((float)rate);
             }
             else if (nativePlayer != null && NativePlayerElement.Visibility == Visibility.Visible)
             {
@@ -504,7 +504,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
             else
             {
-                externalPlayer?.A(Resources2.LocalizedStrings.UQ(), rate);
+                _externalPlayer?.SetPropertyAsync(Resources2.LocalizedStrings.UQ(), rate);
             }
 
             RefreshOverlay();
@@ -521,17 +521,17 @@ namespace CatPawPlayer.WinUI.Pages
 
         private void TogglePlayPause()
         {
-            if (vlcPlayer != null)
+            if (_vlcPlayer != null)
             {
-                if (vlcPlayer.IsPlaying)
+                if (_vlcPlayer.IsPlaying)
                 {
-                    vlcPlayer.Pause();
+                    _vlcPlayer.Pause();
                     PlayPauseIcon.Glyph = Resources2.LocalizedStrings.Uq();
                     isPaused = true;
                 }
                 else
                 {
-                    vlcPlayer.Play();
+                    _vlcPlayer.Play();
                     PlayPauseIcon.Glyph = Resources2.LocalizedStrings.Tq();
                     isPaused = false;
                 }
@@ -557,7 +557,7 @@ namespace CatPawPlayer.WinUI.Pages
                 // player. The icon can therefore drift if the player changes state by itself.
                 isPaused = !isPaused;
                 PlayPauseIcon.Glyph = isPaused ? Resources2.LocalizedStrings.Uq() : Resources2.LocalizedStrings.Tq();
-                externalPlayer?.a();
+                _externalPlayer?.PauseAsync();
             }
 
             RefreshOverlay();
@@ -572,8 +572,8 @@ namespace CatPawPlayer.WinUI.Pages
         {
             // Episode changes are bounds-checked: nothing loads before the first episode or after
             // the last. The overlay is refreshed either way.
-            if (episodes != null && currentEpisodeIndex > 0)
-                LoadEpisode(currentEpisodeIndex - 1);
+            if (_eps != null && _epIdx > 0)
+                LoadEpisode(_epIdx - 1);
             RefreshOverlay();
         }
 
@@ -584,8 +584,8 @@ namespace CatPawPlayer.WinUI.Pages
 
         private void NextPart()
         {
-            if (episodes != null && currentEpisodeIndex < episodes.Count - 1)
-                LoadEpisode(currentEpisodeIndex + 1);
+            if (_eps != null && _epIdx < _eps.Count - 1)
+                LoadEpisode(_epIdx + 1);
             RefreshOverlay();
         }
 

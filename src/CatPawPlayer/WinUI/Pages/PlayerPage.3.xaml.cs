@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using App.Configuration;
 using CatPawPlayer.WinUI.Models;
+using CatPawPlayer.WinUI.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
@@ -15,7 +16,7 @@ public sealed partial class PlayerPage : Page
     {
         // Both are required later, so the `!` on _playlist below is safe only because of this
         // early return.
-        if (_playlist == null || _currentEpisode == null) return;
+        if (_source == null || _currentEpisode == null) return;
 
         // 重置跳过/切换状态
         _introSkipped = false;
@@ -28,46 +29,46 @@ public sealed partial class PlayerPage : Page
 
         // 显示加载状态
         LoadingOverlay.Visibility = Visibility.Visible;
-        LoadingText.Text = ResourceHelper.GetString("Player_Parsing");
+        LoadingText.Text = LocalizationService.T("Player_Parsing");
 
         PlayResult result;
         try
         {
-            result = await App.CatVod.PlayAsync(_playlist!, SourceTitle, _currentEpisode.Url);
+            result = await App.CatVod.GetPlayUrlAsync(_source!, SourceTitle, _currentEpisode.Url);
         }
         catch (Exception ex)
         {
             // A thrown error becomes a result with ErrorMessage set, so the validity check below
             // shows the warning bar instead of the exception escaping.
-            result = new PlayResult { Parse = 0, Url = ResourceHelper.GetString("Player_ParseFailed"), ErrorMessage = ex.Message };
+            result = new PlayResult { Parse = 0, Url = LocalizationService.T("Player_ParseFailed"), ErrorMessage = ex.Message };
         }
 
         // Header and danmaku URL are stored before validation, so after a failure they hold this
         // episode's values, not the last one's.
         SourceSubtitle = result.Url;
-        _currentPlayHeader = result.Header;
+        _playHeaders = result.Header;
         _currentDanmakuUrl = result.DanmakuUrl;
         _episodeHasFailed = false;  // 重置失败标记
 
         // URL 有效性校验
         if (string.IsNullOrEmpty(SourceSubtitle) ||
-            SourceSubtitle.StartsWith(ResourceHelper.GetString("Url_ParseResult")) ||
-            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Failed") ) ||
-            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Timeout")) ||
-            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Retry")) ||
-            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Invalid")) ||
-            SourceSubtitle.Contains(ResourceHelper.GetString("Url_Parse_Lock") ) ||
+            SourceSubtitle.StartsWith(LocalizationService.T("Url_ParseResult")) ||
+            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Failed") ) ||
+            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Timeout")) ||
+            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Retry")) ||
+            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Invalid")) ||
+            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Lock") ) ||
             !string.IsNullOrEmpty(result.ErrorMessage))
         {
             LoadingOverlay.Visibility = Visibility.Collapsed;
 
             ErrorBar.Severity = InfoBarSeverity.Warning;
-            ErrorBar.Title = ResourceHelper.GetString("Player_PlayFailed");
+            ErrorBar.Title = LocalizationService.T("Player_PlayFailed");
             ErrorBar.Message = !string.IsNullOrEmpty(result.ErrorMessage)
-                ? $"{ResourceHelper.GetString("Player_ErrorDetailsFormat")}{result.ErrorMessage}"
-                : ResourceHelper.GetString("Player_PlayFailedMsg");
+                ? $"{LocalizationService.T("Player_ErrorDetailsFormat")}{result.ErrorMessage}"
+                : LocalizationService.T("Player_PlayFailedMsg");
 
-            var actionBtn = new Button { Content = ResourceHelper.GetString("Player_GoToConfigCenter"), Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
+            var actionBtn = new Button { Content = LocalizationService.T("Player_GoToConfigCenter"), Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
             ErrorBar.ActionButton = actionBtn;
             // The button opens settings on the sources tab, since failed resolution is handled
             // there.
@@ -84,7 +85,7 @@ public sealed partial class PlayerPage : Page
 
         // A missing setting means LibVLC, and any name that matches neither branch below also
         // falls through to LibVLC.
-        var engine = App.Settings.GetCurrent().InternalPlayerEngine ?? "LibVLC";
+        var engine = App.Settings.LoadSettings().InternalPlayerEngine ?? "LibVLC";
 
         // Engine names compare case-insensitively.
         if (engine.Equals("Windows MediaPlayer", StringComparison.OrdinalIgnoreCase))
@@ -109,7 +110,7 @@ public sealed partial class PlayerPage : Page
     /// <summary>加载弹幕（所有模式统一）</summary>
     private async Task LoadDanmakuAsync()
     {
-        var settings = App.Settings.GetCurrent();
+        var settings = App.Settings.LoadSettings();
         DanmakuEnabled = settings.EnableDanmaku;
         DanmakuOpacity = settings.DanmakuOpacity;
         DanmakuFontSize = settings.DanmakuFontSize;
@@ -117,15 +118,15 @@ public sealed partial class PlayerPage : Page
         LastChannelKey = settings.DanmakuArea ?? "1.00";
         DanmakuScale = settings.DanmakuSpeed;
         AutoHideControls = settings.DanmakuAvoidTopBar;
-        _danmakuFilterTop = settings.DanmakuFilterTop;
-        _danmakuFilterBottom = settings.DanmakuFilterBottom;
-        _danmakuFilterColor = settings.DanmakuFilterColor;
+        danmakuFilterTop = settings.DanmakuFilterTop;
+        danmakuFilterBottom = settings.DanmakuFilterBottom;
+        danmakuFilterColor = settings.DanmakuFilterColor;
 
         // Display settings are queued to the UI thread before the early return, so they apply even
         // when danmaku is off or no episode is loaded.
         _ = DispatcherQueue.TryEnqueue(ApplyOpacityAndRefresh);
 
-        if (!DanmakuEnabled || _currentVideoDetail == null || _currentEpisode == null)
+        if (!DanmakuEnabled || _currentVod == null || _currentEpisode == null)
         {
             _ = DispatcherQueue.TryEnqueue(ReapplySettingsAsync);
             return;
@@ -142,7 +143,7 @@ public sealed partial class PlayerPage : Page
             // 优先尝试：直接通过视频播放链接（danmakuUrl）获取弹幕
             if (!string.IsNullOrWhiteSpace(_currentDanmakuUrl) && sourcePreference != "LocalApiOnly")
             {
-                fetchedDanmaku = await DanmakuEngine.FetchByUrlAsync(_currentDanmakuUrl);
+                fetchedDanmaku = await DanmakuEngine.GetCommentListAsync(_currentDanmakuUrl);
             }
 
             // DandanOnly uses only the URL result, so it is empty when there is no danmaku URL.
@@ -159,16 +160,16 @@ public sealed partial class PlayerPage : Page
                 }
                 else
                 {
-                    var result = await DanmakuEngine.FetchAllAsync(
-                        _currentVideoDetail.VodName, _currentEpisode.Name,
+                    var result = await DanmakuEngine.GetCommentsAsync(
+                        _currentVod.VodName, _currentEpisode.Name,
                         settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
                     danmakuList = result.Items;
                 }
             }
             else if (sourcePreference == "BothCombined")
             {
-                var result = await DanmakuEngine.FetchAllAsync(
-                    _currentVideoDetail.VodName, _currentEpisode.Name,
+                var result = await DanmakuEngine.GetCommentsAsync(
+                    _currentVod.VodName, _currentEpisode.Name,
                     settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
                 // Both lists are appended without removing duplicates; the sort below sets the
                 // final order.
@@ -177,8 +178,8 @@ public sealed partial class PlayerPage : Page
             }
             else // LocalApiOnly
             {
-                var result = await DanmakuEngine.FetchAllAsync(
-                    _currentVideoDetail.VodName, _currentEpisode.Name,
+                var result = await DanmakuEngine.GetCommentsAsync(
+                    _currentVod.VodName, _currentEpisode.Name,
                     settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
                 danmakuList = result.Items;
             }
@@ -207,11 +208,11 @@ public sealed partial class PlayerPage : Page
     /// <summary>加载片头片尾</summary>
     private async Task LoadIntroOutroAsync()
     {
-        if (_currentVideoDetail == null || _currentEpisode == null) return;
+        if (_currentVod == null || _currentEpisode == null) return;
         try
         {
-            var settings = App.Settings.GetCurrent();
-            var pair = await App.IntroOutro.GetSkipSegmentAsync(_currentVideoDetail, _currentEpisode, _fragmentUrlMap, settings);
+            var settings = App.Settings.LoadSettings();
+            var pair = await App.IntroOutro.ResolveIntroOutroAsync(_currentVod, _currentEpisode, _durationSecs, settings);
             _currentSkipPair = pair;
 
             // The progress bar is redrawn on the UI thread so it shows the new skip segment.
@@ -246,10 +247,10 @@ public sealed partial class PlayerPage : Page
             {
                 string path = file.Path;
                 // The file is handed to whichever engines exist, MPV and LibVLC alike.
-                _mpvPlayer?.SendCommand(ResourceHelper.GetString("Mpv_AddTrackCommand"), new object[] { path, ResourceHelper.GetString("Player_ImportAudioSummary") });
-                if (_mediaPlayer != null)
+                _externalPlayer?.SendCommandAsync(LocalizationService.T("Mpv_AddTrackCommand"), new object[] { path, LocalizationService.T("Player_ImportAudioSummary") });
+                if (_vlcPlayer != null)
                 {
-                    _mediaPlayer.AddSlave(LibVLCSharp.Shared.MediaSlaveType.Subtitle, path, true);
+                    _vlcPlayer.AddSlave(LibVLCSharp.Shared.MediaSlaveType.Subtitle, path, true);
                 }
 
                 // 展示自定义轨道源
@@ -274,29 +275,29 @@ public sealed partial class PlayerPage : Page
     /// <summary>以当前播放位置标记片头</summary>
     private async void OnMarkIntroClick(object sender, RoutedEventArgs e)
     {
-        if (_currentVideoDetail == null || _currentEpisode == null) return;
+        if (_currentVod == null || _currentEpisode == null) return;
         // A negative position is clamped to 0, so a mark is never before the start; for example,
         // -0.4 s becomes 0.
-        double delaySeconds = Math.Max(0d, _currentPosition);
-        var pair = await App.IntroOutro.MarkIntroAsync(_currentVideoDetail, _currentEpisode, delaySeconds);
+        double delaySeconds = Math.Max(0d, _currentMediaPosition);
+        var pair = await App.IntroOutro.SaveManualIntroAsync(_currentVod, _currentEpisode, delaySeconds);
         _currentSkipPair = pair;
         // Skip settings are reapplied right after storing the new pair, so the mark takes effect
         // without reloading the episode.
         ApplySkipSettings();
-        ShowToast(ResourceHelper.GetString("Player_Toast_MarkPrefix") + FormatTime(delaySeconds) + ResourceHelper.GetString("Player_Toast_MarkIntroSuffix"));
+        ShowToast(LocalizationService.T("Player_Toast_MarkPrefix") + FormatTime(delaySeconds) + LocalizationService.T("Player_Toast_MarkIntroSuffix"));
         RefreshOverlay();
     }
 
     /// <summary>以当前播放位置标记片尾</summary>
     private async void OnMarkOutroClick(object sender, RoutedEventArgs e)
     {
-        if (_currentVideoDetail == null || _currentEpisode == null) return;
+        if (_currentVod == null || _currentEpisode == null) return;
         // Same clamp as for the intro mark.
-        double delaySeconds = Math.Max(0d, _currentPosition);
-        var pair = await App.IntroOutro.MarkOutroAsync(_currentVideoDetail, _currentEpisode, delaySeconds, _fragmentUrlMap);
+        double delaySeconds = Math.Max(0d, _currentMediaPosition);
+        var pair = await App.IntroOutro.SaveManualOutroAsync(_currentVod, _currentEpisode, delaySeconds, _durationSecs);
         _currentSkipPair = pair;
         ApplySkipSettings();
-        ShowToast(ResourceHelper.GetString("Player_Toast_MarkPrefix") + FormatTime(delaySeconds) + ResourceHelper.GetString("Player_Toast_MarkOutroSuffix"));
+        ShowToast(LocalizationService.T("Player_Toast_MarkPrefix") + FormatTime(delaySeconds) + LocalizationService.T("Player_Toast_MarkOutroSuffix"));
         RefreshOverlay();
     }
 }

@@ -122,7 +122,7 @@ namespace CatPawPlayer.WinUI.Pages
 
         private async Task SearchDanmakuAsync()
         {
-            string keyword = DanmakuSearchBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
+            string keyword = DanmakuKeywordTextBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
             // A blank or whitespace-only keyword does nothing.
             if (string.IsNullOrEmpty(keyword))
             {
@@ -137,7 +137,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 try
                 {
-                    AppSettings settings = App.Settings.Load();
+                    AppSettings settings = App.Settings.LoadSettings();
                     List<EpisodeInfo> results = await DanmakuEngine.SearchEpisodesAsync(keyword, settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
                     DanmakuResultList.ItemsSource = results;
                     DanmakuResultPanel.Visibility = results.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -186,7 +186,7 @@ namespace CatPawPlayer.WinUI.Pages
                 // Comments are laid out on a fixed 1920x1080 canvas, regardless of the actual
                 // video size.
                 string subtitlePath = DanmakuClient.ExportAssFile(DanmakuItems, 1920, 1080, AutoHideControls, DanmakuFontSize, DanmakuOpacity,
-                    LastChannelKey, DanmakuScale, _danmakuTopEnabled, _danmakuBottomEnabled, _danmakuScrollEnabled, 0, 0, 75);
+                    LastChannelKey, DanmakuScale, danmakuFilterTop, danmakuFilterBottom, danmakuFilterColor, 0, 0, 75);
                 if (string.IsNullOrEmpty(subtitlePath))
                 {
                     return;
@@ -207,10 +207,10 @@ namespace CatPawPlayer.WinUI.Pages
                     // new file is added, so tracks do not pile up.
                     if (PlayingIndex > 0)
                     {
-                        try { await _externalPlayer.CommandAsync(Resources2.LocalizedStrings.aCX(), new object[] { PlayingIndex }); } catch { }
+                        try { await _externalPlayer.SendCommandAsync(Resources2.LocalizedStrings.aCX(), new object[] { PlayingIndex }); } catch { }
                     }
 
-                    await _externalPlayer.CommandAsync(Resources2.LocalizedStrings.aCR(),
+                    await _externalPlayer.SendCommandAsync(Resources2.LocalizedStrings.aCR(),
                         new object[] { subtitlePath, Resources2.LocalizedStrings.QZ(), Resources2.LocalizedStrings.abZ() });
                     List<TrackInfo> tracks = await _externalPlayer.GetTrackListAsync(1200);
                     int trackId = -1;
@@ -282,7 +282,7 @@ namespace CatPawPlayer.WinUI.Pages
             _resumePromptHandled = true;
             _introSkipped = false;
             _outroSkipped = false;
-            _skipMarkers = null;
+            _currentSkipPair = null;
             ApplySkipSettings();
             // Not awaited; it runs alongside the URL lookup.
             RefreshPlaybackAsync();
@@ -307,7 +307,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 try
                 {
-                    result = await App.CatVod.GetPlayResultAsync(_source, SourceTitle, _currentEpisode.Url);
+                    result = await App.CatVod.GetPlayUrlAsync(_source, SourceTitle, _currentEpisode.Url);
                 }
                 catch (Exception ex)
                 {

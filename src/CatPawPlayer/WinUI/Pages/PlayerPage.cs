@@ -19,7 +19,6 @@ using Slider = Microsoft.UI.Xaml.Controls.Slider;
 using Canvas = Microsoft.UI.Xaml.Controls.Canvas;
 using CatPawPlayer.WinUI;
 using CatPawPlayer.WinUI.Models;
-using CatPawPlayer.WinUI.Utils;
 using Windows.Media.Playback;
 using global::LibVLCSharp.Shared;
 using App.Configuration;
@@ -51,7 +50,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
             {
                 return;
             }
-            ControlOverlay.Visibility = Visibility.Collapsed;
+            ControlsOverlay.Visibility = Visibility.Collapsed;
             UpdateHitTestRegions();
             if (ParentWindowHandle != IntPtr.Zero)
                 SetCursor(IntPtr.Zero);  // 隐藏光标
@@ -112,8 +111,8 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
     /// <summary>显示控制栏并重启隐藏计时器</summary>
     private void ShowControls()
     {
-        if (ControlOverlay != null && ControlOverlay.Visibility != Visibility.Visible)
-            ControlOverlay.Visibility = Visibility.Visible;
+        if (ControlsOverlay != null && ControlsOverlay.Visibility != Visibility.Visible)
+            ControlsOverlay.Visibility = Visibility.Visible;
         UpdateHitTestRegions();
         if (ParentWindowHandle != IntPtr.Zero)
             SetCursor(LoadCursor(IntPtr.Zero, 32512));  // 恢复箭头光标
@@ -136,7 +135,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         {
             var state = new MetadataState();
             state.player = this;
-            state.metadata = await StreamProber.ProbeAsync(SourceSubtitle, _headers,
+            state.metadata = await StreamProber.ProbeAsync(SourceSubtitle, _playHeaders,
                 string.Concat(_currentVod?.VodName, Resources2.LocalizedStrings.TitleSeparator(), _currentEpisode?.DisplayTitle));
             // A null probe result leaves the stream info unchanged. Any exception from probing is
             // swallowed, so a failed probe never interrupts playback.
@@ -190,19 +189,19 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         // Events are subscribed only if the engine becomes ready within 8000 ms; on timeout, none
         // of the handlers below are attached and no progress, state or end-of-media updates reach
         // the page.
-        if (await _playerEngine.WaitForReadyAsync(8000))
+        if (await _externalPlayer.ConnectAsync(8000))
         {
             // Settings are reapplied on the UI thread, because this continuation may not run
             // there.
             DispatcherQueue.TryEnqueue(ReapplySettingsAsync);
-            _playerEngine.PositionChanged += OnPositionChanged;
-            _playerEngine.CachePositionChanged += OnCachePositionChanged;
-            _playerEngine.CacheSpeedChanged += OnCacheSpeedChanged;
-            _playerEngine.PlaybackStateChanged += OnPlaybackStateChanged;
-            _playerEngine.VideoParamsChanged += OnVideoParamsChanged;
-            _playerEngine.TrackListChanged += OnTrackListChanged;
-            _playerEngine.StreamDetailsUpdated += OnStreamDetailsUpdated;
-            _playerEngine.MediaEnded += OnMediaEnded;
+            _externalPlayer.PositionChanged += OnPositionChanged;
+            _externalPlayer.CachePositionChanged += OnCachePositionChanged;
+            _externalPlayer.CacheSpeedChanged += OnCacheSpeedChanged;
+            _externalPlayer.PlaybackStateChanged += OnPlaybackStateChanged;
+            _externalPlayer.VideoParamsChanged += OnVideoParamsChanged;
+            _externalPlayer.TrackListChanged += OnTrackListChanged;
+            _externalPlayer.StreamDetailsUpdated += OnStreamDetailsUpdated;
+            _externalPlayer.MediaEnded += OnMediaEnded;
         }
     }
 
@@ -298,7 +297,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         {
             var filler = new StreamDetailsFiller();
             filler.player = this;
-            filler.metadata = await StreamProber.ProbeAsync(SourceSubtitle, _headers,
+            filler.metadata = await StreamProber.ProbeAsync(SourceSubtitle, _playHeaders,
                 string.Concat(_currentVod?.VodName, Resources2.LocalizedStrings.TitleSeparator(), _currentEpisode?.DisplayTitle));
             if (filler.metadata != null)
             {
@@ -319,9 +318,9 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
     private void ShowPlayingState()
     {
-        _isPaused = false;
+        isPaused = false;
         PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PauseGlyph();
-        _loadingOverlay.Visibility = Visibility.Collapsed;
+        LoadingOverlay.Visibility = Visibility.Collapsed;
 
         // 恢复播放进度
         if (_resumePosition > 5)
@@ -346,7 +345,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
     private void ShowPausedState()
     {
-        _isPaused = true;
+        isPaused = true;
         PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PlayGlyph();
     }
 
@@ -357,7 +356,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
     private void ShowPausedGlyph()
     {
-        _isPaused = true;
+        isPaused = true;
         PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PlayGlyph();
     }
 
@@ -379,7 +378,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
     private void ShowErrorInfo()
     {
-        _loadingOverlay.Visibility = Visibility.Collapsed;
+        LoadingOverlay.Visibility = Visibility.Collapsed;
         StatusInfoBar.Severity = InfoBarSeverity.Error;
         StatusInfoBar.Title = Resources2.LocalizedStrings.PlaybackErrorTitle();
         StatusInfoBar.Message = Resources2.LocalizedStrings.PlaybackErrorMessage();
@@ -485,15 +484,15 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
     private void UpdateMediaInfo()
     {
-        _loadingOverlay.Visibility = Visibility.Collapsed;
-        _durationSecs = _vlc.PlaybackSession.NaturalDuration.TotalSeconds;
+        LoadingOverlay.Visibility = Visibility.Collapsed;
+        _durationSecs = nativePlayer.PlaybackSession.NaturalDuration.TotalSeconds;
         TotalTimeTextBlock.Text = FormatTime(_durationSecs);
 
         // 立即更新分辨率显示
-        if (_vlc?.PlaybackSession != null)
+        if (nativePlayer?.PlaybackSession != null)
         {
-            var w = _vlc.PlaybackSession.NaturalVideoWidth;
-            var h = _vlc.PlaybackSession.NaturalVideoHeight;
+            var w = nativePlayer.PlaybackSession.NaturalVideoWidth;
+            var h = nativePlayer.PlaybackSession.NaturalVideoHeight;
             // A height of 0 means the video size is not known yet, so the previous label is kept.
             // The switch value w is used only in the fallback text; each tier is chosen by height
             // alone, so 1920×1080 and 1440×1080 both get the 1080P label.
@@ -510,7 +509,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
             // 恢复播放进度
             if (_currentMediaPosition > 5 && _currentMediaPosition < _durationSecs)
             {
-                _vlc.PlaybackSession.Position = TimeSpan.FromSeconds(_currentMediaPosition);
+                nativePlayer.PlaybackSession.Position = TimeSpan.FromSeconds(_currentMediaPosition);
             }
         }
     }
@@ -544,17 +543,17 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
     private void UpdatePlaybackState()
     {
-        MediaPlaybackState state = _vlc.PlaybackSession.PlaybackState;
+        MediaPlaybackState state = nativePlayer.PlaybackSession.PlaybackState;
         if (state == MediaPlaybackState.Playing)
         {
-            _isPaused = false;
+            isPaused = false;
             PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PauseGlyph();
-            _loadingOverlay.Visibility = Visibility.Collapsed;
+            LoadingOverlay.Visibility = Visibility.Collapsed;
             return;
         }
         if (state == MediaPlaybackState.Paused)
         {
-            _isPaused = true;
+            isPaused = true;
             PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PlayGlyph();
         }
     }
@@ -570,11 +569,11 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
     /// <summary>播放会话计时器 — 刷新时间、进度、缓存与弹幕</summary>
     private void OnSessionTick(object? sender, object e)
     {
-        if (_vlc == null || _vlc.PlaybackSession == null)
+        if (nativePlayer == null || nativePlayer.PlaybackSession == null)
         {
             return;
         }
-        MediaPlaybackSession session = _vlc.PlaybackSession;
+        MediaPlaybackSession session = nativePlayer.PlaybackSession;
         // Time, progress, danmaku and history updates only happen while playing, so a paused or
         // buffering session leaves the last shown values in place.
         if (session.PlaybackState != MediaPlaybackState.Playing)
