@@ -391,7 +391,7 @@ namespace App.Configuration
                     else if (propertyName == Resources2.LocalizedStrings.nm() && data != null && bool.TryParse(data.ToString(), out bool paused))
                     {
                         this.IsPaused = paused;
-                        this.PlaybackStateChanged?.Invoke(this.IsPaused);
+                        this.PlaybackStateChanged?.Invoke(!this.IsPaused);
                     }
                     else if (propertyName == Resources2.LocalizedStrings.nN())
                     {

@@ -208,7 +208,7 @@ namespace CatPawPlayer.WinUI.Pages
                 {
                     settings.DanmakuSourcePreference = value;
                     App.Settings.SaveSettings(settings);
-                    ReloadDanmakuSourceAsync();
+                    LoadDanmakuAsync();
                 }
             }
         }
@@ -446,7 +446,7 @@ namespace CatPawPlayer.WinUI.Pages
                 if (EngineBadge != null) EngineBadge.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(51, 16, 185, 129));
                 if (EngineBadgeText != null) EngineBadgeText.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 52, 211, 153));
                 EnqueueLayoutUpdate(RefreshStreamInfoAsync());
-                Task.Run(ShowOverlayAsync);
+                Task.Run(RefreshOverlay);
 
                 // Any earlier player is disposed before a new one is created, so only one
                 // MediaPlayer is active on the page.
@@ -592,6 +592,59 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnNextPartClick(object sender, RoutedEventArgs e)
         {
             NextPart();
+        }
+
+        /// <summary>切换到第 index 集：先保存当前进度，换集请求带上新的版本号</summary>
+        private void LoadEpisode(int index)
+        {
+            SaveHistoryProgress();
+            ResetPlayback();
+            _ = StartPlaybackAsync(index, ++_playVersion);
+        }
+
+        /// <summary>停止所有引擎的播放并隐藏视频窗口</summary>
+        private void StopAllPlayback()
+        {
+            nativePositionTimer?.Stop();
+            nativePlayer?.Pause();
+            _vlcPlayer?.Stop();
+            _ = _externalPlayer?.StopAsync();
+            if (ParentWindowHandle != IntPtr.Zero)
+            {
+                ShowWindow(ParentWindowHandle, 0);
+            }
+        }
+
+        /// <summary>流信息：分辨率标签与信息面板</summary>
+        private void UpdateStreamInfo(string codecText, string resolutionText, string detailText)
+        {
+            if (ResolutionTextBlock != null) ResolutionTextBlock.Text = resolutionText;
+            if (StreamInfoText != null) StreamInfoText.Text = string.Join(Environment.NewLine, codecText, resolutionText, detailText);
+        }
+
+        /// <summary>显示信息面板（数秒后自动隐藏）并重新探测流信息</summary>
+        private async Task RefreshStreamInfoAsync()
+        {
+            if (_infoPanelTimer == null)
+            {
+                _infoPanelTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+                _infoPanelTimer.Tick += OnInfoPanelHide;
+            }
+            if (InfoPanelBorder != null) InfoPanelBorder.Visibility = Visibility.Visible;
+            _infoPanelTimer.Stop();
+            _infoPanelTimer.Start();
+            await LoadMetadataAsync();
+        }
+
+        /// <summary>选择轨道：Tag 为轨道号或自动项的值</summary>
+        private void OnTrackSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (TrackComboBox.SelectedItem is not ComboBoxItem item) return;
+            string tag = item.Tag?.ToString() ?? Resources2.LocalizedStrings.OG();
+            // A chosen track is kept across track-list rebuilds; the automatic entry lets the
+            // player decide again.
+            trackSelectionEnabled = tag != Resources2.LocalizedStrings.OG();
+            _externalPlayer?.SetPropertyAsync(Resources2.LocalizedStrings.Uh(), tag);
         }
     }
 }

@@ -25,7 +25,7 @@ public sealed partial class PlayerPage : Page
         _outroSkipped = false;
         _currentSkipPair = null;
         ApplySkipSettings();
-        RefreshPlaybackAsync();
+        LoadIntroOutroAsync();
 
         // 显示加载状态
         LoadingOverlay.Visibility = Visibility.Visible;
@@ -81,7 +81,7 @@ public sealed partial class PlayerPage : Page
             return;
         }
 
-        ReloadDanmakuSourceAsync();
+        LoadDanmakuAsync();
 
         // A missing setting means LibVLC, and any name that matches neither branch below also
         // falls through to LibVLC.
@@ -299,5 +299,58 @@ public sealed partial class PlayerPage : Page
         ApplySkipSettings();
         ShowToast(LocalizationService.T("Player_Toast_MarkPrefix") + FormatTime(delaySeconds) + LocalizationService.T("Player_Toast_MarkOutroSuffix"));
         RefreshOverlay();
+    }
+
+    /// <summary>
+    /// MPV 引擎：mpv 嵌入视频窗口播放，页面经它的 IPC 管道控制并接收进度与轨道事件。
+    /// </summary>
+    private async Task InitMpvEngineAsync()
+    {
+        NativePlayerElement.Visibility = Visibility.Collapsed;
+        if (VlcHostGrid != null) VlcHostGrid.Visibility = Visibility.Visible;
+        if (EngineBadgeText != null) EngineBadgeText.Text = "MPV";
+        ShowWindow(ParentWindowHandle, 4);
+        UpdateHitTestRegions();
+
+        string mediaTitle = _currentVod?.VodName + Resources2.LocalizedStrings.hA() + _currentEpisode?.DisplayTitle;
+        var process = MpvLauncher.LaunchMpv(ParentWindowHandle, SourceSubtitle, _currentVod?.VodName, mediaTitle, _savedPosition, _playHeaders);
+        if (process == null)
+        {
+            // Without a usable mpv the default engine plays instead.
+            await InitPlayerEngineAsync();
+            return;
+        }
+
+        _externalPlayer?.Dispose();
+        // The pipe is the IPC server among the options LaunchMpv starts mpv with.
+        _externalPlayer = new MpvClient("mpvsocket");
+        _resumePosition = _savedPosition;
+        await SubscribePlayerEventsAsync();
+        // Comment subtitles can only be added once mpv has loaded the file, so the settings are
+        // applied once more a little later.
+        _pendingTimer?.Stop();
+        _pendingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        _pendingTimer.Tick += StopPendingTimer;
+        _pendingTimer.Start();
+        _ = Task.Run(UpdateProgressAsync);
+    }
+
+    /// <summary>默认的 LibVLC 引擎</summary>
+    private async Task InitPlayerEngineAsync()
+    {
+        // LibVLC's native libraries load off the UI thread; the first start can take a moment.
+        await Task.Run(VlcLoader.InitializeCore);
+        PlayWithVlc();
+        _ = Task.Run(UpdateProgressAsync);
+    }
+
+    /// <summary>横幅提示，数秒后自动隐藏</summary>
+    private void ShowToast(string message)
+    {
+        BannerText.Text = message;
+        BannerBorder.Visibility = Visibility.Visible;
+        BannerTimer.Stop();
+        BannerTimer.Start();
+        UpdateHitTestRegions();
     }
 }

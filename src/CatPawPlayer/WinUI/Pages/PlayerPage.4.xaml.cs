@@ -116,6 +116,28 @@ namespace CatPawPlayer.WinUI.Pages
                 await InitPAsync();
             }
         }
+
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
+        {
+            base.OnNavigatedFrom(e);
+            _navigatedAway = true;
+            ReleasePlayer();
+        }
+
+        /// <summary>当前集的键：剧名_集数（与片头片尾缓存相同）</summary>
+        private string GetEpisodeKey()
+        {
+            return IntroOutroProvider.BuildCacheKey(_currentVod, _currentEpisode);
+        }
+
+        /// <summary>
+        /// A subtitle added by hand belongs to one episode, so the episode named by episodeKey
+        /// starts without one and turning comments off may clear the subtitle track again.
+        /// </summary>
+        private void StartManualSrtFlow(string episodeKey)
+        {
+            _keepSubtitleTrack = false;
+        }
         #endregion
 
         #region 弹幕
@@ -159,7 +181,7 @@ namespace CatPawPlayer.WinUI.Pages
         private async void OnActionAsync(object sender, RoutedEventArgs e)
         {
             DanmakuStatusText.Text = Resources2.LocalizedStrings.aCw();
-            await ReloadDanmakuSourceAsync();
+            await LoadDanmakuAsync();
             UpdateDanmakuStatusText();
         }
 
@@ -285,7 +307,7 @@ namespace CatPawPlayer.WinUI.Pages
             _currentSkipPair = null;
             ApplySkipSettings();
             // Not awaited; it runs alongside the URL lookup.
-            RefreshPlaybackAsync();
+            LoadIntroOutroAsync();
             _episodeStarted = false;
             ProgressSlider.Value = 0;
             BufferSlider.Value = 0;
@@ -344,7 +366,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
 
             // Comments reload in the background; playback start does not wait for them.
-            _ = ReloadDanmakuSourceAsync();
+            _ = LoadDanmakuAsync();
             try
             {
                 try
@@ -405,6 +427,62 @@ namespace CatPawPlayer.WinUI.Pages
                     LoadingOverlay.Visibility = Visibility.Collapsed;
                     _isLoading = false;
                 }
+            }
+        }
+
+
+        /// <summary>LibVLC 播放当前地址：画面绘制到视频窗口，请求头随媒体一起交给 LibVLC</summary>
+        private void PlayWithVlc()
+        {
+            if (_vlcPlayer == null)
+            {
+                _vlcPlayer = VlcLoader.CreateMediaPlayer(ParentWindowHandle);
+                if (_vlcPlayer == null)
+                {
+                    // VlcLoader gives null when LibVLC cannot load; the system player plays instead.
+                    StartPlayback();
+                    LoadingOverlay.Visibility = Visibility.Collapsed;
+                    return;
+                }
+                _vlcPlayer.Playing += OnBufferingStarted;
+                _vlcPlayer.Paused += OnPlaybackPaused;
+                _vlcPlayer.Stopped += OnPauseRequested;
+                _vlcPlayer.EndReached += OnStopRequested;
+                _vlcPlayer.EncounteredError += OnErrorRaised;
+                _vlcPlayer.Buffering += OnBuffering;
+                _vlcPlayer.TimeChanged += OnTimeChanged;
+                _vlcPlayer.LengthChanged += OnLengthChanged;
+            }
+
+            NativePlayerElement.Visibility = Visibility.Collapsed;
+            if (VlcHostGrid != null) VlcHostGrid.Visibility = Visibility.Visible;
+            if (EngineBadgeText != null) EngineBadgeText.Text = "LibVLC";
+            ShowWindow(ParentWindowHandle, 4);
+            UpdateHitTestRegions();
+
+            _resumePosition = _savedPosition;
+            using var media = VlcLoader.CreateMedia(SourceSubtitle, _playHeaders);
+            if (media == null)
+            {
+                ShowErrorInfo();
+                return;
+            }
+            _vlcPlayer.Play(media);
+            _ = ApplyStreamMetadataAsync();
+        }
+
+        /// <summary>进度循环（线程池）：每 5 秒在 UI 线程保存一次进度，换集或离开后结束</summary>
+        private async Task UpdateProgressAsync()
+        {
+            int version = _playVersion;
+            while (true)
+            {
+                await Task.Delay(5000);
+                if (_navigatedAway || _isClosing || version != _playVersion)
+                {
+                    return;
+                }
+                DispatcherQueue.TryEnqueue(SaveHistoryProgress);
             }
         }
 

@@ -640,4 +640,412 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         }
         UpdateHitTestRegions();
     }
+
+    private static string FormatTime(double seconds)
+    {
+        // mm:ss, or h:mm:ss from one hour on.
+        var time = TimeSpan.FromSeconds(Math.Max(0, seconds));
+        return time.TotalHours >= 1 ? time.ToString(@"h\:mm\:ss") : time.ToString(@"mm\:ss");
+    }
+
+    /// <summary>语言切换后重建本地化文字</summary>
+    private void RefreshView()
+    {
+        ApplyDanmakuState();
+        UpdateDanmakuStatusText();
+    }
+
+    /// <summary>控制栏可见而隐藏计时器未在运行时重新开始倒计时</summary>
+    private void CheckAutoHide()
+    {
+        if (ControlsOverlay.Visibility == Visibility.Visible && !ControlsHideTimer.IsEnabled)
+        {
+            ControlsHideTimer.Start();
+        }
+    }
+
+    /// <summary>加载中显示 mpv 报告的缓冲速度</summary>
+    private void RefreshNetworkSpeed()
+    {
+        if (LoadingOverlay?.Visibility != Visibility.Visible || _externalPlayer == null || _externalPlayer.CacheSpeed <= 0)
+        {
+            return;
+        }
+        LoadingText.Text = $"{_externalPlayer.CacheSpeed / 1024:0} KB/s";
+    }
+
+    /// <summary>把播放速度与弹幕字幕重新应用到当前引擎</summary>
+    private async void ReapplySettingsAsync()
+    {
+        if (_vlcPlayer != null)
+        {
+            _vlcPlayer.SetRate((float)DanmakuSpeed);
+        }
+        else if (nativePlayer != null && NativePlayerElement.Visibility == Visibility.Visible)
+        {
+            nativePlayer.PlaybackSession.PlaybackRate = DanmakuSpeed;
+        }
+        else if (_externalPlayer != null && _externalPlayer.IsConnected)
+        {
+            await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.UQ(), DanmakuSpeed);
+        }
+        ApplyDanmakuSubtitles();
+    }
+
+    /// <summary>清空进度与时长，准备重新开始播放</summary>
+    private void ResetPlayback()
+    {
+        _currentMediaPosition = 0;
+        _durationSecs = 0;
+        _isUpdatingProgress = true;
+        ProgressSlider.Value = 0;
+        _isUpdatingProgress = false;
+        BufferSlider.Value = 0;
+        CacheProgressBar.Value = 0;
+        CurrentTimeTextBlock.Text = FormatTime(0);
+        TotalTimeTextBlock.Text = FormatTime(0);
+    }
+
+    /// <summary>把当前集的进度写入历史（与详情页写入的是同一条目）</summary>
+    private void SaveHistoryProgress()
+    {
+        // Nothing is written before a position is known, so leaving early never wipes a stored
+        // resume point. Live streams have no progress to keep.
+        if (_currentVod == null || _currentEpisode == null || _isLive || _currentMediaPosition <= 0)
+        {
+            return;
+        }
+        var item = new HistoryItem
+        {
+            Id = _source?.Key + Resources2.LocalizedStrings.iE() + _currentVod.VodId + Resources2.LocalizedStrings.iE() + _currentEpisode.Name,
+            SiteKey = _source?.Key,
+            SiteName = _source?.CleanName,
+            SourceName = SourceTitle,
+            VodId = _currentVod.VodId,
+            VodName = _currentVod.VodName,
+            VodPic = _currentVod.VodPic,
+            EpName = _currentEpisode.Name,
+            Url = SourceSubtitle,
+            Progress = _currentMediaPosition,
+            Duration = _durationSecs,
+            UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            SubUrl = App.ActiveSubUrl
+        };
+        App.Settings.AddHistoryItem(item, App.History, App.ActiveSubUrl);
+    }
+
+    /// <summary>播放进度过了设置的比例后预先解析下一集</summary>
+    private async void TryPreloadNext(double position, double duration)
+    {
+        int next = _epIdx + 1;
+        if (_isLive || _source == null || _eps == null || next >= _eps.Count || duration <= 0 || ActiveIndex == next)
+        {
+            return;
+        }
+        if (position / duration < App.Settings.LoadSettings().PreloadNextEpisodePercent)
+        {
+            return;
+        }
+
+        // The index is claimed before the lookup, so later ticks do not start a second one. A
+        // failed lookup leaves no result, and the switch then resolves the episode itself.
+        ActiveIndex = next;
+        _preloadedResult = null;
+        try
+        {
+            var result = await App.CatVod.GetPlayUrlAsync(_source, SourceTitle, _eps[next].Url);
+            if (ActiveIndex == next)
+            {
+                _preloadedResult = result;
+            }
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    /// <summary>读取自动跳过片头、片尾的设置</summary>
+    private void ApplySkipSettings()
+    {
+        var settings = App.Settings.LoadSettings();
+        _autoSkipIntro = settings.AutoSkipIntro;
+        _autoSkipOutro = settings.AutoSkipOutro;
+    }
+
+    /// <summary>播放到片头时跳到片头结束，到片尾时转到下一集（每集各一次）</summary>
+    private void CheckSkipMarkers(double position)
+    {
+        var pair = _currentSkipPair;
+        if (pair == null || _durationSecs <= 0)
+        {
+            return;
+        }
+        if (_autoSkipIntro && !_introSkipped && pair.HasIntro && position >= pair.IntroStart && position < pair.IntroEnd)
+        {
+            _introSkipped = true;
+            ApplyPosition(pair.IntroEnd / _durationSecs, pair.IntroEnd);
+        }
+        if (_autoSkipOutro && !_outroSkipped && pair.HasOutro && position >= pair.OutroStart)
+        {
+            _outroSkipped = true;
+            NextPart();
+        }
+    }
+
+    /// <summary>迷你（画中画）模式切换</summary>
+    private void ToggleCompactMode()
+    {
+        var appWindow = MainWindow.Instance?.AppWindow;
+        if (appWindow == null)
+        {
+            return;
+        }
+        _inMiniPlayerMode = !_inMiniPlayerMode;
+        appWindow.SetPresenter(_inMiniPlayerMode ? AppWindowPresenterKind.CompactOverlay : AppWindowPresenterKind.Default);
+        ControlsOverlay.Visibility = _inMiniPlayerMode ? Visibility.Collapsed : Visibility.Visible;
+        UpdateHitTestRegions();
+    }
+
+    /// <summary>保存进度，释放所有播放引擎与视频窗口</summary>
+    private void ReleasePlayer()
+    {
+        if (_isClosing)
+        {
+            return;
+        }
+        SaveHistoryProgress();
+        _isClosing = true;
+        StopAllPlayback();
+        _pendingTimer?.Stop();
+        _pendingTimer = null;
+        nativePositionTimer = null;
+        if (nativePlayer != null)
+        {
+            NativePlayerElement.SetMediaPlayer(null);
+            nativePlayer.Dispose();
+            nativePlayer = null;
+        }
+        _vlcPlayer?.Dispose();
+        _vlcPlayer = null;
+        _externalPlayer?.Dispose();
+        _externalPlayer = null;
+        if (ParentWindowHandle != IntPtr.Zero)
+        {
+            // mpv, embedded in this window, ends with it.
+            DestroyWindow(ParentWindowHandle);
+            ParentWindowHandle = IntPtr.Zero;
+        }
+    }
+
+    // ==================== 回调状态 ====================
+    // Each carries what one engine callback hands over to the UI thread.
+
+    private sealed class MetadataState
+    {
+        public PlayerPage player;
+        public StreamMetadata metadata;
+
+        public void FillStreamInfo()
+        {
+            player.UpdateStreamInfo(metadata.VideoCodec, metadata.PrimaryResolution, metadata.BitrateText);
+        }
+    }
+
+    private sealed class StreamDetailsFiller
+    {
+        public PlayerPage player;
+        public StreamMetadata metadata;
+
+        public void FillStreamDetails()
+        {
+            player.UpdateStreamInfo(metadata.VideoCodec, metadata.PrimaryResolution,
+                string.Join(" ", metadata.StreamFormat, metadata.BitrateText, metadata.FrameRateText, metadata.DynamicRange).Trim());
+        }
+    }
+
+    private sealed class PositionUpdate
+    {
+        public PlayerPage player;
+        public double position;
+        public double duration;
+
+        public void UpdateProgress()
+        {
+            player._currentMediaPosition = position;
+            // A zero duration, while the length is unknown or for live streams, keeps the last
+            // known one.
+            if (duration > 0)
+            {
+                player._durationSecs = duration;
+            }
+            player.LoadingOverlay.Visibility = Visibility.Collapsed;
+            // mpv starts before the saved position can be set, so its first report seeks there.
+            if (player._resumePosition > 5 && player._externalPlayer != null)
+            {
+                double resume = player._resumePosition;
+                player._resumePosition = 0;
+                _ = player._externalPlayer.SeekAsync(resume);
+            }
+            player.CurrentTimeTextBlock.Text = FormatTime(position);
+            player.TotalTimeTextBlock.Text = FormatTime(player._durationSecs);
+            if (!player._isUpdatingProgress && player._durationSecs > 0)
+            {
+                player._isUpdatingProgress = true;
+                player.ProgressSlider.Value = position / player._durationSecs * 100;
+                player._isUpdatingProgress = false;
+            }
+            player.TryPreloadNext(position, player._durationSecs);
+            player.CheckSkipMarkers(position);
+        }
+    }
+
+    private sealed class CacheBarUpdater
+    {
+        public PlayerPage player;
+        public double position;
+
+        public void UpdateCacheBar()
+        {
+            if (player._durationSecs > 0)
+            {
+                player.BufferSlider.Value = Math.Clamp(position / player._durationSecs * 100, 0, 100);
+            }
+        }
+    }
+
+    private sealed class CacheSpeedUpdate
+    {
+        public PlayerPage player;
+        public double position;
+
+        public void SyncPosition()
+        {
+            if (position > 0)
+            {
+                player.RefreshNetworkSpeed();
+            }
+        }
+    }
+
+    private sealed class PlayGlyphUpdater
+    {
+        public PlayerPage player;
+        public bool playing;
+
+        public void UpdatePlayGlyph()
+        {
+            player.isPaused = !playing;
+            player.PlayPauseIcon.Glyph = playing ? Resources2.LocalizedStrings.PauseGlyph() : Resources2.LocalizedStrings.PlayGlyph();
+        }
+    }
+
+    private sealed class ResolutionLabelUpdater
+    {
+        public PlayerPage player;
+        public VideoInfo videoInfo;
+
+        public void UpdateResolutionLabels()
+        {
+            if (videoInfo.Height > 0)
+            {
+                player.ResolutionTextBlock.Text = $"{videoInfo.Width}{Resources2.LocalizedStrings.ResolutionSeparator()}{videoInfo.Height}";
+            }
+        }
+    }
+
+    private sealed class PlaylistApplier
+    {
+        public PlayerPage player;
+        public List<TrackInfo> items;
+
+        public void ApplyPlaylist()
+        {
+            player.PopulatePartComboBox(items);
+        }
+    }
+
+    private sealed class InfoLabelUpdater
+    {
+        public PlayerPage player;
+        public string codecText;
+        public string resolutionText;
+        public string frameRateText;
+        public string bitrateText;
+        public string dynamicRangeText;
+        public string dynamicRange;
+
+        public void ApplyInfoLabels()
+        {
+            player.UpdateStreamInfo(codecText, resolutionText,
+                string.Join(" ", frameRateText, bitrateText, dynamicRange, dynamicRangeText).Trim());
+        }
+    }
+
+    private sealed class BufferingUpdate
+    {
+        public PlayerPage player;
+        public MediaPlayerBufferingEventArgs bufferingArgs;
+
+        public void UpdateBuffering()
+        {
+            player.CacheProgressBar.Value = Math.Clamp(bufferingArgs.Cache, 0, 100);
+        }
+    }
+
+    private sealed class TimeChangedHandler
+    {
+        public PlayerPage Owner;
+        public MediaPlayerTimeChangedEventArgs TimeArgs;
+
+        public void UpdateTimeline()
+        {
+            // LibVLC reports milliseconds; the rest is the same update mpv's position reports get.
+            var update = new PositionUpdate();
+            update.player = Owner;
+            update.position = TimeArgs.Time / 1000.0;
+            update.duration = Owner._durationSecs;
+            update.UpdateProgress();
+        }
+    }
+
+    private sealed class LengthChangedHandler
+    {
+        public PlayerPage Owner;
+        public MediaPlayerLengthChangedEventArgs LengthArgs;
+
+        public void ApplyLength()
+        {
+            if (LengthArgs.Length > 0)
+            {
+                Owner._durationSecs = LengthArgs.Length / 1000.0;
+                Owner.TotalTimeTextBlock.Text = FormatTime(Owner._durationSecs);
+            }
+        }
+    }
+
+    private sealed class MediaFailedUpdate
+    {
+        public PlayerPage Owner;
+        public MediaPlayerFailedEventArgs ErrorArgs;
+
+        public void ShowPlaybackError()
+        {
+            Owner.ShowErrorInfo();
+            if (!string.IsNullOrEmpty(ErrorArgs.ErrorMessage))
+            {
+                Owner.StatusInfoBar.Message = ErrorArgs.ErrorMessage;
+            }
+        }
+    }
+
+    private sealed class ProgressApplier
+    {
+        public PlayerPage Owner;
+        public MediaPlaybackSession Session;
+
+        public void ApplyDownloadProgress()
+        {
+            Owner.CacheProgressBar.Value = Math.Clamp(Session.DownloadProgress * 100, 0, 100);
+        }
+    }
 }
