@@ -19,7 +19,7 @@ namespace CatPawPlayer.Tests
             WinUIApp.Settings.SetActiveSiteKey("b");
             WinUIApp.Settings.SaveHistory(new List<HistoryItem> { new() { SiteKey = "b", VodId = "v9", VodName = "看过的" } }, subUrl);
             WinUIApp.Settings.SaveVods(new List<VodItem> { new() { VodId = "f1", VodName = "收藏的" } });
-            WinUIApp.Settings.UpsertMediaServer(new MediaServerConfig { Id = "srv", Name = "家里", Url = "http://127.0.0.1:1" });
+            WinUIApp.Settings.SaveMediaServers(new List<MediaServerConfig> { new() { Id = "srv", Name = "家里", Url = "http://127.0.0.1:1" } });
             WinUIApp.Settings.UpsertMediaServer(new MediaServerConfig { Id = "off", Name = "停用", Url = "http://127.0.0.1:2", IsEnabled = false });
 
             await WinUIApp.LoadFromStorageAsync();
@@ -32,9 +32,6 @@ namespace CatPawPlayer.Tests
             Assert.Equal("b", WinUIApp.ActiveSite.Key);
             Assert.Equal("v9", Assert.Single(WinUIApp.History).VodId);
             Assert.Equal("f1", Assert.Single(WinUIApp.Favorites).VodId);
-
-            WinUIApp.Settings.RemoveMediaServer("srv");
-            WinUIApp.Settings.RemoveMediaServer("off");
         }
 
         [Fact]

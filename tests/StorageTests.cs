@@ -37,7 +37,7 @@ namespace CatPawPlayer.Tests
             Assert.Equal(new[] { "v2", "v1" }, one.Select(h => h.VodId));
             Assert.Equal(("第2集", 30d), (one[1].EpName, one[1].Progress));
             Assert.All(one, h => Assert.Equal("http://127.0.0.1:1/one.json", h.SubUrl));
-            Assert.Empty(Store.LoadHistory("http://127.0.0.1:1/other.json"));
+            Assert.Empty(Store.LoadHistory("http://127.0.0.1:1/unplayed.json"));
         }
 
         [Fact]
