@@ -14,9 +14,9 @@ public sealed partial class PlayerPage : Page
 {
     private async Task PlayCurrentEpisodeAsync()
     {
-        // Both are required later, so the `!` on _playlist below is safe only because of this
-        // early return.
-        if (_source == null || _currentEpisode == null) return;
+        // A site is required except for a live channel, whose stream plays as it is, so the `!` on
+        // _source below is safe only because of this early return.
+        if ((_source == null && !_isLive) || _currentEpisode == null) return;
 
         // 重置跳过/切换状态
         _introSkipped = false;
@@ -34,7 +34,9 @@ public sealed partial class PlayerPage : Page
         PlayResult result;
         try
         {
-            result = await App.CatVod.GetPlayUrlAsync(_source!, SourceTitle, _currentEpisode.Url);
+            result = _isLive
+                ? new PlayResult { Url = _currentEpisode.Url }
+                : await App.CatVod.GetPlayUrlAsync(_source!, SourceTitle, _currentEpisode.Url);
         }
         catch (Exception ex)
         {

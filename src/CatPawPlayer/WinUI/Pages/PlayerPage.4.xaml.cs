@@ -26,6 +26,7 @@ namespace CatPawPlayer.WinUI.Pages
             _episodeStarted = false;
             ActiveIndex = -1;
             _preloadedResult = null;
+            _isLive = false;
             double incomingResume = 0;
             // The tuple shapes are checked from longest to shortest. Only the 7-element form
             // carries a resume position; the others leave it at 0, so history decides.
@@ -63,12 +64,14 @@ namespace CatPawPlayer.WinUI.Pages
             }
             else if (e.Parameter is ITuple { Length: 4 } parameters4
                 && parameters4[0] is VodItem incomingVod4
-                && parameters4[1] is SiteSource incomingSource4
+                && parameters4[1] is SiteSource or null
                 && parameters4[2] is string incomingKey4
                 && parameters4[3] is EpisodeItem incomingEpisode4)
             {
                 _currentVod = incomingVod4;
-                _source = incomingSource4;
+                _source = parameters4[1] as SiteSource;
+                // A channel from the live page comes without a site; its stream URL plays as it is.
+                _isLive = _source == null;
                 SourceTitle = incomingKey4;
                 _currentEpisode = incomingEpisode4;
                 // With no episode list passed in, the single episode becomes a one-item list so

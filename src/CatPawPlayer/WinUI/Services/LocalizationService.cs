@@ -198,6 +198,20 @@ public static class LocalizationService
         { "Dialog_Disclaimer_Review_Close", "我知道了" },
         { "Dialog_Close", "关闭" },
 
+        // Player
+        { "Player_Parsing", "正在解析播放地址…" },
+        { "Player_ParseFailed", "解析失败" },
+        { "Player_PlayFailed", "播放失败" },
+        { "Player_PlayFailedMsg", "未能取得可播放的地址，请检查源配置或换一条线路。" },
+        { "Player_ErrorDetailsFormat", "错误详情：" },
+        { "Player_GoToConfigCenter", "前往配置中心" },
+        { "Player_Toast_MarkPrefix", "已将 " },
+        { "Player_Toast_MarkIntroSuffix", " 标记为片头结束" },
+        { "Player_Toast_MarkOutroSuffix", " 标记为片尾开始" },
+        // mpv's command that adds an external audio track, and its flag that selects the track.
+        { "Mpv_AddTrackCommand", "audio-add" },
+        { "Player_ImportAudioSummary", "select" },
+
         { "Set_Sponsor", "支持作者 (微信 / 支付宝赞助)" },
         { "Set_WeChatPay", "微信赞助支持" },
         { "Set_Alipay", "支付宝赞助支持" },
@@ -380,6 +394,17 @@ public static class LocalizationService
         { "Dialog_Disclaimer_Update_Ready", "You can now accept the disclaimer" },
         { "Dialog_Disclaimer_Review_Close", "Got It" },
         { "Dialog_Close", "Close" },
+
+        // Player
+        { "Player_Parsing", "Resolving the play address…" },
+        { "Player_ParseFailed", "Resolve failed" },
+        { "Player_PlayFailed", "Playback failed" },
+        { "Player_PlayFailedMsg", "No playable address was found. Check the source settings or try another line." },
+        { "Player_ErrorDetailsFormat", "Details: " },
+        { "Player_GoToConfigCenter", "Open settings" },
+        { "Player_Toast_MarkPrefix", "Marked " },
+        { "Player_Toast_MarkIntroSuffix", " as the end of the intro" },
+        { "Player_Toast_MarkOutroSuffix", " as the start of the outro" },
 
         { "Set_Sponsor", "Support the Author (WeChat / Alipay)" },
         { "Set_WeChatPay", "WeChat Pay" },
