@@ -27,19 +27,6 @@ namespace CatPawPlayer.Tests
     [Collection(nameof(PlayerTests))]
     public class PlayerTests
     {
-        static PlayerTests()
-        {
-            // LocalDataStore keeps its files under LocalApplicationData ($XDG_DATA_HOME here),
-            // which must exist before the store is first touched.
-            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            if (string.IsNullOrEmpty(dataHome))
-            {
-                dataHome = Path.Combine(Path.GetTempPath(), "catpaw-tests-" + Guid.NewGuid().ToString("N"));
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            }
-            Directory.CreateDirectory(dataHome);
-        }
-
         private static VodItem NewVod() => new VodItem
         {
             VodId = "vod-" + Guid.NewGuid().ToString("N"),
