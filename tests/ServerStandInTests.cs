@@ -235,7 +235,7 @@ namespace CatPawPlayer.Tests
         }
 
         [Fact]
-        public async Task Danmaku_EpisodeComments_AreFetchedInTimeOrder()
+        public async Task Danmaku_EpisodeComments_AreFetchedInTimeOrderAndWrittenAsAss()
         {
             var settings = PointDanmakuAtStandIn();
 
@@ -245,6 +245,14 @@ namespace CatPawPlayer.Tests
             Assert.Equal(3.5, result.Items[0].Time);
             Assert.Equal(5, result.Items[0].Mode);
             Assert.Equal("#FF0000", result.Items[0].ColorHex);
+
+            // As PlayerPage lays the comments out for the player: one ASS file, top comments left
+            // out when they are filtered.
+            var all = System.IO.File.ReadAllText(DanmakuClient.ExportAssFile(result.Items));
+            var noTop = System.IO.File.ReadAllText(DanmakuClient.ExportAssFile(result.Items, hideTop: true));
+            Assert.All(result.Items, c => Assert.Contains(c.Text, all));
+            Assert.DoesNotContain("first!", noTop);
+            Assert.Contains("the fog again", noTop);
         }
 
         [Fact]

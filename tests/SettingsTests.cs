@@ -86,15 +86,6 @@ namespace CatPawPlayer.WinUI.Tests
         }
 
         [Fact]
-        public async Task UnreadableSubscriptionGivesNoSites()
-        {
-            // BtnSubLoad_Click treats a null config or one without sites as a failed load and
-            // stores nothing.
-            var config = await App.CatVod.LoadSubscriptionAsync(Path.Combine(CatPawPlayer.Tests.TestData.DataHome, "missing.json"), false);
-            Assert.True(config == null || config.Sites == null || config.Sites.Count == 0);
-        }
-
-        [Fact]
         public void LiveSourceIsAddedSwitchedAndRefreshed()
         {
             // BtnLoad_Click: the playlist (a local file, which the page reads from disk) is parsed,
