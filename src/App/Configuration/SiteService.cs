@@ -27,7 +27,8 @@ namespace App.Configuration
     /// </summary>
     public class SiteService
     {
-        private const string MediaSiteKeyPrefix = "media__";
+        /// <summary>Key prefix of the sites that stand for media servers (MediaServerClient strips it).</summary>
+        public const string MediaSiteKeyPrefix = "media__";
 
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
         {
@@ -101,8 +102,7 @@ namespace App.Configuration
             // Filter values go as one JSON object; empty values mean "all" and are left out.
             var chosen = filters?.Where(f => !string.IsNullOrEmpty(f.Value)).ToDictionary(f => f.Key, f => f.Value);
             if (chosen != null && chosen.Count > 0) query["f"] = JsonSerializer.Serialize(chosen);
-            var result = await GetJsonAsync<CategoryResult>(site, query) ?? new CategoryResult { Page = page };
-            return result;
+            return await GetJsonAsync<CategoryResult>(site, query) ?? new CategoryResult { Page = page };
         }
 
         public async Task<VodItem> GetDetailAsync(SiteSource site, string vodId)
@@ -195,7 +195,7 @@ namespace App.Configuration
             return Uri.TryCreate(new Uri(subscriptionUrl), path, out var resolved) ? resolved.ToString() : path;
         }
 
-        private static bool IsMediaSite(SiteSource site) => site.Key.StartsWith(MediaSiteKeyPrefix, StringComparison.Ordinal);
+        public static bool IsMediaSite(SiteSource site) => site.Key.StartsWith(MediaSiteKeyPrefix, StringComparison.Ordinal);
 
         private static bool IsMediaUrl(string url)
         {

@@ -16,9 +16,6 @@ namespace CatPawPlayer.WinUI
     /// </summary>
     public partial class App : Application
     {
-        /// <summary>Key prefix of the sites that stand for media servers (MediaServerClient strips it).</summary>
-        private const string MediaSiteKeyPrefix = "media__";
-
         private Window _window;
 
         public static LocalDataStore Settings { get; } = new LocalDataStore();
@@ -159,7 +156,7 @@ namespace CatPawPlayer.WinUI
         /// <summary>Stores the subscription's own sites; media-server sites are rebuilt from their settings.</summary>
         public static void SaveSites()
         {
-            Settings.SaveSiteSources(Sites.Where(s => !IsMediaSite(s)).ToList());
+            Settings.SaveSiteSources(Sites.Where(s => !SiteService.IsMediaSite(s)).ToList());
         }
 
         /// <summary>Rebuilds the media-server sites from the saved servers and tells the listeners.</summary>
@@ -171,12 +168,12 @@ namespace CatPawPlayer.WinUI
 
         private static void LoadMediaServers()
         {
-            var sites = Sites.Where(s => !IsMediaSite(s)).ToList();
+            var sites = Sites.Where(s => !SiteService.IsMediaSite(s)).ToList();
             foreach (var server in Settings.LoadMediaServers().Where(s => s.IsEnabled))
             {
                 sites.Add(new SiteSource
                 {
-                    Key = MediaSiteKeyPrefix + server.Id,
+                    Key = SiteService.MediaSiteKeyPrefix + server.Id,
                     Name = server.DisplayName,
                     Type = 10,
                     Api = server.Url,
@@ -186,11 +183,9 @@ namespace CatPawPlayer.WinUI
             }
             Sites = sites;
             // The active media site is swapped for its rebuilt copy, or dropped with its server.
-            if (ActiveSite != null && IsMediaSite(ActiveSite))
+            if (ActiveSite != null && SiteService.IsMediaSite(ActiveSite))
                 ActiveSite = Sites.FirstOrDefault(s => s.Key == ActiveSite.Key) ?? Sites.FirstOrDefault();
         }
-
-        private static bool IsMediaSite(SiteSource site) => site.Key.StartsWith(MediaSiteKeyPrefix, StringComparison.Ordinal);
 
         private static void LoadHistory()
         {

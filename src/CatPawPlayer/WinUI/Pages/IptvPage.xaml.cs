@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using LocalizedStrings = Resources2.LocalizedStrings;
@@ -25,14 +24,6 @@ namespace CatPawPlayer.WinUI.Pages
         /// until the live tab is first opened.
         /// </summary>
         public static IptvPage? Instance { get; private set; }
-
-        private static readonly HttpClient SharedHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-
-        /// <summary>
-        /// The file the settings page writes the active source's channels to (its
-        /// CustomChannelsCacheFile).
-        /// </summary>
-        private static string ChannelsCacheFile => Path.Combine(LocalDataStore.DataDirectory, LocalizedStrings.TE());
 
         private List<LiveChannelItem> _channels = new List<LiveChannelItem>();
         private bool _isLoaded;
@@ -184,9 +175,9 @@ namespace CatPawPlayer.WinUI.Pages
         {
             try
             {
-                if (File.Exists(ChannelsCacheFile))
+                if (File.Exists(SettingsPage.CustomChannelsCacheFile))
                 {
-                    return JsonSerializer.Deserialize<List<LiveChannelItem>>(await File.ReadAllTextAsync(ChannelsCacheFile)) ?? new List<LiveChannelItem>();
+                    return JsonSerializer.Deserialize<List<LiveChannelItem>>(await File.ReadAllTextAsync(SettingsPage.CustomChannelsCacheFile)) ?? new List<LiveChannelItem>();
                 }
 
                 List<LiveSourceItem> sources = App.Settings.LoadLiveSources();
@@ -198,24 +189,12 @@ namespace CatPawPlayer.WinUI.Pages
                 {
                     return new List<LiveChannelItem>();
                 }
-                return PlaylistParser.ParsePlaylist(await FetchTextAsync(source.Url));
+                return PlaylistParser.ParsePlaylist(await SettingsPage.GetSourceTextAsync(source.Url));
             }
             catch (Exception)
             {
                 return new List<LiveChannelItem>();
             }
-        }
-
-        /// <summary>
-        /// Reads a playlist over HTTP(S), or from a local file given as a path or a file: URI.
-        /// </summary>
-        internal static async Task<string> FetchTextAsync(string url)
-        {
-            if (Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
-            {
-                return await SharedHttpClient.GetStringAsync(uri);
-            }
-            return await File.ReadAllTextAsync(uri != null && uri.IsFile ? uri.LocalPath : url);
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ public sealed partial class SettingsPage : Page
     /// A local file path is checked before web addresses, so an existing file whose name begins
     /// with "http" is read from disk.
     /// </summary>
-    private static async Task<string> GetSourceTextAsync(string source)
+    internal static async Task<string> GetSourceTextAsync(string source)
     {
         if (File.Exists(source))
             return await File.ReadAllTextAsync(source);

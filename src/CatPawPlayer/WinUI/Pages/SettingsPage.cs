@@ -303,7 +303,7 @@ namespace CatPawPlayer.WinUI.Pages
             ThemeInfoBar.Severity = severity;
             ThemeInfoBar.IsOpen = true;
         }
-        private static string CustomChannelsCacheFile => global::System.IO.Path.Combine(global::App.Configuration.LocalDataStore.DataDirectory, Resources2.LocalizedStrings.TE());
+        internal static string CustomChannelsCacheFile => global::System.IO.Path.Combine(global::App.Configuration.LocalDataStore.DataDirectory, Resources2.LocalizedStrings.TE());
         private void RefreshLiveSources()
         {
             liveSourceItems.Clear();
