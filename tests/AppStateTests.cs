@@ -55,15 +55,57 @@ namespace CatPawPlayer.Tests
             Assert.Equal((1, 1), (sites, subscriptions));
         }
 
+        private static string SubscriptionFile(string name, string siteKey) =>
+            TestData.TempFile(name, "{\"sites\":[{\"key\":\"" + siteKey + "\",\"name\":\"" + siteKey + "\",\"type\":1,\"api\":\"http://127.0.0.1:1/api\"}]}");
+
         [Fact]
-        public void SwitchingSubscriptionSwitchesHistory()
+        public async Task MediaServerSiteOutlivesASubscriptionSwitchAndGoesWithItsServer()
+        {
+            WinUIApp.Settings.SaveMediaServers(new List<MediaServerConfig> { new() { Id = "keep", Name = "书房", Url = "http://127.0.0.1:1" } });
+            await WinUIApp.LoadFromStorageAsync();
+
+            // The title bar's subscription switch: the loaded sites replace App.Sites, then the sites are announced.
+            WinUIApp.Sites = (await WinUIApp.CatVod.LoadSubscriptionAsync(SubscriptionFile("switched.json", "s1"), true)).Sites;
+            WinUIApp.NotifySitesChanged();
+            Assert.Equal(new[] { "s1", "media__keep" }, WinUIApp.Sites.Select(s => s.Key));
+
+            // Settings' remove handler: the server is removed, then the settings are saved.
+            WinUIApp.Settings.RemoveMediaServer("keep");
+            WinUIApp.SaveSettings();
+            Assert.Equal("s1", Assert.Single(WinUIApp.Sites).Key);
+        }
+
+        [Fact]
+        public void HistoryFollowsTheActiveSubscription()
         {
             WinUIApp.Settings.SaveHistory(new List<HistoryItem> { new() { SiteKey = "x", VodId = "other" } }, "http://127.0.0.1:1/other.json");
-            WinUIApp.ActiveSubUrl = "http://127.0.0.1:1/other.json";
 
-            WinUIApp.NotifySubscriptionsChanged();
+            // The title bar's switch sets the URL and announces only the sites.
+            WinUIApp.ActiveSubUrl = "http://127.0.0.1:1/other.json";
+            WinUIApp.NotifySitesChanged();
 
             Assert.Equal("other", Assert.Single(WinUIApp.History).VodId);
+        }
+
+        [Fact]
+        public async Task AddedSubscriptionsSitesAreRestoredAtStart()
+        {
+            WinUIApp.Settings.SaveSiteSources(new List<SiteSource> { new() { Key = "old", Name = "旧", Api = "http://127.0.0.1:1/old" } });
+            var url = SubscriptionFile("added.json", "new1");
+
+            // Settings' add handler: the new subscription's sites become active and are stored.
+            var config = await WinUIApp.CatVod.LoadSubscriptionAsync(url, false);
+            WinUIApp.Subscriptions.Add(new SubscriptionItem { Name = "新", Url = url, SiteCount = config.Sites.Count });
+            WinUIApp.Sites = config.Sites;
+            WinUIApp.ActiveSubUrl = url;
+            WinUIApp.ActiveSite = config.Sites.FirstOrDefault();
+            WinUIApp.Settings.SaveSubscriptions(WinUIApp.Subscriptions);
+            WinUIApp.Settings.SetActiveSubUrl(url);
+            WinUIApp.SaveSiteStructure();
+
+            await WinUIApp.LoadFromStorageAsync();
+
+            Assert.Equal(("new1", "new1"), (WinUIApp.Sites.First().Key, WinUIApp.ActiveSite.Key));
         }
     }
 }

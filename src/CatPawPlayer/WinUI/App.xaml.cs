@@ -26,7 +26,19 @@ namespace CatPawPlayer.WinUI
         /// <summary>Sites of the active subscription, followed by the enabled media servers.</summary>
         public static List<SiteSource> Sites { get; set; } = new List<SiteSource>();
         public static SiteSource ActiveSite { get; set; }
-        public static string ActiveSubUrl { get; set; } = string.Empty;
+        private static string _activeSubUrl = string.Empty;
+
+        /// <summary>The active subscription's URL; changing it switches History to that subscription.</summary>
+        public static string ActiveSubUrl
+        {
+            get => _activeSubUrl;
+            set
+            {
+                if (value == _activeSubUrl) return;
+                _activeSubUrl = value;
+                LoadHistory();
+            }
+        }
         public static List<SubscriptionItem> Subscriptions { get; } = new List<SubscriptionItem>();
 
         /// <summary>History of the active subscription; pages lock on this one list instance.</summary>
@@ -92,16 +104,18 @@ namespace CatPawPlayer.WinUI
             NotifySitesChanged();
         }
 
-        /// <summary>Tells the listeners that the active subscription changed; its history is switched first.</summary>
+        /// <summary>Tells the listeners that the active subscription changed; its history and media-server sites are refreshed first.</summary>
         public static void NotifySubscriptionsChanged()
         {
             LoadHistory();
+            LoadMediaServers();
             ActiveSubscriptionChanged?.Invoke();
         }
 
-        /// <summary>Tells the listeners that the sites or the active site changed.</summary>
+        /// <summary>Tells the listeners that the sites or the active site changed; media-server sites are rebuilt first.</summary>
         public static void NotifySitesChanged()
         {
+            LoadMediaServers();
             ActiveSiteChanged?.Invoke();
         }
 
@@ -156,13 +170,13 @@ namespace CatPawPlayer.WinUI
         /// <summary>Stores the subscription's own sites; media-server sites are rebuilt from their settings.</summary>
         public static void SaveSites()
         {
+            LoadMediaServers();
             Settings.SaveSiteSources(Sites.Where(s => !SiteService.IsMediaSite(s)).ToList());
         }
 
         /// <summary>Rebuilds the media-server sites from the saved servers and tells the listeners.</summary>
         public static void LoadMediaServersFromSettings()
         {
-            LoadMediaServers();
             NotifySitesChanged();
         }
 

@@ -110,6 +110,14 @@ public sealed partial class MainWindow : Window
         Instance = this;
         InitializeComponent();
 
+        // The tab buttons navigate by the tags UpdateNavSelection compares.
+        HomeTabButton.Tag = LocalizedStrings.HomeTag();
+        CategoryTabButton.Tag = LocalizedStrings.CategoryTag();
+        HistoryTabButton.Tag = LocalizedStrings.HistoryTag();
+        FavoritesTabButton.Tag = LocalizedStrings.FavoritesTag();
+        LiveTabButton.Tag = LocalizedStrings.LiveTag();
+        SettingsTabButton.Tag = LocalizedStrings.SettingsTag();
+
         // 默认窗口大小（按 DPI 换算为物理像素）
         int width = 1300;
         int height = 850;
@@ -494,6 +502,13 @@ public sealed partial class MainWindow : Window
 
         if (NavView?.SettingsItem is NavigationViewItem settingsItem)
             settingsItem.Content = Localization.Translate("SettingsPage");
+
+        HomeTabButton.Content = Localization.Translate("Home");
+        CategoryTabButton.Content = Localization.Translate("CategoryPage");
+        HistoryTabButton.Content = Localization.Translate("HistoryPage");
+        FavoritesTabButton.Content = Localization.Translate("FavoritesPage");
+        LiveTabButton.Content = Localization.Translate("Iptv");
+        SettingsTabButton.Content = Localization.Translate("SettingsPage");
     }
 
     /// <summary>
@@ -1742,6 +1757,7 @@ public sealed partial class MainWindow : Window
         {
             App.ActiveSite = site;
             App.Settings.SetActiveSiteKey(site.Key);
+            App.NotifySitesChanged();
             QueueSiteHeaderUpdate();
         }
     }

@@ -68,6 +68,7 @@ namespace CatPawPlayer.WinUI.Pages
             RefreshLiveSources();
             RefreshMediaServers();
             ApplyLocalizedText();
+            if (e.Parameter as string == Resources2.LocalizedStrings.SiteSettingsSection()) ExpandAndScrollIntoView();
         }
 
         /// <summary>

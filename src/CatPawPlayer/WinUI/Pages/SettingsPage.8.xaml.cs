@@ -300,7 +300,7 @@ namespace CatPawPlayer.WinUI.Pages
                 App.Settings
                     .SetActiveSubUrl(url);
 
-                App.NotifySubscriptionsChanged();
+                App.SaveSiteStructure();
 
                 if (ThemePathBox != null)
                 {
