@@ -256,6 +256,20 @@ namespace CatPawPlayer.Tests
         }
 
         [Fact]
+        public async Task Danmaku_PickedSearchResult_LoadsThatEpisodesComments()
+        {
+            var settings = PointDanmakuAtStandIn();
+            var client = new DanmakuClient();
+
+            // PlayerPage's danmaku search, then a picked result: its episode id is the match the comments load by.
+            var results = await client.SearchEpisodesAsync("Harbor", settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
+            var picked = results.Single(r => r.EpisodeTitle.StartsWith("第2话"));
+            var comments = await client.GetCommentsByEpisodeIdAsync(picked.EpisodeId, settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
+
+            Assert.Equal("where is the boat", comments.Items.First().Text);
+        }
+
+        [Fact]
         public async Task Danmaku_MissingEpisode_GivesEmptyList()
         {
             var settings = PointDanmakuAtStandIn();

@@ -196,6 +196,45 @@ namespace CatPawPlayer.WinUI.Pages
             }
         }
 
+        /// <summary>弹幕开关：用户切换时保存设置并应用弹幕状态与弹幕字幕</summary>
+        private void OnDanmakuToggled(object sender, RoutedEventArgs e)
+        {
+            if (isSyncingControls) return;
+            DanmakuEnabled = DanmakuToggleSwitch.IsOn;
+            var settings = App.Settings.LoadSettings();
+            settings.EnableDanmaku = DanmakuEnabled;
+            App.Settings.SaveSettings(settings);
+            ApplyDanmakuState();
+            UpdateDanmakuStatusText();
+            ApplyDanmakuSubtitles();
+        }
+
+        private async void OnDanmakuSearchClick(object sender, RoutedEventArgs e)
+        {
+            await SearchDanmakuAsync();
+        }
+
+        /// <summary>选中的弹幕匹配：记下其分集 ID 并按它重新加载弹幕</summary>
+        private async void OnDanmakuResultClick(object sender, ItemClickEventArgs e)
+        {
+            if (e.ClickedItem is not EpisodeInfo match) return;
+            danmakuMatchId = match.EpisodeId.ToString();
+            await LoadDanmakuAsync();
+            UpdateDanmakuStatusText();
+        }
+
+        /// <summary>进度条：用户拖动时跳转，程序更新（_isUpdatingProgress）时不跳转</summary>
+        private void OnProgressSliderValueChanged(object sender, global::Microsoft.UI.Xaml.Controls.Primitives.RangeBaseValueChangedEventArgs e)
+        {
+            if (_isUpdatingProgress || _durationSecs <= 0) return;
+            ApplyPosition(e.NewValue / 100, e.NewValue / 100 * _durationSecs);
+        }
+
+        private void OnBackClick(object sender, RoutedEventArgs e)
+        {
+            GoBack();
+        }
+
         private void OnDanmakuSourceChanged(object sender, global::Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
         {
             if (DanmakuSourceComboBox?.SelectedItem is ComboBoxItem item && item.Tag is string value)
@@ -594,9 +633,18 @@ namespace CatPawPlayer.WinUI.Pages
             NextPart();
         }
 
-        /// <summary>切换到第 index 集：先保存当前进度，换集请求带上新的版本号</summary>
+        /// <summary>选集面板：点选的一集经换集流程播放</summary>
+        private void OnEpisodeItemClick(object sender, ItemClickEventArgs e)
+        {
+            int index = _eps?.IndexOf(e.ClickedItem as Models.EpisodeItem) ?? -1;
+            if (index >= 0)
+                LoadEpisode(index);
+        }
+
+        /// <summary>切换到第 index 集：先保存当前进度，换集请求带上新的版本号；手选的弹幕匹配只属于上一集</summary>
         private void LoadEpisode(int index)
         {
+            danmakuMatchId = null;
             SaveHistoryProgress();
             ResetPlayback();
             _ = StartPlaybackAsync(index, ++_playVersion);

@@ -162,7 +162,7 @@ public sealed partial class PlayerPage : Page
                 }
                 else
                 {
-                    var result = await DanmakuEngine.GetCommentsAsync(
+                    var result = await FetchApiCommentsAsync(
                         _currentVod.VodName, _currentEpisode.Name,
                         settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
                     danmakuList = result.Items;
@@ -170,7 +170,7 @@ public sealed partial class PlayerPage : Page
             }
             else if (sourcePreference == "BothCombined")
             {
-                var result = await DanmakuEngine.GetCommentsAsync(
+                var result = await FetchApiCommentsAsync(
                     _currentVod.VodName, _currentEpisode.Name,
                     settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
                 // Both lists are appended without removing duplicates; the sort below sets the
@@ -180,7 +180,7 @@ public sealed partial class PlayerPage : Page
             }
             else // LocalApiOnly
             {
-                var result = await DanmakuEngine.GetCommentsAsync(
+                var result = await FetchApiCommentsAsync(
                     _currentVod.VodName, _currentEpisode.Name,
                     settings.DanmakuApiUrl, settings.DanmakuApiUrl2);
                 danmakuList = result.Items;
@@ -206,6 +206,12 @@ public sealed partial class PlayerPage : Page
             // 静默失败，不影响播放
         }
     }
+
+    /// <summary>弹幕 API：选过弹幕匹配时按其分集 ID 获取，否则按标题与集名搜索</summary>
+    private Task<CommentResponse> FetchApiCommentsAsync(string title, string episode, string apiUrl, string apiUrl2) =>
+        long.TryParse(danmakuMatchId, out long episodeId)
+            ? DanmakuEngine.GetCommentsByEpisodeIdAsync(episodeId, apiUrl, apiUrl2)
+            : DanmakuEngine.GetCommentsAsync(title, episode, apiUrl, apiUrl2);
 
     /// <summary>加载片头片尾</summary>
     private async Task LoadIntroOutroAsync()
