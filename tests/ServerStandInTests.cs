@@ -67,9 +67,10 @@ namespace CatPawPlayer.Tests
         /// A server added as the settings page does it: the connection test fills its token and
         /// user id, it is saved, and App turns the saved servers into "media__&lt;id&gt;" sites.
         /// </summary>
-        private async Task<(MediaServerConfig server, SiteSource site)> AddServerAsync()
+        private async Task<(MediaServerConfig server, SiteSource site)> AddServerAsync(string password = "wonderland", string token = null)
         {
-            var server = NewServer("wonderland");
+            var server = NewServer(password);
+            server.AccessToken = token;
             var test = await MediaServerClient.Instance.TestConnectionAsync(server);
             Assert.True(test.ok, test.msg);
             server.AccessToken = test.accessToken;
@@ -116,6 +117,16 @@ namespace CatPawPlayer.Tests
             Assert.Equal(27, home.Total);
             // Newest first, as the client asks.
             Assert.Equal("Velvet Static", home.List[0].VodName);
+        }
+
+        [Fact]
+        public async Task MediaServer_AddedWithTokenOnly_ListsItsLibraries()
+        {
+            var (_, site) = await AddServerAsync(password: null, token: Token);
+
+            var home = await WinApp.CatVod.HomeAsync(site);
+
+            Assert.Equal(new[] { "lib-movies", "lib-shows" }, home.Class.Select(c => c.TypeId));
         }
 
         [Fact]

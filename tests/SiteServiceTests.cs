@@ -115,6 +115,7 @@ namespace CatPawPlayer.Tests
             var script = System.IO.Path.Combine(AppContext.BaseDirectory, "node", "vod-site.js");
             var file = TestData.TempFile("node-sub.json", "{\"sites\":[{\"key\":\"js\",\"name\":\"脚本站\",\"type\":3,\"api\":\"" + script.Replace("\\", "\\\\") + "\"}]}");
             var site = Assert.Single((await WinUIApp.CatVod.LoadSubscriptionAsync(file, true)).Sites);
+            site.ApiBase = "http://127.0.0.1:1"; // as stored with the sites by an earlier run, its process gone
 
             var home = await WinUIApp.CatVod.HomeAsync(site);
 

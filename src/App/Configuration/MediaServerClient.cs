@@ -158,11 +158,9 @@ namespace App.Configuration
                         var meResp = await _httpClient.SendAsync(meReq);
                         if (meResp.IsSuccessStatusCode)
                         {
-                            // The body is parsed as an array and the first entry's Id is used; a
-                            // single object body throws and is swallowed by the surrounding catch.
-                            var meJson = JArray.Parse(await meResp.Content.ReadAsStringAsync());
-                            if (meJson.Count > 0)
-                                uid = meJson[0]?["Id"]?.ToString() ?? "";
+                            // The body is the signed-in user's object; its Id is the user id.
+                            var meJson = JObject.Parse(await meResp.Content.ReadAsStringAsync());
+                            uid = meJson["Id"]?.ToString() ?? "";
                         }
                     }
                     catch { }

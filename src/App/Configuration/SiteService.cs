@@ -177,12 +177,14 @@ namespace App.Configuration
             }
         }
 
-        /// <summary>Script sites are started in the Node.js runtime first; their address is kept as ApiBase.</summary>
+        /// <summary>
+        /// Script sites answer at the address NodeHost gives for the running script (started if it is not);
+        /// a stored ApiBase may be a process gone since, so it is replaced each time.
+        /// </summary>
         private static async Task<string> GetBaseUrlAsync(SiteSource site)
         {
             if (site.Type != 3) return site.Api;
-            if (string.IsNullOrEmpty(site.ApiBase))
-                site.ApiBase = await CatPawPlayer.WinUI.App.NodeHost.StartAsync(site.Api);
+            site.ApiBase = await CatPawPlayer.WinUI.App.NodeHost.StartAsync(site.Api);
             return site.ApiBase;
         }
 

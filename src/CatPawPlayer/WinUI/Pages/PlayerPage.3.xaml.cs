@@ -330,7 +330,7 @@ public sealed partial class PlayerPage : Page
         }
 
         _externalPlayer?.Dispose();
-        // The pipe is the IPC server among the options LaunchMpv starts mpv with.
+        // The pipe name is assumed to match LaunchMpv's IPC option; those options are hidden strings, so it can't be checked here.
         _externalPlayer = new MpvClient("mpvsocket");
         _resumePosition = _savedPosition;
         await SubscribePlayerEventsAsync();
