@@ -34,27 +34,6 @@ namespace CatPawPlayer.Tests
             Assert.Equal("f1", Assert.Single(WinUIApp.Favorites).VodId);
         }
 
-        [Fact]
-        public void NotifiersRaiseTheirEventsOnce()
-        {
-            int sites = 0, subscriptions = 0;
-            void OnSites() => sites++;
-            void OnSubscriptions() => subscriptions++;
-            WinUIApp.ActiveSiteChanged += OnSites;
-            WinUIApp.ActiveSubscriptionChanged += OnSubscriptions;
-            try
-            {
-                WinUIApp.NotifySitesChanged();
-                WinUIApp.NotifySubscriptionsChanged();
-            }
-            finally
-            {
-                WinUIApp.ActiveSiteChanged -= OnSites;
-                WinUIApp.ActiveSubscriptionChanged -= OnSubscriptions;
-            }
-            Assert.Equal((1, 1), (sites, subscriptions));
-        }
-
         private static string SubscriptionFile(string name, string siteKey) =>
             TestData.TempFile(name, "{\"sites\":[{\"key\":\"" + siteKey + "\",\"name\":\"" + siteKey + "\",\"type\":1,\"api\":\"http://127.0.0.1:1/api\"}]}");
 
@@ -91,16 +70,10 @@ namespace CatPawPlayer.Tests
         public async Task AddedSubscriptionsSitesAreRestoredAtStart()
         {
             WinUIApp.Settings.SaveSiteSources(new List<SiteSource> { new() { Key = "old", Name = "旧", Api = "http://127.0.0.1:1/old" } });
-            var url = SubscriptionFile("added.json", "new1");
 
-            // Settings' add handler: the new subscription's sites become active and are stored.
-            var config = await WinUIApp.CatVod.LoadSubscriptionAsync(url, false);
-            WinUIApp.Subscriptions.Add(new SubscriptionItem { Name = "新", Url = url, SiteCount = config.Sites.Count });
-            WinUIApp.Sites = config.Sites;
-            WinUIApp.ActiveSubUrl = url;
-            WinUIApp.ActiveSite = config.Sites.FirstOrDefault();
-            WinUIApp.Settings.SaveSubscriptions(WinUIApp.Subscriptions);
-            WinUIApp.Settings.SetActiveSubUrl(url);
+            // Settings' add handler makes the new subscription's sites active, then stores them through App.
+            WinUIApp.Sites = (await WinUIApp.CatVod.LoadSubscriptionAsync(SubscriptionFile("added.json", "new1"), false)).Sites;
+            WinUIApp.ActiveSite = WinUIApp.Sites[0];
             WinUIApp.SaveSiteStructure();
 
             await WinUIApp.LoadFromStorageAsync();

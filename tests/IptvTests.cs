@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Tasks;
 using App.Configuration;
@@ -32,14 +30,7 @@ namespace CatPawPlayer.Tests
             if (File.Exists(ChannelsCacheFile)) File.Delete(ChannelsCacheFile);
         }
 
-        private static string ClosedPortUrl()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return $"http://127.0.0.1:{port}/live.m3u";
-        }
+        private static string ClosedPortUrl() => $"http://127.0.0.1:{StubServer.FreePort()}/live.m3u";
 
         [Fact]
         public async Task ActiveLiveSourceIsListedByCategory()

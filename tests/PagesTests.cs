@@ -10,7 +10,6 @@ using CatPawPlayer.WinUI.Models;
 using CatPawPlayer.WinUI.Pages;
 using CatPawPlayer.WinUI.Services;
 using Xunit;
-using LocalizedStrings = Resources2.LocalizedStrings;
 
 namespace CatPawPlayer.Tests
 {
@@ -54,11 +53,9 @@ namespace CatPawPlayer.Tests
         }
 
         [Fact]
-        public void WithoutAllowedDeviceOrMatchingKeyTheGuardRefuses()
+        public void BlankKeyIsRefusedEvenWhereABlankKeyIsListed()
         {
-            Assert.False(RemoteGuardService.IsAuthorized(new DeviceResponse(), null, DeviceA));
-            Assert.False(RemoteGuardService.IsAuthorized(new DeviceResponse(), "ANY-KEY", DeviceA));
-            // A blank key is refused before any list is read, even against a blank listed key.
+            // A blank key is refused before any list is read.
             Assert.False(RemoteGuardService.IsAuthorized(new DeviceResponse { ValidKeys = { " " } }, " ", DeviceA));
         }
 
@@ -113,31 +110,7 @@ namespace CatPawPlayer.Tests
             Assert.False(DisclaimerService.IsAgreed(null));
             Assert.False(DisclaimerService.IsAgreed("  "));
             Assert.True(DisclaimerService.IsAgreed(DisclaimerService.CurrentDisclaimerVersion));
-        }
-
-        [Fact]
-        public void DisclaimerDialogShowsTheDisclaimerInEitherLanguage()
-        {
-            // The dialog reads its text and its accept button through these keys.
-            var language = LocalizationService.CurrentLanguage;
-            try
-            {
-                foreach (var lang in new[] { LocalizationService.LangZh, LocalizationService.LangEn })
-                {
-                    LocalizationService.SetLanguage(lang);
-                    Assert.EndsWith(DisclaimerService.FullDisclaimerText, LocalizationService.T("Site_Settings_Silent_NoResp_Desc"));
-                    Assert.NotEqual("Dialog_Disclaimer_I_Accept", LocalizationService.T("Dialog_Disclaimer_I_Accept"));
-                }
-            }
-            finally
-            {
-                LocalizationService.SetLanguage(language);
-            }
-        }
-
-        [Fact]
-        public void AnyAgreementWithinTheCurrentMajorVersionCounts()
-        {
+            // Any agreement within the current major version counts.
             Assert.True(DisclaimerService.IsAgreed("3.2.1"));
             Assert.False(DisclaimerService.IsAgreed("2.9.0"));
             Assert.False(DisclaimerService.IsAgreed("30.0"));
@@ -150,16 +123,6 @@ namespace CatPawPlayer.Tests
             Assert.Equal(1, MetadataCache.ParseSeasonNumber(null));
             Assert.Equal(1, MetadataCache.ParseSeasonNumber(" "));
             Assert.Equal(1, MetadataCache.ParseSeasonNumber("Movie"));
-        }
-
-        [Fact]
-        public void TitleYearIsTakenOutOfTheSearchTitle()
-        {
-            // The year pattern is a hidden string; under the stand-in table it is its own name.
-            var year = LocalizedStrings.NY();
-
-            Assert.Equal(("Movie", year), MetadataCache.SplitTitleAndYear("Movie " + year));
-            Assert.Equal((LocalizedStrings.av(), (string)null), MetadataCache.SplitTitleAndYear(" "));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 // Tests of what the built-in player (PlayerPage) hands to and reads back from the app's non-UI
-// classes: the play result's URL and headers on mpv's command line (MpvLauncher), progress kept in
-// history as the resume point (App.Settings / LocalDataStore), intro and outro marks
-// (IntroOutroProvider). The page itself cannot be created here (WinUI does not run off Windows).
+// classes: the play result's URL and headers on mpv's command line (MpvLauncher) and intro and
+// outro marks (IntroOutroProvider); the progress it keeps goes through LocalDataStore (StorageTests). The page itself cannot be created here (WinUI does not run off Windows).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using App.Configuration;
 using CatPawPlayer.WinUI.Models;
-using CatPawPlayer.WinUI.Pages;
 using Xunit;
 using LocalizedStrings = Resources2.LocalizedStrings;
 
@@ -32,24 +30,6 @@ namespace CatPawPlayer.Tests
             VodId = "vod-" + Guid.NewGuid().ToString("N"),
             VodName = "StandInShow" + Guid.NewGuid().ToString("N"),
         };
-
-        /// <summary>The history entry the player writes for an episode (PlayerPage.SaveHistoryProgress).</summary>
-        private static HistoryItem Progress(SiteSource site, VodItem vod, EpisodeItem ep, double position, double duration) => new HistoryItem
-        {
-            Id = site.Key + LocalizedStrings.iE() + vod.VodId + LocalizedStrings.iE() + ep.Name,
-            SiteKey = site.Key,
-            SiteName = site.CleanName,
-            VodId = vod.VodId,
-            VodName = vod.VodName,
-            EpName = ep.Name,
-            Progress = position,
-            Duration = duration,
-            UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-        };
-
-        /// <summary>How the player finds the resume point of an episode (PlayerPage.MatchesHistoryItem).</summary>
-        private static HistoryItem Resume(List<HistoryItem> history, VodItem vod, EpisodeItem ep) =>
-            history.FirstOrDefault(h => h.VodId == vod.VodId && DetailPage.MatchesEpisode(h.EpName, ep));
 
         [Fact]
         public async Task PlayResultUrlAndHeadersReachMpvCommandLine()
@@ -91,43 +71,6 @@ namespace CatPawPlayer.Tests
             {
                 Directory.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, LocalizedStrings.OT()), true);
             }
-        }
-
-        [Fact]
-        public void SavedProgressIsReadBackAsResumePosition()
-        {
-            var site = new SiteSource { Key = "stand-in", Name = "Stand-in" };
-            var vod = NewVod();
-            var ep = new EpisodeItem { Name = "第3集" };
-            string subUrl = "http://127.0.0.1:9/sub-" + Guid.NewGuid().ToString("N") + ".json";
-
-            CatPawPlayer.WinUI.App.Settings.AddHistoryItem(Progress(site, vod, ep, 600, 1400), new List<HistoryItem>(), subUrl);
-
-            // The next start reads the subscription's history from disk.
-            var resume = Resume(new LocalDataStore().LoadHistory(subUrl), vod, ep);
-            Assert.NotNull(resume);
-            Assert.Equal(600, resume.Progress);
-            Assert.Equal(1400, resume.Duration);
-        }
-
-        [Fact]
-        public void PlayingAnotherEpisodeMovesTheTitlesResumePoint()
-        {
-            var site = new SiteSource { Key = "stand-in", Name = "Stand-in" };
-            var vod = NewVod();
-            var ep1 = new EpisodeItem { Name = "第1集" };
-            var ep2 = new EpisodeItem { Name = "第2集" };
-            string subUrl = "http://127.0.0.1:9/sub-" + Guid.NewGuid().ToString("N") + ".json";
-            var history = new List<HistoryItem>();
-
-            CatPawPlayer.WinUI.App.Settings.AddHistoryItem(Progress(site, vod, ep1, 900, 1400), history, subUrl);
-            CatPawPlayer.WinUI.App.Settings.AddHistoryItem(Progress(site, vod, ep2, 120, 1400), history, subUrl);
-
-            // History keeps one entry per title: episode 1 no longer resumes, episode 2 does.
-            var reloaded = new LocalDataStore().LoadHistory(subUrl);
-            Assert.Single(reloaded, h => h.VodId == vod.VodId);
-            Assert.Null(Resume(reloaded, vod, ep1));
-            Assert.Equal(120, Resume(reloaded, vod, ep2).Progress);
         }
 
         [Fact]

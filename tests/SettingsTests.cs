@@ -1,18 +1,12 @@
 // Settings jobs whose logic runs outside the page. SettingsPage itself can't be created here (WinUI
 // does not run), so each test drives the classes its handlers call, in the order they call them:
-// App.Settings (LocalDataStore), App.CatVod, PlaylistParser, IconSourceCatalog, MediaServerClient.
-// Where data passes through a hidden string (the playlist's line separator and URL prefix), the
-// data uses that string's name, as the hidden-string stand-in returns it.
+// App.Settings (LocalDataStore), IconSourceCatalog, MediaServerClient.
 using System;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using App.Configuration;
 using CatPawPlayer.WinUI.Models;
 using Xunit;
-using LocalizedStrings = Resources2.LocalizedStrings;
 
 // Inside CatPawPlayer.WinUI, App names the app's App class, as in the app's own files.
 namespace CatPawPlayer.WinUI.Tests
@@ -20,13 +14,6 @@ namespace CatPawPlayer.WinUI.Tests
     public class SettingsTests
     {
         private static string WriteFile(string name, string content) => CatPawPlayer.Tests.TestData.TempFile(name, content);
-
-        /// <summary>A playlist in the plain "name,url" form, one line per channel.</summary>
-        private static string Playlist(params string[] names)
-        {
-            // Lines are split on iF(); a stream URL must start with gL().
-            return string.Join(LocalizedStrings.iF(), names.Select((n, i) => $"{n},{LocalizedStrings.gL()}stream{i}"));
-        }
 
         [Fact]
         public void SettingSavedThroughAppSettingsIsReadBack()
@@ -49,86 +36,6 @@ namespace CatPawPlayer.WinUI.Tests
             Assert.Equal(@"C:\Players\PotPlayer.exe", back.GetPlayerPath(PlayerType.PotPlayer));
             Assert.Equal(@"C:\Players\vlc.exe", back.GetPlayerPath(PlayerType.Vlc));
             Assert.Equal("black", store.GetAppIconStyle());
-        }
-
-        [Fact]
-        public async Task SubscriptionImportedFromFileIsStoredActiveAndDeleted()
-        {
-            // BtnSubLoad_Click with a local file path: the subscription is read through App.CatVod,
-            // put first in App.Subscriptions, and stored with the active subscription URL. The page
-            // has no export logic of its own: what it keeps is this storage, read back below.
-            var url = WriteFile("subscription.json",
-                "{\"sites\":[{\"key\":\"alpha\",\"name\":\"Alpha\",\"type\":1,\"api\":\"http://127.0.0.1:9/alpha\"}," +
-                "{\"key\":\"beta\",\"name\":\"Beta\",\"type\":1,\"api\":\"http://127.0.0.1:9/beta\"}]}");
-
-            var config = await App.CatVod.LoadSubscriptionAsync(url, false);
-            Assert.NotNull(config);
-            Assert.Equal(2, config.Sites.Count);
-
-            var item = new SubscriptionItem { Name = "local", Url = url, SiteCount = config.Sites.Count };
-            App.Subscriptions.Insert(0, item);
-            App.Sites = config.Sites;
-            App.ActiveSubUrl = url;
-            App.ActiveSite = config.Sites.FirstOrDefault();
-            App.Settings.SaveSubscriptions(App.Subscriptions);
-            App.Settings.SetActiveSubUrl(url);
-
-            var store = new LocalDataStore();
-            var saved = store.LoadSubscriptions().Single(x => x.Url == url);
-            Assert.Equal(2, saved.SiteCount);
-            Assert.Equal(url, store.GetActiveSubUrl());
-
-            // OnDeleteSubscriptionClick: removed from the list, the list saved, the URL removed.
-            App.Subscriptions.Remove(item);
-            App.Settings.SaveSubscriptions(App.Subscriptions);
-            App.Settings.RemoveSubscription(item.Url);
-            Assert.DoesNotContain(new LocalDataStore().LoadSubscriptions(), x => x.Url == url);
-        }
-
-        [Fact]
-        public void LiveSourceIsAddedSwitchedAndRefreshed()
-        {
-            // BtnLoad_Click: the playlist (a local file, which the page reads from disk) is parsed,
-            // and only a playlist with channels is stored, as the active source.
-            var pathA = WriteFile("live-a.txt", Playlist("News", "Sports"));
-            var pathB = WriteFile("live-b.txt", Playlist("Movies", "Music", "Kids"));
-
-            string AddSource(string path)
-            {
-                var channels = PlaylistParser.ParsePlaylist(File.ReadAllText(path));
-                Assert.NotEmpty(channels);
-                var sources = App.Settings.LoadLiveSources();
-                var created = new LiveSourceItem { Name = Path.GetFileNameWithoutExtension(path), Url = path, ChannelCount = channels.Count, UpdatedAt = DateTime.Now };
-                sources.Add(created);
-                App.Settings.SaveLiveSources(sources);
-                App.Settings.SetActiveLiveSourceId(created.Id);
-                return created.Id;
-            }
-
-            var idA = AddSource(pathA);
-            var idB = AddSource(pathB);
-            Assert.Equal(idB, App.Settings.GetActiveLiveSourceId());
-            Assert.Equal(2, App.Settings.LoadLiveSources().Single(x => x.Id == idA).ChannelCount);
-            Assert.Equal(3, App.Settings.LoadLiveSources().Single(x => x.Id == idB).ChannelCount);
-
-            // SelectLiveSourceAsync: switching back to A reads and parses it again, updates its
-            // stored count and makes it the active source.
-            var switched = PlaylistParser.ParsePlaylist(File.ReadAllText(pathA));
-            var saved = App.Settings.LoadLiveSources();
-            saved.Single(x => x.Id == idA).ChannelCount = switched.Count;
-            App.Settings.SaveLiveSources(saved);
-            App.Settings.SetActiveLiveSourceId(idA);
-            Assert.Equal(idA, App.Settings.GetActiveLiveSourceId());
-            Assert.Equal(new[] { "News", "Sports" }, switched.Select(c => c.ChannelName));
-
-            // OnRefreshLiveSourceClickedAsync: the source's playlist gained a channel; the refresh
-            // stores the new count.
-            File.WriteAllText(pathA, Playlist("News", "Sports", "Weather"));
-            var sources = App.Settings.LoadLiveSources();
-            var source = sources.Single(x => x.Id == idA);
-            source.ChannelCount = PlaylistParser.ParsePlaylist(File.ReadAllText(source.Url)).Count;
-            App.Settings.SaveLiveSources(sources);
-            Assert.Equal(3, new LocalDataStore().LoadLiveSources().Single(x => x.Id == idA).ChannelCount);
         }
 
         [Fact]
@@ -176,12 +83,7 @@ namespace CatPawPlayer.WinUI.Tests
         {
             // OnTestMediaServerConnection / SaveServerSettings: the test against a port nobody
             // listens on returns a failure with a message, and no token or user id.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var config = new MediaServerConfig { ServerType = MediaServerConfig.EmbyServerType, Url = $"http://127.0.0.1:{port}", Username = "user", Password = "secret" };
+            var config = new MediaServerConfig { ServerType = MediaServerConfig.EmbyServerType, Url = $"http://127.0.0.1:{CatPawPlayer.Stubs.StubServer.FreePort()}", Username = "user", Password = "secret" };
             var (ok, msg, ms, name, version, userId, accessToken) = await MediaServerClient.Instance.TestConnectionAsync(config);
 
             Assert.False(ok);

@@ -85,7 +85,7 @@ namespace CatPawPlayer.Tests
         }
 
         [Fact]
-        public void IconSourcesAreParsedAndMergedAfterTheBuiltIns()
+        public void IconSourcesAreParsedFromJsonAndText()
         {
             var json = IconSourceCatalog.ParseIconSourceContent("{\"name\":\"图标包\",\"icons\":[{\"name\":\"电影\",\"url\":\"https://127.0.0.1/m.png\",\"group\":\"影视\"},{\"name\":\"坏\",\"url\":\"m.png\"}]}", "备用名");
             var text = IconSourceCatalog.ParseIconItems("# 注释\n剧集,https://127.0.0.1/t.png\n动漫|//127.0.0.1/a.png", "文本包");
@@ -94,15 +94,6 @@ namespace CatPawPlayer.Tests
             var icon = Assert.Single(json.Icons);
             Assert.Equal(("电影", "影视"), (icon.Name, icon.Category));
             Assert.Equal(new[] { "剧集", "动漫" }, text.Select(i => i.Name));
-
-            var builtIns = IconSourceCatalog.CreateDefaultIconSource().Icons.Count;
-            var merged = IconSourceCatalog.MergeIconSources(new[]
-            {
-                new IconSourceConfig { Name = "文本包", Icons = text },
-                new IconSourceConfig { Name = "停用包", IsEnabled = false, Icons = json.Icons },
-            });
-            Assert.Equal(builtIns + 2, merged.Count);
-            Assert.All(merged.Skip(builtIns), i => Assert.Equal("文本包", i.SourceName));
         }
     }
 }

@@ -71,7 +71,7 @@ namespace CatPawPlayer.Stubs
         protected static (int, string, string) Json(string body, int status = 200) => (status, "application/json; charset=utf-8", body);
         protected static (int, string, string) NotFound() => (404, "text/plain", "not found");
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
