@@ -144,6 +144,7 @@ namespace App.Configuration
                 var root = doc.RootElement;
 
                 long episodeId = 0;
+                bool matched = false;
                 if (root.TryGetProperty("animes", out var animes) && animes.ValueKind == JsonValueKind.Array)
                 {
                     // ParseEpisodeIndex returns 1 whenever no number can be read, so an empty or
@@ -164,6 +165,7 @@ namespace App.Configuration
                                 if (want > 0 && epNum == want)
                                 {
                                     episodeId = epId;
+                                    matched = true;
                                     break;
                                 }
                                 // This only records the first episode as a fallback. It never
@@ -173,7 +175,7 @@ namespace App.Configuration
                         }
                         // Stops scanning further animes only after a real match. When want is 0 or
                         // less, all animes are scanned but the first episode still wins.
-                        if (episodeId != 0 && want > 0) break;
+                        if (matched && want > 0) break;
                     }
                 }
 
