@@ -330,7 +330,8 @@ namespace App.Configuration
                     string category = "";
 
                     // Each group of keys is tried in order and only the first present key is read.
-                    // A present but non-string value throws out of the whole array parse.
+                    // For name and url, a present but non-string value throws out of the whole
+                    // array parse; a non-string category leaves the category empty.
                     if (item.TryGetProperty("name", out var nameElem))
                     {
                         name = nameElem.GetString() ?? "";
@@ -371,15 +372,15 @@ namespace App.Configuration
 
                     if (item.TryGetProperty("category", out var catElem))
                     {
-                        category = catElem.GetString() ?? "";
+                        category = catElem.ValueKind == JsonValueKind.String ? catElem.GetString() ?? "" : "";
                     }
                     else if (item.TryGetProperty("group", out var groupElem))
                     {
-                        category = groupElem.GetString() ?? "";
+                        category = groupElem.ValueKind == JsonValueKind.String ? groupElem.GetString() ?? "" : "";
                     }
                     else if (item.TryGetProperty("type", out var typeElem))
                     {
-                        category = typeElem.GetString() ?? "";
+                        category = typeElem.ValueKind == JsonValueKind.String ? typeElem.GetString() ?? "" : "";
                     }
 
                     // Items need both a name and an accepted URL. Category may stay empty.
