@@ -199,7 +199,7 @@ namespace App.Configuration
             // If the name yields no number, the episode's own EpisodeNumber is used, and 1 is the
             // last resort, so the services are never asked for episode 0 or less.
             if (epNum <= 0) epNum = episode.EpisodeNumber > 0 ? episode.EpisodeNumber : 1;
-            int seasonNum = ParseEpisodeNumber(vod.VodName, episode.Name);
+            int seasonNum = ParseEpisodeNumber(vod.VodName, string.Empty);
 
             SkipSegment apiData = null;
 
