@@ -50,7 +50,7 @@ namespace App.Configuration
                 using var request = new HttpRequestMessage(HttpMethod.Get, url);
                 // The Range request keeps the download small; a server that ignores Range still
                 // sends its full body, and for HLS the whole playlist is read below.
-                request.Headers.Add("Range", "bytes=0-4095"); // Fetch first 4KB only for M3U8 indexing
+                request.Headers.Add("Range", "bytes=0-4095"); // Fetch first 4KB only for the initial probe
 
                 if (headers != null)
                 {
@@ -90,7 +90,26 @@ namespace App.Configuration
                     // Only HLS reads the body; the branches below guess from the original link and
                     // hint text without touching the content.
                     metadata.StreamFormat = "HLS (.m3u8)";
-                    string content = await response.Content.ReadAsStringAsync();
+                    string content;
+                    if (response.StatusCode == System.Net.HttpStatusCode.PartialContent)
+                    {
+                        // A Range reply holds only part of the playlist, so it is fetched again whole.
+                        using var fullRequest = new HttpRequestMessage(HttpMethod.Get, metadata.FinalUrl);
+                        if (headers != null)
+                        {
+                            foreach (var kvp in headers)
+                            {
+                                if (!kvp.Key.Equals("Range", StringComparison.OrdinalIgnoreCase))
+                                    fullRequest.Headers.TryAddWithoutValidation(kvp.Key, kvp.Value);
+                            }
+                        }
+                        using var fullResponse = await _httpClient.SendAsync(fullRequest);
+                        content = await fullResponse.Content.ReadAsStringAsync();
+                    }
+                    else
+                    {
+                        content = await response.Content.ReadAsStringAsync();
+                    }
                     ExtractM3u8QualityAndFlags(metadata, content, metadata.FinalUrl, hintText);
                 }
                 else if (url.Contains(".mpd", StringComparison.OrdinalIgnoreCase) || contentType.Contains("dash+xml"))
