@@ -51,15 +51,27 @@ namespace CatPawPlayer.WinUI.Controls
         }
         
         /// <summary>
-        /// The static settings events are subscribed per card and never unsubscribed here.
+        /// The static settings events are subscribed while the card is loaded and unsubscribed when it unloads.
         /// </summary>
         public MediaCard()
         {
             this.InitializeComponent();
             
             // Sync setting changes from Settings page
-            App.ShowCardSubtitleChanged += OnShowCardSubtitleChanged;
-            App.ShowCardBadgeChanged += OnShowCardBadgeChanged;
+            this.Loaded += (s, e) =>
+            {
+                App.ShowCardSubtitleChanged -= OnShowCardSubtitleChanged;
+                App.ShowCardBadgeChanged -= OnShowCardBadgeChanged;
+                App.ShowCardSubtitleChanged += OnShowCardSubtitleChanged;
+                App.ShowCardBadgeChanged += OnShowCardBadgeChanged;
+                OnShowCardSubtitleChanged();
+                OnShowCardBadgeChanged();
+            };
+            this.Unloaded += (s, e) =>
+            {
+                App.ShowCardSubtitleChanged -= OnShowCardSubtitleChanged;
+                App.ShowCardBadgeChanged -= OnShowCardBadgeChanged;
+            };
         }
 
         /// <summary>
