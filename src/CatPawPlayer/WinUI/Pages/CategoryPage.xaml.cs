@@ -29,6 +29,7 @@ public sealed partial class CategoryPage : Page
     private int _currentPage = 1;
     private int _totalPages = 1;
     private bool _isLoading = false;
+    private int _loadGeneration;
     private bool _ready;
     private bool _hasMore = true;
     private bool _filtersCollapsed = false;
@@ -277,6 +278,12 @@ public sealed partial class CategoryPage : Page
         TvSitesEmptyState.Visibility  = Visibility.Collapsed;
         VodGridView.Visibility        = Visibility.Visible;
         LoadingGrid.Visibility        = Visibility.Visible;
+
+        // A site load also drops an append still in flight, as a reload in LoadMoreAsync does.
+        _loadGeneration++;
+        _isLoading = false;
+        LoadMoreRing.IsActive = false;
+        LoadMoreRing.Visibility = Visibility.Collapsed;
 
         var site = App.ActiveSite;
         _pageKey = site.Key;
@@ -636,6 +643,9 @@ public sealed partial class CategoryPage : Page
             _isLoading = false;
             _hasMore = true;
             _currentPage = 1;
+            _loadGeneration++;
+            LoadMoreRing.IsActive = false;
+            LoadMoreRing.Visibility = Visibility.Collapsed;
             LoadingGrid.Visibility     = Visibility.Visible;
             LoadStatusPanel.Visibility = Visibility.Collapsed;
         }
@@ -643,6 +653,7 @@ public sealed partial class CategoryPage : Page
         // Appending asks for the page after the current one. A reload asks for _currentPage, which
         // the reload branch above has just set to 1.
         var targetPage = append ? _currentPage + 1 : _currentPage;
+        var generation = _loadGeneration;
         CategoryResult result;
         try
         {
@@ -652,6 +663,9 @@ public sealed partial class CategoryPage : Page
         {
             result = new CategoryResult();
         }
+
+        if (append && generation != _loadGeneration)
+            return;
 
         LoadingGrid.Visibility = Visibility.Collapsed;
 
