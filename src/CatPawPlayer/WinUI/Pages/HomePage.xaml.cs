@@ -26,6 +26,7 @@ public sealed partial class HomePage : Page
     private string _loadedSubUrl;
     private int _heroIndex;
     private bool _isLoading;
+    private int _loadVersion;
     private bool _hasLoaded;
     private double _savedScrollOffset;
     private ItemsWrapGrid _itemsWrapGrid;
@@ -211,6 +212,7 @@ public sealed partial class HomePage : Page
             }
         }
 
+        var version = ++_loadVersion;
         try
         {
             var site = App.ActiveSite;
@@ -246,6 +248,11 @@ public sealed partial class HomePage : Page
                 }
             }
 
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             if (list.Count == 0)
             {
                 if (!silent)
@@ -267,7 +274,7 @@ public sealed partial class HomePage : Page
         catch
         {
             // On any failure a silent load leaves the visible content as it is.
-            if (!silent)
+            if (!silent && version == _loadVersion)
             {
                 EmptyPanel.Visibility = Visibility.Visible;
                 MainScroll.Visibility = Visibility.Visible;
@@ -276,8 +283,11 @@ public sealed partial class HomePage : Page
         finally
         {
             // Runs on every path, including the early return when no site is set.
-            LoadingRing.IsActive = false;
-            _isLoading = false;
+            if (version == _loadVersion)
+            {
+                LoadingRing.IsActive = false;
+                _isLoading = false;
+            }
             ApplyGridLayout(ItemsGrid);
         }
     }
