@@ -389,14 +389,14 @@ namespace CatPawPlayer.WinUI.Pages
                 if (wasActive)
                 {
                     // Deleting the active subscription switches to the new first one. If none
-                    // remain, the active URL, site and their saved values are all cleared so
-                    // nothing refers to the deleted source.
+                    // remain, or the switch leaves the deleted URL active, the active URL, site
+                    // and their saved values are all cleared so nothing refers to the deleted source.
                     if (App.Subscriptions.Count > 0)
                     {
                         var first = App.Subscriptions[0];
                         await SwitchToSub(first.Url, first.Name);
                     }
-                    else
+                    if (App.ActiveSubUrl == delSub.Url)
                     {
                         App.ActiveSubUrl = "";
                         App.Sites = new List<SiteSource>();
