@@ -20,25 +20,25 @@ namespace CatPawPlayer.WinUI
             try
             {
                 // WriteAllText replaces any earlier log, so each launch starts a fresh file.
-                File.WriteAllText(logPath, $"{Resources2.LocalizedStrings.bQ()}{DateTime.Now}{Resources2.LocalizedStrings.au()}");
+                TryLog(() => File.WriteAllText(logPath, $"{Resources2.LocalizedStrings.bQ()}{DateTime.Now}{Resources2.LocalizedStrings.au()}"));
                 // Must run before any WinRT object is created, including Application.Start.
                 WinRT.ComWrappersSupport.InitializeComWrappers();
-                File.AppendAllText(logPath, Resources2.LocalizedStrings.bq());
+                TryLog(() => File.AppendAllText(logPath, Resources2.LocalizedStrings.bq()));
                 
                 Application.Start((p) =>
                 {
                     try
                     {
-                        File.AppendAllText(logPath, Resources2.LocalizedStrings.xd());
+                        TryLog(() => File.AppendAllText(logPath, Resources2.LocalizedStrings.xd()));
                         // Lets awaited code inside App resume on the UI thread.
                         var context = new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread());
                         SynchronizationContext.SetSynchronizationContext(context);
                         new App();
-                        File.AppendAllText(logPath, Resources2.LocalizedStrings.xE());
+                        TryLog(() => File.AppendAllText(logPath, Resources2.LocalizedStrings.xE()));
                     }
                     catch (Exception ex)
                     {
-                        File.AppendAllText(logPath, $"{Resources2.LocalizedStrings.xe()}{ex}{Resources2.LocalizedStrings.au()}");
+                        TryLog(() => File.AppendAllText(logPath, $"{Resources2.LocalizedStrings.xe()}{ex}{Resources2.LocalizedStrings.au()}"));
                     }
                 });
             }
@@ -46,7 +46,21 @@ namespace CatPawPlayer.WinUI
             {
                 // Errors thrown inside the callback are logged by the inner catch and do not reach
                 // here.
-                File.AppendAllText(logPath, $"{Resources2.LocalizedStrings.bR()}{ex}{Resources2.LocalizedStrings.au()}");
+                TryLog(() => File.AppendAllText(logPath, $"{Resources2.LocalizedStrings.bR()}{ex}{Resources2.LocalizedStrings.au()}"));
+            }
+        }
+
+        private static void TryLog(Action write)
+        {
+            try
+            {
+                write();
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
             }
         }
     }
