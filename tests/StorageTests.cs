@@ -82,6 +82,13 @@ namespace CatPawPlayer.Tests
             Assert.Equal("60 FPS", meta.FrameRateText);
             Assert.Equal("6.5 Mbps", meta.BitrateText);
             Assert.True(meta.HasHdr);
+
+            // A master playlist past the 4 KB Range window is read whole, so a variant after it counts.
+            var renditions = string.Concat(Enumerable.Range(1, 60).Select(i => $"#EXT-X-MEDIA:TYPE=SUBTITLES,GROUP-ID=\"subs\",NAME=\"Sub {i}\",URI=\"subs/{i}.m3u8\"\n"));
+            server.Add("/live/big.m3u8", "#EXTM3U\n" + renditions + "#EXT-X-STREAM-INF:BANDWIDTH=1200000,RESOLUTION=1280x720\nlow/index.m3u8\n" +
+                "#EXT-X-STREAM-INF:BANDWIDTH=6500000,RESOLUTION=3840x2160\nhigh/index.m3u8\n");
+            var big = await StreamProber.ProbeAsync(server.BaseUrl + "/live/big.m3u8");
+            Assert.Equal(server.BaseUrl + "/live/high/index.m3u8", big.BestTrack.Url);
         }
 
         [Fact]
@@ -94,6 +101,10 @@ namespace CatPawPlayer.Tests
             var icon = Assert.Single(json.Icons);
             Assert.Equal(("电影", "影视"), (icon.Name, icon.Category));
             Assert.Equal(new[] { "剧集", "动漫" }, text.Select(i => i.Name));
+
+            // A numeric type, as box-style configs carry, leaves the category empty and keeps the icon.
+            var numeric = IconSourceCatalog.ParseIconSourceContent("{\"sites\":[{\"name\":\"剧\",\"logo\":\"https://127.0.0.1/t.png\",\"type\":3}]}", "备用名");
+            Assert.Equal(("剧", ""), (Assert.Single(numeric.Icons).Name, numeric.Icons[0].Category));
         }
     }
 }

@@ -43,7 +43,14 @@ namespace CatPawPlayer.Tests
             return this;
         }
 
-        protected override (int status, string contentType, string body) Handle(System.Net.HttpListenerRequest request, string requestBody) =>
-            _files.TryGetValue(request.Url.AbsolutePath, out var body) ? (200, "text/plain; charset=utf-8", body) : NotFound();
+        /// <summary>Honours a "bytes=0-N" Range as most file servers do.</summary>
+        protected override (int status, string contentType, string body) Handle(System.Net.HttpListenerRequest request, string requestBody)
+        {
+            if (!_files.TryGetValue(request.Url.AbsolutePath, out var body)) return NotFound();
+            var range = request.Headers["Range"];
+            if (range != null && range.StartsWith("bytes=0-") && int.TryParse(range[8..], out var last) && last + 1 < body.Length)
+                return (206, "text/plain; charset=utf-8", body[..(last + 1)]);
+            return (200, "text/plain; charset=utf-8", body);
+        }
     }
 }
