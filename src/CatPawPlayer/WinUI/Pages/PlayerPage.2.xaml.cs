@@ -498,7 +498,7 @@ namespace CatPawPlayer.WinUI.Pages
                 nativePlayer.MediaEnded += OnPlayerEnded;
                 nativePlayer.PlaybackSession.PlaybackStateChanged += OnSessionStateChanged;
                 NativePlayerElement.SetMediaPlayer(nativePlayer);
-                nativePlayer.PlaybackSession.DownloadProgressChanged += OnSessionPositionChanged;
+                nativePlayer.PlaybackSession.DownloadProgressChanged += OnSessionDownloadProgressChanged;
                 nativePlayer.Play();
 
                 nativePositionTimer?.Stop();

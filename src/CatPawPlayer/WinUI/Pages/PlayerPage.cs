@@ -558,7 +558,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         }
     }
 
-    private void OnSessionPositionChanged(MediaPlaybackSession sender, object args)
+    private void OnSessionDownloadProgressChanged(MediaPlaybackSession sender, object args)
     {
         var applier = new ProgressApplier();
         applier.Owner = this;
