@@ -29,7 +29,7 @@ namespace CatPawPlayer.WinUI.Pages
     {
         private void SaveDanmakuOptions(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
         {
-            this.AutoHideControls = AvoidTopBarCheckBox?.IsChecked == true;
+            this.DanmakuAvoidTopBar = AvoidTopBarCheckBox?.IsChecked == true;
             danmakuFilterTop = FilterTopCheckBox.IsChecked == true;
             danmakuFilterBottom = FilterBottomCheckBox.IsChecked == true;
             danmakuFilterColor = FilterColorCheckBox.IsChecked == true;
@@ -38,7 +38,7 @@ namespace CatPawPlayer.WinUI.Pages
             LaneOffsets.Clear();
 
             var settings = App.Settings.LoadSettings();
-            settings.DanmakuAvoidTopBar = AutoHideControls;
+            settings.DanmakuAvoidTopBar = DanmakuAvoidTopBar;
             settings.DanmakuFilterTop = danmakuFilterTop;
             settings.DanmakuFilterBottom = danmakuFilterBottom;
             settings.DanmakuFilterColor = danmakuFilterColor;
@@ -46,13 +46,13 @@ namespace CatPawPlayer.WinUI.Pages
             ReapplySettingsAsync();
         }
 
-        private void PopulatePartComboBox(List<TrackInfo> tracks)
+        private void PopulateTrackComboBox(List<TrackInfo> tracks)
         {
             if (TrackComboBox == null) return;
-            var aT = tracks.Where(r => r.Type != Resources2.LocalizedStrings.GS()).ToList();
+            var shownTracks = tracks.Where(r => r.Type != Resources2.LocalizedStrings.GS()).ToList();
             // The previous selection's tag is read before the items are cleared, so the same track
             // can be selected again after the rebuild.
-            string aw = (TrackComboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.OG();
+            string previousTag = (TrackComboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.OG();
             // The handler is detached while the list is rebuilt, so clearing and reselecting items
             // does not act as a user track change. It is attached again at the end.
             TrackComboBox.SelectionChanged -= OnTrackSelectionChanged;
@@ -67,7 +67,7 @@ namespace CatPawPlayer.WinUI.Pages
 
             global::Microsoft.UI.Xaml.Controls.ComboBoxItem preferredItem = null;
 
-            if (aT.Count == 0)
+            if (shownTracks.Count == 0)
             {
                 var fallbackItem = new global::Microsoft.UI.Xaml.Controls.ComboBoxItem 
                 { 
@@ -76,12 +76,12 @@ namespace CatPawPlayer.WinUI.Pages
                 };
                 TrackComboBox.Items.Add(fallbackItem);
 
-                if (trackSelectionEnabled && aw != Resources2.LocalizedStrings.OG())
+                if (trackSelectionEnabled && previousTag != Resources2.LocalizedStrings.OG())
                     preferredItem = fallbackItem;
             }
             else
             {
-                foreach (var track in aT)
+                foreach (var track in shownTracks)
                 {
                     var trackTitle = string.IsNullOrWhiteSpace(track.Title) 
                         ? (string.IsNullOrWhiteSpace(track.Lang) ? Resources2.LocalizedStrings.UJ()+ track.Id : Resources2.LocalizedStrings.UJ() + track.Id + Resources2.LocalizedStrings.bE() + track.Lang + Resources2.LocalizedStrings.bj()) 
@@ -98,12 +98,12 @@ namespace CatPawPlayer.WinUI.Pages
                     // one whose Id equals the previous tag, becomes the preferred item.
                     if (track.Selected && trackSelectionEnabled)
                         preferredItem = item;
-                    else if (track.Id.ToString() == aw && trackSelectionEnabled)
+                    else if (track.Id.ToString() == previousTag && trackSelectionEnabled)
                         preferredItem = item;
                 }
             }
 
-            if (!trackSelectionEnabled || aw == Resources2.LocalizedStrings.OG())
+            if (!trackSelectionEnabled || previousTag == Resources2.LocalizedStrings.OG())
             {
                 TrackComboBox.SelectedItem = autoItem;
             }
@@ -134,7 +134,7 @@ namespace CatPawPlayer.WinUI.Pages
                 {
                     var item = DanmakuAreaComboBox.Items[i] as ComboBoxItem;
                     if (item == null) continue;
-                    if (string.Equals(item.Tag?.ToString(), LastChannelKey, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(item.Tag?.ToString(), DanmakuArea, StringComparison.OrdinalIgnoreCase))
                     { DanmakuAreaComboBox.SelectedIndex = i; break; }
                 }
             }
@@ -153,7 +153,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (DanmakuSpeedComboBox != null)
             {
                 // Index 1 is the default when no tag parses. Otherwise the entry whose value is
-                // nearest to DanmakuScale is chosen, so off-list values still map to an entry.
+                // nearest to DanmakuSpeed is chosen, so off-list values still map to an entry.
                 int closestIndex = 1;
                 double closestDiff = double.MaxValue;
                 for (int i = 0; i < DanmakuSpeedComboBox.Items.Count; i++)
@@ -164,7 +164,7 @@ namespace CatPawPlayer.WinUI.Pages
                     // system locale.
                     if (double.TryParse(item.Tag?.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val))
                     {
-                        double diff = Math.Abs(val - DanmakuScale);
+                        double diff = Math.Abs(val - DanmakuSpeed);
                         if (diff < closestDiff) { closestDiff = diff; closestIndex = i; }
                     }
                 }
@@ -183,7 +183,7 @@ namespace CatPawPlayer.WinUI.Pages
                 }
             }
 
-            if (AvoidTopBarCheckBox != null) AvoidTopBarCheckBox.IsChecked = AutoHideControls;
+            if (AvoidTopBarCheckBox != null) AvoidTopBarCheckBox.IsChecked = DanmakuAvoidTopBar;
             if (FilterTopCheckBox != null) FilterTopCheckBox.IsChecked = danmakuFilterTop;
             if (FilterBottomCheckBox != null) FilterBottomCheckBox.IsChecked = danmakuFilterBottom;
             if (FilterColorCheckBox != null) FilterColorCheckBox.IsChecked = danmakuFilterColor;
@@ -285,9 +285,9 @@ namespace CatPawPlayer.WinUI.Pages
             if (_vlcPlayer != null || (_externalPlayer != null && _externalPlayer.IsConnected)) return;
 
             // 跳转后重置已渲染状态
-            if (position < ScaleRatio - 2 || position > ScaleRatio + 4)
+            if (position < LastDanmakuPosition - 2 || position > LastDanmakuPosition + 4)
                 ResetDanmakuForSeek(position);
-            ScaleRatio = position;
+            LastDanmakuPosition = position;
 
             // The loop stops at the first comment later than position + 0.5, so DanmakuItems must
             // be sorted by ascending Time or later comments are skipped.
@@ -334,7 +334,7 @@ namespace CatPawPlayer.WinUI.Pages
             double canvasHeight = DanmakuCanvas.ActualHeight;
 
             double areaRatio;
-            string area = LastChannelKey;
+            string area = DanmakuArea;
             if (area == Resources2.LocalizedStrings.hq()) areaRatio = 0.0625;
             else if (area == Resources2.LocalizedStrings.hR()) areaRatio = 0.125;
             else if (area == Resources2.LocalizedStrings.hr()) areaRatio = 0.25;
@@ -342,7 +342,7 @@ namespace CatPawPlayer.WinUI.Pages
             else if (area == Resources2.LocalizedStrings.hs()) areaRatio = 0.75;
             else areaRatio = 0.9;
 
-            double topOffset = AutoHideControls ? 76 : 10;
+            double topOffset = DanmakuAvoidTopBar ? 76 : 10;
             int lineHeight = DanmakuFontSize + 8;
             // The comment area is never shorter than one line plus 8 px. For example, a canvas 720
             // px high, top offset 10, ratio 0.25 and font 25 gives (720-10-80)*0.25 = 157.5 px.
@@ -379,7 +379,7 @@ namespace CatPawPlayer.WinUI.Pages
             // The speed factor is floored at 0.5, so comments never move slower than 75 px/s. At
             // scale 1 on a 1280 px canvas, a 70.4 px block crosses in (1280+70.4+60)/150 ≈ 9.4 s.
             // It holds its lane for (70.4+70)/150 ≈ 0.94 s.
-            double pixelsPerSecond = 150 * Math.Max(0.5, DanmakuScale);
+            double pixelsPerSecond = 150 * Math.Max(0.5, DanmakuSpeed);
             double travelSeconds = (canvasWidth + blockWidth + 60) / pixelsPerSecond;
             double laneBusySeconds = (blockWidth + 70) / pixelsPerSecond;
             // The lane is reserved only until the tail clears the right edge plus a gap, not for
@@ -474,7 +474,7 @@ namespace CatPawPlayer.WinUI.Pages
         private void StartPlayback()
         {
             StopAllPlayback();
-            if (string.IsNullOrEmpty(SourceSubtitle)) return;
+            if (string.IsNullOrEmpty(PlayUrl)) return;
 
             try
             {
@@ -491,7 +491,7 @@ namespace CatPawPlayer.WinUI.Pages
                 // MediaPlayer is active on the page.
                 nativePlayer?.Dispose();
                 nativePlayer = new Windows.Media.Playback.MediaPlayer();
-                var source = Windows.Media.Core.MediaSource.CreateFromUri(new Uri(SourceSubtitle));
+                var source = Windows.Media.Core.MediaSource.CreateFromUri(new Uri(PlayUrl));
                 nativePlayer.Source = source;
                 nativePlayer.MediaOpened += OnMediaOpened;
                 nativePlayer.MediaFailed += OnMediaFailed;
@@ -518,19 +518,19 @@ namespace CatPawPlayer.WinUI.Pages
             }
         }
 
-        private void CycleePlaybackSpeed()
+        private void CyclePlaybackSpeed()
         {
             double[] speeds = { 0.75, 1, 1.25, 1.5, 2 };
             // IndexOf needs an exact match. A rate not in the list gives -1, which wraps to index
             // 0, so the cycle restarts at 0.75.
-            int index = Array.IndexOf(speeds, DanmakuSpeed);
+            int index = Array.IndexOf(speeds, PlaybackRate);
             index = (index + 1) % speeds.Length;
             SetPlaybackRate(speeds[index]);
         }
 
         private void SetPlaybackRate(double rate)
         {
-            DanmakuSpeed = rate;
+            PlaybackRate = rate;
             SpeedText.Text = rate.ToString(Resources2.LocalizedStrings.Up()) + Resources2.LocalizedStrings.nZ();
 
             if (_vlcPlayer != null)

@@ -24,7 +24,7 @@ namespace CatPawPlayer.WinUI.Pages
             Current = this;
             _navigatedAway = false;
             _episodeStarted = false;
-            ActiveIndex = -1;
+            PreloadingIndex = -1;
             _preloadedResult = null;
             _isLive = false;
             double incomingResume = 0;
@@ -41,7 +41,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 _currentVod = incomingVod7;
                 _source = incomingSource7;
-                SourceTitle = incomingKey7;
+                RouteName = incomingKey7;
                 _currentEpisode = incomingEpisode7;
                 _eps = incomingEpisodes7;
                 _epIdx = incomingIndex7;
@@ -57,7 +57,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 _currentVod = incomingVod;
                 _source = incomingSource;
-                SourceTitle = incomingKey;
+                RouteName = incomingKey;
                 _currentEpisode = incomingEpisode;
                 _eps = incomingEpisodes;
                 _epIdx = incomingIndex;
@@ -72,7 +72,7 @@ namespace CatPawPlayer.WinUI.Pages
                 _source = parameters4[1] as SiteSource;
                 // A channel from the live page comes without a site; its stream URL plays as it is.
                 _isLive = _source == null;
-                SourceTitle = incomingKey4;
+                RouteName = incomingKey4;
                 _currentEpisode = incomingEpisode4;
                 // With no episode list passed in, the single episode becomes a one-item list so
                 // the index-based code still works.
@@ -83,10 +83,10 @@ namespace CatPawPlayer.WinUI.Pages
             if (_currentVod != null && _currentEpisode != null)
             {
                 TitleText.Text = _currentVod.VodName;
-                EpisodeText.Text = SourceTitle + Resources2.LocalizedStrings.IQ() + _currentEpisode.DisplayTitle;
+                EpisodeText.Text = RouteName + Resources2.LocalizedStrings.IQ() + _currentEpisode.DisplayTitle;
 
-                LoadChannelLogo();
-                StartManualSrtFlow(GetEpisodeKey());
+                LoadVodLogo();
+                ResetManualSubtitleTrack(GetEpisodeKey());
                 // Positions of 5 seconds or less count as not started and are ignored.
                 if (incomingResume > 5)
                 {
@@ -116,7 +116,7 @@ namespace CatPawPlayer.WinUI.Pages
                 ProgressSlider.Value = 0;
                 BufferSlider.Value = 0;
 
-                await InitPAsync();
+                await InitVideoWindowAsync();
             }
         }
 
@@ -137,7 +137,7 @@ namespace CatPawPlayer.WinUI.Pages
         /// A subtitle added by hand belongs to one episode, so the episode named by episodeKey
         /// starts without one and turning comments off may clear the subtitle track again.
         /// </summary>
-        private void StartManualSrtFlow(string episodeKey)
+        private void ResetManualSubtitleTrack(string episodeKey)
         {
             _keepSubtitleTrack = false;
         }
@@ -181,7 +181,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
         }
 
-        private async void OnActionAsync(object sender, RoutedEventArgs e)
+        private async void OnReloadDanmakuClick(object sender, RoutedEventArgs e)
         {
             DanmakuStatusText.Text = Resources2.LocalizedStrings.aCw();
             await LoadDanmakuAsync();
@@ -210,8 +210,8 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 // Comments are laid out on a fixed 1920x1080 canvas, regardless of the actual
                 // video size.
-                string subtitlePath = DanmakuClient.ExportAssFile(DanmakuItems, 1920, 1080, AutoHideControls, DanmakuFontSize, DanmakuOpacity,
-                    LastChannelKey, DanmakuScale, danmakuFilterTop, danmakuFilterBottom, danmakuFilterColor, 0, 0, 75);
+                string subtitlePath = DanmakuClient.ExportAssFile(DanmakuItems, 1920, 1080, DanmakuAvoidTopBar, DanmakuFontSize, DanmakuOpacity,
+                    DanmakuArea, DanmakuSpeed, danmakuFilterTop, danmakuFilterBottom, danmakuFilterColor, 0, 0, 75);
                 if (string.IsNullOrEmpty(subtitlePath))
                 {
                     return;
@@ -230,9 +230,9 @@ namespace CatPawPlayer.WinUI.Pages
                 {
                     // The subtitle track added last time is removed by its stored id before the
                     // new file is added, so tracks do not pile up.
-                    if (PlayingIndex > 0)
+                    if (DanmakuTrackId > 0)
                     {
-                        try { await _externalPlayer.SendCommandAsync(Resources2.LocalizedStrings.aCX(), new object[] { PlayingIndex }); } catch { }
+                        try { await _externalPlayer.SendCommandAsync(Resources2.LocalizedStrings.aCX(), new object[] { DanmakuTrackId }); } catch { }
                     }
 
                     await _externalPlayer.SendCommandAsync(Resources2.LocalizedStrings.aCR(),
@@ -256,7 +256,7 @@ namespace CatPawPlayer.WinUI.Pages
                     // is sent its fallback selection instead.
                     if (trackId > 0)
                     {
-                        PlayingIndex = trackId;
+                        DanmakuTrackId = trackId;
                         _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.Uh(), (object)trackId);
                     }
                     else
@@ -297,8 +297,8 @@ namespace CatPawPlayer.WinUI.Pages
             LoadingText.Text = Resources2.LocalizedStrings.aCx();
             _epIdx = index;
             _currentEpisode = _eps[index];
-            EpisodeText.Text = SourceTitle + Resources2.LocalizedStrings.IQ() + _currentEpisode.DisplayTitle;
-            StartManualSrtFlow(GetEpisodeKey());
+            EpisodeText.Text = RouteName + Resources2.LocalizedStrings.IQ() + _currentEpisode.DisplayTitle;
+            ResetManualSubtitleTrack(GetEpisodeKey());
             _savedPosition = 0;
             _savedDuration = 0;
             _lastResumePosition = 0;
@@ -322,17 +322,17 @@ namespace CatPawPlayer.WinUI.Pages
             PlayResult result;
             // A preloaded result is used only for the index it was fetched for and only if it has
             // a URL. It is cleared right away so it cannot be used twice.
-            if (ActiveIndex == index && _preloadedResult != null && !string.IsNullOrEmpty(_preloadedResult.Url))
+            if (PreloadingIndex == index && _preloadedResult != null && !string.IsNullOrEmpty(_preloadedResult.Url))
             {
                 result = _preloadedResult;
-                ActiveIndex = -1;
+                PreloadingIndex = -1;
                 _preloadedResult = null;
             }
             else
             {
                 try
                 {
-                    result = await App.CatVod.GetPlayUrlAsync(_source, SourceTitle, _currentEpisode.Url);
+                    result = await App.CatVod.GetPlayUrlAsync(_source, RouteName, _currentEpisode.Url);
                 }
                 catch (Exception ex)
                 {
@@ -350,9 +350,9 @@ namespace CatPawPlayer.WinUI.Pages
                 return;
             }
 
-            SourceSubtitle = result.Url;
+            PlayUrl = result.Url;
             _playHeaders = result.Header;
-            if (string.IsNullOrEmpty(SourceSubtitle))
+            if (string.IsNullOrEmpty(PlayUrl))
             {
                 // Only the current request may hide the overlay or show the warning; a stale one
                 // would hide the loading state of the newer one.
@@ -407,7 +407,7 @@ namespace CatPawPlayer.WinUI.Pages
 
                         string mediaTitle = _currentVod?.VodName + Resources2.LocalizedStrings.hA() + _currentEpisode?.DisplayTitle;
                         await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.aca(), (object)mediaTitle);
-                        await _externalPlayer.LoadFileAsync(SourceSubtitle, Resources2.LocalizedStrings.acB());
+                        await _externalPlayer.LoadFileAsync(PlayUrl, Resources2.LocalizedStrings.acB());
                     }
                     else
                     {
@@ -447,10 +447,10 @@ namespace CatPawPlayer.WinUI.Pages
                     LoadingOverlay.Visibility = Visibility.Collapsed;
                     return;
                 }
-                _vlcPlayer.Playing += OnBufferingStarted;
+                _vlcPlayer.Playing += OnVlcPlaying;
                 _vlcPlayer.Paused += OnPlaybackPaused;
-                _vlcPlayer.Stopped += OnPauseRequested;
-                _vlcPlayer.EndReached += OnStopRequested;
+                _vlcPlayer.Stopped += OnVlcStopped;
+                _vlcPlayer.EndReached += OnVlcEndReached;
                 _vlcPlayer.EncounteredError += OnErrorRaised;
                 _vlcPlayer.Buffering += OnBuffering;
                 _vlcPlayer.TimeChanged += OnTimeChanged;
@@ -464,7 +464,7 @@ namespace CatPawPlayer.WinUI.Pages
             UpdateHitTestRegions();
 
             _resumePosition = _savedPosition;
-            using var media = VlcLoader.CreateMedia(SourceSubtitle, _playHeaders);
+            using var media = VlcLoader.CreateMedia(PlayUrl, _playHeaders);
             if (media == null)
             {
                 ShowErrorInfo();

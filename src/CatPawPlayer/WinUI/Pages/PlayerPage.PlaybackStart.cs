@@ -36,7 +36,7 @@ public sealed partial class PlayerPage : Page
         {
             result = _isLive
                 ? new PlayResult { Url = _currentEpisode.Url }
-                : await App.CatVod.GetPlayUrlAsync(_source!, SourceTitle, _currentEpisode.Url);
+                : await App.CatVod.GetPlayUrlAsync(_source!, RouteName, _currentEpisode.Url);
         }
         catch (Exception ex)
         {
@@ -47,19 +47,19 @@ public sealed partial class PlayerPage : Page
 
         // Header and danmaku URL are stored before validation, so after a failure they hold this
         // episode's values, not the last one's.
-        SourceSubtitle = result.Url;
+        PlayUrl = result.Url;
         _playHeaders = result.Header;
         _currentDanmakuUrl = result.DanmakuUrl;
         _episodeHasFailed = false;  // 重置失败标记
 
         // URL 有效性校验
-        if (string.IsNullOrEmpty(SourceSubtitle) ||
-            SourceSubtitle.StartsWith(LocalizationService.T("Url_ParseResult")) ||
-            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Failed") ) ||
-            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Timeout")) ||
-            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Retry")) ||
-            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Invalid")) ||
-            SourceSubtitle.Contains(LocalizationService.T("Url_Parse_Lock") ) ||
+        if (string.IsNullOrEmpty(PlayUrl) ||
+            PlayUrl.StartsWith(LocalizationService.T("Url_ParseResult")) ||
+            PlayUrl.Contains(LocalizationService.T("Url_Parse_Failed") ) ||
+            PlayUrl.Contains(LocalizationService.T("Url_Parse_Timeout")) ||
+            PlayUrl.Contains(LocalizationService.T("Url_Parse_Retry")) ||
+            PlayUrl.Contains(LocalizationService.T("Url_Parse_Invalid")) ||
+            PlayUrl.Contains(LocalizationService.T("Url_Parse_Lock") ) ||
             !string.IsNullOrEmpty(result.ErrorMessage))
         {
             LoadingOverlay.Visibility = Visibility.Collapsed;
@@ -106,7 +106,7 @@ public sealed partial class PlayerPage : Page
         }
 
         // 默认使用 LibVLC 播放器
-        InitPlayerEngineAsync();
+        InitVlcEngineAsync();
     }
 
     /// <summary>加载弹幕（所有模式统一）</summary>
@@ -117,9 +117,9 @@ public sealed partial class PlayerPage : Page
         DanmakuOpacity = settings.DanmakuOpacity;
         DanmakuFontSize = settings.DanmakuFontSize;
         // A null area setting falls back to "1.00".
-        LastChannelKey = settings.DanmakuArea ?? "1.00";
-        DanmakuScale = settings.DanmakuSpeed;
-        AutoHideControls = settings.DanmakuAvoidTopBar;
+        DanmakuArea = settings.DanmakuArea ?? "1.00";
+        DanmakuSpeed = settings.DanmakuSpeed;
+        DanmakuAvoidTopBar = settings.DanmakuAvoidTopBar;
         danmakuFilterTop = settings.DanmakuFilterTop;
         danmakuFilterBottom = settings.DanmakuFilterBottom;
         danmakuFilterColor = settings.DanmakuFilterColor;
@@ -321,11 +321,11 @@ public sealed partial class PlayerPage : Page
         UpdateHitTestRegions();
 
         string mediaTitle = _currentVod?.VodName + Resources2.LocalizedStrings.hA() + _currentEpisode?.DisplayTitle;
-        var process = MpvLauncher.LaunchMpv(ParentWindowHandle, SourceSubtitle, _currentVod?.VodName, mediaTitle, _savedPosition, _playHeaders);
+        var process = MpvLauncher.LaunchMpv(ParentWindowHandle, PlayUrl, _currentVod?.VodName, mediaTitle, _savedPosition, _playHeaders);
         if (process == null)
         {
             // Without a usable mpv the default engine plays instead.
-            await InitPlayerEngineAsync();
+            await InitVlcEngineAsync();
             return;
         }
 
@@ -344,7 +344,7 @@ public sealed partial class PlayerPage : Page
     }
 
     /// <summary>默认的 LibVLC 引擎</summary>
-    private async Task InitPlayerEngineAsync()
+    private async Task InitVlcEngineAsync()
     {
         // LibVLC's native libraries load off the UI thread; the first start can take a moment.
         await Task.Run(VlcLoader.InitializeCore);

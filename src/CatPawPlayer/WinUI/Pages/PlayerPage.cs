@@ -27,7 +27,7 @@ namespace CatPawPlayer.WinUI.Pages;
 
 public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 {
-    private static bool IsInitialized = false;
+    private static bool WindowClassRegistered = false;
 
     private readonly static Random random = new();
 
@@ -135,7 +135,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         {
             var state = new MetadataState();
             state.player = this;
-            state.metadata = await StreamProber.ProbeAsync(SourceSubtitle, _playHeaders,
+            state.metadata = await StreamProber.ProbeAsync(PlayUrl, _playHeaders,
                 string.Concat(_currentVod?.VodName, Resources2.LocalizedStrings.TitleSeparator(), _currentEpisode?.DisplayTitle));
             // A null probe result leaves the stream info unchanged. Any exception from probing is
             // swallowed, so a failed probe never interrupts playback.
@@ -160,7 +160,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         {
             return;
         }
-        if (!string.IsNullOrEmpty(SourceSubtitle))
+        if (!string.IsNullOrEmpty(PlayUrl))
         {
             // Reloading only happens while the length is still unknown or playback is within the
             // first 2 seconds; later, the page keeps the current session and falls through to the
@@ -174,7 +174,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         }
         // This is reached only when the source is non-empty and the early reload above did not
         // run, so the warning marks a source change that arrived mid-playback.
-        if (!string.IsNullOrEmpty(SourceSubtitle))
+        if (!string.IsNullOrEmpty(PlayUrl))
         {
             StatusInfoBar.Severity = InfoBarSeverity.Warning;
             StatusInfoBar.Title = Resources2.LocalizedStrings.RefreshUnavailableTitle();
@@ -297,7 +297,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         {
             var filler = new StreamDetailsFiller();
             filler.player = this;
-            filler.metadata = await StreamProber.ProbeAsync(SourceSubtitle, _playHeaders,
+            filler.metadata = await StreamProber.ProbeAsync(PlayUrl, _playHeaders,
                 string.Concat(_currentVod?.VodName, Resources2.LocalizedStrings.TitleSeparator(), _currentEpisode?.DisplayTitle));
             if (filler.metadata != null)
             {
@@ -311,7 +311,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
     // ==================== VLC 回调处理 ====================
 
-    private void OnBufferingStarted(object? sender, EventArgs e)
+    private void OnVlcPlaying(object? sender, EventArgs e)
     {
         DispatcherQueue.TryEnqueue(ShowPlayingState);
     }
@@ -334,7 +334,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
             _vlcPlayer.Time = resumeMs;
         }
         UpdateHitTestRegions();
-        EnumerateTopWindows();
+        ClearChildWindowsTopmost();
         ReapplySettingsAsync();
     }
 
@@ -349,23 +349,23 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PlayGlyph();
     }
 
-    private void OnPauseRequested(object? sender, EventArgs e)
+    private void OnVlcStopped(object? sender, EventArgs e)
     {
-        DispatcherQueue.TryEnqueue(ShowPausedGlyph);
+        DispatcherQueue.TryEnqueue(ShowStoppedState);
     }
 
-    private void ShowPausedGlyph()
+    private void ShowStoppedState()
     {
         isPaused = true;
         PlayPauseIcon.Glyph = Resources2.LocalizedStrings.PlayGlyph();
     }
 
-    private void OnStopRequested(object? sender, EventArgs e)
+    private void OnVlcEndReached(object? sender, EventArgs e)
     {
-        DispatcherQueue.TryEnqueue(HandleStopRequested);
+        DispatcherQueue.TryEnqueue(HandleEndReached);
     }
 
-    private void HandleStopRequested()
+    private void HandleEndReached()
     {
         // A stop request is treated like the end of the media and moves on to the next part.
         NextPart();
@@ -417,22 +417,22 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
     private void RefreshControls()
     {
         UpdateHitTestRegions();
-        EnumerateTopWindows();
+        ClearChildWindowsTopmost();
     }
 
     private bool EnqueueLayoutUpdate(Task task)
     {
-        return DispatcherQueue.TryEnqueue(EnumerateTopWindows);
+        return DispatcherQueue.TryEnqueue(ClearChildWindowsTopmost);
     }
 
     private bool EnqueueSeekRefresh(Task task)
     {
-        return DispatcherQueue.TryEnqueue(EnumerateTopWindows);
+        return DispatcherQueue.TryEnqueue(ClearChildWindowsTopmost);
     }
 
     private bool EnqueueVolumeRefresh(Task task)
     {
-        return DispatcherQueue.TryEnqueue(EnumerateTopWindows);
+        return DispatcherQueue.TryEnqueue(ClearChildWindowsTopmost);
     }
 
     private bool EnqueueHideCheck(Task task)
@@ -560,7 +560,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
     private void OnSessionDownloadProgressChanged(MediaPlaybackSession sender, object args)
     {
-        var applier = new ProgressApplier();
+        var applier = new DownloadProgressApplier();
         applier.Owner = this;
         applier.Session = sender;
         DispatcherQueue.TryEnqueue(applier.ApplyDownloadProgress);
@@ -679,15 +679,15 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
     {
         if (_vlcPlayer != null)
         {
-            _vlcPlayer.SetRate((float)DanmakuSpeed);
+            _vlcPlayer.SetRate((float)PlaybackRate);
         }
         else if (nativePlayer != null && NativePlayerElement.Visibility == Visibility.Visible)
         {
-            nativePlayer.PlaybackSession.PlaybackRate = DanmakuSpeed;
+            nativePlayer.PlaybackSession.PlaybackRate = PlaybackRate;
         }
         else if (_externalPlayer != null && _externalPlayer.IsConnected)
         {
-            await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.UQ(), DanmakuSpeed);
+            await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.UQ(), PlaybackRate);
         }
         ApplyDanmakuSubtitles();
     }
@@ -720,12 +720,12 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
             Id = _source?.Key + Resources2.LocalizedStrings.iE() + _currentVod.VodId + Resources2.LocalizedStrings.iE() + _currentEpisode.Name,
             SiteKey = _source?.Key,
             SiteName = _source?.CleanName,
-            SourceName = SourceTitle,
+            SourceName = RouteName,
             VodId = _currentVod.VodId,
             VodName = _currentVod.VodName,
             VodPic = _currentVod.VodPic,
             EpName = _currentEpisode.Name,
-            Url = SourceSubtitle,
+            Url = PlayUrl,
             Progress = _currentMediaPosition,
             Duration = _durationSecs,
             UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
@@ -738,7 +738,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
     private async void TryPreloadNext(double position, double duration)
     {
         int next = _epIdx + 1;
-        if (_isLive || _source == null || _eps == null || next >= _eps.Count || duration <= 0 || ActiveIndex == next)
+        if (_isLive || _source == null || _eps == null || next >= _eps.Count || duration <= 0 || PreloadingIndex == next)
         {
             return;
         }
@@ -749,12 +749,12 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
         // The index is claimed before the lookup, so later ticks do not start a second one. A
         // failed lookup leaves no result, and the switch then resolves the episode itself.
-        ActiveIndex = next;
+        PreloadingIndex = next;
         _preloadedResult = null;
         try
         {
-            var result = await App.CatVod.GetPlayUrlAsync(_source, SourceTitle, _eps[next].Url);
-            if (ActiveIndex == next)
+            var result = await App.CatVod.GetPlayUrlAsync(_source, RouteName, _eps[next].Url);
+            if (PreloadingIndex == next)
             {
                 _preloadedResult = result;
             }
@@ -960,7 +960,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
 
         public void ApplyPlaylist()
         {
-            player.PopulatePartComboBox(items);
+            player.PopulateTrackComboBox(items);
         }
     }
 
@@ -1038,7 +1038,7 @@ public sealed partial class PlayerPage : Microsoft.UI.Xaml.Controls.Page
         }
     }
 
-    private sealed class ProgressApplier
+    private sealed class DownloadProgressApplier
     {
         public PlayerPage Owner;
         public MediaPlaybackSession Session;
