@@ -194,8 +194,8 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 if (_externalPlayer != null && _externalPlayer.IsConnected)
                 {
-                    _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.UH(), (object)false);
-                    _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.Uh(), (object)Resources2.LocalizedStrings.OG());
+                    _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.UH(), false);
+                    _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.Uh(), Resources2.LocalizedStrings.OG());
                 }
                 // When _keepSubtitleTrack is set, turning comments off leaves the current VLC
                 // subtitle track as it is.
@@ -257,13 +257,13 @@ namespace CatPawPlayer.WinUI.Pages
                     if (trackId > 0)
                     {
                         DanmakuTrackId = trackId;
-                        _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.Uh(), (object)trackId);
+                        _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.Uh(), trackId);
                     }
                     else
                     {
-                        _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.Uh(), (object)Resources2.LocalizedStrings.QZ());
+                        _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.Uh(), Resources2.LocalizedStrings.QZ());
                     }
-                    _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.UH(), (object)true);
+                    _ = _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.UH(), true);
                 }
 
                 if (_vlcPlayer != null)
@@ -386,11 +386,11 @@ namespace CatPawPlayer.WinUI.Pages
                                 // any remain.
                                 if (header.Key.Equals(Resources2.LocalizedStrings.oY(), StringComparison.OrdinalIgnoreCase))
                                 {
-                                    await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.aCZ(), (object)header.Value);
+                                    await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.aCZ(), header.Value);
                                 }
                                 else if (header.Key.Equals(Resources2.LocalizedStrings.oz(), StringComparison.OrdinalIgnoreCase))
                                 {
-                                    await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.aCz(), (object)header.Value);
+                                    await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.aCz(), header.Value);
                                 }
                                 else
                                 {
@@ -401,12 +401,12 @@ namespace CatPawPlayer.WinUI.Pages
                             if (headerLines.Count > 0)
                             {
                                 await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.acA(),
-                                    (object)string.Join(Resources2.LocalizedStrings.hM(), headerLines));
+                                    string.Join(Resources2.LocalizedStrings.hM(), headerLines));
                             }
                         }
 
                         string mediaTitle = _currentVod?.VodName + Resources2.LocalizedStrings.hA() + _currentEpisode?.DisplayTitle;
-                        await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.aca(), (object)mediaTitle);
+                        await _externalPlayer.SetPropertyAsync(Resources2.LocalizedStrings.aca(), mediaTitle);
                         await _externalPlayer.LoadFileAsync(PlayUrl, Resources2.LocalizedStrings.acB());
                     }
                     else
