@@ -39,7 +39,7 @@ public sealed partial class CategoryPage : Page
     private double _savedScrollOffset = 0;
     // 上次加载时的订阅地址
     private string? _loadedSubUrl;
-    private string _pageKey = "";  // 站源 Key，检测切换用
+    private string _loadedSiteKey = "";  // 站源 Key，检测切换用
     // 导航参数携带的待打开文件夹
     private VodItem? _pendingFolder;
     private WebView2? _webView;
@@ -57,7 +57,7 @@ public sealed partial class CategoryPage : Page
     }
 
     // 站源分类接口读取的筛选键
-    private static class DOM0KeysV2
+    private static class FilterKeys
     {
         // 文件夹的分类 id（与分类列表的 type_id 同名）
         public const string CategoryId = "type_id";
@@ -73,7 +73,7 @@ public sealed partial class CategoryPage : Page
         OnLanguageChanged();
         Loaded += OnLoaded;
         SizeChanged += OnPageSizeChanged;
-        App.ActiveSubscriptionChanged += OnActiveChanged;
+        App.ActiveSubscriptionChanged += OnActiveSubscriptionChanged;
         App.ActiveSiteChanged += OnActiveSiteChanged;
     }
 
@@ -167,7 +167,7 @@ public sealed partial class CategoryPage : Page
     }
 
     /// <summary>订阅切换：已加载过则重新加载当前站源</summary>
-    private void OnActiveChanged()
+    private void OnActiveSubscriptionChanged()
     {
         // Subscription events may be raised off the UI thread, so the work is queued on this
         // page's dispatcher.
@@ -187,7 +187,7 @@ public sealed partial class CategoryPage : Page
             if (!_ready || App.ActiveSite is null) return;
             // Reselecting the site that is already shown does nothing, which keeps the scroll
             // position and the loaded pages.
-            if (_pageKey == App.ActiveSite.Key) return; // 同一站源，无需重载
+            if (_loadedSiteKey == App.ActiveSite.Key) return; // 同一站源，无需重载
             _savedScrollOffset = 0;
             await LoadSiteAsync();
         });
@@ -202,7 +202,7 @@ public sealed partial class CategoryPage : Page
         // A changed subscription URL or a changed active site forces a full reload. Only when
         // neither changed is a site key passed in navigation applied.
         bool subChanged = _loadedSubUrl != App.ActiveSubUrl;
-        bool siteChanged = App.ActiveSite != null && _pageKey != App.ActiveSite.Key;
+        bool siteChanged = App.ActiveSite != null && _loadedSiteKey != App.ActiveSite.Key;
         if (subChanged | siteChanged)
         {
             _savedScrollOffset = 0;
@@ -217,7 +217,7 @@ public sealed partial class CategoryPage : Page
             if (targetSite != null)
             {
                 App.ActiveSite = targetSite;
-                _pageKey = targetSite.Key;
+                _loadedSiteKey = targetSite.Key;
                 _pendingSiteKey = null;
                 _savedScrollOffset = 0;
                 await LoadSiteAsync();
@@ -245,7 +245,7 @@ public sealed partial class CategoryPage : Page
             if (targetSite != null)
             {
                 App.ActiveSite = targetSite;
-                _pageKey = targetSite.Key;
+                _loadedSiteKey = targetSite.Key;
             }
             _pendingSiteKey = null;
         }
@@ -286,7 +286,7 @@ public sealed partial class CategoryPage : Page
         LoadMoreRing.Visibility = Visibility.Collapsed;
 
         var site = App.ActiveSite;
-        _pageKey = site.Key;
+        _loadedSiteKey = site.Key;
         _loadedSubUrl = App.ActiveSubUrl;
 
         // "All sites" sources are detected by key, API or name. For these the category UI is
@@ -571,7 +571,7 @@ public sealed partial class CategoryPage : Page
                 // 全部按钮：V 为空时用 group.Key 检查，已选值为空时高亮
                 bool isActive = string.IsNullOrEmpty(val.V)
                     ? !_filterState.ContainsKey(group.Key)
-                    : _filterState.TryGetValue(group.Key, out var aKey) && aKey == val.V;
+                    : _filterState.TryGetValue(group.Key, out var selectedValue) && selectedValue == val.V;
                 var btn = new Button
                 {
                     Content      = val.N,
@@ -769,8 +769,8 @@ public sealed partial class CategoryPage : Page
         _currentPage   = 1;
         _filterState.Clear();
         // Folder contents are requested with the folder id as both the type id and the
-        // DOM0KeysV2.CategoryId filter. Any chosen filters are discarded.
-        _filterState[DOM0KeysV2.CategoryId] = vodItem.VodId;
+        // FilterKeys.CategoryId filter. Any chosen filters are discarded.
+        _filterState[FilterKeys.CategoryId] = vodItem.VodId;
         RenderFolderBreadcrumb();
         await LoadMoreAsync(false);
     }
@@ -829,7 +829,7 @@ public sealed partial class CategoryPage : Page
         _currentPage   = 1;
         _filterState.Clear();
         if (index > 0)
-            _filterState[DOM0KeysV2.CategoryId] = node.CategoryId;
+            _filterState[FilterKeys.CategoryId] = node.CategoryId;
         RenderFolderBreadcrumb();
         await LoadMoreAsync(false);
     }
@@ -902,7 +902,7 @@ public sealed partial class CategoryPage : Page
                 _currentTypeId = prev.CategoryId;
                 _currentPage   = 1;
                 _filterState.Clear();
-                _filterState[DOM0KeysV2.CategoryId] = prev.CategoryId;
+                _filterState[FilterKeys.CategoryId] = prev.CategoryId;
                 RenderFolderBreadcrumb();
                 await LoadMoreAsync(false);
                 return;
@@ -923,7 +923,7 @@ public sealed partial class CategoryPage : Page
         MainWindow.Instance?.NavigateToSettings();
     }
 
-    private void OnWebClick(object sender, RoutedEventArgs e)
+    private void OnEmptySearchClick(object sender, RoutedEventArgs e)
     {
         MainWindow.Instance?.NavigateToSearch("");
     }
@@ -940,7 +940,7 @@ public sealed partial class CategoryPage : Page
             if (allSite != null)
             {
                 App.ActiveSite = allSite;
-                _pageKey = allSite.Key;
+                _loadedSiteKey = allSite.Key;
                 _ = LoadSiteAsync();
             }
             return;
