@@ -36,7 +36,7 @@ public sealed partial class DetailPage : Page
     private int _selectedEpisodeIndex;
     private string? _resolvedImageUrl;
     private string? _resolvedLogoUrl;
-    private string? _pendingEpName;
+    private string? _pendingLineName;
     private CancellationTokenSource? _cts;
     private long _loadToken = 0;
     private const int EpisodeButtonsPerPage = 20;
@@ -54,22 +54,22 @@ public sealed partial class DetailPage : Page
         // survive between navigations. OnNavigatedTo relies on this for its same-title back path.
         NavigationCacheMode = NavigationCacheMode.Required;
 
-        StaticRegisterLocalization();
+        ApplyLocalizedText();
 
         LogoImage.ImageOpened += LogoImage_ImageOpened;
-        LogoImage.ImageFailed += Image_ImageFailed;
+        LogoImage.ImageFailed += LogoImage_ImageFailed;
 
         // handledEventsToo is true, so the wheel redirect still runs after a ScrollViewer has
         // already handled the event. Without it, vertical wheels over the strips would be
         // swallowed.
-        EpisodesScrollViewer.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(ListView_PointerWheelChanged), true);
-        ActorScrollViewer.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(ListView_PointerWheelChanged), true);
-        RecommendationScrollViewer.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(ListView_PointerWheelChanged), true);
-        EpisodePagesScrollViewer.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(ListView_PointerWheelChanged), true);
-        EpisodesPanel.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(ListView_PointerWheelChanged), true);
-        CastListPanel.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(ListView_PointerWheelChanged), true);
-        RecommendationsListPanel.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(ListView_PointerWheelChanged), true);
-        EpisodePagesPanel.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(ListView_PointerWheelChanged), true);
+        EpisodesScrollViewer.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(Strip_PointerWheelChanged), true);
+        ActorScrollViewer.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(Strip_PointerWheelChanged), true);
+        RecommendationScrollViewer.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(Strip_PointerWheelChanged), true);
+        EpisodePagesScrollViewer.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(Strip_PointerWheelChanged), true);
+        EpisodesPanel.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(Strip_PointerWheelChanged), true);
+        CastListPanel.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(Strip_PointerWheelChanged), true);
+        RecommendationsListPanel.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(Strip_PointerWheelChanged), true);
+        EpisodePagesPanel.AddHandler(PointerWheelChangedEvent, new PointerEventHandler(Strip_PointerWheelChanged), true);
 
         Loaded += (s, e) => {
             UpdatePlayButtonBackground();
@@ -135,7 +135,7 @@ public sealed partial class DetailPage : Page
         }
     }
 
-    private void StaticRegisterLocalization()
+    private void ApplyLocalizedText()
     {
         BackButtonText.Text = Localization.Translate(R.JG(), Array.Empty<object>());
         SeasonTitleText.Text = Localization.IsEnglish ? R.rm() : R.rM();
@@ -168,7 +168,7 @@ public sealed partial class DetailPage : Page
     {
         // The language event can arrive off the UI thread, so the relabelling is queued on the
         // dispatcher.
-        DispatcherQueue.TryEnqueue(StaticRegisterLocalization);
+        DispatcherQueue.TryEnqueue(ApplyLocalizedText);
     }
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
@@ -181,14 +181,14 @@ public sealed partial class DetailPage : Page
         VodItem? targetVod = null;
         SiteSource? targetSite = null;
         bool targetAutoPlay = false;
-        _pendingEpName = null;
+        _pendingLineName = null;
 
         if (e.Parameter is (VodItem vodWithSource, SiteSource siteWithSource, bool autoPlayWithSource, string sourceName))
         {
             targetVod = vodWithSource;
             targetSite = siteWithSource;
             targetAutoPlay = autoPlayWithSource;
-            _pendingEpName = sourceName;
+            _pendingLineName = sourceName;
         }
         else if (e.Parameter is (VodItem vodAuto, SiteSource siteAuto, bool autoPlay))
         {
@@ -361,7 +361,7 @@ public sealed partial class DetailPage : Page
                     if (enriched != null) {
                         DispatcherQueue.TryEnqueue(() => {
                             if (ct.IsCancellationRequested || _loadToken != myToken) return;
-                            FetchMainTmdbMetadata();
+                            RefreshHeader();
                             // preserveScroll keeps the episode strip where the user left it while
                             // titles and stills are filled in.
                             UpdateEpisodes(true);
@@ -511,13 +511,13 @@ public sealed partial class DetailPage : Page
     private void RefreshAllSections()
     {
         UpdateBackdropHeight();
-        FetchMainTmdbMetadata();
+        RefreshHeader();
         LoadPlayLines();
         UpdateCastAndCrew();
         UpdateSimilarRecommendations();
     }
 
-    private void FetchMainTmdbMetadata()
+    private void RefreshHeader()
     {
         if (_vod == null) return;
 
@@ -620,8 +620,8 @@ public sealed partial class DetailPage : Page
 
         if (_lineInfos.Count == 0)
         {
-            string remarks3 = !string.IsNullOrWhiteSpace(_vod.VodRemarks) ? _vod.VodRemarks.Trim() : R.ry();
-            DescriptionText.Text = _vod.DisplayName + R.IQ() + remarks3;
+            string remarksText = !string.IsNullOrWhiteSpace(_vod.VodRemarks) ? _vod.VodRemarks.Trim() : R.ry();
+            DescriptionText.Text = _vod.DisplayName + R.IQ() + remarksText;
             DescMetaText.Text = R.rZ();
             return;
         }
@@ -780,7 +780,7 @@ public sealed partial class DetailPage : Page
             int selectedIndex = 0;
             // A line name passed in navigation wins. Otherwise the history entry for this site and
             // id supplies the last used line.
-            string sourceFilter = _pendingEpName ?? R.av();
+            string sourceFilter = _pendingLineName ?? R.av();
             if (string.IsNullOrWhiteSpace(sourceFilter) && _vod != null && App.History != null)
             {
                 var lastPlayed = App.History.FirstOrDefault(h => h != null && h.SiteKey == _site?.Key && h.VodId == _vod.VodId && !string.IsNullOrWhiteSpace(h.SourceName));
@@ -1236,7 +1236,7 @@ public sealed partial class DetailPage : Page
     /// A vertical wheel over any horizontal strip scrolls the whole page vertically instead, and
     /// the event is marked handled. Horizontal wheels pass through to the strip.
     /// </summary>
-    private void ListView_PointerWheelChanged(object sender, PointerRoutedEventArgs e)
+    private void Strip_PointerWheelChanged(object sender, PointerRoutedEventArgs e)
     {
         var props = e.GetCurrentPoint(MainScrollViewer).Properties;
         if (props.IsHorizontalMouseWheel) return;
@@ -1307,7 +1307,7 @@ public sealed partial class DetailPage : Page
         if (_lineInfos.Count == 0)
         {
             // Without any playable line, the Play button runs a search by name instead.
-            VodNameText_Tapped(sender, e);
+            SearchByName_Click(sender, e);
             return;
         }
         if (_site is null) return;
@@ -1326,19 +1326,19 @@ public sealed partial class DetailPage : Page
         {
             // The history episode is found by name first, then by parsed number. If neither is
             // found, playback starts at episode 0 from the beginning.
-            var epIndex0 = line.Episodes.FindIndex(x => MatchesEpisode(hist.EpName, x));
-            if (epIndex0 < 0)
+            var historyEpisodeIndex = line.Episodes.FindIndex(x => MatchesEpisode(hist.EpName, x));
+            if (historyEpisodeIndex < 0)
             {
                 int exactNumber = ParseEpisodeNumber(hist.EpName);
                 if (exactNumber > 0)
                 {
-                    epIndex0 = line.Episodes.FindIndex(x => x.EpisodeNumber == exactNumber || ParseEpisodeNumber(x.Name) == exactNumber);
+                    historyEpisodeIndex = line.Episodes.FindIndex(x => x.EpisodeNumber == exactNumber || ParseEpisodeNumber(x.Name) == exactNumber);
                 }
             }
-            if (epIndex0 >= 0)
+            if (historyEpisodeIndex >= 0)
             {
-                ep = line.Episodes[epIndex0];
-                epIndex = epIndex0;
+                ep = line.Episodes[historyEpisodeIndex];
+                epIndex = historyEpisodeIndex;
                 if (hist.Progress > 5 && (hist.Duration <= 0 || hist.Progress < hist.Duration - 5))
                 {
                     resumeProgress = hist.Progress;
@@ -1417,7 +1417,7 @@ public sealed partial class DetailPage : Page
                 var store = App.Settings;
                 // The history id is built from the site key, VodId and episode name, so replaying
                 // the same episode targets the same entry.
-                var safeHistEntry = new HistoryItem
+                var historyEntry = new HistoryItem
                 {
                     Id = _site.Key + R.iE() + _vod.VodId + R.iE() + ep.Name,
                     SiteKey = _site.Key,
@@ -1432,7 +1432,7 @@ public sealed partial class DetailPage : Page
                     UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                     SubUrl = App.ActiveSubUrl
                 };
-                store.AddHistoryItem(safeHistEntry, App.History, App.ActiveSubUrl);
+                store.AddHistoryItem(historyEntry, App.History, App.ActiveSubUrl);
                 UpdateLineAndEpisodeInfo();
             }
             else
@@ -1481,7 +1481,7 @@ public sealed partial class DetailPage : Page
         }
     }
 
-    private void VodNameText_Tapped(object? sender, RoutedEventArgs e)
+    private void SearchByName_Click(object? sender, RoutedEventArgs e)
     {
         if (_vod != null && !string.IsNullOrWhiteSpace(_vod.VodName))
         {
@@ -1585,7 +1585,7 @@ public sealed partial class DetailPage : Page
             if (refreshed != null)
             {
                 _vod = refreshed;
-                FetchMainTmdbMetadata();
+                RefreshHeader();
                 UpdateEpisodes(true);
                 UpdateCastAndCrew();
                 UpdateSimilarRecommendations();
@@ -2144,7 +2144,7 @@ public sealed partial class DetailPage : Page
         }
     }
 
-    private void Image_ImageFailed(object sender, ExceptionRoutedEventArgs e)
+    private void LogoImage_ImageFailed(object sender, ExceptionRoutedEventArgs e)
     {
         LogoImage.Visibility = Visibility.Collapsed;
         LogoFallbackText.Visibility = Visibility.Visible;
