@@ -81,7 +81,7 @@ namespace CatPawPlayer.WinUI.Pages
             SiteSource siteSource = App.Sites.FirstOrDefault((SiteSource x) => x.Key == item.SiteKey) ?? App.ActiveSite;
             if (siteSource != null)
             {
-                VodItem arg = new VodItem
+                VodItem vod = new VodItem
                 {
                     VodId = item.VodId,
                     VodName = item.VodName,
@@ -91,7 +91,7 @@ namespace CatPawPlayer.WinUI.Pages
                 };
                 // The third tuple value is false here and true in PlayButton_Click; it is the only
                 // difference between opening the details and starting playback.
-                base.Frame.Navigate(typeof(DetailPage), (arg, siteSource, false, item.SourceName));
+                base.Frame.Navigate(typeof(DetailPage), (vod, siteSource, false, item.SourceName));
             }
         }
 
@@ -104,7 +104,7 @@ namespace CatPawPlayer.WinUI.Pages
             SiteSource siteSource = App.Sites.FirstOrDefault((SiteSource x) => x.Key == item.SiteKey) ?? App.ActiveSite;
             if (siteSource != null)
             {
-                VodItem arg = new VodItem
+                VodItem vod = new VodItem
                 {
                     VodId = item.VodId,
                     VodName = item.VodName,
@@ -112,7 +112,7 @@ namespace CatPawPlayer.WinUI.Pages
                     Site = siteSource,
                     SiteKey = siteSource.Key
                 };
-                base.Frame.Navigate(typeof(DetailPage), (arg, siteSource, true, item.SourceName));
+                base.Frame.Navigate(typeof(DetailPage), (vod, siteSource, true, item.SourceName));
             }
         }
 

@@ -77,7 +77,7 @@ namespace CatPawPlayer.WinUI.Pages
         /// Fetches the source first and saves it only if it returns at least one site, so an empty
         /// or unreadable source is never added to the list.
         /// </summary>
-        private async void AddBtn_Click(object d, RoutedEventArgs e)
+        private async void AddBtn_Click(object sender, RoutedEventArgs e)
         {
             var text = UrlBox.Text.Trim();
             if (string.IsNullOrEmpty(text)) return;
@@ -146,7 +146,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
         }
 
-        private async void BrowseFileBtn_Click(object d, RoutedEventArgs e)
+        private async void BrowseFileBtn_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -180,16 +180,16 @@ namespace CatPawPlayer.WinUI.Pages
         /// </summary>
         private async void SwitchSub_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is not RadioButton checkBox) return;
-            if (checkBox.Tag is not SubscriptionItem sub) return;
+            if (sender is not RadioButton radio) return;
+            if (radio.Tag is not SubscriptionItem sub) return;
 
             // 已选中此订阅 → 忽略
             if (sub.Url == App.ActiveSubUrl)
-                { checkBox.IsChecked = true; return; }
+                { radio.IsChecked = true; return; }
 
             // 正在切换中 → 还原点击前的勾选状态
             if (_switching)
-                { checkBox.IsChecked = sub.IsActive; return; }
+                { radio.IsChecked = sub.IsActive; return; }
 
             await SwitchToSub(sub.Url, sub.Name);
         }
@@ -270,7 +270,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
         }
 
-        private async void UpdateAll_Click(object d, RoutedEventArgs e)
+        private async void UpdateAll_Click(object sender, RoutedEventArgs e)
         {
             RefreshBtn.IsEnabled = false;
             ShowInfo("刷新中",
@@ -419,7 +419,7 @@ namespace CatPawPlayer.WinUI.Pages
         }
 
         /// <summary>点击整行 → 选中并切换到该订阅</summary>
-        private async void SubsList_ItemClick(object d, ItemClickEventArgs e)
+        private async void SubsList_ItemClick(object sender, ItemClickEventArgs e)
         {
             if (e.ClickedItem is SubscriptionItem sub)
             {
@@ -428,9 +428,9 @@ namespace CatPawPlayer.WinUI.Pages
             }
         }
 
-        private async void AppListBtn_Click(object d, RoutedEventArgs e)
+        private async void ActivateSub_Click(object sender, RoutedEventArgs e)
         {
-            if (d is Button { Tag: string id })
+            if (sender is Button { Tag: string id })
             {
                 var sub = App.Subscriptions.FirstOrDefault(s => s.Id == id);
                 if (sub != null)
@@ -439,7 +439,7 @@ namespace CatPawPlayer.WinUI.Pages
         }
 
         /// <summary>点击站点 — 切换到该站点（应用列表项则在浏览器中打开）</summary>
-        private void SitesList_ItemClick(object d, ItemClickEventArgs e)
+        private void SitesList_ItemClick(object sender, ItemClickEventArgs e)
         {
             if (e.ClickedItem is not SiteSource site) return;
 
