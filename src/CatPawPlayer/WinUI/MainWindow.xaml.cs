@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
 
         if (SitesMenuFlyout != null)
         {
-            SitesMenuFlyout.Opened += FlyoutBase_OnOpened;
+            SitesMenuFlyout.Opened += SitesMenuFlyout_Opened;
         }
 
         if (SubscriptionsMenuFlyout != null)
@@ -2025,7 +2025,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private void FlyoutBase_OnOpened(object? sender, object e)
+    private void SitesMenuFlyout_Opened(object? sender, object e)
     {
         AdjustMenuFlyoutHeights(SitesMenuFlyout);
     }
