@@ -166,10 +166,8 @@ namespace App.Configuration
             // The clean-up patterns run in this fixed order, and each one works on the result of
             // the one before.
             cleanName = Regex.Replace(cleanName, Resources2.LocalizedStrings.nA(), Resources2.LocalizedStrings.iC());
-            string pattern1 = Resources2.LocalizedStrings.na();
-            cleanName = Regex.Replace(cleanName, pattern1, Resources2.LocalizedStrings.iC(), RegexOptions.IgnoreCase);
-            string pattern2 = Resources2.LocalizedStrings.nB();
-            cleanName = Regex.Replace(cleanName, pattern2, Resources2.LocalizedStrings.iC(), RegexOptions.IgnoreCase);
+            cleanName = Regex.Replace(cleanName, Resources2.LocalizedStrings.na(), Resources2.LocalizedStrings.iC(), RegexOptions.IgnoreCase);
+            cleanName = Regex.Replace(cleanName, Resources2.LocalizedStrings.nB(), Resources2.LocalizedStrings.iC(), RegexOptions.IgnoreCase);
             cleanName = Regex.Replace(cleanName, Resources2.LocalizedStrings.nb(), Resources2.LocalizedStrings.iC());
             cleanName = Regex.Replace(cleanName, Resources2.LocalizedStrings.nC(), Resources2.LocalizedStrings.iC()).Trim();
             return (cleanName, year);
@@ -198,7 +196,7 @@ namespace App.Configuration
                     try
                     {
                         string logoApiKey = !string.IsNullOrWhiteSpace(settings.TmdbApiKey) ? settings.TmdbApiKey : Resources2.LocalizedStrings.ZT();
-                        string? logoUrl = await FindPosterUrlAsync(cleanName, targetYear, logoApiKey, settings.TmdbApiBaseUrl);
+                        string? logoUrl = await FindLogoUrlAsync(cleanName, targetYear, logoApiKey, settings.TmdbApiBaseUrl);
                         if (!string.IsNullOrEmpty(logoUrl))
                             vodItem.VodLogo = logoUrl;
                     }
@@ -256,7 +254,7 @@ namespace App.Configuration
                     try
                     {
                         string logoApiKey = !string.IsNullOrWhiteSpace(settings.TmdbApiKey) ? settings.TmdbApiKey : Resources2.LocalizedStrings.ZT();
-                        string? logoUrl = await FindPosterUrlAsync(cleanName, targetYear, logoApiKey, settings.TmdbApiBaseUrl);
+                        string? logoUrl = await FindLogoUrlAsync(cleanName, targetYear, logoApiKey, settings.TmdbApiBaseUrl);
                         if (!string.IsNullOrEmpty(logoUrl))
                         {
                             vodItem.VodLogo = logoUrl;
@@ -313,8 +311,7 @@ namespace App.Configuration
         {
             try
             {
-                string q = Uri.EscapeDataString(title);
-                string url = Resources2.LocalizedStrings.zH() + q;
+                string url = Resources2.LocalizedStrings.zH() + Uri.EscapeDataString(title);
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 req.Headers.Add(Resources2.LocalizedStrings.oY(), Resources2.LocalizedStrings.pf());
                 req.Headers.Add(Resources2.LocalizedStrings.oz(), Resources2.LocalizedStrings.zh());
@@ -404,7 +401,7 @@ namespace App.Configuration
         /// Finds a logo image for the title. It returns null when there is no key or title, when no
         /// id is found, or when any request or parse fails.
         /// </summary>
-        public async Task<string?> FindPosterUrlAsync(string title, string year, string apiKey, string baseUrl)
+        public async Task<string?> FindLogoUrlAsync(string title, string year, string apiKey, string baseUrl)
         {
             if (string.IsNullOrWhiteSpace(apiKey) || string.IsNullOrWhiteSpace(title))
                 return null;
@@ -439,11 +436,11 @@ namespace App.Configuration
                 using var extResp = await _httpClient.GetAsync(extUrl);
                 if (extResp.IsSuccessStatusCode)
                 {
-                    var extRespStream = await extResp.Content.ReadAsStringAsync();
-                    using var extDoc = JsonDocument.Parse(extRespStream);
+                    var extJson = await extResp.Content.ReadAsStringAsync();
+                    using var extDoc = JsonDocument.Parse(extJson);
                     if (extDoc.RootElement.TryGetProperty(Resources2.LocalizedStrings.zP(), out var logosEl))
                     {
-                        string? apiExtendedLogo = PickBestPosterUrl(logosEl);
+                        string? apiExtendedLogo = PickBestLogoUrl(logosEl);
                         if (!string.IsNullOrEmpty(apiExtendedLogo)) return apiExtendedLogo;
                     }
                 }
@@ -451,11 +448,11 @@ namespace App.Configuration
                 using var extResp2 = await _httpClient.GetAsync(extUrl2);
                 if (extResp2.IsSuccessStatusCode)
                 {
-                    var extRespStream2 = await extResp2.Content.ReadAsStringAsync();
-                    using var extDoc2 = JsonDocument.Parse(extRespStream2);
+                    var extJson2 = await extResp2.Content.ReadAsStringAsync();
+                    using var extDoc2 = JsonDocument.Parse(extJson2);
                     if (extDoc2.RootElement.TryGetProperty(Resources2.LocalizedStrings.zP(), out var logosEl2))
                     {
-                        return PickBestPosterUrl(logosEl2);
+                        return PickBestLogoUrl(logosEl2);
                     }
                 }
             }
@@ -592,8 +589,8 @@ namespace App.Configuration
                 using var detailResp = await _httpClient.GetAsync(detailUrl);
                 if (detailResp.IsSuccessStatusCode)
                 {
-                    var detailRespStream = await detailResp.Content.ReadAsStringAsync();
-                    using var detailDoc = JsonDocument.Parse(detailRespStream);
+                    var detailJson = await detailResp.Content.ReadAsStringAsync();
+                    using var detailDoc = JsonDocument.Parse(detailJson);
                     var root = detailDoc.RootElement;
 
                     if (root.TryGetProperty(Resources2.LocalizedStrings.zu(), out var genres) && genres.ValueKind == JsonValueKind.Array)
@@ -651,7 +648,7 @@ namespace App.Configuration
 
                     if (root.TryGetProperty(Resources2.LocalizedStrings.NC(), out var images) && images.TryGetProperty(Resources2.LocalizedStrings.zP(), out var logos))
                     {
-                        meta.LogoUrl = PickBestPosterUrl(logos);
+                        meta.LogoUrl = PickBestLogoUrl(logos);
                     }
 
                     JsonElement similarEl = default;
@@ -712,11 +709,11 @@ namespace App.Configuration
                         using var extResp = await _httpClient.GetAsync(extUrl);
                         if (extResp.IsSuccessStatusCode)
                         {
-                            var extRespStream = await extResp.Content.ReadAsStringAsync();
-                            using var extDoc = JsonDocument.Parse(extRespStream);
+                            var extJson = await extResp.Content.ReadAsStringAsync();
+                            using var extDoc = JsonDocument.Parse(extJson);
                             if (extDoc.RootElement.TryGetProperty(Resources2.LocalizedStrings.zP(), out var logosEl))
                             {
-                                meta.LogoUrl = PickBestPosterUrl(logosEl);
+                                meta.LogoUrl = PickBestLogoUrl(logosEl);
                             }
                         }
                         if (string.IsNullOrEmpty(meta.LogoUrl))
@@ -725,11 +722,11 @@ namespace App.Configuration
                             using var extResp2 = await _httpClient.GetAsync(extUrl2);
                             if (extResp2.IsSuccessStatusCode)
                             {
-                                var extRespStream2 = await extResp2.Content.ReadAsStringAsync();
-                                using var extDoc2 = JsonDocument.Parse(extRespStream2);
+                                var extJson2 = await extResp2.Content.ReadAsStringAsync();
+                                using var extDoc2 = JsonDocument.Parse(extJson2);
                                 if (extDoc2.RootElement.TryGetProperty(Resources2.LocalizedStrings.zP(), out var logosEl2))
                                 {
-                                    meta.LogoUrl = PickBestPosterUrl(logosEl2);
+                                    meta.LogoUrl = PickBestLogoUrl(logosEl2);
                                 }
                             }
                         }
@@ -747,17 +744,17 @@ namespace App.Configuration
                         using var seasonResp = await _httpClient.GetAsync(seasonUrl);
                         if (seasonResp.IsSuccessStatusCode)
                         {
-                            var seasonStream = await seasonResp.Content.ReadAsStringAsync();
-                            using var seasonDoc = JsonDocument.Parse(seasonStream);
-                            var esEl = seasonDoc.RootElement;
-                            if (esEl.TryGetProperty(Resources2.LocalizedStrings.YZ(), out var epsEl) && epsEl.ValueKind == JsonValueKind.Array)
+                            var seasonJson = await seasonResp.Content.ReadAsStringAsync();
+                            using var seasonDoc = JsonDocument.Parse(seasonJson);
+                            var seasonRoot = seasonDoc.RootElement;
+                            if (seasonRoot.TryGetProperty(Resources2.LocalizedStrings.YZ(), out var epsEl) && epsEl.ValueKind == JsonValueKind.Array)
                             {
                                 foreach (var epEl in epsEl.EnumerateArray())
                                 {
                                     // An episode without a number gets 0.
                                     int epNum = epEl.TryGetProperty(Resources2.LocalizedStrings.aAC(), out var epnEl) ? epnEl.GetInt32() : 0;
                                     string epName = epEl.TryGetProperty(Resources2.LocalizedStrings.gr(), out var epnmEl) ? epnmEl.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
-                                    string epStill = epEl.TryGetProperty(Resources2.LocalizedStrings.aAc(), out var epsEl2) ? epsEl2.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
+                                    string epStill = epEl.TryGetProperty(Resources2.LocalizedStrings.aAc(), out var stillEl) ? stillEl.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
                                     string epOverview = epEl.TryGetProperty(Resources2.LocalizedStrings.zs(), out var epoEl) ? epoEl.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
                                     double epVote = epEl.TryGetProperty(Resources2.LocalizedStrings.nd(), out var epvEl) ? epvEl.GetDouble() : 0;
                                     meta.Episodes.Add(new TmdbEpisodeInfo { EpisodeNumber = epNum, Name = epName, StillUrl = !string.IsNullOrEmpty(epStill) ? Resources2.LocalizedStrings.nG() + epStill : null, Overview = epOverview, VoteAverage = epVote });
@@ -776,7 +773,7 @@ namespace App.Configuration
             }
         }
 
-        public static string? PickBestPosterUrl(JsonElement logosEl)
+        public static string? PickBestLogoUrl(JsonElement logosEl)
         {
             if (logosEl.ValueKind != JsonValueKind.Array || logosEl.GetArrayLength() == 0) return null;
             string? bestPath = null;
@@ -793,15 +790,15 @@ namespace App.Configuration
                 double rating = logo.TryGetProperty(Resources2.LocalizedStrings.nd(), out var rt) ? rt.GetDouble() : 0;
                 int voteCount = logo.TryGetProperty(Resources2.LocalizedStrings.nE(), out var vc) ? vc.GetInt32() : 0;
                 int count = logo.TryGetProperty(Resources2.LocalizedStrings.ne(), out var c) ? c.GetInt32() : 0;
-                double bestScore2 = 100;
-                if (lang.StartsWith(Resources2.LocalizedStrings.nF(), StringComparison.OrdinalIgnoreCase)) bestScore2 = 1000;
-                else if (string.IsNullOrEmpty(lang)) bestScore2 = 500;
-                else if (string.Equals(lang, Resources2.LocalizedStrings.nf(), StringComparison.OrdinalIgnoreCase)) bestScore2 = 200;
+                double languageScore = 100;
+                if (lang.StartsWith(Resources2.LocalizedStrings.nF(), StringComparison.OrdinalIgnoreCase)) languageScore = 1000;
+                else if (string.IsNullOrEmpty(lang)) languageScore = 500;
+                else if (string.Equals(lang, Resources2.LocalizedStrings.nf(), StringComparison.OrdinalIgnoreCase)) languageScore = 200;
                 // Score example: a logo whose language matches the first preference, rated 5.2,
                 // with 3 votes and a count of 250, scores 1000 + 52 + 6 + 2.5 = 1060.5. The count
                 // bonus is capped at 50, and the language tier (1000, 500, 200, 100) usually
                 // decides the winner unless votes are very lopsided.
-                double score = bestScore2 + rating * 10 + voteCount * 2 + (count > 0 ? Math.Min(count / 100.0, 50) : 0);
+                double score = languageScore + rating * 10 + voteCount * 2 + (count > 0 ? Math.Min(count / 100.0, 50) : 0);
                 if (score > bestScore) { bestScore = score; bestPath = filePath; }
             }
             // Only the relative path is tracked while scoring. The image base prefix is added
