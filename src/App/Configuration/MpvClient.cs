@@ -45,7 +45,7 @@ namespace App.Configuration
         private bool isUoscControlsHovered = false;
         private bool isUoscMenuOpen = false;
 
-        private string highBitDepth = Resources2.LocalizedStrings.av();
+        private string codecText = Resources2.LocalizedStrings.av();
         private string hdrStatus = Resources2.LocalizedStrings.av();
         private string resInfo = Resources2.LocalizedStrings.av();
         private string fpsInfo = Resources2.LocalizedStrings.av();
@@ -462,7 +462,7 @@ namespace App.Configuration
 
                             // Always sends all six cached values, so listeners get a full snapshot
                             // whenever any one of them changes.
-                            this.StreamDetailsUpdated?.Invoke(this.highBitDepth, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
+                            this.StreamDetailsUpdated?.Invoke(this.codecText, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
                         }
                     }
                     else if (propertyName == Resources2.LocalizedStrings.OB())
@@ -474,25 +474,25 @@ namespace App.Configuration
                             string normalized = data.ToString().Trim().ToUpperInvariant();
                             if (normalized == Resources2.LocalizedStrings.Ob() || normalized == Resources2.LocalizedStrings.OC())
                             {
-                                this.highBitDepth = Resources2.LocalizedStrings.Ob();
+                                this.codecText = Resources2.LocalizedStrings.Ob();
                             }
                             else if (normalized == Resources2.LocalizedStrings.Oc() || normalized == Resources2.LocalizedStrings.OD() || normalized == Resources2.LocalizedStrings.OE())
                             {
-                                this.highBitDepth = Resources2.LocalizedStrings.Oc();
+                                this.codecText = Resources2.LocalizedStrings.Oc();
                             }
                             else if (normalized == Resources2.LocalizedStrings.Oe())
                             {
-                                this.highBitDepth = Resources2.LocalizedStrings.Oe();
+                                this.codecText = Resources2.LocalizedStrings.Oe();
                             }
                             else if (normalized == Resources2.LocalizedStrings.Od() || normalized == Resources2.LocalizedStrings.OF())
                             {
-                                this.highBitDepth = Resources2.LocalizedStrings.OF();
+                                this.codecText = Resources2.LocalizedStrings.OF();
                             }
                             else
                             {
-                                this.highBitDepth = normalized;
+                                this.codecText = normalized;
                             }
-                            this.StreamDetailsUpdated?.Invoke(this.highBitDepth, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
+                            this.StreamDetailsUpdated?.Invoke(this.codecText, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
                         }
                     }
                     else if (propertyName == Resources2.LocalizedStrings.Of())
@@ -505,7 +505,7 @@ namespace App.Configuration
                             this.hdrStatus = string.IsNullOrEmpty(value) || value.Equals(Resources2.LocalizedStrings.OG(), StringComparison.OrdinalIgnoreCase)
                                 ? Resources2.LocalizedStrings.OH()
                                 : Resources2.LocalizedStrings.Og();
-                            this.StreamDetailsUpdated?.Invoke(this.highBitDepth, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
+                            this.StreamDetailsUpdated?.Invoke(this.codecText, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
                         }
                     }
                     else if (propertyName == Resources2.LocalizedStrings.Oh() && data != null && double.TryParse(data.ToString(), out double bitrate) && bitrate > 0)
@@ -516,12 +516,12 @@ namespace App.Configuration
                         this.rateInfo = bitrate >= 1_000_000
                             ? (bitrate / 1_000_000.0).ToString(Resources2.LocalizedStrings.Ik()) + Resources2.LocalizedStrings.OJ()
                             : (bitrate / 1000.0).ToString(Resources2.LocalizedStrings.OI()) + Resources2.LocalizedStrings.Oi();
-                        this.StreamDetailsUpdated?.Invoke(this.highBitDepth, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
+                        this.StreamDetailsUpdated?.Invoke(this.codecText, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
                     }
                     else if (propertyName == Resources2.LocalizedStrings.Oj() && data != null && double.TryParse(data.ToString(), out double fpsVal) && fpsVal > 0)
                     {
                         this.fpsInfo = $"{Math.Round(fpsVal)}{Resources2.LocalizedStrings.Oa()}";
-                        this.StreamDetailsUpdated?.Invoke(this.highBitDepth, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
+                        this.StreamDetailsUpdated?.Invoke(this.codecText, this.resInfo, this.fpsInfo, this.rateInfo, this.hdrStatus, this.dynamicRange);
                     }
                     else if (propertyName == Resources2.LocalizedStrings.OK() && data != null && int.TryParse(data.ToString(), out int plPos))
                     {
@@ -653,10 +653,10 @@ namespace App.Configuration
             int requestId = Interlocked.Increment(ref this.nextRequestId);
             // RunContinuationsAsynchronously keeps the awaiting code off the read-loop thread.
             // Otherwise it would run inside HandleMessage and stall reading.
-            var cts = new TaskCompletionSource<JToken?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var replySource = new TaskCompletionSource<JToken?>(TaskCreationOptions.RunContinuationsAsynchronously);
             // Registered before sending so that a fast reply cannot arrive before its entry
             // exists.
-            this.pendingRequests[requestId] = cts;
+            this.pendingRequests[requestId] = replySource;
 
             try
             {
@@ -693,10 +693,10 @@ namespace App.Configuration
 
                 // On timeout the entry is removed, and a late reply then finds nothing and is
                 // ignored.
-                var completed = await Task.WhenAny(cts.Task, Task.Delay(timeoutMs));
-                if (completed == cts.Task)
+                var completed = await Task.WhenAny(replySource.Task, Task.Delay(timeoutMs));
+                if (completed == replySource.Task)
                 {
-                    return await cts.Task;
+                    return await replySource.Task;
                 }
                 else
                 {

@@ -327,8 +327,7 @@ namespace App.Configuration
 
         public static bool OpenInExternalPlayer(string videoUrl, string title = "", Dictionary<string, string>? headers = null)
         {
-            var (type, path) = ResolvePlayer();
-            string playerPath = path;
+            var (type, playerPath) = ResolvePlayer();
             if (string.IsNullOrEmpty(playerPath) || !File.Exists(playerPath))
             {
                 return false;
@@ -448,8 +447,7 @@ namespace App.Configuration
         /// </summary>
         public static bool PlayEpisodes(List<EpisodeItem> episodes, int currentIndex, string title, SiteSource? site, string mediaType, string streamUrl, Dictionary<string, string>? headers = null, VodItem? vod = null, double startPosition = 0)
         {
-            var (type, path) = ResolvePlayer();
-            string playerPath = path;
+            var (type, playerPath) = ResolvePlayer();
             if (string.IsNullOrEmpty(playerPath) || !File.Exists(playerPath))
             {
                 return false;
@@ -686,25 +684,25 @@ namespace App.Configuration
                                     try
                                     {
                                         bool isFuntv = site.Key.StartsWith(Resources2.LocalizedStrings.uh()) || (vod?.VodId is not null && vod.VodId.StartsWith(Resources2.LocalizedStrings.pd()));
-                                        string clearvodKey = site.Ext ?? site.Key.Replace(Resources2.LocalizedStrings.uI(), Resources2.LocalizedStrings.av()).Replace(Resources2.LocalizedStrings.uh(), Resources2.LocalizedStrings.av());
-                                        string clearvodId = vod?.VodId ?? Resources2.LocalizedStrings.av();
+                                        string serverKey = site.Ext ?? site.Key.Replace(Resources2.LocalizedStrings.uI(), Resources2.LocalizedStrings.av()).Replace(Resources2.LocalizedStrings.uh(), Resources2.LocalizedStrings.av());
+                                        string itemId = vod?.VodId ?? Resources2.LocalizedStrings.av();
                                         if (!string.IsNullOrEmpty(vod?.VodId) && (vod.VodId.StartsWith(Resources2.LocalizedStrings.IL()) || vod.VodId.StartsWith(Resources2.LocalizedStrings.pd())))
                                         {
                                             // A prefixed VodId is split on ':' and, with at least
                                             // 3 parts, parts 1 and 2 become key and id. For
                                             // example, "p:k:42" gives key "k" and id "42".
                                             var parts = vod.VodId.Split(':');
-                                            if (parts.Length >= 3) { clearvodKey = parts[1]; clearvodId = parts[2]; }
+                                            if (parts.Length >= 3) { serverKey = parts[1]; itemId = parts[2]; }
                                         }
                                         var match = System.Text.RegularExpressions.Regex.Match(streamUrl ?? Resources2.LocalizedStrings.av(), Resources2.LocalizedStrings.ui());
                                         // A regex match on the stream URL overrides the id from
                                         // every earlier source.
-                                        if (match.Success) clearvodId = match.Groups[1].Value;
+                                        if (match.Success) itemId = match.Groups[1].Value;
 
                                         if (isFuntv)
-                                            MediaServerClient.Instance.ReportPlaybackProgressAsync(clearvodKey, clearvodId, elapsedSeconds);
+                                            MediaServerClient.Instance.ReportPlaybackProgressAsync(serverKey, itemId, elapsedSeconds);
                                         else
-                                            MediaServerClient.Instance.ReportPlaybackProgressAsync(clearvodKey, clearvodId, elapsedSeconds);
+                                            MediaServerClient.Instance.ReportPlaybackProgressAsync(serverKey, itemId, elapsedSeconds);
                                     }
                                     catch { }
                                 }

@@ -181,12 +181,12 @@ namespace App.Configuration
                         if (codecMatch.Success)
                         {
                             track.Codecs = codecMatch.Groups[1].Value;
-                            ParseCodecsString(track.Codecs, out var vCodec, out var aCodec, out var dolby, out var range);
+                            ParseCodecsString(track.Codecs, out var vCodec, out var aCodec, out var hdr, out var range);
                             track.VideoCodec = vCodec;
                             track.AudioCodec = aCodec;
                             // HDR set from one variant stays set even if the best track is SDR;
                             // flags add up across all variants.
-                            if (dolby) metadata.HasHdr = true;
+                            if (hdr) metadata.HasHdr = true;
                             if (!string.IsNullOrEmpty(range) && range != "SDR")
                             {
                                 metadata.DynamicRange = range;
@@ -250,11 +250,11 @@ namespace App.Configuration
         /// Defaults to H.264, AAC and SDR when no known codec token is found. The first matching
         /// token in each group wins, so a string with both hvc1 and avc1 reports HEVC.
         /// </summary>
-        private static void ParseCodecsString(string codecs, out string videoCodec, out string audioCodec, out bool isDolby, out string dynamicRange)
+        private static void ParseCodecsString(string codecs, out string videoCodec, out string audioCodec, out bool isHdr, out string dynamicRange)
         {
             videoCodec = "H.264 (AVC)";
             audioCodec = "AAC / Stereo";
-            isDolby = false;
+            isHdr = false;
             dynamicRange = "SDR";
 
             string lower = codecs.ToLowerInvariant();
@@ -281,7 +281,7 @@ namespace App.Configuration
             // A Dolby Vision token returns early, so the HDR10 check below never overrides it.
             if (lower.Contains("dvh1") || lower.Contains("dvhe") || lower.Contains("dby1") || lower.Contains("dvav"))
             {
-                isDolby = true;
+                isHdr = true;
                 dynamicRange = "Dolby Vision";
                 return;
             }
@@ -289,7 +289,7 @@ namespace App.Configuration
             // Substring checks are broad: any "pq" anywhere in the codec string counts as HDR10.
             if (lower.Contains("hvcc.2") || lower.Contains("hdr10") || lower.Contains("pq") || lower.Contains("bt2020"))
             {
-                isDolby = true;
+                isHdr = true;
                 dynamicRange = "HDR10";
                 return;
             }
@@ -329,7 +329,7 @@ namespace App.Configuration
                 metadata.VideoCodec = "H.264 (AVC)";
 
             // The input is already lowercased, so only the lowercase tokens here can match.
-            if (combined.Contains("dolby") || combined.Contains("vision") || combined.Contains("dvh1") || combined.Contains("dvhe") || combined.Contains("Dolby Vision"))
+            if (combined.Contains("hdr") || combined.Contains("vision") || combined.Contains("dvh1") || combined.Contains("dvhe") || combined.Contains("Dolby Vision"))
             {
                 metadata.DynamicRange = "Dolby Vision";
                 metadata.HasHdr = true;

@@ -54,7 +54,7 @@ public class UpdateService
     public async Task<UpdateInfo2> CheckForUpdateAsync()
     {
         Version currentVersion = GetAppVersion();
-        UpdateInfo2 whithNone = new UpdateInfo2
+        UpdateInfo2 result = new UpdateInfo2
         {
             HasUpdate = false,
             CurrentVersion = GetAppVersionText()
@@ -68,27 +68,27 @@ public class UpdateService
             using HttpResponseMessage response = await httpClient.SendAsync(request);
             if (!response.IsSuccessStatusCode)
             {
-                return whithNone;
+                return result;
             }
 
             string json = await response.Content.ReadAsStringAsync();
             ReleaseInfo? release = JsonSerializer.Deserialize<ReleaseInfo>(json);
             if (release == null || string.IsNullOrWhiteSpace(release.TagName))
             {
-                return whithNone;
+                return result;
             }
 
             string tagVersion = release.TagName.TrimStart('v', 'V').Trim();
             if (Version.TryParse(tagVersion, out var remoteVersion))
             {
-                whithNone.Success = true;
-                whithNone.LatestVersion = tagVersion;
-                whithNone.ReleaseTitle = release.Name ?? "v" + tagVersion;
-                whithNone.ReleaseNotes = release.Body ?? "";
-                whithNone.PublishedAt = release.PublishedAt;
+                result.Success = true;
+                result.LatestVersion = tagVersion;
+                result.ReleaseTitle = release.Name ?? "v" + tagVersion;
+                result.ReleaseNotes = release.Body ?? "";
+                result.PublishedAt = release.PublishedAt;
                 if (remoteVersion > currentVersion)
                 {
-                    whithNone.HasUpdate = true;
+                    result.HasUpdate = true;
 
                     // 查找 EXE 安装包
                     ReleaseAsset? exeAsset = release.Assets.FirstOrDefault(a =>
@@ -96,9 +96,9 @@ public class UpdateService
                         a.Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
                     if (exeAsset != null)
                     {
-                        whithNone.DownloadUrl = exeAsset.BrowserDownloadUrl;
-                        whithNone.FileName = exeAsset.Name;
-                        whithNone.FileSizeBytes = exeAsset.Size;
+                        result.DownloadUrl = exeAsset.BrowserDownloadUrl;
+                        result.FileName = exeAsset.Name;
+                        result.FileSizeBytes = exeAsset.Size;
                     }
                     else
                     {
@@ -107,9 +107,9 @@ public class UpdateService
                             a.Name.EndsWith(".appx", StringComparison.OrdinalIgnoreCase));
                         if (msixAsset != null)
                         {
-                            whithNone.DownloadUrl = msixAsset.BrowserDownloadUrl;
-                            whithNone.FileName = msixAsset.Name;
-                            whithNone.FileSizeBytes = msixAsset.Size;
+                            result.DownloadUrl = msixAsset.BrowserDownloadUrl;
+                            result.FileName = msixAsset.Name;
+                            result.FileSizeBytes = msixAsset.Size;
                         }
                     }
                 }
@@ -120,7 +120,7 @@ public class UpdateService
             // 网络异常或超时
         }
 
-        return whithNone;
+        return result;
     }
 
     #endregion
