@@ -384,14 +384,14 @@ namespace App.Configuration
                 {
                     // Only the first element of each array is used, and later segments are
                     // ignored.
-                    var opArray = results[0];
-                    if (opArray.TryGetProperty("startMs", out var startMs) && startMs.TryGetInt64(out long sms))
+                    var firstIntro = results[0];
+                    if (firstIntro.TryGetProperty("startMs", out var startMs) && startMs.TryGetInt64(out long sms))
                     {
                         // Millisecond values are divided by 1000 to get seconds. For example,
                         // 90500 becomes 90.5.
                         data.IntroStart = sms / 1000.0;
                     }
-                    if (opArray.TryGetProperty("endMs", out var endMs) && endMs.TryGetInt64(out long ems))
+                    if (firstIntro.TryGetProperty("endMs", out var endMs) && endMs.TryGetInt64(out long ems))
                     {
                         data.IntroEnd = ems / 1000.0;
                     }
@@ -399,12 +399,12 @@ namespace App.Configuration
 
                 if (root.TryGetProperty("ed_results", out var edResults) && edResults.ValueKind == JsonValueKind.Array && edResults.GetArrayLength() > 0)
                 {
-                    var edArray = edResults[0];
-                    if (edArray.TryGetProperty("startMs", out var startMs) && startMs.TryGetInt64(out long sms))
+                    var firstOutro = edResults[0];
+                    if (firstOutro.TryGetProperty("startMs", out var startMs) && startMs.TryGetInt64(out long sms))
                     {
                         data.OutroStart = sms / 1000.0;
                     }
-                    if (edArray.TryGetProperty("endMs", out var endMs) && endMs.TryGetInt64(out long ems))
+                    if (firstOutro.TryGetProperty("endMs", out var endMs) && endMs.TryGetInt64(out long ems))
                     {
                         data.OutroEnd = ems / 1000.0;
                     }
@@ -450,25 +450,25 @@ namespace App.Configuration
 
                 var data = new SkipSegment { Source = "theintrodb" };
                 
-                if (root.TryGetProperty("intro", out var introArr) && introArr.ValueKind == JsonValueKind.Object)
+                if (root.TryGetProperty("intro", out var intro) && intro.ValueKind == JsonValueKind.Object)
                 {
-                    if (introArr.TryGetProperty("start_ms", out var startMs) && startMs.TryGetDouble(out double sms))
+                    if (intro.TryGetProperty("start_ms", out var startMs) && startMs.TryGetDouble(out double sms))
                     {
                         data.IntroStart = sms;
                     }
-                    if (introArr.TryGetProperty("end_ms", out var endMs) && endMs.TryGetDouble(out double ems))
+                    if (intro.TryGetProperty("end_ms", out var endMs) && endMs.TryGetDouble(out double ems))
                     {
                         data.IntroEnd = ems;
                     }
                 }
 
-                if (root.TryGetProperty("outro", out var outroArr) && outroArr.ValueKind == JsonValueKind.Object)
+                if (root.TryGetProperty("outro", out var outro) && outro.ValueKind == JsonValueKind.Object)
                 {
-                    if (outroArr.TryGetProperty("start_ms", out var startMs) && startMs.TryGetDouble(out double sms))
+                    if (outro.TryGetProperty("start_ms", out var startMs) && startMs.TryGetDouble(out double sms))
                     {
                         data.OutroStart = sms;
                     }
-                    if (outroArr.TryGetProperty("end_ms", out var endMs) && endMs.TryGetDouble(out double ems))
+                    if (outro.TryGetProperty("end_ms", out var endMs) && endMs.TryGetDouble(out double ems))
                     {
                         data.OutroEnd = ems;
                     }

@@ -252,8 +252,7 @@ namespace App.Configuration
             // With no subUrl the shared history file is used, the same file the per-subscription
             // migration reads from.
             if (string.IsNullOrWhiteSpace(subUrl)) return historyPath;
-            string fp = HashSubUrl(subUrl);
-            return System.IO.Path.Combine(DataDirectory, LocalizedStrings.QW() + fp + LocalizedStrings.QG());
+            return System.IO.Path.Combine(DataDirectory, LocalizedStrings.QW() + HashSubUrl(subUrl) + LocalizedStrings.QG());
         }
 
         public List<HistoryItem> LoadHistory(string subUrl = null)

@@ -120,8 +120,8 @@ namespace App.Configuration
                     loginReq.Content = new StringContent(JsonConvert.SerializeObject(loginPayload), System.Text.Encoding.UTF8, "application/json");
                     // Each call has its own 10-second limit on top of the client's 20-second
                     // timeout.
-                    using var cts1 = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
-                    var resp = await _httpClient.SendAsync(loginReq, cts1.Token);
+                    using var loginCts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
+                    var resp = await _httpClient.SendAsync(loginReq, loginCts.Token);
                     var body = await resp.Content.ReadAsStringAsync();
                     if (!resp.IsSuccessStatusCode)
                         return (false, $"登录失败 (HTTP {(int)resp.StatusCode}): {body}", -1, "", "", "", "");
@@ -142,10 +142,10 @@ namespace App.Configuration
                 if (!response.IsSuccessStatusCode)
                     return (false, $"服务器返回 {(int)response.StatusCode}", ms, "", "", "", "");
 
-                var json2 = JObject.Parse(await response.Content.ReadAsStringAsync());
+                var infoJson = JObject.Parse(await response.Content.ReadAsStringAsync());
                 // Keep the version from the login response if System/Info does not carry one.
-                version = json2["Version"]?.ToString() ?? version;
-                name = json2["ServerName"]?.ToString() ?? "";
+                version = infoJson["Version"]?.ToString() ?? version;
+                name = infoJson["ServerName"]?.ToString() ?? "";
 
                 // 尝试获取用户 ID
                 if (string.IsNullOrEmpty(uid) && !string.IsNullOrEmpty(token))
@@ -382,14 +382,14 @@ namespace App.Configuration
                             var epId = ep["Id"]?.ToString() ?? "";
                             // Without an IndexNumber the episode takes its position in this
                             // season's list, counting from 1.
-                            var ei = ep["IndexNumber"]?.ToObject<int>() ?? eps.Count + 1;
+                            var episodeIndex = ep["IndexNumber"]?.ToObject<int>() ?? eps.Count + 1;
                             var epName = ep["Name"]?.ToString()?.Trim() ?? "";
-                            var label = $"第{ei}集";
+                            var label = $"第{episodeIndex}集";
                             // The episode name is appended only when it adds something beyond the
                             // "第N集" label.
                             if (!string.IsNullOrWhiteSpace(epName) && !epName.Equals(label, StringComparison.OrdinalIgnoreCase))
                                 label += $" {epName}";
-                            var played = $"{baseUrl}/Videos/{epId}/stream?Static=true&api_key={token}";
+                            var playUrl = $"{baseUrl}/Videos/{epId}/stream?Static=true&api_key={token}";
                             var epSources = ep["MediaSources"] as JArray;
                             if (epSources != null && epSources.Count > 0)
                             {
@@ -397,9 +397,9 @@ namespace App.Configuration
                                 var container = m["Container"]?.ToString();
                                 var mediaId = m["Id"]?.ToString();
                                 if (!string.IsNullOrEmpty(container))
-                                    played = $"{baseUrl}/Videos/{epId}/stream.{container}?MediaSourceId={mediaId}&Static=true&api_key={token}";
+                                    playUrl = $"{baseUrl}/Videos/{epId}/stream.{container}?MediaSourceId={mediaId}&Static=true&api_key={token}";
                             }
-                            eps.Add(label + "$" + played);
+                            eps.Add(label + "$" + playUrl);
                         }
                         playUrls.Add(string.Join("#", eps));
                     }
@@ -507,7 +507,7 @@ namespace App.Configuration
             {
                 var actorNames = new List<string>();
                 var directorNames = new List<string>();
-                var actorList2 = new List<ActorItem>();
+                var actorItems = new List<ActorItem>();
                 foreach (var p in people)
                 {
                     var pName = p["Name"]?.ToString() ?? "";
@@ -522,7 +522,7 @@ namespace App.Configuration
                         continue;
                     }
                     actorNames.Add(pName);
-                    actorList2.Add(new ActorItem
+                    actorItems.Add(new ActorItem
                     {
                         Name = pName,
                         Role = role,
@@ -533,7 +533,7 @@ namespace App.Configuration
                 // ActorList keeps every non-director.
                 if (actorNames.Count > 0) vod.VodActor = string.Join(", ", actorNames.Take(6));
                 if (directorNames.Count > 0) vod.VodDirector = string.Join(", ", directorNames.Take(3));
-                if (actorList2.Count > 0) vod.ActorList = actorList2;
+                if (actorItems.Count > 0) vod.ActorList = actorItems;
             }
 
             // 地区

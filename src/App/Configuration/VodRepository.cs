@@ -186,8 +186,8 @@ namespace App.Configuration
                     title = nm.GetString();
                 if (string.IsNullOrWhiteSpace(title)) continue;
 
-                var backdropPath = item.TryGetProperty(Resources2.LocalizedStrings.zS(), out var pp) ? pp.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
-                var posterPath = item.TryGetProperty(Resources2.LocalizedStrings.zr(), out var bp) ? bp.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
+                var backdropPath = item.TryGetProperty(Resources2.LocalizedStrings.zS(), out var backdropEl) ? backdropEl.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
+                var posterPath = item.TryGetProperty(Resources2.LocalizedStrings.zr(), out var posterEl) ? posterEl.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
                 var overview = item.TryGetProperty(Resources2.LocalizedStrings.zs(), out var ov) ? ov.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
                 // GetDouble and GetInt32 throw if the field is present but null or not a number.
                 // That aborts the whole list, and the caller then falls back to the cache.
@@ -345,7 +345,7 @@ namespace App.Configuration
                 // Id and rating are read as strings here. A numeric JSON value would make
                 // GetString throw and drop the whole list to the cache fallback.
                 var id = item.TryGetProperty(Resources2.LocalizedStrings.Hr(), out var idE) ? idE.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
-                var rate = item.TryGetProperty(Resources2.LocalizedStrings.zj(), out var lg) ? lg.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
+                var rate = item.TryGetProperty(Resources2.LocalizedStrings.zj(), out var rateEl) ? rateEl.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av();
                 // Both replacements rewrite the image address to one common form. Poster and
                 // backdrop start as the same image until the lookup below replaces the backdrop.
                 var image = (item.TryGetProperty(Resources2.LocalizedStrings.aan(), out var im) ? im.GetString() ?? Resources2.LocalizedStrings.av() : Resources2.LocalizedStrings.av())

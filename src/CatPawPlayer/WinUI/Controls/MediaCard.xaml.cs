@@ -177,13 +177,13 @@ namespace CatPawPlayer.WinUI.Controls
             
             // Site resolution with fallback
             // 优先级：Item.Site (自带绑定) > SiteKey 查找 > 当前源
-            var item = Item.Site 
+            var site = Item.Site 
                        ?? App.Sites.FirstOrDefault(s => s.Key == Item.SiteKey) 
                        ?? App.ActiveSite;
             
             // Site priority: the item's own Site, then a lookup by SiteKey, then the active site;
             // with none, the click does nothing.
-            if (item == null) return;
+            if (site == null) return;
             
             // When already on a category page the folder opens in place; otherwise navigation goes
             // to a new category page with both site and item.
@@ -193,12 +193,12 @@ namespace CatPawPlayer.WinUI.Controls
                 if (MainWindow.Instance?.CurrentPage is CatPawPlayer.WinUI.Pages.CategoryPage cp)
                      cp.OpenFolderAsync(Item);
                 else
-                     MainWindow.Instance?.NavigateToCategory(item, Item);
+                     MainWindow.Instance?.NavigateToCategory(site, Item);
             }
             else
             {
                 // Open detail
-                MainWindow.Instance?.NavigateToDetail(Item, item);
+                MainWindow.Instance?.NavigateToDetail(Item, site);
             }
 
 
