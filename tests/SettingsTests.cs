@@ -18,7 +18,7 @@ namespace CatPawPlayer.WinUI.Tests
         [Fact]
         public void SettingSavedThroughAppSettingsIsReadBack()
         {
-            // OnThemeChanged, OnDanmakuOpacityChanged and OnApiSettingsTextChanged: load, change, save.
+            // OnThemeChanged, OnDanmakuOpacityChanged and OnPlayerPathTextChanged: load, change, save.
             var s = App.Settings.LoadSettings();
             s.Theme = "Dark";
             s.DanmakuOpacity = Math.Clamp(55 / 100.0, 0.1, 1.0);
@@ -81,7 +81,7 @@ namespace CatPawPlayer.WinUI.Tests
         [Fact]
         public async Task MediaServerConnectionTestFailsCleanlyOnClosedPort()
         {
-            // OnTestMediaServerConnection / SaveServerSettings: the test against a port nobody
+            // OnTestMediaServerConnection / OnSaveServerClicked: the test against a port nobody
             // listens on returns a failure with a message, and no token or user id.
             var config = new MediaServerConfig { ServerType = MediaServerConfig.EmbyServerType, Url = $"http://127.0.0.1:{CatPawPlayer.Stubs.StubServer.FreePort()}", Username = "user", Password = "secret" };
             var (ok, msg, ms, name, version, userId, accessToken) = await MediaServerClient.Instance.TestConnectionAsync(config);

@@ -50,7 +50,7 @@ namespace CatPawPlayer.WinUI.Pages
 
         #region 直播源管理
 
-        private async void BtnLoad_Click(object sender, RoutedEventArgs e)
+        private async void OnAddLiveSourceClicked(object sender, RoutedEventArgs e)
         {
             // A null text box falls back to the default string, and the value is trimmed so only
             // spaces counts as empty below.
@@ -200,7 +200,7 @@ namespace CatPawPlayer.WinUI.Pages
         #endregion
 
         #region 站点订阅
-        private async void BtnSubLoad_Click(
+        private async void OnAddSubscriptionClicked(
             object sender,
             RoutedEventArgs e)
         {

@@ -128,7 +128,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 CacheLabel = target.As<TextBlock>();
                 break;
             case 24:
-                target.As<Button>().Click += OnOpenHelpClicked2;
+                target.As<Button>().Click += OnOpenHelpClicked;
                 break;
             case 25:
                 target.As<Button>().Click += OnCopyLinkClicked;
@@ -141,7 +141,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 28:
                 ClearCacheButton = target.As<Button>();
-                ClearCacheButton.Click += OnOpenCachedFileClicked;
+                ClearCacheButton.Click += OnInstallUpdateClicked;
                 break;
             case 29:
                 CacheProgressBar = target.As<ProgressBar>();
@@ -171,7 +171,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
             // handlers, so a change of choice is seen solely through SelectionChanged.
             case 35:
                 ExportButton = target.As<Button>();
-                ExportButton.Click += StartDownload;
+                ExportButton.Click += OnDownloadUpdateClicked;
                 break;
             case 36:
                 ExportStatusText = target.As<TextBlock>();
@@ -181,7 +181,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 38:
                 ImportButton = target.As<Button>();
-                ImportButton.Click += OnCopyNotesClicked;
+                ImportButton.Click += OnCopyDeviceIdClicked;
                 break;
             case 39:
                 ImportIcon = target.As<FontIcon>();
@@ -268,7 +268,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
             case 60:
                 SubtitleCombo = target.As<NoWheelComboBox>();
                 SubtitleCombo.SelectionChanged += OnApiBaseUrlSelectionChanged;
-                SubtitleCombo.LostFocus += OnApiBaseUrlApplyClicked;
+                SubtitleCombo.LostFocus += OnApiBaseUrlLostFocus;
                 SubtitleCombo.TextSubmitted += OnApiBaseUrlSubmitted;
                 break;
             case 61:
@@ -311,7 +311,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 69:
                 RefreshExpander = target.As<Expander>();
-                RefreshExpander.Expanding += BeginLoadPage;
+                RefreshExpander.Expanding += OnWebExpanderExpanding;
                 break;
             case 70:
                 RefreshButton = target.As<Button>();
@@ -491,7 +491,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 123:
                 TagModeAllOption = target.As<RadioButton>();
-                TagModeAllOption.Checked += OnLanguageEnglishChecked;
+                TagModeAllOption.Checked += OnLanguagePrimaryChecked;
                 break;
             case 124:
                 TagModeAnyOption = target.As<RadioButton>();
@@ -632,7 +632,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 163:
                 BufferApplyButton = target.As<Button>();
-                BufferApplyButton.Click += OnTestDanmakuClickedAsync;
+                BufferApplyButton.Click += OnTestDanmakuApi2Clicked;
                 break;
             case 164:
                 CacheDirBox = target.As<TextBox>();
@@ -644,7 +644,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 166:
                 CacheBrowseButton = target.As<Button>();
-                CacheBrowseButton.Click += OnActionClickedAsync;
+                CacheBrowseButton.Click += OnTestDanmakuApiClicked;
                 break;
             case 167:
                 CacheLimitLabel = target.As<TextBlock>();
@@ -684,25 +684,25 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 178:
                 TimeoutApplyButton = target.As<Button>();
-                TimeoutApplyButton.Click += OnOpenHelpClicked;
+                TimeoutApplyButton.Click += OnTestExternalPlayerClicked;
                 break;
             case 179:
                 TimeoutHintText = target.As<TextBlock>();
                 break;
             case 180:
                 TimeoutBox = target.As<TextBox>();
-                TimeoutBox.TextChanged += OnApiSettingsTextChanged;
+                TimeoutBox.TextChanged += OnPlayerPathTextChanged;
                 break;
             case 181:
                 TimeoutResetButton = target.As<Button>();
-                TimeoutResetButton.Click += OnApplyPlayerTypeClicked;
+                TimeoutResetButton.Click += OnBrowsePlayerPathClicked;
                 break;
             case 182:
                 UnitLabel = target.As<TextBlock>();
                 break;
             case 183:
                 UnitCombo = target.As<NoWheelComboBox>();
-                UnitCombo.SelectionChanged += OnPreloadPercentSelectionStarted;
+                UnitCombo.SelectionChanged += OnExternalPlayerTypeChanged;
                 break;
             case 184:
                 ThreadsLabel = target.As<TextBlock>();
@@ -731,7 +731,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 191:
                 MinimizeToggle = target.As<ToggleSwitch>();
-                MinimizeToggle.Toggled += OnMediaServerExternalPlayerChanged;
+                MinimizeToggle.Toggled += OnUseExternalPlayerToggled;
                 break;
             case 192:
                 MinimizeLabel = target.As<TextBlock>();
@@ -763,7 +763,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 target.As<Button>().Click += OnServerMenuRequested;
                 break;
             case 203:
-                target.As<Button>().Click += OnTestClickedAsync;
+                target.As<Button>().Click += OnTestServerClicked;
                 break;
             case 204:
                 target.As<Button>().Click += OnEditServerClicked;
@@ -798,7 +798,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 213:
                 HistoryRefreshButton = target.As<Button>();
-                HistoryRefreshButton.Click += OnSaveMediaServerClick;
+                HistoryRefreshButton.Click += OnDetectServerIconClicked;
                 break;
             case 214:
                 HistoryDeleteButton = target.As<Button>();
@@ -822,11 +822,11 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 220:
                 EndpointSaveButton = target.As<Button>();
-                EndpointSaveButton.Click += SaveServerSettings;
+                EndpointSaveButton.Click += OnSaveServerClicked;
                 break;
             case 221:
                 EndpointCombo = target.As<ComboBox>();
-                EndpointCombo.SelectionChanged += OnLanguageChanged2;
+                EndpointCombo.SelectionChanged += OnServerTypeSelectionChanged;
                 break;
             case 222:
                 ApiKeyBox = target.As<TextBox>();
@@ -876,11 +876,11 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 239:
                 BackupCreateButton = target.As<Button>();
-                BackupCreateButton.Click += OnBrowseBackupClicked;
+                BackupCreateButton.Click += OnBrowseLiveSourceClicked;
                 break;
             case 240:
                 BackupRestoreButton = target.As<Button>();
-                BackupRestoreButton.Click += BtnLoad_Click;
+                BackupRestoreButton.Click += OnAddLiveSourceClicked;
                 break;
             case 241:
                 SidebarLabel = target.As<TextBlock>();
@@ -913,7 +913,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 ThemeList.ItemClick += OnSubscriptionItemClickedAsync;
                 break;
             case 252:
-                target.As<RadioButton>().Click += HandleClickAsync;
+                target.As<RadioButton>().Click += OnSubscriptionRadioClicked;
                 break;
             case 253:
                 target.As<Button>().Click += OnActivateSubscriptionClicked;
@@ -941,18 +941,18 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 break;
             case 261:
                 ThemeApplyButton = target.As<Button>();
-                ThemeApplyButton.Click += OnBrowseThemeClicked;
+                ThemeApplyButton.Click += OnBrowseSubscriptionClicked;
                 break;
             case 262:
                 ThemeResetButton = target.As<Button>();
-                ThemeResetButton.Click += BtnSubLoad_Click;
+                ThemeResetButton.Click += OnAddSubscriptionClicked;
                 break;
             case 263:
                 ThemeStatusLabel = target.As<TextBlock>();
                 break;
             case 264:
                 ThemeExportButton = target.As<Button>();
-                ThemeExportButton.Click += OnRefreshClickedAsync;
+                ThemeExportButton.Click += OnRefreshSubscriptionsClicked;
                 break;
             case 265:
                 ThemeDetailLabel = target.As<TextBlock>();

@@ -18,7 +18,7 @@ public sealed partial class SettingsPage : Page
     /// The async void wrapper lets the load be started from the web expander's Expanding event.
     /// Exceptions from InitializeWebViewAsync are not observed by the caller.
     /// </summary>
-    private async void BeginLoadPage(Expander sender, ExpanderExpandingEventArgs args)
+    private async void OnWebExpanderExpanding(Expander sender, ExpanderExpandingEventArgs args)
     {
         await InitializeWebViewAsync();
     }
@@ -136,8 +136,8 @@ public sealed partial class SettingsPage : Page
             {
                 var first = App.Subscriptions[0];
                 // The first remaining subscription becomes the active one through
-                // SaveCredentialsAsync.
-                await SaveCredentialsAsync(first.Url, first.Name);
+                // SwitchSubscriptionAsync.
+                await SwitchSubscriptionAsync(first.Url, first.Name);
             }
             else
             {
@@ -168,7 +168,7 @@ public sealed partial class SettingsPage : Page
         );
     }
 
-    private async void OnSaveMediaServerClick(object sender, RoutedEventArgs e)
+    private async void OnDetectServerIconClicked(object sender, RoutedEventArgs e)
     {
         // A null Text falls back to Local. The whitespace check below then catches both empty
         // input and that fallback.
@@ -227,7 +227,7 @@ public sealed partial class SettingsPage : Page
         HistoryInfoBar.IsOpen = true;
     }
 
-    private async void StartDownload(object sender, RoutedEventArgs e)
+    private async void OnDownloadUpdateClicked(object sender, RoutedEventArgs e)
     {
         if (PageStateStore == null)
             return;
@@ -241,21 +241,21 @@ public sealed partial class SettingsPage : Page
         // Each download gets a new token source, and its token is the one passed to DownloadAsync.
         LoadCancellation = new CancellationTokenSource();
         // Progress<T> captures the current synchronization context when it is constructed. Since
-        // it is built here on the UI thread, OnServerChanged runs on the UI thread.
-        var progress = new Progress<DownloadProgress>(OnServerChanged);
+        // it is built here on the UI thread, OnDownloadProgress runs on the UI thread.
+        var progress = new Progress<DownloadProgress>(OnDownloadProgress);
 
         try
         {
             CurrentUrl = await settingsHelper.DownloadAsync(PageStateStore, progress, LoadCancellation.Token);
-            DispatcherQueue.TryEnqueue(ShowContentPanel);
+            DispatcherQueue.TryEnqueue(ShowDownloadFinished);
         }
         catch (OperationCanceledException)
         {
-            DispatcherQueue.TryEnqueue(ShowSourcePanel);
+            DispatcherQueue.TryEnqueue(RestoreUpdatePromptAfterCancel);
         }
         catch (Exception)
         {
-            DispatcherQueue.TryEnqueue(ResetSourcePanel);
+            DispatcherQueue.TryEnqueue(RestoreUpdatePromptAfterFailure);
         }
     }
 

@@ -113,7 +113,7 @@ public sealed partial class SettingsPage : Page
         HistoryInfoBar.IsOpen = true;
     }
 
-    internal async void OnBrowseBackupClicked(object sender, RoutedEventArgs e)
+    internal async void OnBrowseLiveSourceClicked(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -147,7 +147,7 @@ public sealed partial class SettingsPage : Page
         }
     }
 
-    internal async void OnBrowseThemeClicked(object sender, RoutedEventArgs e)
+    internal async void OnBrowseSubscriptionClicked(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -221,17 +221,17 @@ public sealed partial class SettingsPage : Page
         }
     }
 
-    internal async void OnApplyPlayerTypeClicked(object sender, RoutedEventArgs e)
+    internal async void OnBrowsePlayerPathClicked(object sender, RoutedEventArgs e)
     {
         string playerType = this.GetSelectedPlayerType();
-        await this.ApplyAsync(playerType);
+        await this.PickPlayerPathAsync(playerType);
     }
 
-    public async Task ApplyChangesAsync(bool isForced = false)
+    public async Task CheckForUpdatesAsync(bool isManual = false)
     {
         VersionStatusPresenter versionStatus = new VersionStatusPresenter();
         versionStatus.Page = this;
-        versionStatus.IsManualCheck = isForced;
+        versionStatus.IsManualCheck = isManual;
         if (this.IsCancelRequested)
             return;
         // Acts as a re-entry guard: a second update check started while one is running returns at
@@ -272,7 +272,7 @@ public sealed partial class SettingsPage : Page
 
     internal async void OnCheckForUpdatesClicked(object sender, RoutedEventArgs e)
     {
-        await this.ApplyChangesAsync(true);
+        await this.CheckForUpdatesAsync(true);
     }
 
     internal async void OnClearCustomChannelsClicked(object sender, RoutedEventArgs e)

@@ -73,8 +73,8 @@ namespace CatPawPlayer.WinUI.Pages
             ShowInfoBar(Resources2.LocalizedStrings.acp(), Resources2.LocalizedStrings.adH() + name + Resources2.LocalizedStrings.tT(), InfoBarSeverity.Success);
         }
 
-        /// <summary>SaveServerSettings.</summary>
-        private async void SaveServerSettings(object sender, RoutedEventArgs e)
+        /// <summary>OnSaveServerClicked.</summary>
+        private async void OnSaveServerClicked(object sender, RoutedEventArgs e)
         {
             // Text is trimmed, so a box holding only spaces counts as empty and shows a warning
             // before anything is saved.
@@ -102,7 +102,7 @@ namespace CatPawPlayer.WinUI.Pages
             // fresh identity.
             if (!string.IsNullOrEmpty(PendingText))
             {
-                MediaServerConfig obj = App.Settings.LoadMediaServers().FirstOrDefault(MatchesSelectedServer)
+                MediaServerConfig obj = App.Settings.LoadMediaServers().FirstOrDefault(MatchesEditingServer)
                                ?? new MediaServerConfig
                                {
                                    Id = PendingText
@@ -190,10 +190,10 @@ namespace CatPawPlayer.WinUI.Pages
             HistoryInfoBar.IsOpen = true;
         }
 
-        /// <summary>Core.</summary>
+        /// <summary>ShowAddIconSourceDialogAsync.</summary>
         /// <param name="iconSources">iconSources.</param>
         /// <returns>Task.</returns>
-        private async Task Core(ObservableCollection<IconSourceConfig> iconSources)
+        private async Task ShowAddIconSourceDialogAsync(ObservableCollection<IconSourceConfig> iconSources)
         {
             FilePathPicker form = new FilePathPicker();
             form.NameBox = new TextBox

@@ -48,20 +48,20 @@ namespace CatPawPlayer.WinUI.Pages
             RefreshButton.Visibility = Visibility.Visible;
         }
 
-        private void OnLoadTaskCompleted(Task t)
+        private void OnCopyStatusDelayElapsed(Task t)
         {
             // Task continuations can run off the UI thread, so the status update is queued onto
             // the dispatcher before any control is touched.
-            DispatcherQueue.TryEnqueue(UpdateStatusText);
+            DispatcherQueue.TryEnqueue(RestoreCopyStatus);
         }
 
-        private void UpdateStatusText()
+        private void RestoreCopyStatus()
         {
             ImportStatusText.Text = Localization.Translate(Resources2.LocalizedStrings.LY(), Array.Empty<object>());
             ImportIcon.Glyph = Resources2.LocalizedStrings.wg();
         }
 
-        private void OnServerChanged(DownloadProgress progress)
+        private void OnDownloadProgress(DownloadProgress progress)
         {
             // Each progress report gets its own presenter, so a queued update keeps the values it
             // was created with even if later reports arrive first.
@@ -71,19 +71,19 @@ namespace CatPawPlayer.WinUI.Pages
             DispatcherQueue.TryEnqueue(presenter.ApplyProgress);
         }
 
-        private void ShowContentPanel()
+        private void ShowDownloadFinished()
         {
             PlaybackBorder.Visibility = Visibility.Collapsed;
             ContentPanel.Visibility = Visibility.Visible;
         }
 
-        private void ShowSourcePanel()
+        private void RestoreUpdatePromptAfterCancel()
         {
             PlaybackBorder.Visibility = Visibility.Collapsed;
             GeneralBorder.Visibility = Visibility.Visible;
         }
 
-        private void ResetSourcePanel()
+        private void RestoreUpdatePromptAfterFailure()
         {
             PlaybackBorder.Visibility = Visibility.Collapsed;
             GeneralBorder.Visibility = Visibility.Visible;
@@ -92,7 +92,7 @@ namespace CatPawPlayer.WinUI.Pages
         /// <summary>
         /// Compares by id only, against the current PendingText value at the time of the call.
         /// </summary>
-        private bool MatchesSelectedServer(MediaServerConfig s) => s.Id == PendingText;
+        private bool MatchesEditingServer(MediaServerConfig s) => s.Id == PendingText;
 
         /// <summary>
         /// Holds the predicates and selectors used by the site search and the icon list.
@@ -271,18 +271,18 @@ namespace CatPawPlayer.WinUI.Pages
             }
         }
 
-        private sealed class ConfirmSaveHandler
+        private sealed class AddIconSourceHandler
         {
             public ContentDialog Dialog;
             public SettingsPage Owner;
             public ObservableCollection<IconSourceConfig> IconConfigs;
 
-            internal async void OnSaveClicked(object sender, RoutedEventArgs e)
+            internal async void OnAddIconSourceClicked(object sender, RoutedEventArgs e)
             {
                 // The dialog is hidden first, then the configs are saved and the icon sources
                 // reloaded, in that order, so the reload sees the saved data.
                 Dialog?.Hide();
-                await Owner.Core(IconConfigs);
+                await Owner.ShowAddIconSourceDialogAsync(IconConfigs);
                 await Owner.LoadIconSourcesAsync();
             }
         }

@@ -20,7 +20,7 @@ public sealed partial class SettingsPage : Page
 {
     private async void ShowIconSourceDialogAsync(object sender, RoutedEventArgs e)
     {
-        var handler = new ConfirmSaveHandler();
+        var handler = new AddIconSourceHandler();
         handler.Owner = this;
         // The list is wrapped in an ObservableCollection so drag reordering in the ListView
         // updates the same collection the handler later saves.
@@ -42,7 +42,7 @@ public sealed partial class SettingsPage : Page
                                                       TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(iconSourceConfigs_desc, 0);
         descRow.Children.Add(iconSourceConfigs_desc);
-        var reorderHintBtn = new Button
+        var addIconSourceButton = new Button
         {
             Content = new StackPanel
             {
@@ -59,8 +59,8 @@ public sealed partial class SettingsPage : Page
             HorizontalAlignment = HorizontalAlignment.Right,
             Padding             = new Thickness(14, 6, 14, 6)
         };
-        Grid.SetColumn(reorderHintBtn, 1);
-        descRow.Children.Add(reorderHintBtn);
+        Grid.SetColumn(addIconSourceButton, 1);
+        descRow.Children.Add(addIconSourceButton);
         content.Children.Add(descRow);
 
 
@@ -121,7 +121,7 @@ public sealed partial class SettingsPage : Page
         content.Children.Add(iconList);
 
         // The header button does the saving; the dialog's own close button only dismisses it.
-        reorderHintBtn.Click += handler.OnSaveClicked;
+        addIconSourceButton.Click += handler.OnAddIconSourceClicked;
 
         handler.Dialog = new ContentDialog
         {
@@ -138,7 +138,7 @@ public sealed partial class SettingsPage : Page
     }
 
 
-    public async void HandleClickAsync(object sender, RoutedEventArgs e)
+    public async void OnSubscriptionRadioClicked(object sender, RoutedEventArgs e)
     {
         if (sender is Microsoft.UI.Xaml.Controls.RadioButton rb && rb.Tag is SubscriptionItem sub)
         {
@@ -148,7 +148,7 @@ public sealed partial class SettingsPage : Page
             // While a save is running, the check mark is reset to the item's real state, so the UI
             // never shows a subscription as chosen when its switch was ignored.
             if (IsSaving) { rb.IsChecked = sub.IsActive; return; }
-            await SaveCredentialsAsync(sub.Url, sub.Name);
+            await SwitchSubscriptionAsync(sub.Url, sub.Name);
         }
     }
 
@@ -159,7 +159,7 @@ public sealed partial class SettingsPage : Page
             // The list path skips the same cases as the radio path: re-selecting the active
             // subscription or clicking while a save is in progress does nothing.
             if (sub.Url == App.ActiveSubUrl || IsSaving) return;
-            await SaveCredentialsAsync(sub.Url, sub.Name);
+            await SwitchSubscriptionAsync(sub.Url, sub.Name);
         }
     }
 

@@ -198,7 +198,7 @@ namespace CatPawPlayer.WinUI.Pages
             // 加载路径
             var path = settings.GetPlayerPath(externalType);
             TimeoutBox.Text = path;
-            UpdateFileStatus(path, externalType);
+            UpdatePlayerPathStatus(path, externalType);
 
             // 外观设置 - 主题
             var theme = settings.Theme;
@@ -480,7 +480,7 @@ namespace CatPawPlayer.WinUI.Pages
         /// <summary>
         /// 根据播放器类型获取显示名称
         /// </summary>
-        private string ResolvePlayerEngine(string playerType)
+        private string GetPlayerDisplayName(string playerType)
         {
             // Known types map to their display names; every unrecognised type, including an empty
             // one, maps to a single generic name.
@@ -494,7 +494,7 @@ namespace CatPawPlayer.WinUI.Pages
         /// <summary>
         /// 更新播放器路径状态显示
         /// </summary>
-        private void UpdateFileStatus(string? path, string playerType = "")
+        private void UpdatePlayerPathStatus(string? path, string playerType = "")
         {
             // An empty type means the caller did not pass one, so the current combo selection is
             // used instead.
@@ -503,7 +503,7 @@ namespace CatPawPlayer.WinUI.Pages
                 playerType = GetSelectedPlayerType();
             }
             
-            var playerName = ResolvePlayerEngine(playerType);
+            var playerName = GetPlayerDisplayName(playerType);
             var isEnglish = Localization.IsEnglish;
             
             // The apply button is enabled only when the path names an existing file; an empty path
@@ -536,7 +536,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
         }
 
-        private void OnLanguageEnglishChecked(object sender, RoutedEventArgs e)
+        private void OnLanguagePrimaryChecked(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
             // The radio group index is synced to the choice before saving so the two stay

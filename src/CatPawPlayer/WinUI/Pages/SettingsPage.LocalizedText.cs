@@ -157,7 +157,7 @@ public sealed partial class SettingsPage : Page
         // This call always runs, even when TimeoutBox is null. In that case it gets av() as the
         // fallback text. It comes after the timeout captions are set, and it also depends on the
         // player type selected right now.
-        UpdateFileStatus(TimeoutBox?.Text ?? Resources2.LocalizedStrings.av(), GetSelectedPlayerType());
+        UpdatePlayerPathStatus(TimeoutBox?.Text ?? Resources2.LocalizedStrings.av(), GetSelectedPlayerType());
 
         if (SortLabel != null) SortLabel.Text = eng ? Resources2.LocalizedStrings.Wr() : Resources2.LocalizedStrings.WR();
         if (ConfirmDeleteLabel != null) ConfirmDeleteLabel.Text = eng ? Resources2.LocalizedStrings.Ws() : Resources2.LocalizedStrings.WS();

@@ -30,7 +30,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
         }
 
-        private void OnApiSettingsTextChanged(object sender, TextChangedEventArgs e)
+        private void OnPlayerPathTextChanged(object sender, TextChangedEventArgs e)
         {
             if (IsUpdating) return;
             var path = TimeoutBox.Text.Trim();
@@ -41,13 +41,13 @@ namespace CatPawPlayer.WinUI.Pages
             App.Settings.SaveSettings(s);
 
             // The file status is refreshed on every edit to reflect the new path.
-            UpdateFileStatus(path, playerType);
+            UpdatePlayerPathStatus(path, playerType);
         }
 
-        private void OnOpenHelpClicked(object sender, RoutedEventArgs e)
+        private void OnTestExternalPlayerClicked(object sender, RoutedEventArgs e)
         {
             var playerType = GetSelectedPlayerType();
-            var engine = ResolvePlayerEngine(playerType);
+            var engine = GetPlayerDisplayName(playerType);
             MpvLauncher.OpenInExternalPlayer(Resources2.LocalizedStrings.VG(), engine + Resources2.LocalizedStrings.Vg(), null);
         }
 
@@ -84,7 +84,7 @@ namespace CatPawPlayer.WinUI.Pages
             ApplyTmdbApiBaseUrl(item?.Content?.ToString() ?? SubtitleCombo!.Text);
         }
 
-        private void OnApiBaseUrlApplyClicked(object sender, RoutedEventArgs e)
+        private void OnApiBaseUrlLostFocus(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
             ApplyTmdbApiBaseUrl(SubtitleCombo!.Text);

@@ -119,7 +119,7 @@ public sealed partial class SettingsPage : Page
     /// Saves the external-player switch and shows the panel that matches it. Does nothing while
     /// IsUpdating is set, so filling the controls from settings does not write the settings back.
     /// </summary>
-    private async void OnMediaServerExternalPlayerChanged(object sender, RoutedEventArgs e)
+    private async void OnUseExternalPlayerToggled(object sender, RoutedEventArgs e)
     {
         if (IsUpdating)
         {
@@ -142,7 +142,7 @@ public sealed partial class SettingsPage : Page
                 // Yields first, so the toggle change and panel switch can finish before the search
                 // starts.
                 await Task.Yield();
-                await ApplyAsync(externalPlayerBackendKey);
+                await PickPlayerPathAsync(externalPlayerBackendKey);
             }
         }
     }

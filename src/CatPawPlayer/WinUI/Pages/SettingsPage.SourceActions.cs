@@ -14,7 +14,7 @@ namespace CatPawPlayer.WinUI.Pages;
 
 public sealed partial class SettingsPage : Page
 {
-    private async void OnPreloadPercentSelectionStarted(object sender, SelectionChangedEventArgs e)
+    private async void OnExternalPlayerTypeChanged(object sender, SelectionChangedEventArgs e)
     {
         // Handlers fire when code sets controls during a refresh; the IsUpdating guard keeps those
         // programmatic changes from being saved again as user choices.
@@ -30,7 +30,7 @@ public sealed partial class SettingsPage : Page
         IsUpdating = true;
         TimeoutBox.Text = path;
         IsUpdating = false;
-        UpdateFileStatus(path, type);
+        UpdatePlayerPathStatus(path, type);
 
         // When the selected player has no path or the file is gone, the user is sent straight to
         // the file picker for that player.
@@ -38,7 +38,7 @@ public sealed partial class SettingsPage : Page
         {
             // Yielding lets the selection change finish before the picker dialog opens.
             await Task.Yield();
-            await ApplyAsync(type);
+            await PickPlayerPathAsync(type);
         }
     }
 
@@ -123,7 +123,7 @@ public sealed partial class SettingsPage : Page
     /// Asks the user for the program file of the given player type and stores it as that type's
     /// path; cancelling leaves settings untouched.
     /// </summary>
-    private async Task ApplyAsync(string type)
+    private async Task PickPlayerPathAsync(string type)
     {
         try
         {
@@ -150,7 +150,7 @@ public sealed partial class SettingsPage : Page
             IsUpdating = true;
             TimeoutBox.Text = file.Path;
             IsUpdating = false;
-            UpdateFileStatus(file.Path, type);
+            UpdatePlayerPathStatus(file.Path, type);
         }
         catch (Exception)
         {
@@ -161,7 +161,7 @@ public sealed partial class SettingsPage : Page
     /// Reloads every subscription, counts those returning at least one site, and saves all of them
     /// once at the end.
     /// </summary>
-    private async void OnRefreshClickedAsync(object sender, RoutedEventArgs e)
+    private async void OnRefreshSubscriptionsClicked(object sender, RoutedEventArgs e)
     {
         ThemeExportButton.IsEnabled = false;
         ShowInfoBar(
@@ -249,6 +249,6 @@ public sealed partial class SettingsPage : Page
         var subscription = App.Subscriptions.FirstOrDefault(x => x.Id == targetId);
         if (subscription is null) return;
 
-        await SaveCredentialsAsync(subscription.Url, subscription.Name);
+        await SwitchSubscriptionAsync(subscription.Url, subscription.Name);
     }
 }

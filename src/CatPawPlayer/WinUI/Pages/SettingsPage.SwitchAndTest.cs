@@ -14,7 +14,7 @@ public sealed partial class SettingsPage : Page
 {
     // ===== 订阅管理 =====
 
-    private async Task SaveCredentialsAsync(string url, string name)
+    private async Task SwitchSubscriptionAsync(string url, string name)
     {
         // Re-entrancy guard: a second switch while one is loading returns at once; the finally
         // block always clears the flag, even on error.
@@ -177,7 +177,7 @@ public sealed partial class SettingsPage : Page
     // ===== 媒体服务器 =====
     // ==========================================
 
-    private async void OnTestDanmakuClickedAsync(object sender, RoutedEventArgs e)
+    private async void OnTestDanmakuApi2Clicked(object sender, RoutedEventArgs e)
     {
         // Trim removes surrounding spaces, so a whitespace-only entry is rejected by the check
         // below.
@@ -201,7 +201,7 @@ public sealed partial class SettingsPage : Page
             : Resources2.LocalizedStrings.aeA() + message;
     }
 
-    private async void OnActionClickedAsync(object sender, RoutedEventArgs e)
+    private async void OnTestDanmakuApiClicked(object sender, RoutedEventArgs e)
     {
         var url = CacheLimitBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
         if (string.IsNullOrWhiteSpace(url))
@@ -222,7 +222,7 @@ public sealed partial class SettingsPage : Page
     }
 
     // 媒体服务器卡片 Grid 模板点击处理
-    private async void OnTestClickedAsync(object sender, RoutedEventArgs e)
+    private async void OnTestServerClicked(object sender, RoutedEventArgs e)
     {
         // The Tag holds the server's configuration object itself, so successful results below are
         // written straight onto it.

@@ -32,7 +32,7 @@ namespace CatPawPlayer.WinUI.Pages
         {
             ExpandAndScrollIntoView();
         }
-        private void OnOpenHelpClicked2(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private void OnOpenHelpClicked(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
         {
             try { global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo(Resources2.LocalizedStrings.VK()) { UseShellExecute = true }); } catch { }
         }
@@ -56,7 +56,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
             catch { }
         }
-        private void OnCopyNotesClicked(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private void OnCopyDeviceIdClicked(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
         {
             try
             {
@@ -72,9 +72,9 @@ namespace CatPawPlayer.WinUI.Pages
                 global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dp);
                 ImportStatusText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.LZ(), global::System.Array.Empty<object>());
                 ImportIcon.Glyph = Resources2.LocalizedStrings.VM();
-                // After 2 seconds OnLoadTaskCompleted runs as a continuation on a thread-pool
+                // After 2 seconds OnCopyStatusDelayElapsed runs as a continuation on a thread-pool
                 // thread, not on the UI thread.
-                global::System.Threading.Tasks.Task.Delay(2000).ContinueWith(OnLoadTaskCompleted);
+                global::System.Threading.Tasks.Task.Delay(2000).ContinueWith(OnCopyStatusDelayElapsed);
             }
             catch { }
         }
@@ -82,7 +82,7 @@ namespace CatPawPlayer.WinUI.Pages
         {
             LoadCancellation?.Cancel();
         }
-        private void OnOpenCachedFileClicked(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private void OnInstallUpdateClicked(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
         {
             // Launch only when CurrentUrl names a file that exists on disk; otherwise the click
             // does nothing.
@@ -357,7 +357,7 @@ namespace CatPawPlayer.WinUI.Pages
                     : Resources2.LocalizedStrings.SO() + mediaServerConfigs.Count + Resources2.LocalizedStrings.VS();
             }
         }
-        private void OnLanguageChanged2(object sender, global::Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+        private void OnServerTypeSelectionChanged(object sender, global::Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
         {
             // Runs only for a ComboBoxItem selection; a null Content falls back to the VT() text
             // for the comparison.
