@@ -340,7 +340,7 @@ namespace CatPawPlayer.WinUI.Pages
             ProxyTestButton.IsEnabled = false;
             try
             {
-                var update = await settingsHelper.CheckForUpdateAsync();
+                var update = await updateService.CheckForUpdateAsync();
                 // The result is applied through the dispatcher so the controls are touched on the
                 // UI thread even if the awaited check resumed elsewhere.
                 DispatcherQueue.TryEnqueue(() =>
@@ -349,7 +349,7 @@ namespace CatPawPlayer.WinUI.Pages
                     {
                         // The update result is kept on the page only when a newer version exists,
                         // so later download steps act on that result.
-                        PageStateStore = update;
+                        AvailableUpdate = update;
                         ProxyBorder.Visibility = Visibility.Visible;
                         QualityLabel.Text = LocalizedStrings.acF() + update.LatestVersion;
                         GeneralBorder.Visibility = Visibility.Visible;

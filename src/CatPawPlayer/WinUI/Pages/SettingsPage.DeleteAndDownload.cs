@@ -229,24 +229,24 @@ public sealed partial class SettingsPage : Page
 
     private async void OnDownloadUpdateClicked(object sender, RoutedEventArgs e)
     {
-        if (PageStateStore == null)
+        if (AvailableUpdate == null)
             return;
 
         GeneralBorder.Visibility = Visibility.Collapsed;
         PlaybackBorder.Visibility = Visibility.Visible;
-        UpdateStatusText2.Text = LocalizedStrings.DownloadingPrefix() + PageStateStore.FileName + LocalizedStrings.DownloadingSuffix();
+        UpdateStatusText2.Text = LocalizedStrings.DownloadingPrefix() + AvailableUpdate.FileName + LocalizedStrings.DownloadingSuffix();
         CacheProgressBar.Value = 0d;
         CacheStatusText.Text = LocalizedStrings.DownloadStatusStarting();
         UpdateDetailText.Text = LocalizedStrings.DownloadDetailStarting();
         // Each download gets a new token source, and its token is the one passed to DownloadAsync.
-        LoadCancellation = new CancellationTokenSource();
+        DownloadCancellation = new CancellationTokenSource();
         // Progress<T> captures the current synchronization context when it is constructed. Since
         // it is built here on the UI thread, OnDownloadProgress runs on the UI thread.
         var progress = new Progress<DownloadProgress>(OnDownloadProgress);
 
         try
         {
-            CurrentUrl = await settingsHelper.DownloadAsync(PageStateStore, progress, LoadCancellation.Token);
+            DownloadedInstallerPath = await updateService.DownloadAsync(AvailableUpdate, progress, DownloadCancellation.Token);
             DispatcherQueue.TryEnqueue(ShowDownloadFinished);
         }
         catch (OperationCanceledException)

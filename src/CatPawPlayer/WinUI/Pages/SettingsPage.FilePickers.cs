@@ -197,9 +197,9 @@ public sealed partial class SettingsPage : Page
             StorageFile file = await fileOpenPicker.PickSingleFileAsync();
             if (file != null)
             {
-                // When PendingText is null, a new 32-digit hex GUID with no dashes becomes the
+                // When EditingServerId is null, a new 32-digit hex GUID with no dashes becomes the
                 // cache key, so every load gets its own cached file.
-                string cacheId = this.PendingText ?? Guid.NewGuid().ToString("N");
+                string cacheId = this.EditingServerId ?? Guid.NewGuid().ToString("N");
                 string cachedPath = IconSourceCatalog.CacheIconFile(file.Path, cacheId);
                 // The box shows the cached copy's path rather than the picked file's path. The
                 // preview is refreshed afterwards so it reads that new text.
@@ -232,12 +232,12 @@ public sealed partial class SettingsPage : Page
         VersionStatusPresenter versionStatus = new VersionStatusPresenter();
         versionStatus.Page = this;
         versionStatus.IsManualCheck = isManual;
-        if (this.IsCancelRequested)
+        if (this.IsCheckingForUpdate)
             return;
         // Acts as a re-entry guard: a second update check started while one is running returns at
         // the check above. The finally resets the flag, so a thrown check still allows the next
         // one.
-        this.IsCancelRequested = true;
+        this.IsCheckingForUpdate = true;
         try
         {
             try
@@ -251,7 +251,7 @@ public sealed partial class SettingsPage : Page
                     this.ProxyTestButton.IsEnabled = false;
                     this.ProxyStatusText.Text = "正在检测...";
                 }
-                updatePresenter.UpdateInfo = await this.settingsHelper.CheckForUpdateAsync();
+                updatePresenter.UpdateInfo = await this.updateService.CheckForUpdateAsync();
                 // The fetched info is applied through the dispatcher queue, so the presenter
                 // updates controls on the UI thread after the await.
                 this.DispatcherQueue.TryEnqueue(updatePresenter.ApplyUpdateInfo);
@@ -266,7 +266,7 @@ public sealed partial class SettingsPage : Page
         }
         finally
         {
-            this.IsCancelRequested = false;
+            this.IsCheckingForUpdate = false;
         }
     }
 

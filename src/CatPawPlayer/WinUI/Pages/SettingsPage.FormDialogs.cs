@@ -97,15 +97,15 @@ namespace CatPawPlayer.WinUI.Pages
             string token = EndpointBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
             string iconUrl = HistorySearchBox?.Text?.Trim() ?? Resources2.LocalizedStrings.av();
             MediaServerConfig config;
-            // PendingText holds the id of the server being edited; when the saved list has no
+            // EditingServerId holds the id of the server being edited; when the saved list has no
             // match, a new config keeps that id so the save still targets it instead of getting a
             // fresh identity.
-            if (!string.IsNullOrEmpty(PendingText))
+            if (!string.IsNullOrEmpty(EditingServerId))
             {
                 MediaServerConfig obj = App.Settings.LoadMediaServers().FirstOrDefault(MatchesEditingServer)
                                ?? new MediaServerConfig
                                {
-                                   Id = PendingText
+                                   Id = EditingServerId
                                };
                 config = obj;
             }
@@ -167,7 +167,7 @@ namespace CatPawPlayer.WinUI.Pages
             RefreshMediaServers();
             // Cleared after saving so the next save creates a new server rather than overwriting
             // this one.
-            PendingText = null;
+            EditingServerId = null;
             EndpointSaveButton.Content = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.vD() : Resources2.LocalizedStrings.vc());
             EndpointSaveButton.IsEnabled = true;
             ApiSecretBox.Text = Resources2.LocalizedStrings.av();

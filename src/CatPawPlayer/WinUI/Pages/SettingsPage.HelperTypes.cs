@@ -90,9 +90,9 @@ namespace CatPawPlayer.WinUI.Pages
         }
 
         /// <summary>
-        /// Compares by id only, against the current PendingText value at the time of the call.
+        /// Compares by id only, against the current EditingServerId value at the time of the call.
         /// </summary>
-        private bool MatchesEditingServer(MediaServerConfig s) => s.Id == PendingText;
+        private bool MatchesEditingServer(MediaServerConfig s) => s.Id == EditingServerId;
 
         /// <summary>
         /// Holds the predicates and selectors used by the site search and the icon list.
@@ -475,7 +475,7 @@ namespace CatPawPlayer.WinUI.Pages
                 var page = Owner.Page;
                 if (UpdateInfo.HasUpdate)
                 {
-                    page.PageStateStore = UpdateInfo;
+                    page.AvailableUpdate = UpdateInfo;
                     page.ProxyBorder.Visibility = Visibility.Visible;
                     page.QualityLabel.Text = Resources2.LocalizedStrings.acF() + UpdateInfo.LatestVersion;
                     page.GeneralBorder.Visibility = Visibility.Visible;

@@ -147,7 +147,7 @@ public sealed partial class SettingsPage : Page
             if (sub.Url == App.ActiveSubUrl) { rb.IsChecked = true; return; }
             // While a save is running, the check mark is reset to the item's real state, so the UI
             // never shows a subscription as chosen when its switch was ignored.
-            if (IsSaving) { rb.IsChecked = sub.IsActive; return; }
+            if (IsSwitchingSubscription) { rb.IsChecked = sub.IsActive; return; }
             await SwitchSubscriptionAsync(sub.Url, sub.Name);
         }
     }
@@ -158,7 +158,7 @@ public sealed partial class SettingsPage : Page
         {
             // The list path skips the same cases as the radio path: re-selecting the active
             // subscription or clicking while a save is in progress does nothing.
-            if (sub.Url == App.ActiveSubUrl || IsSaving) return;
+            if (sub.Url == App.ActiveSubUrl || IsSwitchingSubscription) return;
             await SwitchSubscriptionAsync(sub.Url, sub.Name);
         }
     }
@@ -166,10 +166,10 @@ public sealed partial class SettingsPage : Page
 
     private async Task SelectLiveSourceAsync(LiveSourceItem source)
     {
-        // IsLoading acts as a re-entrancy guard: a second switch requested while one is in flight
-        // is dropped rather than queued, so two downloads never race to write the cache.
-        if (IsLoading) return;
-        IsLoading = true;
+        // IsSwitchingLiveSource acts as a re-entrancy guard: a second switch requested while one is
+        // in flight is dropped rather than queued, so two downloads never race to write the cache.
+        if (IsSwitchingLiveSource) return;
+        IsSwitchingLiveSource = true;
         BackupInfoBar.IsOpen = false;
 
         // The previous active id is read before the loop below flips IsActive, so the
@@ -188,9 +188,9 @@ public sealed partial class SettingsPage : Page
                 : Lang.Settings.live_source_switching_prefix + source.DisplayTitle + Lang.Settings.live_source_switching_suffix,
             InfoBarSeverity.Informational);
 
-        // The outer try exists only for its finally, so IsLoading is cleared on every path,
-        // including the early return for an empty playlist and any exception raised inside the
-        // catch.
+        // The outer try exists only for its finally, so IsSwitchingLiveSource is cleared on every
+        // path, including the early return for an empty playlist and any exception raised inside
+        // the catch.
         try
         {
             try
@@ -268,7 +268,7 @@ public sealed partial class SettingsPage : Page
         }
         finally
         {
-            IsLoading = false;
+            IsSwitchingLiveSource = false;
         }
     }
 }

@@ -27,7 +27,7 @@ namespace CatPawPlayer.WinUI.Pages
         private readonly ObservableCollection<SiteSource> siteSources = new ObservableCollection<SiteSource>();
         private readonly ObservableCollection<LiveSourceItem> liveSourceItems = new ObservableCollection<LiveSourceItem>();
         private readonly ObservableCollection<MediaServerConfig> mediaServerConfigs = new ObservableCollection<MediaServerConfig>();
-        private readonly UpdateService settingsHelper = new UpdateService();
+        private readonly UpdateService updateService = new UpdateService();
 
         /// <summary>
         /// The four collections are bound before LoadSettings so the refresh calls fill lists that

@@ -128,12 +128,12 @@ public sealed partial class SettingsPage : Page
         }
         if (EndpointTestButton != null)
             EndpointTestButton.Content = eng ? Resources2.LocalizedStrings.Wn() : Resources2.LocalizedStrings.WN();
-        // The caption pair depends only on whether the PendingText control is non-null, not on
-        // what text it holds. Four strings cover both languages and both states.
+        // The caption pair depends only on whether a server is being edited (EditingServerId is
+        // non-null). Four strings cover both languages and both states.
         if (EndpointSaveButton != null)
             EndpointSaveButton.Content = eng
-                ? (PendingText != null ? Resources2.LocalizedStrings.VZ() : Resources2.LocalizedStrings.vD())
-                : (PendingText != null ? Resources2.LocalizedStrings.Vy() : Resources2.LocalizedStrings.vc());
+                ? (EditingServerId != null ? Resources2.LocalizedStrings.VZ() : Resources2.LocalizedStrings.vD())
+                : (EditingServerId != null ? Resources2.LocalizedStrings.Vy() : Resources2.LocalizedStrings.vc());
 
         if (HistoryLabel != null) HistoryLabel.Text = eng ? Resources2.LocalizedStrings.Wo() : Resources2.LocalizedStrings.WO();
         if (AdvancedLabel != null) AdvancedLabel.Text = eng ? Resources2.LocalizedStrings.Wp() : Resources2.LocalizedStrings.WP();

@@ -60,9 +60,9 @@ public sealed partial class SettingsPage : Page
     {
         if (sender is Button button && button.Tag is MediaServerConfig source)
         {
-            // PendingText holds the Id of the server being edited; the remove handler compares
+            // EditingServerId holds the Id of the server being edited; the remove handler compares
             // against it to know whether the form must be cleared.
-            PendingText = source.Id;
+            EditingServerId = source.Id;
 
             (EndpointCombo.SelectedIndex) = source.ServerType == MediaServerConfig.TraktServerType ? 1 :
                 source.ServerType == MediaServerConfig.WebDAVServerType ? 2 : 0;
@@ -97,9 +97,9 @@ public sealed partial class SettingsPage : Page
         if (sender is Button button && button.Tag is string sourceId)
         {
             // 如果正在编辑这个源，清除编辑状态
-            if (PendingText == sourceId)
+            if (EditingServerId == sourceId)
             {
-                PendingText = null;
+                EditingServerId = null;
                 ApiSecretBox.Text = string.Empty;
                 ApiKeyBox.Text = string.Empty;
                 NicknameBox.Text = string.Empty;

@@ -81,7 +81,7 @@ public sealed partial class SettingsPage : Page
             return;
         }
 
-        if (IsLoading)
+        if (IsSwitchingLiveSource)
         {
             // While loading, the radio is reset to the item's stored state so the visual selection
             // never runs ahead of the settings.
@@ -98,7 +98,7 @@ public sealed partial class SettingsPage : Page
 
         var currentId = App.Settings.GetActiveLiveSourceId();
         // Item clicks on the active source, or during loading, do nothing.
-        if (item.Id == currentId || IsLoading) return;
+        if (item.Id == currentId || IsSwitchingLiveSource) return;
 
         await SelectLiveSourceAsync(item);
     }

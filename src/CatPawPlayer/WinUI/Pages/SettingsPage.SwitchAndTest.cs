@@ -18,8 +18,8 @@ public sealed partial class SettingsPage : Page
     {
         // Re-entrancy guard: a second switch while one is loading returns at once; the finally
         // block always clears the flag, even on error.
-        if (IsSaving) return;
-        IsSaving = true;
+        if (IsSwitchingSubscription) return;
+        IsSwitchingSubscription = true;
         ThemeInfoBar.IsOpen = false;
 
         // Captured before any UI change so every failure path can restore the active flag to the
@@ -100,7 +100,7 @@ public sealed partial class SettingsPage : Page
         }
         finally
         {
-            IsSaving = false;
+            IsSwitchingSubscription = false;
         }
     }
 

@@ -80,15 +80,15 @@ namespace CatPawPlayer.WinUI.Pages
         }
         private void OnCancelDownloadClicked(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
         {
-            LoadCancellation?.Cancel();
+            DownloadCancellation?.Cancel();
         }
         private void OnInstallUpdateClicked(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
         {
-            // Launch only when CurrentUrl names a file that exists on disk; otherwise the click
-            // does nothing.
-            if (!string.IsNullOrEmpty(CurrentUrl) && global::System.IO.File.Exists(CurrentUrl))
+            // Launch only when DownloadedInstallerPath names a file that exists on disk; otherwise
+            // the click does nothing.
+            if (!string.IsNullOrEmpty(DownloadedInstallerPath) && global::System.IO.File.Exists(DownloadedInstallerPath))
             {
-                global::App.Configuration.UpdateService.LaunchInstaller(CurrentUrl);
+                global::App.Configuration.UpdateService.LaunchInstaller(DownloadedInstallerPath);
             }
         }
         /// <summary>

@@ -19,32 +19,33 @@ namespace CatPawPlayer.WinUI.Pages
         /// </summary>
         private bool IsUpdating = false;
         /// <summary>
-        /// Null means no text is waiting to be applied; an empty string is a different value and is
-        /// not treated the same as null.
+        /// Id of the media server whose fields are loaded in the form for editing; null while the
+        /// form adds a new server.
         /// </summary>
-        private string PendingText = null;
-        private bool IsSaving = false;
-        private bool IsLoading = false;
+        private string EditingServerId = null;
+        private bool IsSwitchingSubscription = false;
+        private bool IsSwitchingLiveSource = false;
         /// <summary>
-        /// Null until update information has been obtained; code that reads it must handle the null
-        /// case.
+        /// The newer version found by an update check, which the download button fetches; null
+        /// until a check finds one, so code that reads it must handle the null case.
         /// </summary>
-        private UpdateInfo2 PageStateStore;
+        private UpdateInfo2 AvailableUpdate;
         /// <summary>
-        /// This flag is separate from LoadCancellation, so requesting a stop has to set both if
-        /// code checks either one.
+        /// Set while CheckForUpdatesAsync runs, so a second check started meanwhile returns at
+        /// once.
         /// </summary>
-        private bool IsCancelRequested = false;
+        private bool IsCheckingForUpdate = false;
         /// <summary>
-        /// Null when no load is running. A CancellationTokenSource holds resources, so a replaced
-        /// source should be cancelled and disposed before the field is reassigned, and the field
-        /// set back to null once the load ends.
+        /// Created for each update download; the cancel button cancels it. Null until the first
+        /// download starts. A CancellationTokenSource holds resources, so a replaced source should
+        /// be cancelled and disposed before the field is reassigned.
         /// </summary>
-        private CancellationTokenSource LoadCancellation;
+        private CancellationTokenSource DownloadCancellation;
         /// <summary>
-        /// Null until an address has been set.
+        /// Path of the downloaded update installer, which the install button launches; null until
+        /// a download finishes.
         /// </summary>
-        private string CurrentUrl = null;
+        private string DownloadedInstallerPath = null;
         /// <summary>
         /// One HttpClient is shared by every instance of this page, because it is static; creating
         /// a client per request would open new sockets each time. Settings such as default headers
