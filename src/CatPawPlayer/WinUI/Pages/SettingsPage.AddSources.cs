@@ -54,8 +54,8 @@ namespace CatPawPlayer.WinUI.Pages
         {
             // A null text box falls back to the default string, and the value is trimmed so only
             // spaces counts as empty below.
-            var url = BackupNameBox.Text?.Trim() ?? LocalizedStrings.av();
-            var sourceName = BackupPathBox.Text?.Trim() ?? LocalizedStrings.av();
+            var url = LiveSourceUrlBox.Text?.Trim() ?? LocalizedStrings.av();
+            var sourceName = LiveSourceNameBox.Text?.Trim() ?? LocalizedStrings.av();
 
             if (string.IsNullOrEmpty(url))
             {
@@ -69,7 +69,7 @@ namespace CatPawPlayer.WinUI.Pages
             // The button stays disabled while the load runs so a second click cannot start an
             // overlapping import; finally re-enables it on every path, including the early returns
             // inside try.
-            BackupRestoreButton.IsEnabled = false;
+            AddLiveSourceButton.IsEnabled = false;
 
             try
             {
@@ -171,8 +171,8 @@ namespace CatPawPlayer.WinUI.Pages
                 IptvPage.Instance?.ScheduleRefresh();
                 RefreshLiveSources();
 
-                BackupNameBox.Text = LocalizedStrings.av();
-                BackupPathBox.Text = LocalizedStrings.av();
+                LiveSourceUrlBox.Text = LocalizedStrings.av();
+                LiveSourceNameBox.Text = LocalizedStrings.av();
 
                 ShowLiveInfoBar(
                     LocalizedStrings.acl(),
@@ -193,7 +193,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
             finally
             {
-                BackupRestoreButton.IsEnabled = true;
+                AddLiveSourceButton.IsEnabled = true;
             }
         }
 
@@ -204,17 +204,17 @@ namespace CatPawPlayer.WinUI.Pages
             object sender,
             RoutedEventArgs e)
         {
-            var url = ThemeNameBox.Text.Trim();
+            var url = SubscriptionUrlBox.Text.Trim();
             if (string.IsNullOrEmpty(url))
             {
                 return;
             }
 
-            string? inputName = ThemePathBox?.Text?.Trim();
+            string? inputName = SubscriptionNameBox?.Text?.Trim();
             // The button is disabled while loading and any old message is hidden; finally
             // re-enables it on every path after the URL check.
-            ThemeResetButton.IsEnabled = false;
-            ThemeInfoBar.IsOpen = false;
+            AddSubscriptionButton.IsEnabled = false;
+            SubscriptionInfoBar.IsOpen = false;
 
             try
             {
@@ -302,12 +302,12 @@ namespace CatPawPlayer.WinUI.Pages
 
                 App.SaveSiteStructure();
 
-                if (ThemePathBox != null)
+                if (SubscriptionNameBox != null)
                 {
-                    ThemePathBox.Text = LocalizedStrings.av();
+                    SubscriptionNameBox.Text = LocalizedStrings.av();
                 }
 
-                ThemeNameBox.Text = LocalizedStrings.av();
+                SubscriptionUrlBox.Text = LocalizedStrings.av();
 
                 RefreshSubscriptionsView();
 
@@ -328,7 +328,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
             finally
             {
-                ThemeResetButton.IsEnabled = true;
+                AddSubscriptionButton.IsEnabled = true;
             }
         }
 
@@ -336,8 +336,8 @@ namespace CatPawPlayer.WinUI.Pages
 
         private async void BtnCheckUpdate_Click(object sender, RoutedEventArgs e)
         {
-            ProxyStatusText.Text = LocalizedStrings.acV();
-            ProxyTestButton.IsEnabled = false;
+            UpdateCheckStatusText.Text = LocalizedStrings.acV();
+            CheckUpdateButton.IsEnabled = false;
             try
             {
                 var update = await updateService.CheckForUpdateAsync();
@@ -352,31 +352,31 @@ namespace CatPawPlayer.WinUI.Pages
                         AvailableUpdate = update;
                         ProxyBorder.Visibility = Visibility.Visible;
                         QualityLabel.Text = LocalizedStrings.acF() + update.LatestVersion;
-                        GeneralBorder.Visibility = Visibility.Visible;
+                        UpdatePromptBorder.Visibility = Visibility.Visible;
                         ExportStatusText.Text = LocalizedStrings.acF() + update.LatestVersion;
                         ExportHintText.Text = update.PublishedAt.HasValue
                             ? LocalizedStrings.acf() + update.PublishedAt.Value.ToLocalTime().ToString(LocalizedStrings.XE())
                             : LocalizedStrings.av();
                         RenderNotes(update.ReleaseNotes, UpdatePanel);
 
-                        ProxyStatusText.Text = LocalizedStrings.acG();
-                        ProxyTestButton.IsEnabled = true;
+                        UpdateCheckStatusText.Text = LocalizedStrings.acG();
+                        CheckUpdateButton.IsEnabled = true;
                     }
                     else
                     {
                         ProxyBorder.Visibility = Visibility.Collapsed;
-                        GeneralBorder.Visibility = Visibility.Collapsed;
+                        UpdatePromptBorder.Visibility = Visibility.Collapsed;
                         // With no update, Success tells an up-to-date answer apart from a failed
                         // check; both paths re-enable the button.
                         if (update.Success)
                         {
-                            ProxyStatusText.Text = LocalizedStrings.acg();
-                            ProxyTestButton.IsEnabled = true;
+                            UpdateCheckStatusText.Text = LocalizedStrings.acg();
+                            CheckUpdateButton.IsEnabled = true;
                         }
                         else
                         {
-                            ProxyStatusText.Text = LocalizedStrings.Ll();
-                            ProxyTestButton.IsEnabled = true;
+                            UpdateCheckStatusText.Text = LocalizedStrings.Ll();
+                            CheckUpdateButton.IsEnabled = true;
                         }
                     }
                 });
@@ -387,8 +387,8 @@ namespace CatPawPlayer.WinUI.Pages
                 // dispatcher path as the normal result.
                 DispatcherQueue.TryEnqueue(() =>
                 {
-                    ProxyStatusText.Text = LocalizedStrings.ace();
-                    ProxyTestButton.IsEnabled = true;
+                    UpdateCheckStatusText.Text = LocalizedStrings.ace();
+                    CheckUpdateButton.IsEnabled = true;
                 });
             }
         }
@@ -400,7 +400,7 @@ namespace CatPawPlayer.WinUI.Pages
             // drops that update.
             _ = DispatcherQueue.TryEnqueue(() =>
             {
-                CacheProgressBar.Value = e.ProgressPercentage;
+                DownloadProgressBar.Value = e.ProgressPercentage;
                 UpdateDetailText.Text = e.DownloadSpeedText;
                 // Bytes are shown in mebibytes, dividing by 1048576 (1024 × 1024); for example
                 // 5242880 bytes shows as 5 in the chosen number format, next to the total and the

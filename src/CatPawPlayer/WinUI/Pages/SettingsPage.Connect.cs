@@ -95,13 +95,13 @@ public sealed partial class SettingsPage : Page, IComponentConnector
             case 14:
                 // TextChanged fires on every keystroke and also when the text is set from code.
                 // Filling this box while loading settings therefore also runs the handler.
-                GeneralBorder = target.As<Border>();
+                UpdatePromptBorder = target.As<Border>();
                 break;
             case 15:
-                PlaybackBorder = target.As<Border>();
+                DownloadingBorder = target.As<Border>();
                 break;
             case 16:
-                ContentPanel = target.As<Border>();
+                DownloadedBorder = target.As<Border>();
                 break;
             case 17:
                 GeneralExpander = target.As<Expander>();
@@ -140,11 +140,11 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 target.As<Button>().Click += OnOpenFeedbackClicked;
                 break;
             case 28:
-                ClearCacheButton = target.As<Button>();
-                ClearCacheButton.Click += OnInstallUpdateClicked;
+                InstallUpdateButton = target.As<Button>();
+                InstallUpdateButton.Click += OnInstallUpdateClicked;
                 break;
             case 29:
-                CacheProgressBar = target.As<ProgressBar>();
+                DownloadProgressBar = target.As<ProgressBar>();
                 // Ids 109 to 114 share one Click handler in the same way. It tells the six buttons
                 // apart only by sender.
                 break;
@@ -152,8 +152,8 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 CacheStatusText = target.As<TextBlock>();
                 break;
             case 31:
-                CheckUpdateButton = target.As<Button>();
-                CheckUpdateButton.Click += OnCancelDownloadClicked;
+                CancelDownloadButton = target.As<Button>();
+                CancelDownloadButton.Click += OnCancelDownloadClicked;
                 break;
             case 32:
                 UpdateStatusText2 = target.As<TextBlock>();
@@ -180,8 +180,8 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 ExportHintText = target.As<TextBlock>();
                 break;
             case 38:
-                ImportButton = target.As<Button>();
-                ImportButton.Click += OnCopyDeviceIdClicked;
+                CopyDeviceIdButton = target.As<Button>();
+                CopyDeviceIdButton.Click += OnCopyDeviceIdClicked;
                 break;
             case 39:
                 ImportIcon = target.As<FontIcon>();
@@ -196,7 +196,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 // Ids 150 to 152 send both Checked and Unchecked to one handler, so it runs on
                 // every change and has to read IsChecked to learn the new state. The Indeterminate
                 // event is not subscribed.
-                ProxyLabel = target.As<TextBlock>();
+                DeviceIdText = target.As<TextBlock>();
                 break;
             case 43:
                 ProxyHintText = target.As<TextBlock>();
@@ -204,8 +204,8 @@ public sealed partial class SettingsPage : Page, IComponentConnector
             case 44:
                 // ValueChanged fires for changes made from code as well as by the user. Setting
                 // the initial value on load runs the handler once before any user input.
-                ProxyTestButton = target.As<Button>();
-                ProxyTestButton.Click += BtnCheckUpdate_Click;
+                CheckUpdateButton = target.As<Button>();
+                CheckUpdateButton.Click += BtnCheckUpdate_Click;
                 break;
             case 45:
                 ProxyTestIcon = target.As<FontIcon>();
@@ -216,10 +216,10 @@ public sealed partial class SettingsPage : Page, IComponentConnector
             case 46:
                 // The button beside the text boxes has its own Click handler. Nothing here ties
                 // the text handlers to the button, so each must stand on its own.
-                ProxyStatusText = target.As<TextBlock>();
+                UpdateCheckStatusText = target.As<TextBlock>();
                 break;
             case 47:
-                ProxyDetailText = target.As<TextBlock>();
+                CurrentVersionText = target.As<TextBlock>();
                 break;
             case 48:
                 ProxyBorder = target.As<Border>();
@@ -231,17 +231,17 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 QualityHintText = target.As<TextBlock>();
                 break;
             case 51:
-                QualityOptions = target.As<RadioButtons>();
-                QualityOptions.SelectionChanged += OnMetadataProviderSelectionChanged;
+                MetadataProviderOptions = target.As<RadioButtons>();
+                MetadataProviderOptions.SelectionChanged += OnMetadataProviderSelectionChanged;
                 // Like the other text boxes, this one reports every keystroke, including text set
                 // from code.
                 break;
             case 52:
-                QualityPanel = target.As<StackPanel>();
+                TmdbPanel = target.As<StackPanel>();
                 break;
             case 53:
-                AutoPlayToggle = target.As<ToggleSwitch>();
-                AutoPlayToggle.Toggled += OnUseTmdbLogoToggled;
+                UseTmdbLogoToggle = target.As<ToggleSwitch>();
+                UseTmdbLogoToggle.Toggled += OnUseTmdbLogoToggled;
                 break;
             case 54:
                 AutoPlayLabel = target.As<TextBlock>();
@@ -250,9 +250,9 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 AutoPlayHint = target.As<TextBlock>();
                 break;
             case 56:
-                ResumeToggle = target.As<ToggleSwitch>();
+                ShowEpisodeOverviewToggle = target.As<ToggleSwitch>();
                 // Ids 196 and 211 share one Click handler, so that handler runs for either button.
-                ResumeToggle.Toggled += OnShowEpisodeOverviewToggled;
+                ShowEpisodeOverviewToggle.Toggled += OnShowEpisodeOverviewToggled;
                 break;
             case 57:
                 ResumeLabel = target.As<TextBlock>();
@@ -266,10 +266,10 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 SubtitleLabel = target.As<TextBlock>();
                 break;
             case 60:
-                SubtitleCombo = target.As<NoWheelComboBox>();
-                SubtitleCombo.SelectionChanged += OnApiBaseUrlSelectionChanged;
-                SubtitleCombo.LostFocus += OnApiBaseUrlLostFocus;
-                SubtitleCombo.TextSubmitted += OnApiBaseUrlSubmitted;
+                TmdbApiBaseUrlCombo = target.As<NoWheelComboBox>();
+                TmdbApiBaseUrlCombo.SelectionChanged += OnApiBaseUrlSelectionChanged;
+                TmdbApiBaseUrlCombo.LostFocus += OnApiBaseUrlLostFocus;
+                TmdbApiBaseUrlCombo.TextSubmitted += OnApiBaseUrlSubmitted;
                 break;
             case 61:
                 SubtitleHintText = target.As<TextBlock>();
@@ -277,20 +277,20 @@ public sealed partial class SettingsPage : Page, IComponentConnector
             case 62:
                 // The password box gets no handler. Its contents are only read when code elsewhere
                 // asks for them.
-                UserAgentBox = target.As<TextBox>();
-                UserAgentBox.TextChanged += OnTmdbApiKeyTextChanged;
+                TmdbApiKeyBox = target.As<TextBox>();
+                TmdbApiKeyBox.TextChanged += OnTmdbApiKeyTextChanged;
                 // Ids 219 and 220 add separate Click handlers. The endpoint, token, nickname and
                 // key boxes around them (ids 216 to 223) are stored without handlers, so their
                 // values are only read when a handler runs.
                 break;
             case 63:
-                ThemeLightOption = target.As<RadioButton>();
+                MetadataDefaultOption = target.As<RadioButton>();
                 break;
             case 64:
-                ThemeDarkOption = target.As<RadioButton>();
+                MetadataDoubanOption = target.As<RadioButton>();
                 break;
             case 65:
-                ThemeSystemOption = target.As<RadioButton>();
+                MetadataTmdbOption = target.As<RadioButton>();
                 // ItemClick is only raised when the list's IsItemClickEnabled is true in the
                 // markup. Otherwise this handler never runs. The same holds for the lists at ids
                 // 247 and 250.
@@ -310,16 +310,16 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 RefreshLabel = target.As<TextBlock>();
                 break;
             case 69:
-                RefreshExpander = target.As<Expander>();
-                RefreshExpander.Expanding += OnWebExpanderExpanding;
+                WebSiteExpander = target.As<Expander>();
+                WebSiteExpander.Expanding += OnWebExpanderExpanding;
                 break;
             case 70:
-                RefreshButton = target.As<Button>();
-                RefreshButton.Click += OnReloadClicked;
+                ReloadWebButton = target.As<Button>();
+                ReloadWebButton.Click += OnReloadClicked;
                 break;
             case 71:
-                RestoreButton = target.As<Button>();
-                RestoreButton.Click += OnOpenSiteClicked;
+                OpenSiteButton = target.As<Button>();
+                OpenSiteButton.Click += OnOpenSiteClicked;
                 break;
             case 72:
                 RestoreStatusText = target.As<TextBlock>();
@@ -328,7 +328,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 RestoreHintText = target.As<TextBlock>();
                 break;
             case 74:
-                RootGrid = target.As<Grid>();
+                WebViewHost = target.As<Grid>();
                 break;
             case 75:
                 LoadingRing = target.As<ProgressRing>();
@@ -343,12 +343,12 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 DecoderLabel = target.As<TextBlock>();
                 break;
             case 79:
-                DecoderCombo = target.As<NoWheelComboBox>();
-                DecoderCombo.SelectionChanged += OnHeroBannerSourceChanged;
+                HeroBannerSourceCombo = target.As<NoWheelComboBox>();
+                HeroBannerSourceCombo.SelectionChanged += OnHeroBannerSourceChanged;
                 break;
             case 80:
-                HardwareDecodeToggle = target.As<ToggleSwitch>();
-                HardwareDecodeToggle.Toggled += OnShowHeroBannerToggled;
+                ShowHeroBannerToggle = target.As<ToggleSwitch>();
+                ShowHeroBannerToggle.Toggled += OnShowHeroBannerToggled;
                 break;
             case 81:
                 HardwareDecodeLabel = target.As<TextBlock>();
@@ -357,8 +357,8 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 HardwareDecodeHint = target.As<TextBlock>();
                 break;
             case 83:
-                VsyncToggle = target.As<ToggleSwitch>();
-                VsyncToggle.Toggled += OnShowCardBadgeToggled;
+                ShowCardBadgeToggle = target.As<ToggleSwitch>();
+                ShowCardBadgeToggle.Toggled += OnShowCardBadgeToggled;
                 break;
             case 84:
                 VsyncLabel = target.As<TextBlock>();
@@ -367,8 +367,8 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 VsyncHintText = target.As<TextBlock>();
                 break;
             case 86:
-                LowLatencyToggle = target.As<ToggleSwitch>();
-                LowLatencyToggle.Toggled += OnShowCardSubtitleToggled;
+                ShowCardSubtitleToggle = target.As<ToggleSwitch>();
+                ShowCardSubtitleToggle.Toggled += OnShowCardSubtitleToggled;
                 break;
             case 87:
                 LowLatencyLabel = target.As<TextBlock>();
@@ -377,20 +377,20 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 LowLatencyHint = target.As<TextBlock>();
                 break;
             case 89:
-                OpenLogButton = target.As<Button>();
-                OpenLogButton.Click += OnAppIconStyleClicked;
+                IconStyleColorButton = target.As<Button>();
+                IconStyleColorButton.Click += OnAppIconStyleClicked;
                 break;
             case 90:
-                OpenFolderButton = target.As<Button>();
-                OpenFolderButton.Click += OnAppIconStyleClicked;
+                IconStyleBlackButton = target.As<Button>();
+                IconStyleBlackButton.Click += OnAppIconStyleClicked;
                 break;
             case 91:
-                ResetButton = target.As<Button>();
-                ResetButton.Click += OnAppIconStyleClicked;
+                IconStyleLightButton = target.As<Button>();
+                IconStyleLightButton.Click += OnAppIconStyleClicked;
                 break;
             case 92:
-                ShareButton = target.As<Button>();
-                ShareButton.Click += OnAppIconStyleClicked;
+                IconStyleWhiteButton = target.As<Button>();
+                IconStyleWhiteButton.Click += OnAppIconStyleClicked;
                 break;
             case 93:
                 ShareLabel = target.As<TextBlock>();
@@ -399,7 +399,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 ShareHintText = target.As<TextBlock>();
                 break;
             case 95:
-                ShareIcon = target.As<FontIcon>();
+                IconStyleWhiteCheck = target.As<FontIcon>();
                 break;
             case 96:
                 AboutLabel = target.As<TextBlock>();
@@ -408,7 +408,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 AboutHintText = target.As<TextBlock>();
                 break;
             case 98:
-                AboutIcon = target.As<FontIcon>();
+                IconStyleLightCheck = target.As<FontIcon>();
                 break;
             case 99:
                 VersionLabel = target.As<TextBlock>();
@@ -417,7 +417,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 VersionText = target.As<TextBlock>();
                 break;
             case 101:
-                VersionIcon = target.As<FontIcon>();
+                IconStyleBlackCheck = target.As<FontIcon>();
                 break;
             case 102:
                 LicenseLabel = target.As<TextBlock>();
@@ -426,7 +426,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 LicenseText = target.As<TextBlock>();
                 break;
             case 104:
-                LicenseIcon = target.As<FontIcon>();
+                IconStyleColorCheck = target.As<FontIcon>();
                 break;
             case 105:
                 ContactLabel = target.As<TextBlock>();
@@ -438,80 +438,80 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 ContactHintText = target.As<TextBlock>();
                 break;
             case 108:
-                TagsPanel = target.As<SimpleWrapPanel>();
+                AccentSwatchPanel = target.As<SimpleWrapPanel>();
                 break;
             case 109:
-                TagAddButton = target.As<Button>();
-                TagAddButton.Click += OnAccentColorClicked;
+                AccentWhiteButton = target.As<Button>();
+                AccentWhiteButton.Click += OnAccentColorClicked;
                 break;
             case 110:
-                TagRemoveButton = target.As<Button>();
-                TagRemoveButton.Click += OnAccentColorClicked;
+                AccentBlackButton = target.As<Button>();
+                AccentBlackButton.Click += OnAccentColorClicked;
                 break;
             case 111:
-                TagClearButton = target.As<Button>();
-                TagClearButton.Click += OnAccentColorClicked;
+                AccentRedButton = target.As<Button>();
+                AccentRedButton.Click += OnAccentColorClicked;
                 break;
             case 112:
-                TagSaveButton = target.As<Button>();
-                TagSaveButton.Click += OnAccentColorClicked;
+                AccentBlueButton = target.As<Button>();
+                AccentBlueButton.Click += OnAccentColorClicked;
                 break;
             case 113:
-                TagCancelButton = target.As<Button>();
-                TagCancelButton.Click += OnAccentColorClicked;
+                AccentGreenButton = target.As<Button>();
+                AccentGreenButton.Click += OnAccentColorClicked;
                 break;
             case 114:
-                TagEditButton = target.As<Button>();
-                TagEditButton.Click += OnAccentColorClicked;
+                AccentYellowButton = target.As<Button>();
+                AccentYellowButton.Click += OnAccentColorClicked;
                 break;
             case 115:
-                TagEditIcon = target.As<FontIcon>();
+                AccentYellowCheck = target.As<FontIcon>();
                 break;
             case 116:
-                TagRemoveIcon = target.As<FontIcon>();
+                AccentGreenCheck = target.As<FontIcon>();
                 break;
             case 117:
-                TagClearIcon = target.As<FontIcon>();
+                AccentBlueCheck = target.As<FontIcon>();
                 break;
             case 118:
-                TagSaveIcon = target.As<FontIcon>();
+                AccentRedCheck = target.As<FontIcon>();
                 break;
             case 119:
-                TagCancelIcon = target.As<FontIcon>();
+                AccentBlackCheck = target.As<FontIcon>();
                 break;
             case 120:
-                TagAddIcon = target.As<FontIcon>();
+                AccentWhiteCheck = target.As<FontIcon>();
                 break;
             case 121:
                 TagLabel = target.As<TextBlock>();
                 break;
             case 122:
-                TagModeOptions = target.As<RadioButtons>();
-                TagModeOptions.SelectionChanged += OnLanguageChanged;
+                LanguageOptions = target.As<RadioButtons>();
+                LanguageOptions.SelectionChanged += OnLanguageChanged;
                 break;
             case 123:
-                TagModeAllOption = target.As<RadioButton>();
-                TagModeAllOption.Checked += OnLanguagePrimaryChecked;
+                LanguagePrimaryOption = target.As<RadioButton>();
+                LanguagePrimaryOption.Checked += OnLanguagePrimaryChecked;
                 break;
             case 124:
-                TagModeAnyOption = target.As<RadioButton>();
-                TagModeAnyOption.Checked += OnLanguageSecondaryChecked;
+                LanguageEnglishOption = target.As<RadioButton>();
+                LanguageEnglishOption.Checked += OnLanguageSecondaryChecked;
                 break;
             case 125:
                 TagModeLabel = target.As<TextBlock>();
                 break;
             case 126:
-                SortOptions = target.As<RadioButtons>();
-                SortOptions.SelectionChanged += OnThemeChanged;
+                ThemeOptions = target.As<RadioButtons>();
+                ThemeOptions.SelectionChanged += OnThemeChanged;
                 break;
             case 127:
-                SortNameOption = target.As<RadioButton>();
+                ThemeLightOption = target.As<RadioButton>();
                 break;
             case 128:
-                SortDateOption = target.As<RadioButton>();
+                ThemeDarkOption = target.As<RadioButton>();
                 break;
             case 129:
-                SortSizeOption = target.As<RadioButton>();
+                ThemeSystemOption = target.As<RadioButton>();
                 break;
             case 130:
                 SortLabel = target.As<TextBlock>();
@@ -520,12 +520,12 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 SortHintText = target.As<TextBlock>();
                 break;
             case 132:
-                SortCombo = target.As<NoWheelComboBox>();
-                SortCombo.SelectionChanged += OnIntroOutroDatabaseChanged;
+                IntroOutroDatabaseCombo = target.As<NoWheelComboBox>();
+                IntroOutroDatabaseCombo.SelectionChanged += OnIntroOutroDatabaseChanged;
                 break;
             case 133:
-                ShowHiddenToggle = target.As<ToggleSwitch>();
-                ShowHiddenToggle.Toggled += OnAutoSkipOutroToggled;
+                AutoSkipOutroToggle = target.As<ToggleSwitch>();
+                AutoSkipOutroToggle.Toggled += OnAutoSkipOutroToggled;
                 break;
             case 134:
                 ShowHiddenLabel = target.As<TextBlock>();
@@ -534,8 +534,8 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 ShowHiddenHint = target.As<TextBlock>();
                 break;
             case 136:
-                ConfirmDeleteToggle = target.As<ToggleSwitch>();
-                ConfirmDeleteToggle.Toggled += OnAutoSkipIntroToggled;
+                AutoSkipIntroToggle = target.As<ToggleSwitch>();
+                AutoSkipIntroToggle.Toggled += OnAutoSkipIntroToggled;
                 break;
             case 137:
                 ConfirmDeleteLabel = target.As<TextBlock>();
@@ -547,25 +547,25 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 NotifyLabel = target.As<TextBlock>();
                 break;
             case 140:
-                NotifyPanel = target.As<StackPanel>();
+                SubtitlePanel = target.As<StackPanel>();
                 break;
             case 141:
                 NotifyHintText = target.As<TextBlock>();
                 break;
             case 142:
-                NotifyCombo = target.As<NoWheelComboBox>();
-                NotifyCombo.SelectionChanged += OnSubtitleColorChanged;
+                SubtitleColorCombo = target.As<NoWheelComboBox>();
+                SubtitleColorCombo.SelectionChanged += OnSubtitleColorChanged;
                 break;
             case 143:
                 NotifyDurationLabel = target.As<TextBlock>();
                 break;
             case 144:
-                NotifyDurationCombo = target.As<NoWheelComboBox>();
-                NotifyDurationCombo.SelectionChanged += OnSubtitleFontSizeChanged;
+                SubtitleFontSizeCombo = target.As<NoWheelComboBox>();
+                SubtitleFontSizeCombo.SelectionChanged += OnSubtitleFontSizeChanged;
                 break;
             case 145:
-                NotifySoundToggle = target.As<ToggleSwitch>();
-                NotifySoundToggle.Toggled += OnSubtitlesToggled;
+                SubtitlesToggle = target.As<ToggleSwitch>();
+                SubtitlesToggle.Toggled += OnSubtitlesToggled;
                 break;
             case 146:
                 NotifySoundLabel = target.As<TextBlock>();
@@ -577,92 +577,92 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 NotifyTitleLabel = target.As<TextBlock>();
                 break;
             case 149:
-                NotifyTitlePanel = target.As<StackPanel>();
+                DanmakuPanel = target.As<StackPanel>();
                 break;
             case 150:
-                ExportTagsCheck = target.As<CheckBox>();
-                ExportTagsCheck.Checked += OnDanmakuFilterClicked;
-                ExportTagsCheck.Unchecked += OnDanmakuFilterClicked;
+                DanmakuFilterTopCheck = target.As<CheckBox>();
+                DanmakuFilterTopCheck.Checked += OnDanmakuFilterClicked;
+                DanmakuFilterTopCheck.Unchecked += OnDanmakuFilterClicked;
                 break;
             case 151:
-                ExportHistoryCheck = target.As<CheckBox>();
-                ExportHistoryCheck.Checked += OnDanmakuFilterClicked;
-                ExportHistoryCheck.Unchecked += OnDanmakuFilterClicked;
+                DanmakuFilterBottomCheck = target.As<CheckBox>();
+                DanmakuFilterBottomCheck.Checked += OnDanmakuFilterClicked;
+                DanmakuFilterBottomCheck.Unchecked += OnDanmakuFilterClicked;
                 break;
             case 152:
-                ExportSettingsCheck = target.As<CheckBox>();
-                ExportSettingsCheck.Checked += OnDanmakuFilterClicked;
-                ExportSettingsCheck.Unchecked += OnDanmakuFilterClicked;
+                DanmakuFilterColorCheck = target.As<CheckBox>();
+                DanmakuFilterColorCheck.Checked += OnDanmakuFilterClicked;
+                DanmakuFilterColorCheck.Unchecked += OnDanmakuFilterClicked;
                 break;
             case 153:
-                LanguageCombo = target.As<NoWheelComboBox>();
-                LanguageCombo.SelectionChanged += OnDanmakuSpeedChanged;
+                DanmakuSpeedCombo = target.As<NoWheelComboBox>();
+                DanmakuSpeedCombo.SelectionChanged += OnDanmakuSpeedChanged;
                 break;
             case 154:
-                RegionCombo = target.As<NoWheelComboBox>();
-                RegionCombo.SelectionChanged += OnDanmakuAreaChanged;
+                DanmakuAreaCombo = target.As<NoWheelComboBox>();
+                DanmakuAreaCombo.SelectionChanged += OnDanmakuAreaChanged;
                 break;
             case 155:
-                FontCombo = target.As<NoWheelComboBox>();
-                FontCombo.SelectionChanged += OnDanmakuFontSizeChanged;
+                DanmakuFontSizeCombo = target.As<NoWheelComboBox>();
+                DanmakuFontSizeCombo.SelectionChanged += OnDanmakuFontSizeChanged;
                 break;
             case 156:
-                VolumeSlider = target.As<Slider>();
-                VolumeSlider.ValueChanged += OnDanmakuOpacityChanged;
+                DanmakuOpacitySlider = target.As<Slider>();
+                DanmakuOpacitySlider.ValueChanged += OnDanmakuOpacityChanged;
                 break;
             case 157:
-                VolumeLabel = target.As<TextBlock>();
+                DanmakuOpacityText = target.As<TextBlock>();
                 break;
             case 158:
-                VolumeValueText = target.As<TextBlock>();
+                DanmakuApiStatusText = target.As<TextBlock>();
                 break;
             case 159:
                 VolumeHintText = target.As<TextBlock>();
                 break;
             case 160:
-                BitrateLabel = target.As<TextBlock>();
+                DanmakuApi2StatusText = target.As<TextBlock>();
                 break;
             case 161:
-                BitrateBox = target.As<TextBox>();
-                BitrateBox.TextChanged += OnDanmakuApiName2Changed;
+                DanmakuApiName2Box = target.As<TextBox>();
+                DanmakuApiName2Box.TextChanged += OnDanmakuApiName2Changed;
                 break;
             case 162:
-                BufferBox = target.As<TextBox>();
-                BufferBox.TextChanged += OnDanmakuApiUrl2Changed;
+                DanmakuApiUrl2Box = target.As<TextBox>();
+                DanmakuApiUrl2Box.TextChanged += OnDanmakuApiUrl2Changed;
                 break;
             case 163:
-                BufferApplyButton = target.As<Button>();
-                BufferApplyButton.Click += OnTestDanmakuApi2Clicked;
+                TestDanmakuApi2Button = target.As<Button>();
+                TestDanmakuApi2Button.Click += OnTestDanmakuApi2Clicked;
                 break;
             case 164:
-                CacheDirBox = target.As<TextBox>();
-                CacheDirBox.TextChanged += OnDanmakuApiNameChanged;
+                DanmakuApiNameBox = target.As<TextBox>();
+                DanmakuApiNameBox.TextChanged += OnDanmakuApiNameChanged;
                 break;
             case 165:
-                CacheLimitBox = target.As<TextBox>();
-                CacheLimitBox.TextChanged += OnDanmakuApiUrlChanged;
+                DanmakuApiUrlBox = target.As<TextBox>();
+                DanmakuApiUrlBox.TextChanged += OnDanmakuApiUrlChanged;
                 break;
             case 166:
-                CacheBrowseButton = target.As<Button>();
-                CacheBrowseButton.Click += OnTestDanmakuApiClicked;
+                TestDanmakuApiButton = target.As<Button>();
+                TestDanmakuApiButton.Click += OnTestDanmakuApiClicked;
                 break;
             case 167:
                 CacheLimitLabel = target.As<TextBlock>();
                 break;
             case 168:
-                CacheClearButton = target.As<Button>();
-                CacheClearButton.Click += OnResetDanmakuApiClicked;
+                ResetDanmakuApiButton = target.As<Button>();
+                ResetDanmakuApiButton.Click += OnResetDanmakuApiClicked;
                 break;
             case 169:
                 CacheLimitHint = target.As<TextBlock>();
                 break;
             case 170:
-                CacheSizeCombo = target.As<NoWheelComboBox>();
-                CacheSizeCombo.SelectionChanged += OnDanmakuSourceChanged;
+                DanmakuSourceCombo = target.As<NoWheelComboBox>();
+                DanmakuSourceCombo.SelectionChanged += OnDanmakuSourceChanged;
                 break;
             case 171:
-                PrefetchToggle = target.As<ToggleSwitch>();
-                PrefetchToggle.Toggled += OnDanmakuToggled;
+                DanmakuToggle = target.As<ToggleSwitch>();
+                DanmakuToggle.Toggled += OnDanmakuToggled;
                 break;
             case 172:
                 PrefetchLabel = target.As<TextBlock>();
@@ -674,64 +674,64 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 RetryLabel = target.As<TextBlock>();
                 break;
             case 175:
-                RetryPanel = target.As<StackPanel>();
+                InternalPlayerPanel = target.As<StackPanel>();
                 break;
             case 176:
-                TimeoutPanel = target.As<StackPanel>();
+                ExternalPlayerPanel = target.As<StackPanel>();
                 break;
             case 177:
-                TimeoutLabel = target.As<TextBlock>();
+                PlayerPathStatusText = target.As<TextBlock>();
                 break;
             case 178:
-                TimeoutApplyButton = target.As<Button>();
-                TimeoutApplyButton.Click += OnTestExternalPlayerClicked;
+                TestPlayerButton = target.As<Button>();
+                TestPlayerButton.Click += OnTestExternalPlayerClicked;
                 break;
             case 179:
                 TimeoutHintText = target.As<TextBlock>();
                 break;
             case 180:
-                TimeoutBox = target.As<TextBox>();
-                TimeoutBox.TextChanged += OnPlayerPathTextChanged;
+                PlayerPathBox = target.As<TextBox>();
+                PlayerPathBox.TextChanged += OnPlayerPathTextChanged;
                 break;
             case 181:
-                TimeoutResetButton = target.As<Button>();
-                TimeoutResetButton.Click += OnBrowsePlayerPathClicked;
+                BrowsePlayerButton = target.As<Button>();
+                BrowsePlayerButton.Click += OnBrowsePlayerPathClicked;
                 break;
             case 182:
                 UnitLabel = target.As<TextBlock>();
                 break;
             case 183:
-                UnitCombo = target.As<NoWheelComboBox>();
-                UnitCombo.SelectionChanged += OnExternalPlayerTypeChanged;
+                ExternalPlayerTypeCombo = target.As<NoWheelComboBox>();
+                ExternalPlayerTypeCombo.SelectionChanged += OnExternalPlayerTypeChanged;
                 break;
             case 184:
                 ThreadsLabel = target.As<TextBlock>();
                 break;
             case 185:
-                ThreadsCombo = target.As<NoWheelComboBox>();
-                ThreadsCombo.SelectionChanged += OnPreloadPercentSelectionChanged;
+                PreloadPercentCombo = target.As<NoWheelComboBox>();
+                PreloadPercentCombo.SelectionChanged += OnPreloadPercentSelectionChanged;
                 break;
             case 186:
-                PriorityCombo = target.As<NoWheelComboBox>();
-                PriorityCombo.SelectionChanged += OnPlayerCacheSizeSelectionChanged;
+                PlayerCacheSizeCombo = target.As<NoWheelComboBox>();
+                PlayerCacheSizeCombo.SelectionChanged += OnPlayerCacheSizeSelectionChanged;
                 break;
             case 187:
                 PriorityLabel = target.As<TextBlock>();
                 break;
             case 188:
-                StartupToggle = target.As<ToggleSwitch>();
-                StartupToggle.Toggled += OnPlayerCacheToggled;
+                PlayerCacheToggle = target.As<ToggleSwitch>();
+                PlayerCacheToggle.Toggled += OnPlayerCacheToggled;
                 break;
             case 189:
                 StartupLabel = target.As<TextBlock>();
                 break;
             case 190:
-                StartupPageCombo = target.As<NoWheelComboBox>();
-                StartupPageCombo.SelectionChanged += OnPlayerEngineSelectionChanged;
+                PlayerEngineCombo = target.As<NoWheelComboBox>();
+                PlayerEngineCombo.SelectionChanged += OnPlayerEngineSelectionChanged;
                 break;
             case 191:
-                MinimizeToggle = target.As<ToggleSwitch>();
-                MinimizeToggle.Toggled += OnUseExternalPlayerToggled;
+                UseExternalPlayerToggle = target.As<ToggleSwitch>();
+                UseExternalPlayerToggle.Toggled += OnUseExternalPlayerToggled;
                 break;
             case 192:
                 MinimizeLabel = target.As<TextBlock>();
@@ -754,7 +754,7 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 AdvancedSaveButton.Click += OnAddNetworkLinesClicked;
                 break;
             case 198:
-                HistoryList = target.As<ListView>();
+                MediaServerList = target.As<ListView>();
                 break;
             case 201:
                 target.As<ToggleSwitch>().Toggled += OnServerToggled;
@@ -778,11 +778,11 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 HistoryHintText = target.As<TextBlock>();
                 break;
             case 208:
-                HistoryInfoBar = target.As<InfoBar>();
+                MediaServerInfoBar = target.As<InfoBar>();
                 break;
             case 209:
-                HistorySearchBox = target.As<TextBox>();
-                HistorySearchBox.TextChanged += OnIconUrlChanged;
+                ServerIconUrlBox = target.As<TextBox>();
+                ServerIconUrlBox.TextChanged += OnIconUrlChanged;
                 break;
             case 210:
                 HistoryClearButton = target.As<Button>();
@@ -797,24 +797,24 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 HistoryImportButton.Click += OnLoadIconPackageClicked;
                 break;
             case 213:
-                HistoryRefreshButton = target.As<Button>();
-                HistoryRefreshButton.Click += OnDetectServerIconClicked;
+                DetectIconButton = target.As<Button>();
+                DetectIconButton.Click += OnDetectServerIconClicked;
                 break;
             case 214:
                 HistoryDeleteButton = target.As<Button>();
                 HistoryDeleteButton.Click += OnClearIconUrlClicked;
                 break;
             case 215:
-                AvatarImage = target.As<Image>();
+                ServerIconPreview = target.As<Image>();
                 break;
             case 216:
-                NicknameBox = target.As<TextBox>();
+                ServerUserBox = target.As<TextBox>();
                 break;
             case 217:
-                TokenBox = target.As<PasswordBox>();
+                ServerPasswordBox = target.As<PasswordBox>();
                 break;
             case 218:
-                EndpointBox = target.As<TextBox>();
+                ServerTokenBox = target.As<TextBox>();
                 break;
             case 219:
                 EndpointTestButton = target.As<Button>();
@@ -825,14 +825,14 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 EndpointSaveButton.Click += OnSaveServerClicked;
                 break;
             case 221:
-                EndpointCombo = target.As<ComboBox>();
-                EndpointCombo.SelectionChanged += OnServerTypeSelectionChanged;
+                ServerTypeCombo = target.As<ComboBox>();
+                ServerTypeCombo.SelectionChanged += OnServerTypeSelectionChanged;
                 break;
             case 222:
-                ApiKeyBox = target.As<TextBox>();
+                ServerNameBox = target.As<TextBox>();
                 break;
             case 223:
-                ApiSecretBox = target.As<TextBox>();
+                ServerUrlBox = target.As<TextBox>();
                 break;
             case 224:
                 ApiLabel = target.As<TextBlock>();
@@ -847,8 +847,8 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 ProfileLabel = target.As<TextBlock>();
                 break;
             case 228:
-                ProfileList = target.As<ListView>();
-                ProfileList.ItemClick += OnLiveSourceItemClicked;
+                LiveSourceList = target.As<ListView>();
+                LiveSourceList.ItemClick += OnLiveSourceItemClicked;
                 break;
             case 231:
                 target.As<RadioButton>().Click += OnLiveSourceRadioClicked;
@@ -866,28 +866,28 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 BackupLabel = target.As<TextBlock>();
                 break;
             case 236:
-                BackupInfoBar = target.As<InfoBar>();
+                LiveSourceInfoBar = target.As<InfoBar>();
                 break;
             case 237:
-                BackupPathBox = target.As<TextBox>();
+                LiveSourceNameBox = target.As<TextBox>();
                 break;
             case 238:
-                BackupNameBox = target.As<TextBox>();
+                LiveSourceUrlBox = target.As<TextBox>();
                 break;
             case 239:
                 BackupCreateButton = target.As<Button>();
                 BackupCreateButton.Click += OnBrowseLiveSourceClicked;
                 break;
             case 240:
-                BackupRestoreButton = target.As<Button>();
-                BackupRestoreButton.Click += OnAddLiveSourceClicked;
+                AddLiveSourceButton = target.As<Button>();
+                AddLiveSourceButton.Click += OnAddLiveSourceClicked;
                 break;
             case 241:
                 SidebarLabel = target.As<TextBlock>();
                 break;
             case 242:
-                SidebarToggleButton = target.As<Button>();
-                SidebarToggleButton.Click += OnClearCustomChannelsClicked;
+                ClearChannelsButton = target.As<Button>();
+                ClearChannelsButton.Click += OnClearCustomChannelsClicked;
                 break;
             case 243:
                 SidebarHintText = target.As<TextBlock>();
@@ -902,15 +902,15 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 ShortcutLabel = target.As<TextBlock>();
                 break;
             case 247:
-                ShortcutList = target.As<ListView>();
-                ShortcutList.ItemClick += OnSiteItemClicked;
+                SiteList = target.As<ListView>();
+                SiteList.ItemClick += OnSiteItemClicked;
                 break;
             case 249:
                 ShortcutHintText = target.As<TextBlock>();
                 break;
             case 250:
-                ThemeList = target.As<ListView>();
-                ThemeList.ItemClick += OnSubscriptionItemClickedAsync;
+                SubscriptionList = target.As<ListView>();
+                SubscriptionList.ItemClick += OnSubscriptionItemClickedAsync;
                 break;
             case 252:
                 target.As<RadioButton>().Click += OnSubscriptionRadioClicked;
@@ -931,28 +931,28 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 ThemeHintLabel = target.As<TextBlock>();
                 break;
             case 258:
-                ThemeInfoBar = target.As<InfoBar>();
+                SubscriptionInfoBar = target.As<InfoBar>();
                 break;
             case 259:
-                ThemePathBox = target.As<TextBox>();
+                SubscriptionNameBox = target.As<TextBox>();
                 break;
             case 260:
-                ThemeNameBox = target.As<TextBox>();
+                SubscriptionUrlBox = target.As<TextBox>();
                 break;
             case 261:
                 ThemeApplyButton = target.As<Button>();
                 ThemeApplyButton.Click += OnBrowseSubscriptionClicked;
                 break;
             case 262:
-                ThemeResetButton = target.As<Button>();
-                ThemeResetButton.Click += OnAddSubscriptionClicked;
+                AddSubscriptionButton = target.As<Button>();
+                AddSubscriptionButton.Click += OnAddSubscriptionClicked;
                 break;
             case 263:
                 ThemeStatusLabel = target.As<TextBlock>();
                 break;
             case 264:
-                ThemeExportButton = target.As<Button>();
-                ThemeExportButton.Click += OnRefreshSubscriptionsClicked;
+                RefreshSubscriptionsButton = target.As<Button>();
+                RefreshSubscriptionsButton.Click += OnRefreshSubscriptionsClicked;
                 break;
             case 265:
                 ThemeDetailLabel = target.As<TextBlock>();

@@ -172,59 +172,59 @@ public sealed partial class SettingsPage : Page
     {
         // A null Text falls back to Local. The whitespace check below then catches both empty
         // input and that fallback.
-        string url = ApiSecretBox.Text?.Trim() ?? LocalizedStrings.Local();
+        string url = ServerUrlBox.Text?.Trim() ?? LocalizedStrings.Local();
 
         if (string.IsNullOrWhiteSpace(url))
         {
-            HistoryInfoBar.Severity = InfoBarSeverity.Warning;
-            HistoryInfoBar.Title = Localization.IsEnglish ? LocalizedStrings.MediaCenterWarnTitleEn() : LocalizedStrings.MediaCenterWarnTitle();
-            HistoryInfoBar.Message = Localization.IsEnglish ? LocalizedStrings.MediaCenterWarnMessageEn() : LocalizedStrings.MediaCenterWarnMessage();
-            HistoryInfoBar.IsOpen = true;
+            MediaServerInfoBar.Severity = InfoBarSeverity.Warning;
+            MediaServerInfoBar.Title = Localization.IsEnglish ? LocalizedStrings.MediaCenterWarnTitleEn() : LocalizedStrings.MediaCenterWarnTitle();
+            MediaServerInfoBar.Message = Localization.IsEnglish ? LocalizedStrings.MediaCenterWarnMessageEn() : LocalizedStrings.MediaCenterWarnMessage();
+            MediaServerInfoBar.IsOpen = true;
             return;
         }
 
         // The button stays disabled while the probe is awaited, which blocks overlapping probes.
         // It is enabled again once the probe returns.
-        HistoryRefreshButton.IsEnabled = false;
-        HistoryInfoBar.Severity = InfoBarSeverity.Informational;
-        HistoryInfoBar.Title = Localization.IsEnglish ? LocalizedStrings.MediaCenterInfoTitleEn() : LocalizedStrings.MediaCenterInfoTitle();
-        HistoryInfoBar.Message = Localization.IsEnglish ? LocalizedStrings.MediaCenterInfoMessageEn() : LocalizedStrings.MediaCenterInfoMessage();
-        HistoryInfoBar.IsOpen = true;
+        DetectIconButton.IsEnabled = false;
+        MediaServerInfoBar.Severity = InfoBarSeverity.Informational;
+        MediaServerInfoBar.Title = Localization.IsEnglish ? LocalizedStrings.MediaCenterInfoTitleEn() : LocalizedStrings.MediaCenterInfoTitle();
+        MediaServerInfoBar.Message = Localization.IsEnglish ? LocalizedStrings.MediaCenterInfoMessageEn() : LocalizedStrings.MediaCenterInfoMessage();
+        MediaServerInfoBar.IsOpen = true;
 
-        var msType = (EndpointCombo?.SelectedItem as ComboBoxItem)?.Content?.ToString()
+        var msType = (ServerTypeCombo?.SelectedItem as ComboBoxItem)?.Content?.ToString()
                      ?? LocalizedStrings.MediaCenterTypeLocal();
 
         var config = new MediaServerConfig
         {
             ServerType = msType,
             Url = url,
-            AccessToken = EndpointBox.Text?.Trim() ?? LocalizedStrings.Local(),
-            Username = NicknameBox.Text?.Trim() ?? LocalizedStrings.Local()
+            AccessToken = ServerTokenBox.Text?.Trim() ?? LocalizedStrings.Local(),
+            Username = ServerUserBox.Text?.Trim() ?? LocalizedStrings.Local()
         };
 
         var (success, resolvedUrl, detail) = await IconSourceCatalog.ProbeServerIconAsync(config);
 
-        HistoryRefreshButton.IsEnabled = true;
+        DetectIconButton.IsEnabled = true;
         if (success)
         {
             // On success the box shows the URL the probe resolved, which may differ from what was
             // typed.
-            if (HistorySearchBox != null) HistorySearchBox.Text = resolvedUrl;
+            if (ServerIconUrlBox != null) ServerIconUrlBox.Text = resolvedUrl;
 
             UpdateIconPreview();
 
-            HistoryInfoBar.Severity = InfoBarSeverity.Success;
-            HistoryInfoBar.Title = Localization.IsEnglish ? LocalizedStrings.MediaCenterSuccessTitleEn() : LocalizedStrings.MediaCenterSuccessTitle();
-            HistoryInfoBar.Message = detail;
+            MediaServerInfoBar.Severity = InfoBarSeverity.Success;
+            MediaServerInfoBar.Title = Localization.IsEnglish ? LocalizedStrings.MediaCenterSuccessTitleEn() : LocalizedStrings.MediaCenterSuccessTitle();
+            MediaServerInfoBar.Message = detail;
         }
         else
         {
-            HistoryInfoBar.Severity = InfoBarSeverity.Warning;
-            HistoryInfoBar.Title = Localization.IsEnglish ? LocalizedStrings.MediaCenterErrorTitleEn() : LocalizedStrings.MediaCenterErrorTitle();
-            HistoryInfoBar.Message = detail;
+            MediaServerInfoBar.Severity = InfoBarSeverity.Warning;
+            MediaServerInfoBar.Title = Localization.IsEnglish ? LocalizedStrings.MediaCenterErrorTitleEn() : LocalizedStrings.MediaCenterErrorTitle();
+            MediaServerInfoBar.Message = detail;
         }
 
-        HistoryInfoBar.IsOpen = true;
+        MediaServerInfoBar.IsOpen = true;
     }
 
     private async void OnDownloadUpdateClicked(object sender, RoutedEventArgs e)
@@ -232,10 +232,10 @@ public sealed partial class SettingsPage : Page
         if (AvailableUpdate == null)
             return;
 
-        GeneralBorder.Visibility = Visibility.Collapsed;
-        PlaybackBorder.Visibility = Visibility.Visible;
+        UpdatePromptBorder.Visibility = Visibility.Collapsed;
+        DownloadingBorder.Visibility = Visibility.Visible;
         UpdateStatusText2.Text = LocalizedStrings.DownloadingPrefix() + AvailableUpdate.FileName + LocalizedStrings.DownloadingSuffix();
-        CacheProgressBar.Value = 0d;
+        DownloadProgressBar.Value = 0d;
         CacheStatusText.Text = LocalizedStrings.DownloadStatusStarting();
         UpdateDetailText.Text = LocalizedStrings.DownloadDetailStarting();
         // Each download gets a new token source, and its token is the one passed to DownloadAsync.
@@ -275,7 +275,7 @@ public sealed partial class SettingsPage : Page
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch
             };
-            RootGrid.Children.Add(BrowserView);
+            WebViewHost.Children.Add(BrowserView);
             // CoreWebView2 is null until this completes, so its settings and events can only be
             // touched afterward.
             await BrowserView.EnsureCoreWebView2Async();

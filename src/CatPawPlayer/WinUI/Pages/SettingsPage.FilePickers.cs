@@ -77,10 +77,10 @@ public sealed partial class SettingsPage : Page
             }
             catch (Exception ex)
             {
-                HistoryInfoBar.Severity = InfoBarSeverity.Error;
-                HistoryInfoBar.Title = Localization.IsEnglish ? "Fetch failed" : "获取失败";
-                HistoryInfoBar.Message = ex.Message;
-                HistoryInfoBar.IsOpen = true;
+                MediaServerInfoBar.Severity = InfoBarSeverity.Error;
+                MediaServerInfoBar.Title = Localization.IsEnglish ? "Fetch failed" : "获取失败";
+                MediaServerInfoBar.Message = ex.Message;
+                MediaServerInfoBar.IsOpen = true;
                 return;
             }
         }
@@ -98,19 +98,19 @@ public sealed partial class SettingsPage : Page
             App.LoadMediaServersFromSettings();
             MainWindow.Instance?.QueueSiteHeaderUpdate();
             RefreshMediaServers();
-            HistoryInfoBar.Severity = InfoBarSeverity.Success;
-            HistoryInfoBar.Title = Localization.IsEnglish ? "Added" : "已添加";
-            HistoryInfoBar.Message = !Localization.IsEnglish
+            MediaServerInfoBar.Severity = InfoBarSeverity.Success;
+            MediaServerInfoBar.Title = Localization.IsEnglish ? "Added" : "已添加";
+            MediaServerInfoBar.Message = !Localization.IsEnglish
                 ? $"已添加 {addedCount} 组线路。单路开关和线路切换都在右上角。"
                 : $"Added {addedCount} line groups. Link single lines or switch lines in the top-right corner.";
         }
         else
         {
-            HistoryInfoBar.Severity = InfoBarSeverity.Warning;
-            HistoryInfoBar.Title = Localization.IsEnglish ? "No lines found" : "未找到线路";
-            HistoryInfoBar.Message = Localization.IsEnglish ? "The content is not a recognized line-group format." : "当前内容不是可识别的网络线路分组。";
+            MediaServerInfoBar.Severity = InfoBarSeverity.Warning;
+            MediaServerInfoBar.Title = Localization.IsEnglish ? "No lines found" : "未找到线路";
+            MediaServerInfoBar.Message = Localization.IsEnglish ? "The content is not a recognized line-group format." : "当前内容不是可识别的网络线路分组。";
         }
-        HistoryInfoBar.IsOpen = true;
+        MediaServerInfoBar.IsOpen = true;
     }
 
     internal async void OnBrowseLiveSourceClicked(object sender, RoutedEventArgs e)
@@ -135,11 +135,11 @@ public sealed partial class SettingsPage : Page
             StorageFile storageFile = await fileOpenPicker.PickSingleFileAsync();
             if (storageFile != null)
             {
-                this.BackupNameBox.Text = storageFile.Path;
+                this.LiveSourceUrlBox.Text = storageFile.Path;
                 // A name taken from the file is only filled in when the box is empty, so a name
                 // the user typed is never overwritten. For example, "d:\x\home.bak" gives "home".
-                if (string.IsNullOrWhiteSpace(this.BackupPathBox.Text))
-                    this.BackupPathBox.Text = Path.GetFileNameWithoutExtension(storageFile.Name);
+                if (string.IsNullOrWhiteSpace(this.LiveSourceNameBox.Text))
+                    this.LiveSourceNameBox.Text = Path.GetFileNameWithoutExtension(storageFile.Name);
             }
         }
         catch (Exception)
@@ -165,11 +165,11 @@ public sealed partial class SettingsPage : Page
             StorageFile storageFile = await fileOpenPicker.PickSingleFileAsync();
             if (storageFile != null)
             {
-                this.ThemeNameBox.Text = storageFile.Path;
+                this.SubscriptionUrlBox.Text = storageFile.Path;
                 // The null-conditional check treats a missing box as empty. A missing box would
                 // then throw on the assignment below, and the empty catch would swallow it.
-                if (string.IsNullOrWhiteSpace(this.ThemePathBox?.Text))
-                    this.ThemePathBox.Text = Path.GetFileNameWithoutExtension(storageFile.Name);
+                if (string.IsNullOrWhiteSpace(this.SubscriptionNameBox?.Text))
+                    this.SubscriptionNameBox.Text = Path.GetFileNameWithoutExtension(storageFile.Name);
             }
         }
         catch (Exception)
@@ -203,21 +203,21 @@ public sealed partial class SettingsPage : Page
                 string cachedPath = IconSourceCatalog.CacheIconFile(file.Path, cacheId);
                 // The box shows the cached copy's path rather than the picked file's path. The
                 // preview is refreshed afterwards so it reads that new text.
-                if (this.HistorySearchBox != null)
-                    this.HistorySearchBox.Text = cachedPath;
+                if (this.ServerIconUrlBox != null)
+                    this.ServerIconUrlBox.Text = cachedPath;
                 this.UpdateIconPreview();
-                this.HistoryInfoBar.Severity = InfoBarSeverity.Success;
-                this.HistoryInfoBar.Title = Localization.IsEnglish ? "Package loaded" : "已加载压缩包";
-                this.HistoryInfoBar.Message = Localization.IsEnglish ? "Loaded package: " + file.Name : "已将压缩包加载为提取码样式：" + file.Name;
-                this.HistoryInfoBar.IsOpen = true;
+                this.MediaServerInfoBar.Severity = InfoBarSeverity.Success;
+                this.MediaServerInfoBar.Title = Localization.IsEnglish ? "Package loaded" : "已加载压缩包";
+                this.MediaServerInfoBar.Message = Localization.IsEnglish ? "Loaded package: " + file.Name : "已将压缩包加载为提取码样式：" + file.Name;
+                this.MediaServerInfoBar.IsOpen = true;
             }
         }
         catch (Exception ex)
         {
-            this.HistoryInfoBar.Severity = InfoBarSeverity.Error;
-            this.HistoryInfoBar.Title = Localization.IsEnglish ? "Load failed" : "加载失败";
-            this.HistoryInfoBar.Message = ex.Message;
-            this.HistoryInfoBar.IsOpen = true;
+            this.MediaServerInfoBar.Severity = InfoBarSeverity.Error;
+            this.MediaServerInfoBar.Title = Localization.IsEnglish ? "Load failed" : "加载失败";
+            this.MediaServerInfoBar.Message = ex.Message;
+            this.MediaServerInfoBar.IsOpen = true;
         }
     }
 
@@ -248,8 +248,8 @@ public sealed partial class SettingsPage : Page
                 // check leaves the controls alone.
                 if (updatePresenter.Owner.IsManualCheck)
                 {
-                    this.ProxyTestButton.IsEnabled = false;
-                    this.ProxyStatusText.Text = "正在检测...";
+                    this.CheckUpdateButton.IsEnabled = false;
+                    this.UpdateCheckStatusText.Text = "正在检测...";
                 }
                 updatePresenter.UpdateInfo = await this.updateService.CheckForUpdateAsync();
                 // The fetched info is applied through the dispatcher queue, so the presenter

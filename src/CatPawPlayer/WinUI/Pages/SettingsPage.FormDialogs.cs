@@ -78,24 +78,24 @@ namespace CatPawPlayer.WinUI.Pages
         {
             // Text is trimmed, so a box holding only spaces counts as empty and shows a warning
             // before anything is saved.
-            string url = ApiSecretBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
+            string url = ServerUrlBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
             if (string.IsNullOrWhiteSpace(url))
             {
-                HistoryInfoBar.Severity = InfoBarSeverity.Warning;
-                HistoryInfoBar.Title = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adh() : Resources2.LocalizedStrings.aDu());
-                HistoryInfoBar.Message = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adi() : Resources2.LocalizedStrings.adI());
-                HistoryInfoBar.IsOpen = true;
+                MediaServerInfoBar.Severity = InfoBarSeverity.Warning;
+                MediaServerInfoBar.Title = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adh() : Resources2.LocalizedStrings.aDu());
+                MediaServerInfoBar.Message = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adi() : Resources2.LocalizedStrings.adI());
+                MediaServerInfoBar.IsOpen = true;
                 return;
             }
             // Disabled before the awaited connection test to block a second save while it runs;
             // re-enabled only on the path that reaches the end of this method.
             EndpointSaveButton.IsEnabled = false;
-            string serverType = (EndpointCombo.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? Resources2.LocalizedStrings.VT();
-            string name = ApiKeyBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
-            string username = NicknameBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
-            string password = TokenBox.Password ?? Resources2.LocalizedStrings.av();
-            string token = EndpointBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
-            string iconUrl = HistorySearchBox?.Text?.Trim() ?? Resources2.LocalizedStrings.av();
+            string serverType = (ServerTypeCombo.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? Resources2.LocalizedStrings.VT();
+            string name = ServerNameBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
+            string username = ServerUserBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
+            string password = ServerPasswordBox.Password ?? Resources2.LocalizedStrings.av();
+            string token = ServerTokenBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
+            string iconUrl = ServerIconUrlBox?.Text?.Trim() ?? Resources2.LocalizedStrings.av();
             MediaServerConfig config;
             // EditingServerId holds the id of the server being edited; when the saved list has no
             // match, a new config keeps that id so the save still targets it instead of getting a
@@ -170,24 +170,24 @@ namespace CatPawPlayer.WinUI.Pages
             EditingServerId = null;
             EndpointSaveButton.Content = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.vD() : Resources2.LocalizedStrings.vc());
             EndpointSaveButton.IsEnabled = true;
-            ApiSecretBox.Text = Resources2.LocalizedStrings.av();
-            ApiKeyBox.Text = Resources2.LocalizedStrings.av();
-            NicknameBox.Text = Resources2.LocalizedStrings.av();
-            TokenBox.Password = Resources2.LocalizedStrings.av();
-            EndpointBox.Text = Resources2.LocalizedStrings.av();
-            // HistorySearchBox is checked for null here and with ?. at line 88, so this method
+            ServerUrlBox.Text = Resources2.LocalizedStrings.av();
+            ServerNameBox.Text = Resources2.LocalizedStrings.av();
+            ServerUserBox.Text = Resources2.LocalizedStrings.av();
+            ServerPasswordBox.Password = Resources2.LocalizedStrings.av();
+            ServerTokenBox.Text = Resources2.LocalizedStrings.av();
+            // ServerIconUrlBox is checked for null here and with ?. at line 88, so this method
             // works when that box is absent.
-            if (HistorySearchBox != (TextBox)null)
+            if (ServerIconUrlBox != (TextBox)null)
             {
-                HistorySearchBox.Text = Resources2.LocalizedStrings.av();
+                ServerIconUrlBox.Text = Resources2.LocalizedStrings.av();
             }
             // Called after the icon URL box is cleared, so the preview reflects the empty field.
             UpdateIconPreview();
-            HistoryInfoBar.Severity = InfoBarSeverity.Success;
-            HistoryInfoBar.Title = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adK() : Resources2.LocalizedStrings.adj());
+            MediaServerInfoBar.Severity = InfoBarSeverity.Success;
+            MediaServerInfoBar.Title = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adK() : Resources2.LocalizedStrings.adj());
             // DisplayName is read after the test, so it shows any name the server reported.
-            HistoryInfoBar.Message = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adl() + config.DisplayName + Resources2.LocalizedStrings.adM() : Resources2.LocalizedStrings.adk() + config.DisplayName + Resources2.LocalizedStrings.adL());
-            HistoryInfoBar.IsOpen = true;
+            MediaServerInfoBar.Message = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adl() + config.DisplayName + Resources2.LocalizedStrings.adM() : Resources2.LocalizedStrings.adk() + config.DisplayName + Resources2.LocalizedStrings.adL());
+            MediaServerInfoBar.IsOpen = true;
         }
 
         /// <summary>ShowAddIconSourceDialogAsync.</summary>
@@ -298,17 +298,17 @@ namespace CatPawPlayer.WinUI.Pages
                 App.Settings.UpsertIconSource(source);
                 // iconSources may be null; the source is still saved to settings.
                 iconSources?.Add(source);
-                HistoryInfoBar.Severity = InfoBarSeverity.Success;
-                HistoryInfoBar.Title = global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adu() : Resources2.LocalizedStrings.acl();
-                HistoryInfoBar.Message = message;
-                HistoryInfoBar.IsOpen = true;
+                MediaServerInfoBar.Severity = InfoBarSeverity.Success;
+                MediaServerInfoBar.Title = global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adu() : Resources2.LocalizedStrings.acl();
+                MediaServerInfoBar.Message = message;
+                MediaServerInfoBar.IsOpen = true;
             }
             else
             {
-                HistoryInfoBar.Severity = InfoBarSeverity.Error;
-                HistoryInfoBar.Title = global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adV() : Resources2.LocalizedStrings.aci();
-                HistoryInfoBar.Message = message;
-                HistoryInfoBar.IsOpen = true;
+                MediaServerInfoBar.Severity = InfoBarSeverity.Error;
+                MediaServerInfoBar.Title = global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.adV() : Resources2.LocalizedStrings.aci();
+                MediaServerInfoBar.Message = message;
+                MediaServerInfoBar.IsOpen = true;
             }
         }
     }

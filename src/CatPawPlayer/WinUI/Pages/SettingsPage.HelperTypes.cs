@@ -45,7 +45,7 @@ namespace CatPawPlayer.WinUI.Pages
         {
             LoadingRing.IsActive = false;
             LoadingRing.Visibility = Visibility.Collapsed;
-            RefreshButton.Visibility = Visibility.Visible;
+            ReloadWebButton.Visibility = Visibility.Visible;
         }
 
         private void OnCopyStatusDelayElapsed(Task t)
@@ -73,20 +73,20 @@ namespace CatPawPlayer.WinUI.Pages
 
         private void ShowDownloadFinished()
         {
-            PlaybackBorder.Visibility = Visibility.Collapsed;
-            ContentPanel.Visibility = Visibility.Visible;
+            DownloadingBorder.Visibility = Visibility.Collapsed;
+            DownloadedBorder.Visibility = Visibility.Visible;
         }
 
         private void RestoreUpdatePromptAfterCancel()
         {
-            PlaybackBorder.Visibility = Visibility.Collapsed;
-            GeneralBorder.Visibility = Visibility.Visible;
+            DownloadingBorder.Visibility = Visibility.Collapsed;
+            UpdatePromptBorder.Visibility = Visibility.Visible;
         }
 
         private void RestoreUpdatePromptAfterFailure()
         {
-            PlaybackBorder.Visibility = Visibility.Collapsed;
-            GeneralBorder.Visibility = Visibility.Visible;
+            DownloadingBorder.Visibility = Visibility.Collapsed;
+            UpdatePromptBorder.Visibility = Visibility.Visible;
         }
 
         /// <summary>
@@ -453,8 +453,8 @@ namespace CatPawPlayer.WinUI.Pages
             /// </summary>
             internal void ApplyVersionState()
             {
-                Page.ProxyStatusText.Text = Resources2.LocalizedStrings.ace();
-                Page.ProxyTestButton.IsEnabled = true;
+                Page.UpdateCheckStatusText.Text = Resources2.LocalizedStrings.ace();
+                Page.CheckUpdateButton.IsEnabled = true;
             }
         }
 
@@ -478,23 +478,23 @@ namespace CatPawPlayer.WinUI.Pages
                     page.AvailableUpdate = UpdateInfo;
                     page.ProxyBorder.Visibility = Visibility.Visible;
                     page.QualityLabel.Text = Resources2.LocalizedStrings.acF() + UpdateInfo.LatestVersion;
-                    page.GeneralBorder.Visibility = Visibility.Visible;
+                    page.UpdatePromptBorder.Visibility = Visibility.Visible;
                     page.ExportStatusText.Text = Resources2.LocalizedStrings.acF() + UpdateInfo.LatestVersion;
                     page.ExportHintText.Text = UpdateInfo.PublishedAt.HasValue
                         ? Resources2.LocalizedStrings.acf() + UpdateInfo.PublishedAt.Value.ToLocalTime().ToString(Resources2.LocalizedStrings.XE())
                         : Resources2.LocalizedStrings.av();
                     page.RenderNotes(UpdateInfo.ReleaseNotes, page.UpdatePanel);
-                    page.ProxyStatusText.Text = Resources2.LocalizedStrings.acG();
+                    page.UpdateCheckStatusText.Text = Resources2.LocalizedStrings.acG();
                 }
                 else if (Owner.IsManualCheck)
                 {
                     page.ProxyBorder.Visibility = Visibility.Collapsed;
-                    page.GeneralBorder.Visibility = Visibility.Collapsed;
-                    page.ProxyStatusText.Text = UpdateInfo.Success ? Resources2.LocalizedStrings.acg() : Resources2.LocalizedStrings.Ll();
+                    page.UpdatePromptBorder.Visibility = Visibility.Collapsed;
+                    page.UpdateCheckStatusText.Text = UpdateInfo.Success ? Resources2.LocalizedStrings.acg() : Resources2.LocalizedStrings.Ll();
                 }
                 if (Owner.IsManualCheck)
                 {
-                    page.ProxyTestButton.IsEnabled = true;
+                    page.CheckUpdateButton.IsEnabled = true;
                 }
             }
         }

@@ -170,7 +170,7 @@ public sealed partial class SettingsPage : Page
         // in flight is dropped rather than queued, so two downloads never race to write the cache.
         if (IsSwitchingLiveSource) return;
         IsSwitchingLiveSource = true;
-        BackupInfoBar.IsOpen = false;
+        LiveSourceInfoBar.IsOpen = false;
 
         // The previous active id is read before the loop below flips IsActive, so the
         // empty-playlist and failure paths can restore the same selection the user had before this

@@ -38,10 +38,10 @@ namespace CatPawPlayer.WinUI.Pages
         {
             this.InitializeComponent();
             ApplyOptionTags();
-            if (ProfileList != null) ProfileList.ItemsSource = liveSourceItems;
-            if (HistoryList != null) HistoryList.ItemsSource = mediaServerConfigs;
-            if (ThemeList != null) ThemeList.ItemsSource = subscriptionItems;
-            if (ShortcutList != null) ShortcutList.ItemsSource = siteSources;
+            if (LiveSourceList != null) LiveSourceList.ItemsSource = liveSourceItems;
+            if (MediaServerList != null) MediaServerList.ItemsSource = mediaServerConfigs;
+            if (SubscriptionList != null) SubscriptionList.ItemsSource = subscriptionItems;
+            if (SiteList != null) SiteList.ItemsSource = siteSources;
             LoadSettings();
             RefreshSubscriptionsView();
             RefreshLiveSources();
@@ -77,24 +77,24 @@ namespace CatPawPlayer.WinUI.Pages
         /// </summary>
         private void ApplyOptionTags()
         {
-            SortNameOption.Tag = Resources2.LocalizedStrings.Bb();
-            SortDateOption.Tag = Resources2.LocalizedStrings.BB();
-            TagModeAllOption.Tag = Resources2.LocalizedStrings.aX();
-            TagModeAnyOption.Tag = Resources2.LocalizedStrings.iN();
-            ThemeLightOption.Tag = Resources2.LocalizedStrings.ax();
-            ThemeDarkOption.Tag = Resources2.LocalizedStrings.uV();
-            ThemeSystemOption.Tag = Resources2.LocalizedStrings.Qy();
+            ThemeLightOption.Tag = Resources2.LocalizedStrings.Bb();
+            ThemeDarkOption.Tag = Resources2.LocalizedStrings.BB();
+            LanguagePrimaryOption.Tag = Resources2.LocalizedStrings.aX();
+            LanguageEnglishOption.Tag = Resources2.LocalizedStrings.iN();
+            MetadataDefaultOption.Tag = Resources2.LocalizedStrings.ax();
+            MetadataDoubanOption.Tag = Resources2.LocalizedStrings.uV();
+            MetadataTmdbOption.Tag = Resources2.LocalizedStrings.Qy();
             // 外部播放器类型、缓存档位、首页横幅来源、弹幕来源
-            ((ComboBoxItem)UnitCombo.Items[0]).Tag = Resources2.LocalizedStrings.OV();
-            ((ComboBoxItem)UnitCombo.Items[1]).Tag = Resources2.LocalizedStrings.Pc();
-            ((ComboBoxItem)UnitCombo.Items[2]).Tag = Resources2.LocalizedStrings.Qx();
-            ((ComboBoxItem)UnitCombo.Items[3]).Tag = Resources2.LocalizedStrings.Pd();
-            ((ComboBoxItem)PriorityCombo.Items[0]).Tag = Resources2.LocalizedStrings.OZ();
-            ((ComboBoxItem)PriorityCombo.Items[1]).Tag = Resources2.LocalizedStrings.OY();
-            ((ComboBoxItem)PriorityCombo.Items[2]).Tag = Resources2.LocalizedStrings.Oy();
-            ((ComboBoxItem)DecoderCombo.Items[1]).Tag = Resources2.LocalizedStrings.Qg();
-            ((ComboBoxItem)CacheSizeCombo.Items[0]).Tag = Resources2.LocalizedStrings.QZ();
-            ((ComboBoxItem)CacheSizeCombo.Items[1]).Tag = Resources2.LocalizedStrings.UK();
+            ((ComboBoxItem)ExternalPlayerTypeCombo.Items[0]).Tag = Resources2.LocalizedStrings.OV();
+            ((ComboBoxItem)ExternalPlayerTypeCombo.Items[1]).Tag = Resources2.LocalizedStrings.Pc();
+            ((ComboBoxItem)ExternalPlayerTypeCombo.Items[2]).Tag = Resources2.LocalizedStrings.Qx();
+            ((ComboBoxItem)ExternalPlayerTypeCombo.Items[3]).Tag = Resources2.LocalizedStrings.Pd();
+            ((ComboBoxItem)PlayerCacheSizeCombo.Items[0]).Tag = Resources2.LocalizedStrings.OZ();
+            ((ComboBoxItem)PlayerCacheSizeCombo.Items[1]).Tag = Resources2.LocalizedStrings.OY();
+            ((ComboBoxItem)PlayerCacheSizeCombo.Items[2]).Tag = Resources2.LocalizedStrings.Oy();
+            ((ComboBoxItem)HeroBannerSourceCombo.Items[1]).Tag = Resources2.LocalizedStrings.Qg();
+            ((ComboBoxItem)DanmakuSourceCombo.Items[0]).Tag = Resources2.LocalizedStrings.QZ();
+            ((ComboBoxItem)DanmakuSourceCombo.Items[1]).Tag = Resources2.LocalizedStrings.UK();
         }
 
         private void LoadSettings()
@@ -108,13 +108,13 @@ namespace CatPawPlayer.WinUI.Pages
             var settings = App.Settings.LoadSettings();
 
             // 播放器设置
-            MinimizeToggle.IsOn = settings.UseExternalMpv;
+            UseExternalPlayerToggle.IsOn = settings.UseExternalMpv;
             // The two panels are mutually exclusive: the internal player panel shows only when the
             // external player is off, and the external player panel only when it is on.
-            RetryPanel.Visibility = settings.UseExternalMpv
+            InternalPlayerPanel.Visibility = settings.UseExternalMpv
                 ? Visibility.Collapsed
                 : Visibility.Visible;
-            TimeoutPanel.Visibility = settings.UseExternalMpv
+            ExternalPlayerPanel.Visibility = settings.UseExternalMpv
                 ? Visibility.Visible
                 : Visibility.Collapsed;
 
@@ -123,9 +123,9 @@ namespace CatPawPlayer.WinUI.Pages
             // When no item Tag matches the saved engine, the first item is selected, so an unknown
             // stored value shows as item 0 without being rewritten in settings.
             int engineIndex = 0;
-            for (int i = 0; i < StartupPageCombo.Items.Count; i++)
+            for (int i = 0; i < PlayerEngineCombo.Items.Count; i++)
             {
-                if (StartupPageCombo.Items[i] is ComboBoxItem item)
+                if (PlayerEngineCombo.Items[i] is ComboBoxItem item)
                 {
                     if (string.Equals(item.Tag?.ToString(), engine, StringComparison.OrdinalIgnoreCase))
                     {
@@ -134,16 +134,16 @@ namespace CatPawPlayer.WinUI.Pages
                     }
                 }
             }
-            StartupPageCombo.SelectedIndex = engineIndex;
+            PlayerEngineCombo.SelectedIndex = engineIndex;
 
-            StartupToggle.IsOn = settings.EnablePlayerCache;
+            PlayerCacheToggle.IsOn = settings.EnablePlayerCache;
 
             // 设置播放器缓存大小下拉框
             var cacheSize = settings.PlayerCacheSize ?? Resources2.LocalizedStrings.OZ();
             int cacheIndex = 0;
-            for (int i = 0; i < PriorityCombo.Items.Count; i++)
+            for (int i = 0; i < PlayerCacheSizeCombo.Items.Count; i++)
             {
-                if (PriorityCombo.Items[i] is ComboBoxItem item)
+                if (PlayerCacheSizeCombo.Items[i] is ComboBoxItem item)
                 {
                     if (string.Equals(item.Tag?.ToString(), cacheSize, StringComparison.OrdinalIgnoreCase))
                     {
@@ -152,19 +152,19 @@ namespace CatPawPlayer.WinUI.Pages
                     }
                 }
             }
-            PriorityCombo.SelectedIndex = cacheIndex;
+            PlayerCacheSizeCombo.SelectedIndex = cacheIndex;
             // The cache size list is editable only while the cache toggle is on;
             // OnPlayerCacheToggled keeps the same rule after load.
-            PriorityCombo.IsEnabled = settings.EnablePlayerCache;
+            PlayerCacheSizeCombo.IsEnabled = settings.EnablePlayerCache;
 
             var preloadValue = settings.PreloadNextEpisodePercent;
             // Item 3 is the fallback when no Tag parses to within 0.01 of the saved percentage;
             // Tags are parsed with the invariant culture so that a "." decimal reads the same
             // under any system locale.
             int preloadIndex = 3;
-            for (int i = 0; i < ThreadsCombo.Items.Count; i++)
+            for (int i = 0; i < PreloadPercentCombo.Items.Count; i++)
             {
-                if (ThreadsCombo.Items[i] is ComboBoxItem item)
+                if (PreloadPercentCombo.Items[i] is ComboBoxItem item)
                 {
                     if (double.TryParse(item.Tag?.ToString(), System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out var value) &&
@@ -175,16 +175,16 @@ namespace CatPawPlayer.WinUI.Pages
                     }
                 }
             }
-            ThreadsCombo.SelectedIndex = preloadIndex;
+            PreloadPercentCombo.SelectedIndex = preloadIndex;
 
             // 外部播放器类型
             var externalType = settings.ExternalPlayerType ?? Resources2.LocalizedStrings.OV();
 
             // 设置下拉框选中项
             int selectedIndex = 0;
-            for (int i = 0; i < UnitCombo.Items.Count; i++)
+            for (int i = 0; i < ExternalPlayerTypeCombo.Items.Count; i++)
             {
-                if (UnitCombo.Items[i] is ComboBoxItem item)
+                if (ExternalPlayerTypeCombo.Items[i] is ComboBoxItem item)
                 {
                     if (string.Equals(item.Tag?.ToString(), externalType, StringComparison.OrdinalIgnoreCase))
                     {
@@ -193,11 +193,11 @@ namespace CatPawPlayer.WinUI.Pages
                     }
                 }
             }
-            UnitCombo.SelectedIndex = selectedIndex;
+            ExternalPlayerTypeCombo.SelectedIndex = selectedIndex;
 
             // 加载路径
             var path = settings.GetPlayerPath(externalType);
-            TimeoutBox.Text = path;
+            PlayerPathBox.Text = path;
             UpdatePlayerPathStatus(path, externalType);
 
             // 外观设置 - 主题
@@ -207,18 +207,18 @@ namespace CatPawPlayer.WinUI.Pages
             // option.
             if (theme == Resources2.LocalizedStrings.Bb())
             {
-            SortOptions.SelectedIndex = 0;
-                if (SortNameOption != null) SortNameOption.IsChecked = true;
+            ThemeOptions.SelectedIndex = 0;
+                if (ThemeLightOption != null) ThemeLightOption.IsChecked = true;
             }
             else if (theme == Resources2.LocalizedStrings.BB())
             {
-                SortOptions.SelectedIndex = 1;
-                if (SortDateOption != null) SortDateOption.IsChecked = true;
+                ThemeOptions.SelectedIndex = 1;
+                if (ThemeDarkOption != null) ThemeDarkOption.IsChecked = true;
             }
             else // System
             {
-                SortOptions.SelectedIndex = 2;
-                if (SortSizeOption != null) SortSizeOption.IsChecked = true;
+                ThemeOptions.SelectedIndex = 2;
+                if (ThemeSystemOption != null) ThemeSystemOption.IsChecked = true;
             }
 
             // 外观设置 - 语言
@@ -226,64 +226,64 @@ namespace CatPawPlayer.WinUI.Pages
             // Only an exact match with the secondary language, ignoring case, selects option 1;
             // null or any other value selects option 0.
             var isEnglish = string.Equals(language, Resources2.LocalizedStrings.iN(), StringComparison.OrdinalIgnoreCase);
-            TagModeOptions.SelectedIndex = isEnglish ? 1 : 0;
-            if (TagModeAllOption != null) TagModeAllOption.IsChecked = !isEnglish;
-            if (TagModeAnyOption != null) TagModeAnyOption.IsChecked = isEnglish;
+            LanguageOptions.SelectedIndex = isEnglish ? 1 : 0;
+            if (LanguagePrimaryOption != null) LanguagePrimaryOption.IsChecked = !isEnglish;
+            if (LanguageEnglishOption != null) LanguageEnglishOption.IsChecked = isEnglish;
             
             // 外观设置 - 主题色
             ApplyAccentColor(settings.AccentColor);
             UpdateAppIconStyleSelection(settings.AppIconStyle);
-            LowLatencyToggle.IsOn = settings.ShowCardSubtitle;
-            VsyncToggle.IsOn = settings.ShowCardBadge;
-            HardwareDecodeToggle.IsOn = settings.ShowHeroBanner;
+            ShowCardSubtitleToggle.IsOn = settings.ShowCardSubtitle;
+            ShowCardBadgeToggle.IsOn = settings.ShowCardBadge;
+            ShowHeroBannerToggle.IsOn = settings.ShowHeroBanner;
             HeroBannerSourcePanel.Visibility = settings.ShowHeroBanner ? Visibility.Visible : Visibility.Collapsed;
             var heroSource = settings.HeroBannerSource ?? Resources2.LocalizedStrings.aR();
-            for (int i = 0; i < DecoderCombo.Items.Count; i++)
+            for (int i = 0; i < HeroBannerSourceCombo.Items.Count; i++)
             {
-                if (DecoderCombo.Items[i] is ComboBoxItem item &&
+                if (HeroBannerSourceCombo.Items[i] is ComboBoxItem item &&
                     string.Equals(item.Tag?.ToString(), heroSource, StringComparison.OrdinalIgnoreCase))
                 {
-                    DecoderCombo.SelectedIndex = i;
+                    HeroBannerSourceCombo.SelectedIndex = i;
                     break;
                 }
             }
             // SelectedIndex is -1 when nothing matched; the first item is then chosen, and a combo
             // with no items keeps -1.
-            if (DecoderCombo.SelectedIndex < 0 && DecoderCombo.Items.Count > 0)
+            if (HeroBannerSourceCombo.SelectedIndex < 0 && HeroBannerSourceCombo.Items.Count > 0)
             {
-                DecoderCombo.SelectedIndex = 0;
+                HeroBannerSourceCombo.SelectedIndex = 0;
             }
 
             // 元数据刮削设置
             var metadataProvider = settings.MetadataProvider?.ToUpperInvariant();
             if (metadataProvider == Resources2.LocalizedStrings.uV())
             {
-                QualityOptions.SelectedIndex = 1;
-                if (ThemeDarkOption != null) ThemeDarkOption.IsChecked = true;
+                MetadataProviderOptions.SelectedIndex = 1;
+                if (MetadataDoubanOption != null) MetadataDoubanOption.IsChecked = true;
             }
             else if (metadataProvider == Resources2.LocalizedStrings.Qy())
             {
-                QualityOptions.SelectedIndex = 2;
-                if (ThemeSystemOption != null) ThemeSystemOption.IsChecked = true;
+                MetadataProviderOptions.SelectedIndex = 2;
+                if (MetadataTmdbOption != null) MetadataTmdbOption.IsChecked = true;
             }
             else
             {
-                QualityOptions.SelectedIndex = 0;
-                if (ThemeLightOption != null) ThemeLightOption.IsChecked = true;
+                MetadataProviderOptions.SelectedIndex = 0;
+                if (MetadataDefaultOption != null) MetadataDefaultOption.IsChecked = true;
             }
             // Visibility uses a case-insensitive comparison of the raw setting, so it agrees with
             // the selection above only for values whose upper-case form equals the constant.
             var isTmdb = string.Equals(settings.MetadataProvider, Resources2.LocalizedStrings.Qy(), StringComparison.OrdinalIgnoreCase);
-            QualityPanel.Visibility = isTmdb ? Visibility.Visible : Visibility.Collapsed;
+            TmdbPanel.Visibility = isTmdb ? Visibility.Visible : Visibility.Collapsed;
             
-            UserAgentBox.Text = settings.TmdbApiKey ?? string.Empty;
+            TmdbApiKeyBox.Text = settings.TmdbApiKey ?? string.Empty;
             
             var baseUrl = settings.TmdbApiBaseUrl ?? Resources2.LocalizedStrings.QX();
             int apiIndex = -1;
             
-            for (int i = 0; i < SubtitleCombo.Items.Count; i++)
+            for (int i = 0; i < TmdbApiBaseUrlCombo.Items.Count; i++)
             {
-                if (SubtitleCombo.Items[i] is ComboBoxItem item)
+                if (TmdbApiBaseUrlCombo.Items[i] is ComboBoxItem item)
                 {
                     // 将 object 转换为 string 再比较
                     if (string.Equals(item.Content?.ToString(), baseUrl, StringComparison.OrdinalIgnoreCase))
@@ -296,144 +296,144 @@ namespace CatPawPlayer.WinUI.Pages
 
             if (apiIndex >= 0)
             {
-                SubtitleCombo.SelectedIndex = apiIndex;
+                TmdbApiBaseUrlCombo.SelectedIndex = apiIndex;
             }
             else
             {
                 // 如果是自定义的，清空选中状态，并填入输入框
-                SubtitleCombo.SelectedIndex = -1;
-                SubtitleCombo.Text = baseUrl;
+                TmdbApiBaseUrlCombo.SelectedIndex = -1;
+                TmdbApiBaseUrlCombo.Text = baseUrl;
             }
 
-            ResumeToggle.IsOn = settings.ShowEpisodeOverview;
-            AutoPlayToggle.IsOn = settings.UseTmdbLogo;
+            ShowEpisodeOverviewToggle.IsOn = settings.ShowEpisodeOverview;
+            UseTmdbLogoToggle.IsOn = settings.UseTmdbLogo;
 
             // 弹幕设置
-            PrefetchToggle.IsOn = settings.EnableDanmaku;
-            NotifyTitlePanel.Visibility = settings.EnableDanmaku ? Visibility.Visible : Visibility.Collapsed;
+            DanmakuToggle.IsOn = settings.EnableDanmaku;
+            DanmakuPanel.Visibility = settings.EnableDanmaku ? Visibility.Visible : Visibility.Collapsed;
 
             // API 主配置
-            CacheDirBox.Text = settings.DanmakuApiName ?? Resources2.LocalizedStrings.av();
-            CacheLimitBox.Text = settings.DanmakuApiUrl ?? Resources2.LocalizedStrings.av();
+            DanmakuApiNameBox.Text = settings.DanmakuApiName ?? Resources2.LocalizedStrings.av();
+            DanmakuApiUrlBox.Text = settings.DanmakuApiUrl ?? Resources2.LocalizedStrings.av();
 
             // API 辅配置
-            BitrateBox.Text = settings.DanmakuApiName2 ?? Resources2.LocalizedStrings.av();
-            BufferBox.Text = settings.DanmakuApiUrl2 ?? Resources2.LocalizedStrings.av();
+            DanmakuApiName2Box.Text = settings.DanmakuApiName2 ?? Resources2.LocalizedStrings.av();
+            DanmakuApiUrl2Box.Text = settings.DanmakuApiUrl2 ?? Resources2.LocalizedStrings.av();
 
             // 來源優先級
             var srcPref = settings.DanmakuSourcePreference ?? Resources2.LocalizedStrings.QZ();
-            for (int i = 0; i < CacheSizeCombo.Items.Count; i++)
+            for (int i = 0; i < DanmakuSourceCombo.Items.Count; i++)
             {
-                if (CacheSizeCombo.Items[i] is ComboBoxItem item &&
+                if (DanmakuSourceCombo.Items[i] is ComboBoxItem item &&
                     string.Equals(item.Tag?.ToString(), srcPref, StringComparison.OrdinalIgnoreCase))
                 {
-                    CacheSizeCombo.SelectedIndex = i;
+                    DanmakuSourceCombo.SelectedIndex = i;
                     break;
                 }
             }
-            if (CacheSizeCombo.SelectedIndex < 0)
-                CacheSizeCombo.SelectedIndex = 0;
+            if (DanmakuSourceCombo.SelectedIndex < 0)
+                DanmakuSourceCombo.SelectedIndex = 0;
 
             // The stored opacity is a fraction; for example 0.55 becomes 55 after truncation, and
             // the result is held within 10 to 100, so 0.05 shows as 10.
-            VolumeSlider.Value = Math.Clamp((int)(settings.DanmakuOpacity * 100), 10, 100);
-            VolumeLabel.Text = $"{(int)VolumeSlider.Value}{Resources2.LocalizedStrings.Uc()}";
+            DanmakuOpacitySlider.Value = Math.Clamp((int)(settings.DanmakuOpacity * 100), 10, 100);
+            DanmakuOpacityText.Text = $"{(int)DanmakuOpacitySlider.Value}{Resources2.LocalizedStrings.Uc()}";
 
             // The Tag is compared with the number's current-culture text, so Tags must match
             // ToString output exactly; item 1 is the fallback.
             var fontSize = settings.DanmakuFontSize.ToString();
-            for (int i = 0; i < FontCombo.Items.Count; i++)
+            for (int i = 0; i < DanmakuFontSizeCombo.Items.Count; i++)
             {
-                if (FontCombo.Items[i] is ComboBoxItem item &&
+                if (DanmakuFontSizeCombo.Items[i] is ComboBoxItem item &&
                     string.Equals(item.Tag?.ToString(), fontSize, StringComparison.OrdinalIgnoreCase))
                 {
-                    FontCombo.SelectedIndex = i;
+                    DanmakuFontSizeCombo.SelectedIndex = i;
                     break;
                 }
             }
-            if (FontCombo.SelectedIndex < 0)
-                FontCombo.SelectedIndex = 1;
+            if (DanmakuFontSizeCombo.SelectedIndex < 0)
+                DanmakuFontSizeCombo.SelectedIndex = 1;
 
             var danmakuArea = settings.DanmakuArea ?? Resources2.LocalizedStrings.hS(); ;
-            for (int i = 0; i < RegionCombo.Items.Count; i++)
+            for (int i = 0; i < DanmakuAreaCombo.Items.Count; i++)
             {
-                if (RegionCombo.Items[i] is ComboBoxItem item &&
+                if (DanmakuAreaCombo.Items[i] is ComboBoxItem item &&
                     string.Equals(item.Tag?.ToString(), danmakuArea, StringComparison.OrdinalIgnoreCase))
                 {
-                    RegionCombo.SelectedIndex = i;
+                    DanmakuAreaCombo.SelectedIndex = i;
                     break;
                 }
             }
-            if (RegionCombo.SelectedIndex < 0)
-                RegionCombo.SelectedIndex = 3;
+            if (DanmakuAreaCombo.SelectedIndex < 0)
+                DanmakuAreaCombo.SelectedIndex = 3;
 
             // Two forms are tried: one formatted with the given pattern in the invariant culture,
             // and the plain ToString form, so a Tag written either way matches.
             var danmakuSpeed = settings.DanmakuSpeed.ToString(Resources2.LocalizedStrings.TA(), System.Globalization.CultureInfo.InvariantCulture);
-            for (int i = 0; i < LanguageCombo.Items.Count; i++)
+            for (int i = 0; i < DanmakuSpeedCombo.Items.Count; i++)
             {
-                if (LanguageCombo.Items[i] is ComboBoxItem item &&
+                if (DanmakuSpeedCombo.Items[i] is ComboBoxItem item &&
                     (string.Equals(item.Tag?.ToString(), danmakuSpeed, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(item.Tag?.ToString(), settings.DanmakuSpeed.ToString(), StringComparison.OrdinalIgnoreCase)))
                 {
-                    LanguageCombo.SelectedIndex = i;
+                    DanmakuSpeedCombo.SelectedIndex = i;
                     break;
                 }
             }
-            if (LanguageCombo.SelectedIndex < 0)
-                LanguageCombo.SelectedIndex = 1;
+            if (DanmakuSpeedCombo.SelectedIndex < 0)
+                DanmakuSpeedCombo.SelectedIndex = 1;
 
-            ExportTagsCheck.IsChecked = settings.DanmakuFilterTop;
-            ExportHistoryCheck.IsChecked = settings.DanmakuFilterBottom;
-            ExportSettingsCheck.IsChecked = settings.DanmakuFilterColor;
+            DanmakuFilterTopCheck.IsChecked = settings.DanmakuFilterTop;
+            DanmakuFilterBottomCheck.IsChecked = settings.DanmakuFilterBottom;
+            DanmakuFilterColorCheck.IsChecked = settings.DanmakuFilterColor;
 
             // 字幕设置
-            NotifySoundToggle.IsOn = settings.EnableSubtitles;
-            NotifyPanel.Visibility = settings.EnableSubtitles ? Visibility.Visible : Visibility.Collapsed;
+            SubtitlesToggle.IsOn = settings.EnableSubtitles;
+            SubtitlePanel.Visibility = settings.EnableSubtitles ? Visibility.Visible : Visibility.Collapsed;
 
             var subFontSize = settings.SubtitleFontSize.ToString();
-            for (int i = 0; i < NotifyDurationCombo.Items.Count; i++)
+            for (int i = 0; i < SubtitleFontSizeCombo.Items.Count; i++)
             {
-                if (NotifyDurationCombo.Items[i] is ComboBoxItem item &&
+                if (SubtitleFontSizeCombo.Items[i] is ComboBoxItem item &&
                     string.Equals(item.Tag?.ToString(), subFontSize, StringComparison.OrdinalIgnoreCase))
                 {
-                    NotifyDurationCombo.SelectedIndex = i;
+                    SubtitleFontSizeCombo.SelectedIndex = i;
                     break;
                 }
             }
-            if (NotifyDurationCombo.SelectedIndex < 0)
-                NotifyDurationCombo.SelectedIndex = 1;
+            if (SubtitleFontSizeCombo.SelectedIndex < 0)
+                SubtitleFontSizeCombo.SelectedIndex = 1;
 
             var subColor = settings.SubtitleColor ?? Resources2.LocalizedStrings.HZ();
-            for (int i = 0; i < NotifyCombo.Items.Count; i++)
+            for (int i = 0; i < SubtitleColorCombo.Items.Count; i++)
             {
-                if (NotifyCombo.Items[i] is ComboBoxItem item &&
+                if (SubtitleColorCombo.Items[i] is ComboBoxItem item &&
                     string.Equals(item.Tag?.ToString(), subColor, StringComparison.OrdinalIgnoreCase))
                 {
-                    NotifyCombo.SelectedIndex = i;
+                    SubtitleColorCombo.SelectedIndex = i;
                     break;
                 }
             }
-            if (NotifyCombo.SelectedIndex < 0)
-                NotifyCombo.SelectedIndex = 0;
+            if (SubtitleColorCombo.SelectedIndex < 0)
+                SubtitleColorCombo.SelectedIndex = 0;
 
             // 片头片尾
-            ConfirmDeleteToggle.IsOn = settings.AutoSkipIntro;
-            ShowHiddenToggle.IsOn = settings.AutoSkipOutro;
+            AutoSkipIntroToggle.IsOn = settings.AutoSkipIntro;
+            AutoSkipOutroToggle.IsOn = settings.AutoSkipOutro;
 
             // 片头片尾数据库
             var introOutroDb = settings.IntroOutroDatabase ?? Resources2.LocalizedStrings.dh();
-            for (int i = 0; i < SortCombo.Items.Count; i++)
+            for (int i = 0; i < IntroOutroDatabaseCombo.Items.Count; i++)
             {
-                if (SortCombo.Items[i] is ComboBoxItem item &&
+                if (IntroOutroDatabaseCombo.Items[i] is ComboBoxItem item &&
                     string.Equals(item.Tag?.ToString(), introOutroDb, StringComparison.OrdinalIgnoreCase))
                 {
-                    SortCombo.SelectedIndex = i;
+                    IntroOutroDatabaseCombo.SelectedIndex = i;
                     break;
                 }
             }
-            if (SortCombo.SelectedIndex < 0)
-                SortCombo.SelectedIndex = 0;
+            if (IntroOutroDatabaseCombo.SelectedIndex < 0)
+                IntroOutroDatabaseCombo.SelectedIndex = 0;
             
             // 更新版本显示
             try
@@ -442,7 +442,7 @@ namespace CatPawPlayer.WinUI.Pages
                 // The version string uses only Major, Minor and Build, dropping Revision; a null
                 // version shows a fixed text instead.
                 var verString = ver is null ? Resources2.LocalizedStrings.uv() : $"{ver.Major}{Resources2.LocalizedStrings.hz()}{ver.Minor}{Resources2.LocalizedStrings.hz()}{ver.Build}";
-                ProxyDetailText.Text = Localization.IsEnglish
+                CurrentVersionText.Text = Localization.IsEnglish
                     ? Resources2.LocalizedStrings.uX() + verString + Resources2.LocalizedStrings.ux()
                     : Resources2.LocalizedStrings.uW() + verString + Resources2.LocalizedStrings.uw();
             }
@@ -453,9 +453,9 @@ namespace CatPawPlayer.WinUI.Pages
             // 构建信息
             try
             {
-                if (ProxyLabel != null)
+                if (DeviceIdText != null)
                 {
-                    ProxyLabel.Text = global::CatPawPlayer.WinUI.Services.RemoteGuardService.GetDeviceId();
+                    DeviceIdText.Text = global::CatPawPlayer.WinUI.Services.RemoteGuardService.GetDeviceId();
                 }
             }
             catch { }
@@ -468,7 +468,7 @@ namespace CatPawPlayer.WinUI.Pages
         /// </summary>
         private string GetSelectedPlayerType()
         {
-            if (UnitCombo?.SelectedItem is ComboBoxItem item && item.Tag != null)
+            if (ExternalPlayerTypeCombo?.SelectedItem is ComboBoxItem item && item.Tag != null)
             {
                 // An item Tag whose ToString returns null falls back to the same default as having
                 // no selection.
@@ -506,33 +506,33 @@ namespace CatPawPlayer.WinUI.Pages
             var playerName = GetPlayerDisplayName(playerType);
             var isEnglish = Localization.IsEnglish;
             
-            // The apply button is enabled only when the path names an existing file; an empty path
+            // The test button is enabled only when the path names an existing file; an empty path
             // and a missing file both disable it and differ only in message and colour.
             if (string.IsNullOrWhiteSpace(path))
             {
-                TimeoutLabel.Text = isEnglish
+                PlayerPathStatusText.Text = isEnglish
                 ? Resources2.LocalizedStrings.VA() + playerName + Resources2.LocalizedStrings.Va()
                 : Resources2.LocalizedStrings.uZ() + playerName + Resources2.LocalizedStrings.uz();
                 // The brushes are looked up by key in application resources; a missing key throws
                 // here.
-                TimeoutLabel.Foreground = (Brush)Application.Current.Resources[Resources2.LocalizedStrings.rF()];
-                TimeoutApplyButton.IsEnabled = false;
+                PlayerPathStatusText.Foreground = (Brush)Application.Current.Resources[Resources2.LocalizedStrings.rF()];
+                TestPlayerButton.IsEnabled = false;
             }
             else if (File.Exists(path))
             {
-                TimeoutLabel.Text = isEnglish
+                PlayerPathStatusText.Text = isEnglish
                     ? Resources2.LocalizedStrings.VC() + playerName + Resources2.LocalizedStrings.Vc()
                     : Resources2.LocalizedStrings.VB() + playerName + Resources2.LocalizedStrings.Vb();
-                TimeoutLabel.Foreground = (Brush)Application.Current.Resources[Resources2.LocalizedStrings.VD()];
-                TimeoutApplyButton.IsEnabled = true;
+                PlayerPathStatusText.Foreground = (Brush)Application.Current.Resources[Resources2.LocalizedStrings.VD()];
+                TestPlayerButton.IsEnabled = true;
             }
             else
             {
-                TimeoutLabel.Text = isEnglish
+                PlayerPathStatusText.Text = isEnglish
                     ? Resources2.LocalizedStrings.Ve() + playerName + Resources2.LocalizedStrings.VF()
                     : Resources2.LocalizedStrings.Vd() + playerName + Resources2.LocalizedStrings.VE();
-                TimeoutLabel.Foreground = (Brush)Application.Current.Resources[Resources2.LocalizedStrings.Vf()];
-                TimeoutApplyButton.IsEnabled = false;
+                PlayerPathStatusText.Foreground = (Brush)Application.Current.Resources[Resources2.LocalizedStrings.Vf()];
+                TestPlayerButton.IsEnabled = false;
             }
         }
 
@@ -541,9 +541,9 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             // The radio group index is synced to the choice before saving so the two stay
             // consistent when the handler is raised without the group having changed.
-            if (TagModeOptions != null && TagModeOptions.SelectedIndex != 0)
+            if (LanguageOptions != null && LanguageOptions.SelectedIndex != 0)
             {
-                TagModeOptions.SelectedIndex = 0;
+                LanguageOptions.SelectedIndex = 0;
             }
             var settings = App.Settings.LoadSettings();
             // Saving and ApplyLanguage run only when the language actually changes, so rechecking
@@ -559,9 +559,9 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnLanguageSecondaryChecked(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
-            if (TagModeOptions != null && TagModeOptions.SelectedIndex != 1)
+            if (LanguageOptions != null && LanguageOptions.SelectedIndex != 1)
             {
-                TagModeOptions.SelectedIndex = 1;
+                LanguageOptions.SelectedIndex = 1;
             }
             var settings = App.Settings.LoadSettings();
             if (settings.Language != Resources2.LocalizedStrings.iN())
@@ -577,7 +577,7 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             // An item without a Tag, or no selection, saves the default engine rather than null.
-            var engine = (StartupPageCombo?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.Qx();
+            var engine = (PlayerEngineCombo?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.Qx();
             var settings = App.Settings.LoadSettings();
             settings.InternalPlayerEngine = engine;
             App.Settings.SaveSettings(settings);
@@ -588,15 +588,15 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             var settings = App.Settings.LoadSettings();
-            settings.EnablePlayerCache = StartupToggle.IsOn;
+            settings.EnablePlayerCache = PlayerCacheToggle.IsOn;
             App.Settings.SaveSettings(settings);
 
             // 启用/禁用缓存大小下拉框
-            if (PriorityCombo != null)
+            if (PlayerCacheSizeCombo != null)
             {
                 // The list is enabled from the toggle value just saved, matching the rule applied
                 // in LoadSettings.
-                PriorityCombo.IsEnabled = StartupToggle.IsOn;
+                PlayerCacheSizeCombo.IsEnabled = PlayerCacheToggle.IsOn;
             }
         }
 
@@ -605,7 +605,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             // No selection saves the default size, so settings never receive a null cache size
             // from this handler.
-            var cacheSize = (PriorityCombo?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.OZ();
+            var cacheSize = (PlayerCacheSizeCombo?.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? Resources2.LocalizedStrings.OZ();
             var settings = App.Settings.LoadSettings();
             settings.PlayerCacheSize = cacheSize;
             App.Settings.SaveSettings(settings);

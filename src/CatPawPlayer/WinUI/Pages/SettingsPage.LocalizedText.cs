@@ -22,22 +22,22 @@ public sealed partial class SettingsPage : Page
 
         if (ThemeStatusLabel != null)
             ThemeStatusLabel.Text = eng ? Resources2.LocalizedStrings.vN() : Resources2.LocalizedStrings.vm();
-        if (ThemeExportButton != null)
-            ThemeExportButton.Content = eng ? Resources2.LocalizedStrings.vO() : Resources2.LocalizedStrings.vn();
+        if (RefreshSubscriptionsButton != null)
+            RefreshSubscriptionsButton.Content = eng ? Resources2.LocalizedStrings.vO() : Resources2.LocalizedStrings.vn();
         if (ThemeHintLabel != null)
             ThemeHintLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.jU());
-        if (ThemePathBox != null)
-            ThemePathBox.PlaceholderText = eng ? Resources2.LocalizedStrings.vP() : Resources2.LocalizedStrings.vo();
-        if (ThemeNameBox != null)
-            ThemeNameBox.PlaceholderText = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.jV());
+        if (SubscriptionNameBox != null)
+            SubscriptionNameBox.PlaceholderText = eng ? Resources2.LocalizedStrings.vP() : Resources2.LocalizedStrings.vo();
+        if (SubscriptionUrlBox != null)
+            SubscriptionUrlBox.PlaceholderText = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.jV());
         if (ThemeApplyButton != null)
             ThemeApplyButton.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.jW());
-        if (ThemeResetButton != null)
-            ThemeResetButton.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.jX());
-        if (CacheDirBox != null)
-            CacheDirBox.PlaceholderText = eng ? Resources2.LocalizedStrings.vQ() : Resources2.LocalizedStrings.vp();
-        if (BitrateBox != null)
-            BitrateBox.PlaceholderText = eng ? Resources2.LocalizedStrings.vR() : Resources2.LocalizedStrings.vq();
+        if (AddSubscriptionButton != null)
+            AddSubscriptionButton.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.jX());
+        if (DanmakuApiNameBox != null)
+            DanmakuApiNameBox.PlaceholderText = eng ? Resources2.LocalizedStrings.vQ() : Resources2.LocalizedStrings.vp();
+        if (DanmakuApiName2Box != null)
+            DanmakuApiName2Box.PlaceholderText = eng ? Resources2.LocalizedStrings.vR() : Resources2.LocalizedStrings.vq();
         if (ThemeLabelText != null)
             ThemeLabelText.Text = eng ? Resources2.LocalizedStrings.vS() : Resources2.LocalizedStrings.vr();
         if (ShortcutHintText != null)
@@ -58,16 +58,16 @@ public sealed partial class SettingsPage : Page
                 ? $"{Resources2.LocalizedStrings.Vq()}{siteSources.Count}{Resources2.LocalizedStrings.bj()}"
                 : $"{Resources2.LocalizedStrings.Vp()}{siteSources.Count}{Resources2.LocalizedStrings.VQ()}";
         if (SidebarLabel != null) SidebarLabel.Text = eng ? Resources2.LocalizedStrings.vU() : Resources2.LocalizedStrings.vt();
-        if (SidebarToggleButton != null) SidebarToggleButton.Content = eng ? Resources2.LocalizedStrings.vV() : Resources2.LocalizedStrings.vu();
+        if (ClearChannelsButton != null) ClearChannelsButton.Content = eng ? Resources2.LocalizedStrings.vV() : Resources2.LocalizedStrings.vu();
         if (BackupLabel != null)
             BackupLabel.Text = eng ? Resources2.LocalizedStrings.vW() : Resources2.LocalizedStrings.vv();
-        if (BackupPathBox != null)
-            BackupPathBox.PlaceholderText = eng ? Resources2.LocalizedStrings.vX() : Resources2.LocalizedStrings.vw();
-        if (BackupNameBox != null)
-            BackupNameBox.PlaceholderText = eng ? Resources2.LocalizedStrings.vY() : Resources2.LocalizedStrings.vx();
+        if (LiveSourceNameBox != null)
+            LiveSourceNameBox.PlaceholderText = eng ? Resources2.LocalizedStrings.vX() : Resources2.LocalizedStrings.vw();
+        if (LiveSourceUrlBox != null)
+            LiveSourceUrlBox.PlaceholderText = eng ? Resources2.LocalizedStrings.vY() : Resources2.LocalizedStrings.vx();
         if (BackupCreateButton != null) BackupCreateButton.Content = eng ? Resources2.LocalizedStrings.Mf() : Resources2.LocalizedStrings.jw();
-        if (BackupRestoreButton != null)
-            BackupRestoreButton.Content = eng ? Resources2.LocalizedStrings.vZ() : Resources2.LocalizedStrings.vy();
+        if (AddLiveSourceButton != null)
+            AddLiveSourceButton.Content = eng ? Resources2.LocalizedStrings.vZ() : Resources2.LocalizedStrings.vy();
 
         if (ProfileHintText != null)
             ProfileHintText.Text = eng ? Resources2.LocalizedStrings.WA() : Resources2.LocalizedStrings.vz();
@@ -83,12 +83,12 @@ public sealed partial class SettingsPage : Page
 
         if (ApiLabel != null) ApiLabel.Text = eng ? Resources2.LocalizedStrings.Wc() : Resources2.LocalizedStrings.WC();
         if (HistoryHintText != null) HistoryHintText.Text = eng ? Resources2.LocalizedStrings.Wd() : Resources2.LocalizedStrings.WD();
-        if (ApiKeyBox != null) ApiKeyBox.PlaceholderText = eng ? Resources2.LocalizedStrings.We() : Resources2.LocalizedStrings.WE();
-        if (ApiSecretBox != null) ApiSecretBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Vw() : Resources2.LocalizedStrings.VW();
-        if (NicknameBox != null) NicknameBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Wf() : Resources2.LocalizedStrings.WF();
-        if (TokenBox != null) TokenBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Wg() : Resources2.LocalizedStrings.WG();
-        if (EndpointBox != null) EndpointBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Vx() : Resources2.LocalizedStrings.VX();
-        if (HistorySearchBox != null) HistorySearchBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Wh() : Resources2.LocalizedStrings.WH();
+        if (ServerNameBox != null) ServerNameBox.PlaceholderText = eng ? Resources2.LocalizedStrings.We() : Resources2.LocalizedStrings.WE();
+        if (ServerUrlBox != null) ServerUrlBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Vw() : Resources2.LocalizedStrings.VW();
+        if (ServerUserBox != null) ServerUserBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Wf() : Resources2.LocalizedStrings.WF();
+        if (ServerPasswordBox != null) ServerPasswordBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Wg() : Resources2.LocalizedStrings.WG();
+        if (ServerTokenBox != null) ServerTokenBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Vx() : Resources2.LocalizedStrings.VX();
+        if (ServerIconUrlBox != null) ServerIconUrlBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Wh() : Resources2.LocalizedStrings.WH();
 
         // A new StackPanel, icon and TextBlock are built on every call, not reused. In WinUI an
         // element can have only one parent. The old panel is dropped when Content is replaced, so
@@ -151,13 +151,13 @@ public sealed partial class SettingsPage : Page
         if (StartupLabel != null) StartupLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kj());
         if (UnitLabel != null) UnitLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kk());
         if (TimeoutHintText != null) TimeoutHintText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kl());
-        if (TimeoutBox != null) TimeoutBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Wq() : Resources2.LocalizedStrings.WQ();
-        if (TimeoutResetButton != null) TimeoutResetButton.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.km());
-        if (TimeoutApplyButton != null) TimeoutApplyButton.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kn());
-        // This call always runs, even when TimeoutBox is null. In that case it gets av() as the
-        // fallback text. It comes after the timeout captions are set, and it also depends on the
-        // player type selected right now.
-        UpdatePlayerPathStatus(TimeoutBox?.Text ?? Resources2.LocalizedStrings.av(), GetSelectedPlayerType());
+        if (PlayerPathBox != null) PlayerPathBox.PlaceholderText = eng ? Resources2.LocalizedStrings.Wq() : Resources2.LocalizedStrings.WQ();
+        if (BrowsePlayerButton != null) BrowsePlayerButton.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.km());
+        if (TestPlayerButton != null) TestPlayerButton.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kn());
+        // This call always runs, even when PlayerPathBox is null. In that case it gets av() as the
+        // fallback text. It comes after the player path captions are set, and it also depends on
+        // the player type selected right now.
+        UpdatePlayerPathStatus(PlayerPathBox?.Text ?? Resources2.LocalizedStrings.av(), GetSelectedPlayerType());
 
         if (SortLabel != null) SortLabel.Text = eng ? Resources2.LocalizedStrings.Wr() : Resources2.LocalizedStrings.WR();
         if (ConfirmDeleteLabel != null) ConfirmDeleteLabel.Text = eng ? Resources2.LocalizedStrings.Ws() : Resources2.LocalizedStrings.WS();
@@ -167,12 +167,12 @@ public sealed partial class SettingsPage : Page
         if (SortHintText != null) SortHintText.Text = eng ? Resources2.LocalizedStrings.Ww() : Resources2.LocalizedStrings.WW();
         if (LoadingText != null) LoadingText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Kk());
         if (TagModeLabel != null) TagModeLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Kl());
-        if (SortNameOption != null) SortNameOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Km());
-        if (SortDateOption != null) SortDateOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Kn());
-        if (SortSizeOption != null) SortSizeOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Ko());
+        if (ThemeLightOption != null) ThemeLightOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Km());
+        if (ThemeDarkOption != null) ThemeDarkOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Kn());
+        if (ThemeSystemOption != null) ThemeSystemOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Ko());
         if (TagLabel != null) TagLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Kh());
-        if (TagModeAllOption != null) TagModeAllOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Ki());
-        if (TagModeAnyOption != null) TagModeAnyOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Kj());
+        if (LanguagePrimaryOption != null) LanguagePrimaryOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Ki());
+        if (LanguageEnglishOption != null) LanguageEnglishOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Kj());
         if (ContactHintText != null) ContactHintText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Kp());
         if (ContactLabel != null) ContactLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Kr());
         if (ContactText != null) ContactText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Ks());
@@ -194,36 +194,36 @@ public sealed partial class SettingsPage : Page
         if (RefreshLabel != null) RefreshLabel.Text = eng ? Resources2.LocalizedStrings.wa() : Resources2.LocalizedStrings.wA();
         if (RestoreStatusText != null) RestoreStatusText.Text = eng ? Resources2.LocalizedStrings.wb() : Resources2.LocalizedStrings.wB();
         if (RestoreHintText != null) RestoreHintText.Text = eng ? Resources2.LocalizedStrings.wc() : Resources2.LocalizedStrings.wC();
-        if (RefreshButton != null) RefreshButton.Content = eng ? Resources2.LocalizedStrings.wd() : Resources2.LocalizedStrings.wD();
-        if (RestoreButton != null) RestoreButton.Content = eng ? Resources2.LocalizedStrings.we() : Resources2.LocalizedStrings.wE();
+        if (ReloadWebButton != null) ReloadWebButton.Content = eng ? Resources2.LocalizedStrings.wd() : Resources2.LocalizedStrings.wD();
+        if (OpenSiteButton != null) OpenSiteButton.Content = eng ? Resources2.LocalizedStrings.we() : Resources2.LocalizedStrings.wE();
         if (QualityHintText != null) QualityHintText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kp());
         if (ScaleLabel != null) ScaleLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kq());
         if (ScaleHintText != null) ScaleHintText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kr());
-        if (ThemeLightOption != null) ThemeLightOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.ks());
-        if (ThemeDarkOption != null) ThemeDarkOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kt());
-        if (ThemeSystemOption != null) ThemeSystemOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.ku());
+        if (MetadataDefaultOption != null) MetadataDefaultOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.ks());
+        if (MetadataDoubanOption != null) MetadataDoubanOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kt());
+        if (MetadataTmdbOption != null) MetadataTmdbOption.Content = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.ku());
         if (SubtitleHintText != null) SubtitleHintText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kv());
-        if (UserAgentBox != null)
-            UserAgentBox.PlaceholderText = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kw());
+        if (TmdbApiKeyBox != null)
+            TmdbApiKeyBox.PlaceholderText = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kw());
         if (SubtitleLabel != null) SubtitleLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kx());
-        if (SubtitleCombo != null) SubtitleCombo.PlaceholderText = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.ky());
+        if (TmdbApiBaseUrlCombo != null) TmdbApiBaseUrlCombo.PlaceholderText = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.ky());
         if (ResumeLabel != null) ResumeLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.kz());
         if (ResumeHintText != null) ResumeHintText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.La());
         if (AutoPlayLabel != null) AutoPlayLabel.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Lb());
         if (AutoPlayHint != null) AutoPlayHint.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.Lc());
         if (PlaybackHintText != null)
             PlaybackHintText.Text = eng ? Resources2.LocalizedStrings.wf() : Resources2.LocalizedStrings.wF();
-        if (ProxyDetailText != null)
+        if (CurrentVersionText != null)
         {
             var v = typeof(App).Assembly.GetName().Version;
             var verStr = v != null ? $"{v.Major}{Resources2.LocalizedStrings.hz()}{v.Minor}{Resources2.LocalizedStrings.hz()}{v.Build}" : Resources2.LocalizedStrings.uv();
             // The version string is placed between a prefix and a suffix for each language, so the
             // English and other-language forms can put different text around the same number.
-            ProxyDetailText.Text = eng
+            CurrentVersionText.Text = eng
                 ? Resources2.LocalizedStrings.uX() + verStr + Resources2.LocalizedStrings.ux()
                 : Resources2.LocalizedStrings.uW() + verStr + Resources2.LocalizedStrings.uw();
         }
-        if (ProxyStatusText != null) ProxyStatusText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.LL());
+        if (UpdateCheckStatusText != null) UpdateCheckStatusText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.LL());
         if (ImportHintText != null) ImportHintText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.LW());
         if (ProxyHintText != null) ProxyHintText.Text = global::App.Configuration.Localization.Translate(Resources2.LocalizedStrings.LX());
         if (ImportStatusText != null)

@@ -20,7 +20,7 @@ namespace CatPawPlayer.WinUI.Pages
             // The Tag is parsed with the invariant culture, so a value like "0.9" reads the same
             // under any system locale. An item whose Tag does not parse leaves the setting
             // unchanged.
-            if (ThreadsCombo?.SelectedItem is ComboBoxItem item
+            if (PreloadPercentCombo?.SelectedItem is ComboBoxItem item
                 && double.TryParse(item.Tag?.ToString(),
                     NumberStyles.Float, CultureInfo.InvariantCulture, out var val))
             {
@@ -33,7 +33,7 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnPlayerPathTextChanged(object sender, TextChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var path = TimeoutBox.Text.Trim();
+            var path = PlayerPathBox.Text.Trim();
             // The path is stored per player type, so each type keeps its own path.
             var playerType = GetSelectedPlayerType();
             var s = App.Settings.LoadSettings();
@@ -54,7 +54,7 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnMetadataProviderSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var selected = QualityOptions.SelectedItem as RadioButton;
+            var selected = MetadataProviderOptions.SelectedItem as RadioButton;
             if (selected == null) return;
             // A missing Tag is stored as "light".
             var provider = selected.Tag?.ToString() ?? "light";
@@ -63,7 +63,7 @@ namespace CatPawPlayer.WinUI.Pages
             App.Settings.SaveSettings(s);
             // The extra panel shows only when the provider equals the localized key, compared
             // case-insensitively.
-            QualityPanel.Visibility = string.Equals(provider, Resources2.LocalizedStrings.Qy(), StringComparison.OrdinalIgnoreCase)
+            TmdbPanel.Visibility = string.Equals(provider, Resources2.LocalizedStrings.Qy(), StringComparison.OrdinalIgnoreCase)
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         }
@@ -72,22 +72,22 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.TmdbApiKey = UserAgentBox!.Text?.Trim();
+            s.TmdbApiKey = TmdbApiKeyBox!.Text?.Trim();
             App.Settings.SaveSettings(s);
         }
 
         private void OnApiBaseUrlSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var item = SubtitleCombo!.SelectedItem as ComboBoxItem;
+            var item = TmdbApiBaseUrlCombo!.SelectedItem as ComboBoxItem;
             // If no list item is selected, the combo's typed text is used instead.
-            ApplyTmdbApiBaseUrl(item?.Content?.ToString() ?? SubtitleCombo!.Text);
+            ApplyTmdbApiBaseUrl(item?.Content?.ToString() ?? TmdbApiBaseUrlCombo!.Text);
         }
 
         private void OnApiBaseUrlLostFocus(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
-            ApplyTmdbApiBaseUrl(SubtitleCombo!.Text);
+            ApplyTmdbApiBaseUrl(TmdbApiBaseUrlCombo!.Text);
         }
 
         private void OnApiBaseUrlSubmitted(ComboBox sender, ComboBoxTextSubmittedEventArgs args)
@@ -115,11 +115,11 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
 
             var s = App.Settings.LoadSettings();
-            s.EnableDanmaku = PrefetchToggle.IsOn;
+            s.EnableDanmaku = DanmakuToggle.IsOn;
             App.Settings.SaveSettings(s);
 
             // The danmaku detail panel follows the toggle state.
-            NotifyTitlePanel!.Visibility = PrefetchToggle.IsOn
+            DanmakuPanel!.Visibility = DanmakuToggle.IsOn
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         }
@@ -130,21 +130,21 @@ namespace CatPawPlayer.WinUI.Pages
         /// </summary>
         private void OnResetDanmakuApiClicked(object sender, RoutedEventArgs e)
         {
-            CacheDirBox!.Text = string.Empty;
-            CacheLimitBox!.Text = string.Empty;
+            DanmakuApiNameBox!.Text = string.Empty;
+            DanmakuApiUrlBox!.Text = string.Empty;
             var s = App.Settings.LoadSettings();
             s.DanmakuApiName = string.Empty;
             s.DanmakuApiUrl = string.Empty;
             App.Settings.SaveSettings(s);
             // After a reset the status shows "未配置" (not configured).
-            VolumeValueText!.Text = "未配置";
+            DanmakuApiStatusText!.Text = "未配置";
         }
 
         private void OnDanmakuApiNameChanged(object sender, TextChangedEventArgs e)
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.DanmakuApiName = CacheDirBox.Text?.Trim() ?? string.Empty;
+            s.DanmakuApiName = DanmakuApiNameBox.Text?.Trim() ?? string.Empty;
             App.Settings.SaveSettings(s);
         }
 
@@ -152,17 +152,17 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.DanmakuApiUrl = CacheLimitBox.Text?.Trim() ?? string.Empty;
+            s.DanmakuApiUrl = DanmakuApiUrlBox.Text?.Trim() ?? string.Empty;
             App.Settings.SaveSettings(s);
             // 更新当前显示
-            VolumeValueText!.Text = string.Empty;
+            DanmakuApiStatusText!.Text = string.Empty;
         }
 
         private void OnDanmakuApiName2Changed(object sender, TextChangedEventArgs e)
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.DanmakuApiName2 = BitrateBox.Text?.Trim() ?? string.Empty;
+            s.DanmakuApiName2 = DanmakuApiName2Box.Text?.Trim() ?? string.Empty;
             App.Settings.SaveSettings(s);
         }
 
@@ -170,17 +170,17 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.DanmakuApiUrl2 = BufferBox.Text?.Trim() ?? string.Empty;
+            s.DanmakuApiUrl2 = DanmakuApiUrl2Box.Text?.Trim() ?? string.Empty;
             App.Settings.SaveSettings(s);
             // Editing the second URL clears its status label.
-            BitrateLabel!.Text = string.Empty;
+            DanmakuApi2StatusText!.Text = string.Empty;
         }
 
         private void OnDanmakuOpacityChanged(object sender, Microsoft.UI.Xaml.Controls.Primitives.RangeBaseValueChangedEventArgs e)
         {
             // 始终更新标签显示
-            if (VolumeLabel != null)
-                VolumeLabel.Text = $"{(int)e.NewValue}%";
+            if (DanmakuOpacityText != null)
+                DanmakuOpacityText.Text = $"{(int)e.NewValue}%";
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
             // 转换为0.1-1.0
@@ -193,7 +193,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             //解析字体大小
-            if (FontCombo!.SelectedItem is ComboBoxItem item && 
+            if (DanmakuFontSizeCombo!.SelectedItem is ComboBoxItem item && 
                 int.TryParse(item.Tag?.ToString(), out var size))
             {
                 var s = App.Settings.LoadSettings();
@@ -207,7 +207,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             //解析弹幕区域
-            if (RegionCombo!.SelectedItem is ComboBoxItem item && item.Tag != null)
+            if (DanmakuAreaCombo!.SelectedItem is ComboBoxItem item && item.Tag != null)
             {
                 var s = App.Settings.LoadSettings();
                 // A Tag whose ToString returns null falls back to "full".
@@ -221,7 +221,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             //解析弹幕速度
-            if (LanguageCombo!.SelectedItem is ComboBoxItem item && 
+            if (DanmakuSpeedCombo!.SelectedItem is ComboBoxItem item && 
                 double.TryParse(item.Tag?.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var speed))
             {
                 var s = App.Settings.LoadSettings();
@@ -237,9 +237,9 @@ namespace CatPawPlayer.WinUI.Pages
             var s = App.Settings.LoadSettings();
             // All three filters are written together on each click, so each stored flag matches
             // its checkbox. An indeterminate box counts as false.
-            s.DanmakuFilterTop = ExportTagsCheck.IsChecked == true;
-            s.DanmakuFilterBottom = ExportHistoryCheck.IsChecked == true;
-            s.DanmakuFilterColor = ExportSettingsCheck.IsChecked == true;
+            s.DanmakuFilterTop = DanmakuFilterTopCheck.IsChecked == true;
+            s.DanmakuFilterBottom = DanmakuFilterBottomCheck.IsChecked == true;
+            s.DanmakuFilterColor = DanmakuFilterColorCheck.IsChecked == true;
             App.Settings.SaveSettings(s);
         }
 
@@ -248,7 +248,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             // 解析弹幕源偏好
-            if (CacheSizeCombo!.SelectedItem is ComboBoxItem item && item.Tag is string pref)
+            if (DanmakuSourceCombo!.SelectedItem is ComboBoxItem item && item.Tag is string pref)
             {
                 var s = App.Settings.LoadSettings();
                 s.DanmakuSourcePreference = pref;
@@ -261,11 +261,11 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             var s = App.Settings.LoadSettings();
-            s.EnableSubtitles = NotifySoundToggle.IsOn;
+            s.EnableSubtitles = SubtitlesToggle.IsOn;
             App.Settings.SaveSettings(s);
 
             // 根据开关状态显示/隐藏字幕设置面板
-            NotifyPanel!.Visibility = NotifySoundToggle.IsOn 
+            SubtitlePanel!.Visibility = SubtitlesToggle.IsOn 
                 ? Visibility.Visible 
                 : Visibility.Collapsed;
         }
@@ -275,7 +275,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             //解析字体大小
-            if (NotifyDurationCombo!.SelectedItem is ComboBoxItem item && 
+            if (SubtitleFontSizeCombo!.SelectedItem is ComboBoxItem item && 
                 int.TryParse(item.Tag?.ToString(), out var size))
             {
                 var s = App.Settings.LoadSettings();
@@ -289,7 +289,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             //解析文本色彩
-            if (NotifyCombo!.SelectedItem is ComboBoxItem item && item.Tag is string color)
+            if (SubtitleColorCombo!.SelectedItem is ComboBoxItem item && item.Tag is string color)
             {
                 var s = App.Settings.LoadSettings();
                 s.SubtitleColor = color;
@@ -304,7 +304,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             var s = App.Settings.LoadSettings();
-            s.AutoSkipIntro = ConfirmDeleteToggle!.IsOn;
+            s.AutoSkipIntro = AutoSkipIntroToggle!.IsOn;
             App.Settings.SaveSettings(s);
         }
 
@@ -313,7 +313,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             var s = App.Settings.LoadSettings();
-            s.AutoSkipOutro = ShowHiddenToggle!.IsOn;
+            s.AutoSkipOutro = AutoSkipOutroToggle!.IsOn;
             App.Settings.SaveSettings(s);
         }
 
@@ -322,7 +322,7 @@ namespace CatPawPlayer.WinUI.Pages
             if (IsUpdating) return;
             
             //解析片头片尾数据库
-            if (SortCombo!.SelectedItem is ComboBoxItem item && item.Tag != null)
+            if (IntroOutroDatabaseCombo!.SelectedItem is ComboBoxItem item && item.Tag != null)
             {
                 var s = App.Settings.LoadSettings();
                 // A Tag whose ToString returns null falls back to "local".
@@ -334,7 +334,7 @@ namespace CatPawPlayer.WinUI.Pages
         private void OnThemeChanged(object sender, SelectionChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var selected = SortOptions!.SelectedItem as RadioButton;
+            var selected = ThemeOptions!.SelectedItem as RadioButton;
             if (selected == null) return;
             // A missing Tag means "light". The theme is saved before it is applied to the main
             // window, which may be absent.
@@ -353,24 +353,24 @@ namespace CatPawPlayer.WinUI.Pages
             // "ZH" is the default. A selected radio's string Tag wins. Otherwise index 1 maps to
             // "EN".
             string lang = "ZH";
-            var selectedRadio = TagModeOptions!.SelectedItem as RadioButton;
+            var selectedRadio = LanguageOptions!.SelectedItem as RadioButton;
             if (selectedRadio is not null && selectedRadio.Tag is string tagStr)
             {
                 lang = tagStr;
             }
-            else if (TagModeOptions!.SelectedIndex == 1)
+            else if (LanguageOptions!.SelectedIndex == 1)
             {
                 lang = "EN";
             }
             
             // 直接更新RadioButton的IsChecked状态，确保UI同步
-            if (TagModeAllOption is not null)
+            if (LanguagePrimaryOption is not null)
             {
-                TagModeAllOption.IsChecked = (lang == "ZH");
+                LanguagePrimaryOption.IsChecked = (lang == "ZH");
             }
-            if (TagModeAnyOption is not null)
+            if (LanguageEnglishOption is not null)
             {
-                TagModeAnyOption.IsChecked = (lang == "EN");
+                LanguageEnglishOption.IsChecked = (lang == "EN");
             }
             
             // 保存设置
@@ -420,47 +420,47 @@ namespace CatPawPlayer.WinUI.Pages
             // icon is always visible.
             if (!isWhite && !isBlack && !isRed && !isBlue && !isGreen && !isYellow) isWhite = true;
 
-            if (TagAddIcon is not null) TagAddIcon.Visibility = isWhite ? Visibility.Visible : Visibility.Collapsed;
-            if (TagCancelIcon is not null) TagCancelIcon.Visibility = isBlack ? Visibility.Visible : Visibility.Collapsed;
-            if (TagSaveIcon is not null) TagSaveIcon.Visibility = isRed ? Visibility.Visible : Visibility.Collapsed;
-            if (TagClearIcon is not null) TagClearIcon.Visibility = isBlue ? Visibility.Visible : Visibility.Collapsed;
-            if (TagRemoveIcon is not null) TagRemoveIcon.Visibility = isGreen ? Visibility.Visible : Visibility.Collapsed;
-            if (TagEditIcon is not null) TagEditIcon.Visibility = isYellow ? Visibility.Visible : Visibility.Collapsed;
+            if (AccentWhiteCheck is not null) AccentWhiteCheck.Visibility = isWhite ? Visibility.Visible : Visibility.Collapsed;
+            if (AccentBlackCheck is not null) AccentBlackCheck.Visibility = isBlack ? Visibility.Visible : Visibility.Collapsed;
+            if (AccentRedCheck is not null) AccentRedCheck.Visibility = isRed ? Visibility.Visible : Visibility.Collapsed;
+            if (AccentBlueCheck is not null) AccentBlueCheck.Visibility = isBlue ? Visibility.Visible : Visibility.Collapsed;
+            if (AccentGreenCheck is not null) AccentGreenCheck.Visibility = isGreen ? Visibility.Visible : Visibility.Collapsed;
+            if (AccentYellowCheck is not null) AccentYellowCheck.Visibility = isYellow ? Visibility.Visible : Visibility.Collapsed;
 
             // The selected swatch gets an opaque white border that is 2.5 thick. The others get
             // half-transparent white (alpha 128) that is 2.0 thick.
             var selectedBrush = new SolidColorBrush(Colors.White);
             var unselectedBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(128, 255, 255, 255));
 
-            if (TagAddButton is not null)
+            if (AccentWhiteButton is not null)
             {
-                TagAddButton.BorderBrush = isWhite ? selectedBrush : unselectedBrush;
-                TagAddButton.BorderThickness = isWhite ? new Thickness(2.5) : new Thickness(2.0);
+                AccentWhiteButton.BorderBrush = isWhite ? selectedBrush : unselectedBrush;
+                AccentWhiteButton.BorderThickness = isWhite ? new Thickness(2.5) : new Thickness(2.0);
             }
-            if (TagRemoveButton is not null)
+            if (AccentBlackButton is not null)
             {
-                TagRemoveButton.BorderBrush = isBlack ? selectedBrush : unselectedBrush;
-                TagRemoveButton.BorderThickness = isBlack ? new Thickness(2.5) : new Thickness(2.0);
+                AccentBlackButton.BorderBrush = isBlack ? selectedBrush : unselectedBrush;
+                AccentBlackButton.BorderThickness = isBlack ? new Thickness(2.5) : new Thickness(2.0);
             }
-            if (TagClearButton is not null)
+            if (AccentRedButton is not null)
             {
-                TagClearButton.BorderBrush = isRed ? selectedBrush : unselectedBrush;
-                TagClearButton.BorderThickness = isRed ? new Thickness(2.5) : new Thickness(2.0);
+                AccentRedButton.BorderBrush = isRed ? selectedBrush : unselectedBrush;
+                AccentRedButton.BorderThickness = isRed ? new Thickness(2.5) : new Thickness(2.0);
             }
-            if (TagSaveButton is not null)
+            if (AccentBlueButton is not null)
             {
-                TagSaveButton.BorderBrush = isBlue ? selectedBrush : unselectedBrush;
-                TagSaveButton.BorderThickness = isBlue ? new Thickness(2.5) : new Thickness(2.0);
+                AccentBlueButton.BorderBrush = isBlue ? selectedBrush : unselectedBrush;
+                AccentBlueButton.BorderThickness = isBlue ? new Thickness(2.5) : new Thickness(2.0);
             }
-            if (TagCancelButton is not null)
+            if (AccentGreenButton is not null)
             {
-                TagCancelButton.BorderBrush = isGreen ? selectedBrush : unselectedBrush;
-                TagCancelButton.BorderThickness = isGreen ? new Thickness(2.5) : new Thickness(2.0);
+                AccentGreenButton.BorderBrush = isGreen ? selectedBrush : unselectedBrush;
+                AccentGreenButton.BorderThickness = isGreen ? new Thickness(2.5) : new Thickness(2.0);
             }
-            if (TagEditButton is not null)
+            if (AccentYellowButton is not null)
             {
-                TagEditButton.BorderBrush = isYellow ? selectedBrush : unselectedBrush;
-                TagEditButton.BorderThickness = isYellow ? new Thickness(2.5) : new Thickness(2.0);
+                AccentYellowButton.BorderBrush = isYellow ? selectedBrush : unselectedBrush;
+                AccentYellowButton.BorderThickness = isYellow ? new Thickness(2.5) : new Thickness(2.0);
             }
         }
 
@@ -486,37 +486,37 @@ namespace CatPawPlayer.WinUI.Pages
             // Null or empty means "color". Other values are lower-cased so the comparisons below
             // are case-insensitive. A style that matches none of the four hides every icon.
             style = string.IsNullOrEmpty(style) ? "color" : style.ToLowerInvariant();
-            LicenseIcon.Visibility = (style == "color") ? Visibility.Visible : Visibility.Collapsed;
-            VersionIcon.Visibility = (style == "black") ? Visibility.Visible : Visibility.Collapsed;
-            AboutIcon.Visibility = (style == "light") ? Visibility.Visible : Visibility.Collapsed;
-            ShareIcon.Visibility = (style == "white") ? Visibility.Visible : Visibility.Collapsed;
+            IconStyleColorCheck.Visibility = (style == "color") ? Visibility.Visible : Visibility.Collapsed;
+            IconStyleBlackCheck.Visibility = (style == "black") ? Visibility.Visible : Visibility.Collapsed;
+            IconStyleLightCheck.Visibility = (style == "light") ? Visibility.Visible : Visibility.Collapsed;
+            IconStyleWhiteCheck.Visibility = (style == "white") ? Visibility.Visible : Visibility.Collapsed;
 
             // 更新Border高亮
             var accentBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources!["SystemControlHighlightAccentBrush"];
             var defaultBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources!["SystemControlForegroundBaseMediumBrush"];
 
-            OpenLogButton.BorderBrush = style == "color" ? accentBrush : defaultBrush;
-            OpenLogButton.BorderThickness = style == "color" ? new Thickness(2) : new Thickness(1);
+            IconStyleColorButton.BorderBrush = style == "color" ? accentBrush : defaultBrush;
+            IconStyleColorButton.BorderThickness = style == "color" ? new Thickness(2) : new Thickness(1);
 
-            OpenFolderButton.BorderBrush = style == "black" ? accentBrush : defaultBrush;
-            OpenFolderButton.BorderThickness = style == "black" ? new Thickness(2) : new Thickness(1);
+            IconStyleBlackButton.BorderBrush = style == "black" ? accentBrush : defaultBrush;
+            IconStyleBlackButton.BorderThickness = style == "black" ? new Thickness(2) : new Thickness(1);
 
-            ResetButton.BorderBrush = style == "light" ? accentBrush : defaultBrush;
-            ResetButton.BorderThickness = style == "light" ? new Thickness(2) : new Thickness(1);
+            IconStyleLightButton.BorderBrush = style == "light" ? accentBrush : defaultBrush;
+            IconStyleLightButton.BorderThickness = style == "light" ? new Thickness(2) : new Thickness(1);
 
-            ShareButton.BorderBrush = style == "white" ? accentBrush : defaultBrush;
-            ShareButton.BorderThickness = style == "white" ? new Thickness(2) : new Thickness(1);
+            IconStyleWhiteButton.BorderBrush = style == "white" ? accentBrush : defaultBrush;
+            IconStyleWhiteButton.BorderThickness = style == "white" ? new Thickness(2) : new Thickness(1);
         }
 
         private void OnShowCardSubtitleToggled(object sender, RoutedEventArgs e)
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.ShowCardSubtitle = LowLatencyToggle!.IsOn;
+            s.ShowCardSubtitle = ShowCardSubtitleToggle!.IsOn;
             App.Settings.SaveSettings(s);
             // The in-memory App flag is updated alongside the saved setting before listeners are
             // notified, so they read the new value.
-            App.ShowCardSubtitle = LowLatencyToggle.IsOn;
+            App.ShowCardSubtitle = ShowCardSubtitleToggle.IsOn;
             App.OnShowCardSubtitleChanged();
         }
 
@@ -524,9 +524,9 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.ShowCardBadge = VsyncToggle!.IsOn;
+            s.ShowCardBadge = ShowCardBadgeToggle!.IsOn;
             App.Settings.SaveSettings(s);
-            App.ShowCardBadge = VsyncToggle.IsOn;
+            App.ShowCardBadge = ShowCardBadgeToggle.IsOn;
             App.OnShowCardBadgeChanged();
         }
 
@@ -534,18 +534,18 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.ShowHeroBanner = HardwareDecodeToggle!.IsOn;
+            s.ShowHeroBanner = ShowHeroBannerToggle!.IsOn;
             App.Settings.SaveSettings(s);
-            App.ShowHeroBanner = HardwareDecodeToggle.IsOn;
+            App.ShowHeroBanner = ShowHeroBannerToggle.IsOn;
             // The source picker is shown only while the banner is enabled.
-            HeroBannerSourcePanel!.Visibility = HardwareDecodeToggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
+            HeroBannerSourcePanel!.Visibility = ShowHeroBannerToggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
             App.OnHeroBannerChanged();
         }
 
         private void OnHeroBannerSourceChanged(object sender, SelectionChangedEventArgs e)
         {
             if (IsUpdating) return;
-            var item = DecoderCombo!.SelectedItem as ComboBoxItem;
+            var item = HeroBannerSourceCombo!.SelectedItem as ComboBoxItem;
             if (item != null)
             {
                 string? source = item!.Tag as string;
@@ -566,7 +566,7 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.ShowEpisodeOverview = ResumeToggle!.IsOn;
+            s.ShowEpisodeOverview = ShowEpisodeOverviewToggle!.IsOn;
             App.Settings.SaveSettings(s);
         }
 
@@ -574,7 +574,7 @@ namespace CatPawPlayer.WinUI.Pages
         {
             if (IsUpdating) return;
             var s = App.Settings.LoadSettings();
-            s.UseTmdbLogo = AutoPlayToggle!.IsOn;
+            s.UseTmdbLogo = UseTmdbLogoToggle!.IsOn;
             App.Settings.SaveSettings(s);
             App.OnTmdbLogoChanged();
         }
@@ -582,15 +582,15 @@ namespace CatPawPlayer.WinUI.Pages
         public void ExpandAndScrollIntoView()
         {
             // Expanding comes first so the scroll target is measured against the expanded layout.
-            if (RefreshExpander != null)
+            if (WebSiteExpander != null)
             {
-                RefreshExpander.IsExpanded = true;
+                WebSiteExpander.IsExpanded = true;
                 try
                 {
                     // TransformToVisual can throw while the expander is not yet in the visual tree
                     // or is still laying out after expanding. The empty catch makes scrolling
                     // best-effort, and loading below still runs.
-                    var refPos = RefreshExpander.TransformToVisual(PageScroller).TransformPoint(new Windows.Foundation.Point(0, 0));
+                    var refPos = WebSiteExpander.TransformToVisual(PageScroller).TransformPoint(new Windows.Foundation.Point(0, 0));
                     // Scroll so the expander's top sits 20 pixels below the viewport top: current
                     // offset plus the expander's Y relative to the scroller, minus 20. For
                     // example, offset 300 and relative Y 450 give a target of 730.

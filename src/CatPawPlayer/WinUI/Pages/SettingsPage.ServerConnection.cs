@@ -25,38 +25,39 @@ namespace CatPawPlayer.WinUI.Pages;
 public sealed partial class SettingsPage : Page
 {
     /// <summary>
-    /// Checks the server address and login on the form and shows the result in HistoryInfoBar. The
-    /// test button is disabled while the check runs and is enabled again once it returns.
+    /// Checks the server address and login on the form and shows the result in
+    /// MediaServerInfoBar. The test button is disabled while the check runs and is enabled again
+    /// once it returns.
     /// </summary>
     private async void OnTestMediaServerConnection(object sender, RoutedEventArgs e)
     {
-        // The address is read from ApiSecretBox. A blank or whitespace-only value stops here with
+        // The address is read from ServerUrlBox. A blank or whitespace-only value stops here with
         // a warning, and no request is made.
-        string text = ApiSecretBox.Text?.Trim() ?? string.Empty;
+        string text = ServerUrlBox.Text?.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(text))
         {
-            HistoryInfoBar.Severity = InfoBarSeverity.Warning;
-            HistoryInfoBar.Title = (Localization.IsEnglish ? "Incomplete information!" : "信息不完整!");
-            HistoryInfoBar.Message = (Localization.IsEnglish ? "Please fill in at least the address." : "请至少填写地址。");
-            HistoryInfoBar.IsOpen = true;
+            MediaServerInfoBar.Severity = InfoBarSeverity.Warning;
+            MediaServerInfoBar.Title = (Localization.IsEnglish ? "Incomplete information!" : "信息不完整!");
+            MediaServerInfoBar.Message = (Localization.IsEnglish ? "Please fill in at least the address." : "请至少填写地址。");
+            MediaServerInfoBar.IsOpen = true;
             return;
         }
         EndpointTestButton.IsEnabled = false;
-        HistoryInfoBar.Severity = InfoBarSeverity.Informational;
-        HistoryInfoBar.Title = (Localization.IsEnglish ? "Connecting..." : "正在连接");
-        HistoryInfoBar.Message = (Localization.IsEnglish ? "Please wait..." : "请稍候……");
-        HistoryInfoBar.IsOpen = true;
+        MediaServerInfoBar.Severity = InfoBarSeverity.Informational;
+        MediaServerInfoBar.Title = (Localization.IsEnglish ? "Connecting..." : "正在连接");
+        MediaServerInfoBar.Message = (Localization.IsEnglish ? "Please wait..." : "请稍候……");
+        MediaServerInfoBar.IsOpen = true;
         // With nothing selected, the server type falls back to a default label, so the branch
         // below always receives a string.
-        string text2 = (EndpointCombo.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? Resources2.LocalizedStrings.VT();
+        string text2 = (ServerTypeCombo.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? Resources2.LocalizedStrings.VT();
         MediaServerConfig config = new MediaServerConfig
         {
             ServerType = text2,
             Url = text,
-            Name = (ApiKeyBox.Text?.Trim() ?? string.Empty),
-            Username = (NicknameBox.Text?.Trim() ?? string.Empty),
-            Password = (TokenBox.Password ?? string.Empty),
-            AccessToken = (EndpointBox.Text?.Trim() ?? string.Empty)
+            Name = (ServerNameBox.Text?.Trim() ?? string.Empty),
+            Username = (ServerUserBox.Text?.Trim() ?? string.Empty),
+            Password = (ServerPasswordBox.Password ?? string.Empty),
+            AccessToken = (ServerTokenBox.Text?.Trim() ?? string.Empty)
         };
         bool success;
         string message;
@@ -89,30 +90,30 @@ public sealed partial class SettingsPage : Page
         EndpointTestButton.IsEnabled = true;
         if (success)
         {
-            HistoryInfoBar.Severity = InfoBarSeverity.Success;
-            HistoryInfoBar.Title = (Localization.IsEnglish ? "Connection successful!" : "连接成功!");
-            HistoryInfoBar.Message = (Localization.IsEnglish
+            MediaServerInfoBar.Severity = InfoBarSeverity.Success;
+            MediaServerInfoBar.Title = (Localization.IsEnglish ? "Connection successful!" : "连接成功!");
+            MediaServerInfoBar.Message = (Localization.IsEnglish
                 ? $"{Resources2.LocalizedStrings.aeP()}{code}{Resources2.LocalizedStrings.aei()}{serviceName}{Resources2.LocalizedStrings.aep()}{serverName}"
                 : $"{Resources2.LocalizedStrings.aeO()}{code}{Resources2.LocalizedStrings.aeh()}{serviceName}{Resources2.LocalizedStrings.aeo()}{serverName}");
             // On success, only empty fields are filled from the reply. The name and token the user
             // has already typed are kept.
-            if (string.IsNullOrWhiteSpace(ApiKeyBox.Text) && !string.IsNullOrWhiteSpace(serverName))
+            if (string.IsNullOrWhiteSpace(ServerNameBox.Text) && !string.IsNullOrWhiteSpace(serverName))
             {
-                ApiKeyBox.Text = serverName;
+                ServerNameBox.Text = serverName;
             }
-            if (!string.IsNullOrEmpty(accessToken) && string.IsNullOrEmpty(EndpointBox.Text))
+            if (!string.IsNullOrEmpty(accessToken) && string.IsNullOrEmpty(ServerTokenBox.Text))
             {
-                EndpointBox.Text = accessToken;
+                ServerTokenBox.Text = accessToken;
             }
         }
         else
         {
             // On failure, the message from the service is shown unchanged.
-            HistoryInfoBar.Severity = InfoBarSeverity.Error;
-            HistoryInfoBar.Title = (Localization.IsEnglish ? "Connection failed!" : "连接失败!");
-            HistoryInfoBar.Message = message;
+            MediaServerInfoBar.Severity = InfoBarSeverity.Error;
+            MediaServerInfoBar.Title = (Localization.IsEnglish ? "Connection failed!" : "连接失败!");
+            MediaServerInfoBar.Message = message;
         }
-        HistoryInfoBar.IsOpen = true;
+        MediaServerInfoBar.IsOpen = true;
     }
 
     /// <summary>
@@ -127,11 +128,11 @@ public sealed partial class SettingsPage : Page
         }
         // The settings are read, changed and written back as a whole.
         AppSettings v = App.Settings.LoadSettings();
-        v.UseExternalMpv = MinimizeToggle.IsOn;
+        v.UseExternalMpv = UseExternalPlayerToggle.IsOn;
         App.Settings.SaveSettings(v);
-        RetryPanel.Visibility = MinimizeToggle.IsOn ? Visibility.Collapsed : Visibility.Visible;
-        TimeoutPanel.Visibility = MinimizeToggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
-        if (MinimizeToggle.IsOn)
+        InternalPlayerPanel.Visibility = UseExternalPlayerToggle.IsOn ? Visibility.Collapsed : Visibility.Visible;
+        ExternalPlayerPanel.Visibility = UseExternalPlayerToggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
+        if (UseExternalPlayerToggle.IsOn)
         {
             string externalPlayerBackendKey = GetSelectedPlayerType();
             string externalPreferredPath = v.GetPlayerPath(externalPlayerBackendKey);

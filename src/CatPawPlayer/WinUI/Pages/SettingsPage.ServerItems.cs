@@ -64,19 +64,19 @@ public sealed partial class SettingsPage : Page
             // against it to know whether the form must be cleared.
             EditingServerId = source.Id;
 
-            (EndpointCombo.SelectedIndex) = source.ServerType == MediaServerConfig.TraktServerType ? 1 :
+            (ServerTypeCombo.SelectedIndex) = source.ServerType == MediaServerConfig.TraktServerType ? 1 :
                 source.ServerType == MediaServerConfig.WebDAVServerType ? 2 : 0;
-            // The form reuses these boxes for server fields: ApiKeyBox holds the name,
-            // ApiSecretBox the URL, NicknameBox the username and EndpointBox the access token.
-            ApiKeyBox.Text = source.Name;
-            ApiSecretBox.Text = source.Url;
-            NicknameBox.Text = source.Username;
-            TokenBox.Password = source.Password ?? string.Empty;
-            EndpointBox.Text = source.AccessToken ?? string.Empty;
+            // The form's boxes are filled from the server being edited: name, URL, username,
+            // password and access token.
+            ServerNameBox.Text = source.Name;
+            ServerUrlBox.Text = source.Url;
+            ServerUserBox.Text = source.Username;
+            ServerPasswordBox.Password = source.Password ?? string.Empty;
+            ServerTokenBox.Text = source.AccessToken ?? string.Empty;
             // 设置 IconUrl 字段
-            if (HistorySearchBox != null)
+            if (ServerIconUrlBox != null)
             {
-                HistorySearchBox.Text = source.IconUrl ?? string.Empty;
+                ServerIconUrlBox.Text = source.IconUrl ?? string.Empty;
             }
             // Runs after the icon field is filled so the preview shows this server's icon, or its
             // type default when none is set.
@@ -84,10 +84,10 @@ public sealed partial class SettingsPage : Page
             EndpointSaveButton.Content = Localization.IsEnglish ? "Save" : "保存";
 
             // 显示编辑提示
-            HistoryInfoBar.Severity = InfoBarSeverity.Informational;
-            HistoryInfoBar.Title = Localization.IsEnglish ? "Edit Source" : "编辑源";
-            HistoryInfoBar.Message = Localization.IsEnglish ? $"Editing source '{source.DisplayName}'" : $"正在编辑源 '{source.DisplayName}'";
-            HistoryInfoBar.IsOpen = true;
+            MediaServerInfoBar.Severity = InfoBarSeverity.Informational;
+            MediaServerInfoBar.Title = Localization.IsEnglish ? "Edit Source" : "编辑源";
+            MediaServerInfoBar.Message = Localization.IsEnglish ? $"Editing source '{source.DisplayName}'" : $"正在编辑源 '{source.DisplayName}'";
+            MediaServerInfoBar.IsOpen = true;
         }
     }
 
@@ -100,14 +100,14 @@ public sealed partial class SettingsPage : Page
             if (EditingServerId == sourceId)
             {
                 EditingServerId = null;
-                ApiSecretBox.Text = string.Empty;
-                ApiKeyBox.Text = string.Empty;
-                NicknameBox.Text = string.Empty;
-                TokenBox.Password = string.Empty;
-                EndpointBox.Text = string.Empty;
-                if (HistorySearchBox != null)
+                ServerUrlBox.Text = string.Empty;
+                ServerNameBox.Text = string.Empty;
+                ServerUserBox.Text = string.Empty;
+                ServerPasswordBox.Password = string.Empty;
+                ServerTokenBox.Text = string.Empty;
+                if (ServerIconUrlBox != null)
                 {
-                    HistorySearchBox.Text = string.Empty;
+                    ServerIconUrlBox.Text = string.Empty;
                 }
                 UpdateIconPreview();
                 EndpointSaveButton.Content = Localization.IsEnglish ? "Add" : "添加";
@@ -123,10 +123,10 @@ public sealed partial class SettingsPage : Page
             RefreshMediaServers();
 
             // 显示删除成功提示
-            HistoryInfoBar.Severity = InfoBarSeverity.Informational;
-            HistoryInfoBar.Title = Localization.IsEnglish ? "Source Deleted" : "源已删除";
-            HistoryInfoBar.Message = Localization.IsEnglish ? "Media source deleted successfully" : "媒体源删除成功";
-            HistoryInfoBar.IsOpen = true;
+            MediaServerInfoBar.Severity = InfoBarSeverity.Informational;
+            MediaServerInfoBar.Title = Localization.IsEnglish ? "Source Deleted" : "源已删除";
+            MediaServerInfoBar.Message = Localization.IsEnglish ? "Media source deleted successfully" : "媒体源删除成功";
+            MediaServerInfoBar.IsOpen = true;
         }
     }
 
@@ -163,9 +163,9 @@ public sealed partial class SettingsPage : Page
 
     private void OnClearIconUrlClicked(object sender, RoutedEventArgs e)
     {
-        if (HistorySearchBox != null)
+        if (ServerIconUrlBox != null)
         {
-            HistorySearchBox.Text = string.Empty;
+            ServerIconUrlBox.Text = string.Empty;
         }
         UpdateIconPreview();
     }
@@ -255,7 +255,7 @@ public sealed partial class SettingsPage : Page
     /// </summary>
     private void UpdateIconPreview()
     {
-        if (AvatarImage == null)
+        if (ServerIconPreview == null)
         {
             return;
         }
@@ -264,7 +264,7 @@ public sealed partial class SettingsPage : Page
         {
             // The null checks let this run before the page's controls exist, when a text change
             // fires during load.
-            string iconUrl = HistorySearchBox?.Text?.Trim() ?? string.Empty;
+            string iconUrl = ServerIconUrlBox?.Text?.Trim() ?? string.Empty;
             string resolvedIconPath = null;
 
             if (!string.IsNullOrWhiteSpace(iconUrl))
@@ -292,7 +292,7 @@ public sealed partial class SettingsPage : Page
             // combo item's text, not its index.
             if (string.IsNullOrWhiteSpace(resolvedIconPath))
             {
-                var selectedItem = EndpointCombo?.SelectedItem as ComboBoxItem;
+                var selectedItem = ServerTypeCombo?.SelectedItem as ComboBoxItem;
                 string sourceType = selectedItem?.Content?.ToString() ?? Localization.ValueEmptyCarefree;
                 if (sourceType == MediaServerConfig.EmbyServerType)
                 {
@@ -310,11 +310,11 @@ public sealed partial class SettingsPage : Page
 
             // Any invalid URI, such as a relative path with no scheme, throws here; the catch then
             // clears the preview rather than leaving a stale image.
-            AvatarImage.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(resolvedIconPath));
+            ServerIconPreview.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(resolvedIconPath));
         }
         catch
         {
-            AvatarImage.Source = null;
+            ServerIconPreview.Source = null;
         }
     }
 }

@@ -25,10 +25,10 @@ public sealed partial class SettingsPage : Page
         settings.ExternalPlayerType = type;
         App.Settings.SaveSettings(settings);
         var path = settings.GetPlayerPath(type);
-        // IsUpdating is raised around the text assignment so any change handler on TimeoutBox
+        // IsUpdating is raised around the text assignment so any change handler on PlayerPathBox
         // ignores this write instead of treating it as user input.
         IsUpdating = true;
-        TimeoutBox.Text = path;
+        PlayerPathBox.Text = path;
         IsUpdating = false;
         UpdatePlayerPathStatus(path, type);
 
@@ -110,12 +110,12 @@ public sealed partial class SettingsPage : Page
 
     private async void OnPickIconSourceClicked(object sender, RoutedEventArgs e)
     {
-        var query = HistorySearchBox?.Text?.Trim() ?? Resources2.LocalizedStrings.DefaultIconQuery();
+        var query = ServerIconUrlBox?.Text?.Trim() ?? Resources2.LocalizedStrings.DefaultIconQuery();
         var icon = await PickIconSourceAsync(query);
         if (icon is null) return;
 
-        if (HistorySearchBox is not null)
-            HistorySearchBox.Text = icon.Url;
+        if (ServerIconUrlBox is not null)
+            ServerIconUrlBox.Text = icon.Url;
         UpdateIconPreview();
     }
 
@@ -148,7 +148,7 @@ public sealed partial class SettingsPage : Page
             settings.SetPlayerPath(type, file.Path);
             App.Settings.SaveSettings(settings);
             IsUpdating = true;
-            TimeoutBox.Text = file.Path;
+            PlayerPathBox.Text = file.Path;
             IsUpdating = false;
             UpdatePlayerPathStatus(file.Path, type);
         }
@@ -163,7 +163,7 @@ public sealed partial class SettingsPage : Page
     /// </summary>
     private async void OnRefreshSubscriptionsClicked(object sender, RoutedEventArgs e)
     {
-        ThemeExportButton.IsEnabled = false;
+        RefreshSubscriptionsButton.IsEnabled = false;
         ShowInfoBar(
             Resources2.LocalizedStrings.RefreshingSubscriptionsTitle(),
             Resources2.LocalizedStrings.RefreshingSubscriptionsMessage(),
@@ -199,7 +199,7 @@ public sealed partial class SettingsPage : Page
         App.Settings.SaveSubscriptions(App.Subscriptions);
         App.NotifySubscriptionsChanged();
         RefreshSubscriptionsView();
-        ThemeExportButton.IsEnabled = true;
+        RefreshSubscriptionsButton.IsEnabled = true;
         ShowInfoBar(
             Resources2.LocalizedStrings.RefreshCompletedTitle(),
             $"{Resources2.LocalizedStrings.RefreshCompletedPrefix()}{successCount}{Resources2.LocalizedStrings.RefreshCompletedSuffix()}",
@@ -223,21 +223,21 @@ public sealed partial class SettingsPage : Page
             iconSource.IconCount = config.IconCount;
             iconSource.LastUpdated = DateTime.Now;
             App.Settings.UpsertIconSource(iconSource);
-            HistoryInfoBar.Severity = InfoBarSeverity.Success;
-            HistoryInfoBar.Title = Localization.IsEnglish
+            MediaServerInfoBar.Severity = InfoBarSeverity.Success;
+            MediaServerInfoBar.Title = Localization.IsEnglish
                 ? Resources2.LocalizedStrings.IconSourceUpdatedTitleEnglish()
                 : Resources2.LocalizedStrings.IconSourceUpdatedTitle();
-            HistoryInfoBar.Message = message;
-            HistoryInfoBar.IsOpen = true;
+            MediaServerInfoBar.Message = message;
+            MediaServerInfoBar.IsOpen = true;
         }
         else
         {
-            HistoryInfoBar.Severity = InfoBarSeverity.Error;
-            HistoryInfoBar.Title = Localization.IsEnglish
+            MediaServerInfoBar.Severity = InfoBarSeverity.Error;
+            MediaServerInfoBar.Title = Localization.IsEnglish
                 ? Resources2.LocalizedStrings.IconSourceUpdateFailedTitleEnglish()
                 : Resources2.LocalizedStrings.IconSourceUpdateFailedTitle();
-            HistoryInfoBar.Message = message;
-            HistoryInfoBar.IsOpen = true;
+            MediaServerInfoBar.Message = message;
+            MediaServerInfoBar.IsOpen = true;
         }
     }
 

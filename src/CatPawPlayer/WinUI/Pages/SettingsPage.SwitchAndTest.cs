@@ -20,7 +20,7 @@ public sealed partial class SettingsPage : Page
         // block always clears the flag, even on error.
         if (IsSwitchingSubscription) return;
         IsSwitchingSubscription = true;
-        ThemeInfoBar.IsOpen = false;
+        SubscriptionInfoBar.IsOpen = false;
 
         // Captured before any UI change so every failure path can restore the active flag to the
         // subscription that was live before this attempt.
@@ -181,42 +181,42 @@ public sealed partial class SettingsPage : Page
     {
         // Trim removes surrounding spaces, so a whitespace-only entry is rejected by the check
         // below.
-        var url = BufferBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
+        var url = DanmakuApiUrl2Box.Text?.Trim() ?? Resources2.LocalizedStrings.av();
         if (string.IsNullOrWhiteSpace(url))
         {
-            BitrateLabel.Text = Resources2.LocalizedStrings.aEZ();
+            DanmakuApi2StatusText.Text = Resources2.LocalizedStrings.aEZ();
             return;
         }
 
-        BufferApplyButton.IsEnabled = false;
-        BitrateLabel.Text = Resources2.LocalizedStrings.aEz();
+        TestDanmakuApi2Button.IsEnabled = false;
+        DanmakuApi2StatusText.Text = Resources2.LocalizedStrings.aEz();
 
         // This call is not wrapped in try/catch; the button is re-enabled only when the ping
         // returns normally.
         var (success, message, latencyMs) = await new DanmakuClient().PingServerAsync(url);
 
-        BufferApplyButton.IsEnabled = true;
-        BitrateLabel.Text = success
+        TestDanmakuApi2Button.IsEnabled = true;
+        DanmakuApi2StatusText.Text = success
             ? $"{Resources2.LocalizedStrings.aea()}{message}{Resources2.LocalizedStrings.aeB()}{latencyMs}{Resources2.LocalizedStrings.aeb()}"
             : Resources2.LocalizedStrings.aeA() + message;
     }
 
     private async void OnTestDanmakuApiClicked(object sender, RoutedEventArgs e)
     {
-        var url = CacheLimitBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
+        var url = DanmakuApiUrlBox.Text?.Trim() ?? Resources2.LocalizedStrings.av();
         if (string.IsNullOrWhiteSpace(url))
         {
-            VolumeValueText.Text = Resources2.LocalizedStrings.aeC();
+            DanmakuApiStatusText.Text = Resources2.LocalizedStrings.aeC();
             return;
         }
 
-        CacheBrowseButton.IsEnabled = false;
-        VolumeValueText.Text = Resources2.LocalizedStrings.aec();
+        TestDanmakuApiButton.IsEnabled = false;
+        DanmakuApiStatusText.Text = Resources2.LocalizedStrings.aec();
 
         var (success, message, latencyMs) = await new DanmakuClient().PingServerAsync(url);
 
-        CacheBrowseButton.IsEnabled = true;
-        VolumeValueText.Text = success
+        TestDanmakuApiButton.IsEnabled = true;
+        DanmakuApiStatusText.Text = success
             ? $"{Resources2.LocalizedStrings.VC()}{message}{Resources2.LocalizedStrings.aeB()}{latencyMs}{Resources2.LocalizedStrings.aeb()}"
             : Resources2.LocalizedStrings.Ve() + message;
     }
@@ -228,12 +228,12 @@ public sealed partial class SettingsPage : Page
         // written straight onto it.
         if (sender is not Button button || button.Tag is not MediaServerConfig serverConfig) return;
 
-        HistoryInfoBar.Severity = InfoBarSeverity.Informational;
-        HistoryInfoBar.Title = Localization.IsEnglish ? Resources2.LocalizedStrings.aed() : Resources2.LocalizedStrings.aeD();
-        HistoryInfoBar.Message = Localization.IsEnglish
+        MediaServerInfoBar.Severity = InfoBarSeverity.Informational;
+        MediaServerInfoBar.Title = Localization.IsEnglish ? Resources2.LocalizedStrings.aed() : Resources2.LocalizedStrings.aeD();
+        MediaServerInfoBar.Message = Localization.IsEnglish
             ? Resources2.LocalizedStrings.aeF() + serverConfig.DisplayName + Resources2.LocalizedStrings.aEL()
             : Resources2.LocalizedStrings.aeE() + serverConfig.DisplayName + Resources2.LocalizedStrings.aee();
-        HistoryInfoBar.IsOpen = true;
+        MediaServerInfoBar.IsOpen = true;
 
         // Every server type, including the one matched by name, is tested through
         // MediaServerClient.
@@ -258,18 +258,18 @@ public sealed partial class SettingsPage : Page
             App.Settings.UpsertMediaServer(serverConfig);
             RefreshMediaServers();
 
-            HistoryInfoBar.Severity = InfoBarSeverity.Success;
-            HistoryInfoBar.Title = Localization.IsEnglish ? Resources2.LocalizedStrings.aeG() : Resources2.LocalizedStrings.aef();
-            HistoryInfoBar.Message = Localization.IsEnglish
+            MediaServerInfoBar.Severity = InfoBarSeverity.Success;
+            MediaServerInfoBar.Title = Localization.IsEnglish ? Resources2.LocalizedStrings.aeG() : Resources2.LocalizedStrings.aef();
+            MediaServerInfoBar.Message = Localization.IsEnglish
                 ? $"{Resources2.LocalizedStrings.HY()}{serverConfig.DisplayName}{Resources2.LocalizedStrings.aeI()}{latencyMs}{Resources2.LocalizedStrings.aei()}{version}"
                 : $"{Resources2.LocalizedStrings.aeg()}{serverConfig.DisplayName}{Resources2.LocalizedStrings.aeH()}{latencyMs}{Resources2.LocalizedStrings.aeh()}{version}";
         }
         else
         {
-            HistoryInfoBar.Severity = InfoBarSeverity.Error;
-            HistoryInfoBar.Title = Localization.IsEnglish ? Resources2.LocalizedStrings.aej() : Resources2.LocalizedStrings.aeJ();
-            HistoryInfoBar.Message = message;
+            MediaServerInfoBar.Severity = InfoBarSeverity.Error;
+            MediaServerInfoBar.Title = Localization.IsEnglish ? Resources2.LocalizedStrings.aej() : Resources2.LocalizedStrings.aeJ();
+            MediaServerInfoBar.Message = message;
         }
-        HistoryInfoBar.IsOpen = true;
+        MediaServerInfoBar.IsOpen = true;
     }
 }

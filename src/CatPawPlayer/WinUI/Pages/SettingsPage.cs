@@ -60,12 +60,12 @@ namespace CatPawPlayer.WinUI.Pages
         {
             try
             {
-                // The same key is shown in ProxyLabel, when that label exists, and placed on the
+                // The same key is shown in DeviceIdText, when that label exists, and placed on the
                 // clipboard.
                 var key = global::CatPawPlayer.WinUI.Services.RemoteGuardService.GetDeviceId();
-                if (ProxyLabel != null)
+                if (DeviceIdText != null)
                 {
-                    ProxyLabel.Text = key;
+                    DeviceIdText.Text = key;
                 }
                 var dp = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
                 dp.SetText(key);
@@ -261,7 +261,7 @@ namespace CatPawPlayer.WinUI.Pages
                 si.IsActive = si.Url == App.ActiveSubUrl;
                 subscriptionItems.Add(si);
             }
-            ThemeList.ItemsSource = subscriptionItems;
+            SubscriptionList.ItemsSource = subscriptionItems;
             // The English form adds no suffix after the count, while the other language wraps the
             // count with a prefix and a suffix.
             ThemeDetailLabel.Text = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.VP() : Resources2.LocalizedStrings.SO()) + subscriptionItems.Count + (global::App.Configuration.Localization.IsEnglish ? "" : Resources2.LocalizedStrings.Vo());
@@ -270,7 +270,7 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 siteSources.Add(site);
             }
-            ShortcutList.ItemsSource = siteSources;
+            SiteList.ItemsSource = siteSources;
             ShortcutLabel.Text = (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.Vq() : Resources2.LocalizedStrings.Vp()) + siteSources.Count + (global::App.Configuration.Localization.IsEnglish ? Resources2.LocalizedStrings.bj() : Resources2.LocalizedStrings.VQ());
         }
         private void OnSiteItemClicked(object sender, global::Microsoft.UI.Xaml.Controls.ItemClickEventArgs e)
@@ -298,10 +298,10 @@ namespace CatPawPlayer.WinUI.Pages
         }
         private void ShowInfoBar(string title, string message, global::Microsoft.UI.Xaml.Controls.InfoBarSeverity severity)
         {
-            ThemeInfoBar.Title = title;
-            ThemeInfoBar.Message = message;
-            ThemeInfoBar.Severity = severity;
-            ThemeInfoBar.IsOpen = true;
+            SubscriptionInfoBar.Title = title;
+            SubscriptionInfoBar.Message = message;
+            SubscriptionInfoBar.Severity = severity;
+            SubscriptionInfoBar.IsOpen = true;
         }
         internal static string CustomChannelsCacheFile => global::System.IO.Path.Combine(global::App.Configuration.LocalDataStore.DataDirectory, Resources2.LocalizedStrings.TE());
         private void RefreshLiveSources()
@@ -334,14 +334,14 @@ namespace CatPawPlayer.WinUI.Pages
         private void ShowLiveInfoBar(string title, string message, global::Microsoft.UI.Xaml.Controls.InfoBarSeverity severity)
         {
             // Returns early when the info bar is not present, so callers need no null check.
-            if (BackupInfoBar == null)
+            if (LiveSourceInfoBar == null)
             {
                 return;
             }
-            BackupInfoBar.Title = title;
-            BackupInfoBar.Message = message;
-            BackupInfoBar.Severity = severity;
-            BackupInfoBar.IsOpen = true;
+            LiveSourceInfoBar.Title = title;
+            LiveSourceInfoBar.Message = message;
+            LiveSourceInfoBar.Severity = severity;
+            LiveSourceInfoBar.IsOpen = true;
         }
         private void RefreshMediaServers()
         {
@@ -361,29 +361,29 @@ namespace CatPawPlayer.WinUI.Pages
         {
             // Runs only for a ComboBoxItem selection; a null Content falls back to the VT() text
             // for the comparison.
-            if (EndpointCombo?.SelectedItem is global::Microsoft.UI.Xaml.Controls.ComboBoxItem selectedItem)
+            if (ServerTypeCombo?.SelectedItem is global::Microsoft.UI.Xaml.Controls.ComboBoxItem selectedItem)
             {
                 string text = selectedItem.Content?.ToString() ?? Resources2.LocalizedStrings.VT();
                 bool isEn = global::App.Configuration.Localization.IsEnglish;
                 if (text == Resources2.LocalizedStrings.Vt())
                 {
-                    // In this branch the secret placeholder is only changed while the box is
-                    // empty; the other branch always sets it.
-                    if (ApiSecretBox != null && string.IsNullOrWhiteSpace(ApiSecretBox.Text))
-                        ApiSecretBox.PlaceholderText = isEn ? Resources2.LocalizedStrings.Vu() : Resources2.LocalizedStrings.VU();
-                    if (EndpointBox != null)
-                        EndpointBox.PlaceholderText = isEn ? Resources2.LocalizedStrings.Vv() : Resources2.LocalizedStrings.VV();
+                    // In this branch the URL placeholder is only changed while the box is empty;
+                    // the other branch always sets it.
+                    if (ServerUrlBox != null && string.IsNullOrWhiteSpace(ServerUrlBox.Text))
+                        ServerUrlBox.PlaceholderText = isEn ? Resources2.LocalizedStrings.Vu() : Resources2.LocalizedStrings.VU();
+                    if (ServerTokenBox != null)
+                        ServerTokenBox.PlaceholderText = isEn ? Resources2.LocalizedStrings.Vv() : Resources2.LocalizedStrings.VV();
                 }
                 else
                 {
-                    if (ApiSecretBox != null)
-                        ApiSecretBox.PlaceholderText = isEn ? Resources2.LocalizedStrings.Vw() : Resources2.LocalizedStrings.VW();
-                    if (EndpointBox != null)
-                        EndpointBox.PlaceholderText = isEn ? Resources2.LocalizedStrings.Vx() : Resources2.LocalizedStrings.VX();
+                    if (ServerUrlBox != null)
+                        ServerUrlBox.PlaceholderText = isEn ? Resources2.LocalizedStrings.Vw() : Resources2.LocalizedStrings.VW();
+                    if (ServerTokenBox != null)
+                        ServerTokenBox.PlaceholderText = isEn ? Resources2.LocalizedStrings.Vx() : Resources2.LocalizedStrings.VX();
                 }
-                // The icon preview is refreshed only when the search box is missing or empty, so
-                // typed search text is not overwritten.
-                if (HistorySearchBox == null || string.IsNullOrWhiteSpace(HistorySearchBox.Text))
+                // The icon preview is refreshed only when the icon URL box is missing or empty,
+                // since only then does the preview show the server type's default icon.
+                if (ServerIconUrlBox == null || string.IsNullOrWhiteSpace(ServerIconUrlBox.Text))
                     UpdateIconPreview();
             }
         }
