@@ -279,9 +279,9 @@ public sealed partial class SettingsPage : Page, IComponentConnector
                 // asks for them.
                 TmdbApiKeyBox = target.As<TextBox>();
                 TmdbApiKeyBox.TextChanged += OnTmdbApiKeyTextChanged;
-                // Ids 219 and 220 add separate Click handlers. The endpoint, token, nickname and
-                // key boxes around them (ids 216 to 223) are stored without handlers, so their
-                // values are only read when a handler runs.
+                // Ids 219 and 220 add separate Click handlers. The server user, password, token,
+                // name and URL boxes around them (ids 216 to 223) are stored without handlers, so
+                // their values are only read when a handler runs.
                 break;
             case 63:
                 MetadataDefaultOption = target.As<RadioButton>();

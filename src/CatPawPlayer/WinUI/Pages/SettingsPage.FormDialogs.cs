@@ -9,12 +9,9 @@ using Microsoft.UI.Xaml.Media;
 
 namespace CatPawPlayer.WinUI.Pages
 {
-    /// <summary>SettingsPage.</summary>
     public sealed partial class SettingsPage : Page
     {
-        /// <summary>RenameSubscription_Click.</summary>
-        /// <param name="sender">sender.</param>
-        /// <param name="e">e.</param>
+        /// <summary>Renames the subscription whose id is in the button's Tag.</summary>
         private async void RenameSubscription_Click(object sender, RoutedEventArgs e)
         {
             // The subscription id comes from the button's Tag; a click from any other sender or a
@@ -73,7 +70,7 @@ namespace CatPawPlayer.WinUI.Pages
             ShowInfoBar(Resources2.LocalizedStrings.acp(), Resources2.LocalizedStrings.adH() + name + Resources2.LocalizedStrings.tT(), InfoBarSeverity.Success);
         }
 
-        /// <summary>OnSaveServerClicked.</summary>
+        /// <summary>Tests the server form and saves it as a new or the edited server.</summary>
         private async void OnSaveServerClicked(object sender, RoutedEventArgs e)
         {
             // Text is trimmed, so a box holding only spaces counts as empty and shows a warning
@@ -152,8 +149,9 @@ namespace CatPawPlayer.WinUI.Pages
                 {
                     config.UserId = tuple2.userId;
                 }
-                // Uses the local name read from the box, not config.Name, which line 105 already
-                // defaulted; a server-reported name replaces only a name the user left empty.
+                // Uses the local name read from the box, not config.Name, which the blank-name
+                // fallback above already filled; a server-reported name replaces only a name the
+                // user left empty.
                 if (string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(tuple2.name))
                     config.Name = tuple2.name;
             }
@@ -175,8 +173,8 @@ namespace CatPawPlayer.WinUI.Pages
             ServerUserBox.Text = Resources2.LocalizedStrings.av();
             ServerPasswordBox.Password = Resources2.LocalizedStrings.av();
             ServerTokenBox.Text = Resources2.LocalizedStrings.av();
-            // ServerIconUrlBox is checked for null here and with ?. at line 88, so this method
-            // works when that box is absent.
+            // ServerIconUrlBox is checked for null here and with ?. where iconUrl is read above,
+            // so this method works when that box is absent.
             if (ServerIconUrlBox != (TextBox)null)
             {
                 ServerIconUrlBox.Text = Resources2.LocalizedStrings.av();
@@ -190,9 +188,7 @@ namespace CatPawPlayer.WinUI.Pages
             MediaServerInfoBar.IsOpen = true;
         }
 
-        /// <summary>ShowAddIconSourceDialogAsync.</summary>
-        /// <param name="iconSources">iconSources.</param>
-        /// <returns>Task.</returns>
+        /// <summary>Shows the add-icon-source dialog and imports the source it names.</summary>
         private async Task ShowAddIconSourceDialogAsync(ObservableCollection<IconSourceConfig> iconSources)
         {
             FilePathPicker form = new FilePathPicker();

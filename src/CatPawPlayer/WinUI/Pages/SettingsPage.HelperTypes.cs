@@ -38,7 +38,7 @@ namespace CatPawPlayer.WinUI.Pages
         }
 
         /// <summary>
-        /// Hides the spinner and brings back the refresh button once the web view finishes a
+        /// Hides the spinner and brings back the reload button once the web view finishes a
         /// navigation.
         /// </summary>
         private void OnWebViewNavigationCompleted(CoreWebView2 sender, CoreWebView2NavigationCompletedEventArgs args)
@@ -172,13 +172,13 @@ namespace CatPawPlayer.WinUI.Pages
 
         /// <summary>
         /// Holds state for one run of the icon picker dialog. The handlers write SelectedIcon,
-        /// IsConfirmed and IsCancelled, and the caller reads them after the dialog closes.
+        /// IsConfirmed and IsRefreshRequested, and the caller reads them after the dialog closes.
         /// </summary>
         private sealed class IconPickerContext
         {
             public string SearchText;
             public TextBox SearchBox;
-            public ComboBox SortComboBox;
+            public ComboBox SourceFilterCombo;
             public List<IconSourceItem> IconItems;
             public GridView IconGrid;
             public TextBlock CountText;
@@ -186,7 +186,7 @@ namespace CatPawPlayer.WinUI.Pages
             public IconSourceItem SelectedIcon;
             public bool IsConfirmed;
             public ContentDialog PickerDialog;
-            public bool IsCancelled;
+            public bool IsRefreshRequested;
 
             internal bool MatchesIconUrl(IconSourceItem item)
             {
@@ -202,9 +202,9 @@ namespace CatPawPlayer.WinUI.Pages
             internal void ApplyFilter()
             {
                 string query = SearchBox.Text;
-                var selectedItem = SortComboBox.SelectedItem as ComboBoxItem;
-                // With no sort item selected, the source name falls back to the default value that
-                // also stands for "all sources".
+                var selectedItem = SourceFilterCombo.SelectedItem as ComboBoxItem;
+                // With no source filter item selected, the source name falls back to the default
+                // value that also stands for "all sources".
                 string sourceName = selectedItem?.Content?.ToString() ?? Resources2.LocalizedStrings.av();
                 // Two labels are folded into that same default, so choosing either one shows icons
                 // from every source.
@@ -233,7 +233,7 @@ namespace CatPawPlayer.WinUI.Pages
                 ApplyFilter();
             }
 
-            internal void OnSortChanged(object sender, SelectionChangedEventArgs e)
+            internal void OnSourceFilterChanged(object sender, SelectionChangedEventArgs e)
             {
                 ApplyFilter();
             }
@@ -262,11 +262,11 @@ namespace CatPawPlayer.WinUI.Pages
                 }
             }
 
-            internal void OnDialogClosed(object sender, RoutedEventArgs e)
+            internal void OnRefreshClicked(object sender, RoutedEventArgs e)
             {
-                // Marks the run as cancelled so the caller ignores any icon that was clicked but
-                // not confirmed.
-                IsCancelled = true;
+                // Marks a refresh request, so the caller reloads the icon sources and reopens the
+                // picker instead of returning an icon that was clicked but not confirmed.
+                IsRefreshRequested = true;
                 PickerDialog?.Hide();
             }
         }
@@ -279,8 +279,8 @@ namespace CatPawPlayer.WinUI.Pages
 
             internal async void OnAddIconSourceClicked(object sender, RoutedEventArgs e)
             {
-                // The dialog is hidden first, then the configs are saved and the icon sources
-                // reloaded, in that order, so the reload sees the saved data.
+                // The icon-source dialog is hidden first, then the add dialog imports and saves
+                // the new source, and the icon sources are reloaded last, so the reload sees it.
                 Dialog?.Hide();
                 await Owner.ShowAddIconSourceDialogAsync(IconConfigs);
                 await Owner.LoadIconSourcesAsync();
@@ -350,7 +350,7 @@ namespace CatPawPlayer.WinUI.Pages
                 }
             }
 
-            internal void OnApplyTagClicked(object sender, RoutedEventArgs e)
+            internal void OnPresetIconClicked(object sender, RoutedEventArgs e)
             {
                 // The menu item's Tag must be a (config, url) tuple; any other tag is ignored.
                 if (sender is MenuFlyoutItem menuItem && menuItem.Tag is ValueTuple<MediaServerConfig, string> tag)

@@ -31,15 +31,15 @@ namespace CatPawPlayer.WinUI.Pages
                 VerticalContentAlignment = VerticalAlignment.Center
             };
 
-            picker.SortComboBox = new ComboBox { Width = 140, VerticalAlignment = VerticalAlignment.Center };
+            picker.SourceFilterCombo = new ComboBox { Width = 140, VerticalAlignment = VerticalAlignment.Center };
             // "User" is always entry 0 and starts selected; the source groups follow from index 1.
-            picker.SortComboBox.Items.Add(new ComboBoxItem { Content = Localization.IsEnglish ? "User" : "用户", IsSelected = true });
+            picker.SourceFilterCombo.Items.Add(new ComboBoxItem { Content = Localization.IsEnglish ? "User" : "用户", IsSelected = true });
             // Distinct keeps one combo entry per source name, in the order the names first appear
             // in the merged list.
             var groups = picker.IconItems.Select(SelectorCache.Instance.GetIconSourceName).Distinct().ToList();
             foreach (var group in groups)
             {
-                picker.SortComboBox.Items.Add(new ComboBoxItem { Content = group });
+                picker.SourceFilterCombo.Items.Add(new ComboBoxItem { Content = group });
             }
 
             // The count is fixed when the dialog opens and does not change with searching or
@@ -103,7 +103,7 @@ namespace CatPawPlayer.WinUI.Pages
             }
 
             picker.SearchBox.TextChanged += picker.OnSearchTextChanged;
-            picker.SortComboBox.SelectionChanged += picker.OnSortChanged;
+            picker.SourceFilterCombo.SelectionChanged += picker.OnSourceFilterChanged;
             // The dialog is assigned only after the layout is built. Until then, handlers that
             // reach for it see null.
             picker.PickerDialog = null;
@@ -113,17 +113,17 @@ namespace CatPawPlayer.WinUI.Pages
             picker.IsConfirmed = false;
             picker.IconGrid.ItemClick += picker.OnIconClicked;
             picker.IconGrid.DoubleTapped += picker.OnIconDoubleTapped;
-            picker.IsCancelled = false;
-            // The refresh button is wired to the close handler. The IsCancelled branch at the end
-            // treats that path as a request to reload and reopen.
-            refreshButton.Click += picker.OnDialogClosed;
+            picker.IsRefreshRequested = false;
+            // The refresh button's handler sets IsRefreshRequested and hides the dialog; the
+            // IsRefreshRequested branch at the end then reloads the sources and reopens the picker.
+            refreshButton.Click += picker.OnRefreshClicked;
 
             Grid.SetColumn(picker.SearchBox, 0);
-            Grid.SetColumn(picker.SortComboBox, 1);
+            Grid.SetColumn(picker.SourceFilterCombo, 1);
             Grid.SetColumn(picker.CountText, 0);
             Grid.SetColumn(refreshButton, 1);
 
-            var addIconStack = new StackPanel
+            var pickerContent = new StackPanel
             {
                 Spacing = 12,
                 Width = 620,
@@ -145,7 +145,7 @@ namespace CatPawPlayer.WinUI.Pages
                         Children =
                         {
                             picker.SearchBox,
-                            picker.SortComboBox
+                            picker.SourceFilterCombo
                         }
                     },
                     new Grid
@@ -176,7 +176,7 @@ namespace CatPawPlayer.WinUI.Pages
             picker.PickerDialog = new ContentDialog
             {
                 Title = Localization.IsEnglish ? "Icon Source Selection" : "图标源选择",
-                Content = addIconStack,
+                Content = pickerContent,
                 PrimaryButtonText = Localization.IsEnglish ? "Confirm" : "确认",
                 CloseButtonText = Localization.IsEnglish ? "Cancel" : "取消",
                 DefaultButton = ContentDialogButton.Primary,
@@ -197,9 +197,9 @@ namespace CatPawPlayer.WinUI.Pages
                 return (picker.IconGrid.SelectedItem as IconSourceItem) ?? picker.SelectedIcon;
             }
 
-            // An ordinary cancel leaves IsCancelled false and returns null; only the refresh path
-            // falls through to reload.
-            if (!picker.IsCancelled)
+            // An ordinary cancel leaves IsRefreshRequested false and returns null; only the refresh
+            // path falls through to reload.
+            if (!picker.IsRefreshRequested)
             {
                 return null;
             }

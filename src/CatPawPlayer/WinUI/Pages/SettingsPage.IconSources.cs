@@ -22,11 +22,11 @@ public sealed partial class SettingsPage : Page
     {
         var handler = new AddIconSourceHandler();
         handler.Owner = this;
-        // The list is wrapped in an ObservableCollection so drag reordering in the ListView
-        // updates the same collection the handler later saves.
+        // The list is wrapped in an ObservableCollection so a source that the add button imports
+        // into the handler's collection shows up in the ListView at once.
         handler.IconConfigs = new ObservableCollection<IconSourceConfig>(App.Settings.LoadIconSources());
-        // The page keeps a reference to the same collection as the handler, so both see the
-        // reordered list.
+        // The page keeps a reference to the same collection as the handler, so removing or
+        // reloading icon sources on the page also updates the list shown here.
         IconSourceItems = handler.IconConfigs;
 
 
@@ -36,12 +36,12 @@ public sealed partial class SettingsPage : Page
         descRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // Every resource lookup falls back to null when the key is missing, which leaves the
         // default style or brush in place instead of throwing.
-        var iconSourceConfigs_desc = new TextBlock { Text     = Localization.IsEnglish ? Lang.Settings.icon_config_english_desc : Lang.Settings.icon_config_desc,
-                                                      Style    = Application.Current.Resources.TryGetValue(ResKeys.BodyTextStyle, out var s1) ? s1 as Style : null,
-                                                      Foreground = Application.Current.Resources.TryGetValue(ResKeys.TextSecondaryBrush, out var fg1) ? fg1 as Brush : null,
-                                                      TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
-        Grid.SetColumn(iconSourceConfigs_desc, 0);
-        descRow.Children.Add(iconSourceConfigs_desc);
+        var description = new TextBlock { Text     = Localization.IsEnglish ? Lang.Settings.icon_config_english_desc : Lang.Settings.icon_config_desc,
+                                          Style    = Application.Current.Resources.TryGetValue(ResKeys.BodyTextStyle, out var s1) ? s1 as Style : null,
+                                          Foreground = Application.Current.Resources.TryGetValue(ResKeys.TextSecondaryBrush, out var fg1) ? fg1 as Brush : null,
+                                          TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(description, 0);
+        descRow.Children.Add(description);
         var addIconSourceButton = new Button
         {
             Content = new StackPanel
@@ -64,7 +64,7 @@ public sealed partial class SettingsPage : Page
         content.Children.Add(descRow);
 
 
-        var config2 = IconSourceCatalog.CreateDefaultIconSource();
+        var defaultIconSource = IconSourceCatalog.CreateDefaultIconSource();
         var currentBorder = new Border
         {
             Background   = Application.Current.Resources.TryGetValue(ResKeys.CardBackgroundBrush, out var s2) ? s2 as Brush : null,
@@ -85,11 +85,11 @@ public sealed partial class SettingsPage : Page
 
         var currentInfoStack = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         var currentNameRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        currentNameRow.Children.Add(new TextBlock { Text = config2.Name,
+        currentNameRow.Children.Add(new TextBlock { Text = defaultIconSource.Name,
                                                      Style = Application.Current.Resources.TryGetValue(ResKeys.NavigationItemTextStyle, out var s3) ? s3 as Style : null });
         var badge = new Border { Background = Application.Current.Resources.TryGetValue(ResKeys.AccentSubtleBrush, out var abg) ? abg as Brush : null,
                                   CornerRadius = new CornerRadius(4), Padding = new Thickness(6, 1, 6, 1), VerticalAlignment = VerticalAlignment.Center };
-        badge.Child = new TextBlock { Text = $"{config2.IconCount}{Lang.Auxx.mdi_station_two_tv}",
+        badge.Child = new TextBlock { Text = $"{defaultIconSource.IconCount}{Lang.Auxx.mdi_station_two_tv}",
                                        FontSize = 11, Foreground = Application.Current.Resources.TryGetValue(ResKeys.TextSecondaryBrush, out var badgeFg) ? badgeFg as Brush : null };
         currentNameRow.Children.Add(badge);
         currentInfoStack.Children.Add(currentNameRow);
@@ -120,7 +120,8 @@ public sealed partial class SettingsPage : Page
         };
         content.Children.Add(iconList);
 
-        // The header button does the saving; the dialog's own close button only dismisses it.
+        // The header button opens the add-icon-source dialog; the dialog's own close button only
+        // dismisses it.
         addIconSourceButton.Click += handler.OnAddIconSourceClicked;
 
         handler.Dialog = new ContentDialog
@@ -145,8 +146,8 @@ public sealed partial class SettingsPage : Page
             // Clicking the already active radio button must leave it checked, because a
             // RadioButton click can otherwise toggle it off with no other option selected.
             if (sub.Url == App.ActiveSubUrl) { rb.IsChecked = true; return; }
-            // While a save is running, the check mark is reset to the item's real state, so the UI
-            // never shows a subscription as chosen when its switch was ignored.
+            // While a switch is running, the check mark is reset to the item's real state, so the
+            // UI never shows a subscription as chosen when its switch was ignored.
             if (IsSwitchingSubscription) { rb.IsChecked = sub.IsActive; return; }
             await SwitchSubscriptionAsync(sub.Url, sub.Name);
         }
@@ -157,7 +158,7 @@ public sealed partial class SettingsPage : Page
         if (e.ClickedItem is SubscriptionItem sub)
         {
             // The list path skips the same cases as the radio path: re-selecting the active
-            // subscription or clicking while a save is in progress does nothing.
+            // subscription or clicking while a switch is in progress does nothing.
             if (sub.Url == App.ActiveSubUrl || IsSwitchingSubscription) return;
             await SwitchSubscriptionAsync(sub.Url, sub.Name);
         }

@@ -33,8 +33,8 @@ public sealed partial class SettingsPage : Page
     {
         // The address is read from ServerUrlBox. A blank or whitespace-only value stops here with
         // a warning, and no request is made.
-        string text = ServerUrlBox.Text?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(text))
+        string url = ServerUrlBox.Text?.Trim() ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(url))
         {
             MediaServerInfoBar.Severity = InfoBarSeverity.Warning;
             MediaServerInfoBar.Title = (Localization.IsEnglish ? "Incomplete information!" : "信息不完整!");
@@ -49,11 +49,11 @@ public sealed partial class SettingsPage : Page
         MediaServerInfoBar.IsOpen = true;
         // With nothing selected, the server type falls back to a default label, so the branch
         // below always receives a string.
-        string text2 = (ServerTypeCombo.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? Resources2.LocalizedStrings.VT();
+        string serverType = (ServerTypeCombo.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? Resources2.LocalizedStrings.VT();
         MediaServerConfig config = new MediaServerConfig
         {
-            ServerType = text2,
-            Url = text,
+            ServerType = serverType,
+            Url = url,
             Name = (ServerNameBox.Text?.Trim() ?? string.Empty),
             Username = (ServerUserBox.Text?.Trim() ?? string.Empty),
             Password = (ServerPasswordBox.Password ?? string.Empty),
@@ -61,29 +61,29 @@ public sealed partial class SettingsPage : Page
         };
         bool success;
         string message;
-        int code;
-        string serviceName;
+        int latencyMs;
+        string version;
         string serverName;
         string accessToken;
         // Both server-type branches run MediaServerClient's test, whose tuple gives the server name
         // before the version; the fields are copied into shared locals.
-        if (text2 == Resources2.LocalizedStrings.Vt())
+        if (serverType == Resources2.LocalizedStrings.Vt())
         {
-            var (successService, messageService, codeService, serverNameService, serviceNameService, _, accessTokenService) = await MediaServerClient.Instance.TestConnectionAsync(config);
+            var (successService, messageService, latencyMsService, serverNameService, versionService, _, accessTokenService) = await MediaServerClient.Instance.TestConnectionAsync(config);
             success = successService;
             message = messageService;
-            code = codeService;
-            serviceName = serviceNameService;
+            latencyMs = latencyMsService;
+            version = versionService;
             serverName = serverNameService;
             accessToken = accessTokenService;
         }
         else
         {
-            var (successClient, messageClient, codeClient, serverNameClient, serviceNameClient, _, accessTokenClient) = await MediaServerClient.Instance.TestConnectionAsync(config);
+            var (successClient, messageClient, latencyMsClient, serverNameClient, versionClient, _, accessTokenClient) = await MediaServerClient.Instance.TestConnectionAsync(config);
             success = successClient;
             message = messageClient;
-            code = codeClient;
-            serviceName = serviceNameClient;
+            latencyMs = latencyMsClient;
+            version = versionClient;
             serverName = serverNameClient;
             accessToken = accessTokenClient;
         }
@@ -93,8 +93,8 @@ public sealed partial class SettingsPage : Page
             MediaServerInfoBar.Severity = InfoBarSeverity.Success;
             MediaServerInfoBar.Title = (Localization.IsEnglish ? "Connection successful!" : "连接成功!");
             MediaServerInfoBar.Message = (Localization.IsEnglish
-                ? $"{Resources2.LocalizedStrings.aeP()}{code}{Resources2.LocalizedStrings.aei()}{serviceName}{Resources2.LocalizedStrings.aep()}{serverName}"
-                : $"{Resources2.LocalizedStrings.aeO()}{code}{Resources2.LocalizedStrings.aeh()}{serviceName}{Resources2.LocalizedStrings.aeo()}{serverName}");
+                ? $"{Resources2.LocalizedStrings.aeP()}{latencyMs}{Resources2.LocalizedStrings.aei()}{version}{Resources2.LocalizedStrings.aep()}{serverName}"
+                : $"{Resources2.LocalizedStrings.aeO()}{latencyMs}{Resources2.LocalizedStrings.aeh()}{version}{Resources2.LocalizedStrings.aeo()}{serverName}");
             // On success, only empty fields are filled from the reply. The name and token the user
             // has already typed are kept.
             if (string.IsNullOrWhiteSpace(ServerNameBox.Text) && !string.IsNullOrWhiteSpace(serverName))
@@ -127,15 +127,15 @@ public sealed partial class SettingsPage : Page
             return;
         }
         // The settings are read, changed and written back as a whole.
-        AppSettings v = App.Settings.LoadSettings();
-        v.UseExternalMpv = UseExternalPlayerToggle.IsOn;
-        App.Settings.SaveSettings(v);
+        AppSettings settings = App.Settings.LoadSettings();
+        settings.UseExternalMpv = UseExternalPlayerToggle.IsOn;
+        App.Settings.SaveSettings(settings);
         InternalPlayerPanel.Visibility = UseExternalPlayerToggle.IsOn ? Visibility.Collapsed : Visibility.Visible;
         ExternalPlayerPanel.Visibility = UseExternalPlayerToggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
         if (UseExternalPlayerToggle.IsOn)
         {
             string externalPlayerBackendKey = GetSelectedPlayerType();
-            string externalPreferredPath = v.GetPlayerPath(externalPlayerBackendKey);
+            string externalPreferredPath = settings.GetPlayerPath(externalPlayerBackendKey);
             // Looks for the external player only when the stored path is blank or points to a file
             // that no longer exists.
             if (string.IsNullOrWhiteSpace(externalPreferredPath) || !File.Exists(externalPreferredPath))

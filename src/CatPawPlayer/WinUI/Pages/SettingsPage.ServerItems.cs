@@ -215,7 +215,7 @@ public sealed partial class SettingsPage : Page
                     catch
                     {
                     }
-                    entryItem.Click += handlers.OnApplyTagClicked;
+                    entryItem.Click += handlers.OnPresetIconClicked;
                     presetItem.Items.Add(entryItem);
                 }
                 menu.Items.Add(presetItem);

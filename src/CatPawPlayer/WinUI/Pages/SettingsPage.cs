@@ -138,10 +138,10 @@ namespace CatPawPlayer.WinUI.Pages
                     continue;
                 }
 
-                bool flag = line.StartsWith(Resources2.LocalizedStrings.Vn());
-                bool fp = line.StartsWith(Resources2.LocalizedStrings.Ql());
-                bool flag2 = line.StartsWith(Resources2.LocalizedStrings.VO());
-                if (flag || fp || flag2)
+                bool startsWithFirstBullet = line.StartsWith(Resources2.LocalizedStrings.Vn());
+                bool startsWithSecondBullet = line.StartsWith(Resources2.LocalizedStrings.Ql());
+                bool startsWithThirdBullet = line.StartsWith(Resources2.LocalizedStrings.VO());
+                if (startsWithFirstBullet || startsWithSecondBullet || startsWithThirdBullet)
                 {
                     // The trim removes any mix of the three bullet characters and spaces, so
                     // nested or doubled markers like "- * item" collapse to the item text.
@@ -159,7 +159,7 @@ namespace CatPawPlayer.WinUI.Pages
                     {
                         Width = new global::Microsoft.UI.Xaml.GridLength(1, global::Microsoft.UI.Xaml.GridUnitType.Star)
                     });
-                    var element = new global::Microsoft.UI.Xaml.Controls.TextBlock
+                    var bulletMark = new global::Microsoft.UI.Xaml.Controls.TextBlock
                     {
                         // Every bullet is drawn with the same glyph from VO(), whichever of the
                         // three prefixes the source line used.
@@ -168,30 +168,30 @@ namespace CatPawPlayer.WinUI.Pages
                         Foreground = (global::Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources[Resources2.LocalizedStrings.Bh()],
                         VerticalAlignment = global::Microsoft.UI.Xaml.VerticalAlignment.Top
                     };
-                    global::Microsoft.UI.Xaml.Controls.Grid.SetColumn(element, 0);
-                    var element2 = new global::Microsoft.UI.Xaml.Controls.TextBlock
+                    global::Microsoft.UI.Xaml.Controls.Grid.SetColumn(bulletMark, 0);
+                    var bulletBody = new global::Microsoft.UI.Xaml.Controls.TextBlock
                     {
                         TextWrapping = global::Microsoft.UI.Xaml.TextWrapping.Wrap,
                         FontSize = 12.5,
                         LineHeight = 18,
                         VerticalAlignment = global::Microsoft.UI.Xaml.VerticalAlignment.Center
                     };
-                    AppendFormattedRuns(bulletText, element2);
-                    global::Microsoft.UI.Xaml.Controls.Grid.SetColumn(element2, 1);
-                    bulletGrid.Children.Add(element);
-                    bulletGrid.Children.Add(element2);
+                    AppendFormattedRuns(bulletText, bulletBody);
+                    global::Microsoft.UI.Xaml.Controls.Grid.SetColumn(bulletBody, 1);
+                    bulletGrid.Children.Add(bulletMark);
+                    bulletGrid.Children.Add(bulletBody);
                     panel.Children.Add(bulletGrid);
                     continue;
                 }
 
-                var element3 = new global::Microsoft.UI.Xaml.Controls.TextBlock
+                var paragraph = new global::Microsoft.UI.Xaml.Controls.TextBlock
                 {
                     TextWrapping = global::Microsoft.UI.Xaml.TextWrapping.Wrap,
                     FontSize = 12.5,
                     Margin = new global::Microsoft.UI.Xaml.Thickness(0, 2, 0, 2)
                 };
-                AppendFormattedRuns(line, element3);
-                panel.Children.Add(element3);
+                AppendFormattedRuns(line, paragraph);
+                panel.Children.Add(paragraph);
             }
         }
         /// <summary>
