@@ -99,12 +99,11 @@ namespace CatPawPlayer.WinUI.Pages
             // fresh identity.
             if (!string.IsNullOrEmpty(EditingServerId))
             {
-                MediaServerConfig obj = App.Settings.LoadMediaServers().FirstOrDefault(MatchesEditingServer)
+                config = App.Settings.LoadMediaServers().FirstOrDefault(MatchesEditingServer)
                                ?? new MediaServerConfig
                                {
                                    Id = EditingServerId
                                };
-                config = obj;
             }
             else
             {
@@ -134,26 +133,25 @@ namespace CatPawPlayer.WinUI.Pages
             {
                 tuple = await global::App.Configuration.MediaServerClient.Instance.TestConnectionAsync(config);
             }
-            (bool success, string testMessage, int latencyMs, string name, string version, string userId, string token) tuple2 = tuple;
-            if (tuple2.success)
+            if (tuple.success)
             {
-                config.LatencyMs = tuple2.latencyMs;
-                config.ServerVersion = tuple2.version;
+                config.LatencyMs = tuple.latencyMs;
+                config.ServerVersion = tuple.version;
                 // A token or user id from the test overrides what was typed, but an empty one
                 // keeps the typed or stored value rather than clearing it.
-                if (!string.IsNullOrEmpty(tuple2.token))
+                if (!string.IsNullOrEmpty(tuple.token))
                 {
-                    config.AccessToken = tuple2.token;
+                    config.AccessToken = tuple.token;
                 }
-                if (!string.IsNullOrEmpty(tuple2.userId))
+                if (!string.IsNullOrEmpty(tuple.userId))
                 {
-                    config.UserId = tuple2.userId;
+                    config.UserId = tuple.userId;
                 }
                 // Uses the local name read from the box, not config.Name, which the blank-name
                 // fallback above already filled; a server-reported name replaces only a name the
                 // user left empty.
-                if (string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(tuple2.name))
-                    config.Name = tuple2.name;
+                if (string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(tuple.name))
+                    config.Name = tuple.name;
             }
             // Saved even when the connection test fails; only a successful test fills latency,
             // version, token, user id and a blank name, so a failed test keeps the typed values.
@@ -175,7 +173,7 @@ namespace CatPawPlayer.WinUI.Pages
             ServerTokenBox.Text = Resources2.LocalizedStrings.av();
             // ServerIconUrlBox is checked for null here and with ?. where iconUrl is read above,
             // so this method works when that box is absent.
-            if (ServerIconUrlBox != (TextBox)null)
+            if (ServerIconUrlBox != null)
             {
                 ServerIconUrlBox.Text = Resources2.LocalizedStrings.av();
             }

@@ -155,7 +155,7 @@ public sealed partial class SettingsPage : Page
             // The dialog needs this page's XamlRoot to open in the right window.
             DisclaimerDialog dialog = new DisclaimerDialog(false)
             {
-                XamlRoot = ((FrameworkElement)this).XamlRoot
+                XamlRoot = XamlRoot
             };
             await dialog.ShowAsync();
         }

@@ -50,8 +50,7 @@ public sealed partial class SettingsPage : Page
             App.Settings.UpsertMediaServer(source);
             App.SaveSettings();
             // The header update is only queued, and skipped when no main window instance exists.
-            var mainWindow = MainWindow.Instance;
-            mainWindow?.QueueSiteHeaderUpdate();
+            MainWindow.Instance?.QueueSiteHeaderUpdate();
         }
     }
 
@@ -117,8 +116,7 @@ public sealed partial class SettingsPage : Page
             // whose tag is the config object.
             App.Settings.RemoveMediaServer(sourceId);
             App.SaveSettings();
-            var mainWindow = MainWindow.Instance;
-            mainWindow?.QueueSiteHeaderUpdate();
+            MainWindow.Instance?.QueueSiteHeaderUpdate();
             // The list is rebuilt after saving, so it reflects the settings as they now stand.
             RefreshMediaServers();
 
