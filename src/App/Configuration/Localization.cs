@@ -155,7 +155,7 @@ namespace App.Configuration
         /// The server type assumed when the media-server type list has no selection, the same
         /// fallback the settings form uses when it saves or tests a server.
         /// </summary>
-        public static string ValueEmptyCarefree => Resources2.LocalizedStrings.VT();
+        public static string DefaultMediaServerType => Resources2.LocalizedStrings.VT();
 
     }
 

@@ -7,8 +7,8 @@ namespace CatPawPlayer.WinUI.Helpers
     /// </summary>
     public static class AppConfig
     {
-        public static readonly string ProxyToken = Resources2.LocalizedStrings.oY();
-        public static readonly string ProxyHeaderValue = Resources2.LocalizedStrings.pf();
+        public static readonly string SiteRequestHeaderName = Resources2.LocalizedStrings.oY();
+        public static readonly string SiteRequestHeaderValue = Resources2.LocalizedStrings.pf();
         public const string InvalidSourceMessage = "无效的URL或文件路径";
         public const string ExecutableExtension = ".exe";
         public const string BatchExtension = ".bat";

@@ -16,11 +16,11 @@ public class MediaServerConfig : INotifyPropertyChanged
     /// 1, 2), and the built-in icon of each, as BadgeText and EffectiveIcon use them.
     /// </summary>
     public const string EmbyServerType = "Emby";
-    public const string TraktServerType = "Jellyfin";
-    public const string WebDAVServerType = "CMS";
+    public const string JellyfinServerType = "Jellyfin";
+    public const string CmsServerType = "CMS";
     public const string EmbyDefaultIconUrl = "ms-appx:///Images/emby.png";
-    public const string TraktDefaultIconUrl = "ms-appx:///Images/jellyfin.png";
-    public const string StandardDefaultIconUrl = "ms-appx:///Images/cms.png";
+    public const string JellyfinDefaultIconUrl = "ms-appx:///Images/jellyfin.png";
+    public const string CmsDefaultIconUrl = "ms-appx:///Images/cms.png";
 
     private DateTime _lastTestedAt;
     /// <summary>

@@ -63,8 +63,8 @@ public sealed partial class SettingsPage : Page
             // against it to know whether the form must be cleared.
             EditingServerId = source.Id;
 
-            (ServerTypeCombo.SelectedIndex) = source.ServerType == MediaServerConfig.TraktServerType ? 1 :
-                source.ServerType == MediaServerConfig.WebDAVServerType ? 2 : 0;
+            ServerTypeCombo.SelectedIndex = source.ServerType == MediaServerConfig.JellyfinServerType ? 1 :
+                source.ServerType == MediaServerConfig.CmsServerType ? 2 : 0;
             // The form's boxes are filled from the server being edited: name, URL, username,
             // password and access token.
             ServerNameBox.Text = source.Name;
@@ -291,18 +291,18 @@ public sealed partial class SettingsPage : Page
             if (string.IsNullOrWhiteSpace(resolvedIconPath))
             {
                 var selectedItem = ServerTypeCombo?.SelectedItem as ComboBoxItem;
-                string sourceType = selectedItem?.Content?.ToString() ?? Localization.ValueEmptyCarefree;
+                string sourceType = selectedItem?.Content?.ToString() ?? Localization.DefaultMediaServerType;
                 if (sourceType == MediaServerConfig.EmbyServerType)
                 {
                     resolvedIconPath = MediaServerConfig.EmbyDefaultIconUrl;
                 }
-                else if (sourceType == MediaServerConfig.TraktServerType)
+                else if (sourceType == MediaServerConfig.JellyfinServerType)
                 {
-                    resolvedIconPath = MediaServerConfig.TraktDefaultIconUrl;
+                    resolvedIconPath = MediaServerConfig.JellyfinDefaultIconUrl;
                 }
                 else
                 {
-                    resolvedIconPath = MediaServerConfig.StandardDefaultIconUrl;
+                    resolvedIconPath = MediaServerConfig.CmsDefaultIconUrl;
                 }
             }
 

@@ -55,7 +55,7 @@ public sealed partial class SettingsPage : Page
             source.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             var req = new HttpRequestMessage(HttpMethod.Get, source);
-            req.Headers.Add(AppConfig.ProxyToken, AppConfig.ProxyHeaderValue);
+            req.Headers.Add(AppConfig.SiteRequestHeaderName, AppConfig.SiteRequestHeaderValue);
             var resp = await SharedHttpClient.SendAsync(req);
             // Non-success status codes throw here rather than returning an error page as source
             // text.
