@@ -1,6 +1,6 @@
 // Tests of what the built-in player (PlayerPage) hands to and reads back from the app's non-UI
-// classes: the play result's URL and headers on mpv's command line (MpvLauncher) and intro and
-// outro marks (IntroOutroProvider); the progress it keeps goes through LocalDataStore (StorageTests). The page itself cannot be created here (WinUI does not run off Windows).
+// classes: the play result's URL and headers on mpv's command line (MpvLauncher), the history an
+// external player's session updates, and intro and outro marks (IntroOutroProvider); the progress it keeps goes through LocalDataStore (StorageTests). The page itself cannot be created here (WinUI does not run off Windows).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -70,6 +70,51 @@ namespace CatPawPlayer.Tests
             finally
             {
                 Directory.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, LocalizedStrings.OT()), true);
+            }
+        }
+
+        [Fact]
+        public async Task ExternalPlayerSessionUpdatesTheHistoryOfItsOwnShow()
+        {
+            // An external player that plays for 11 seconds; sessions of 10 seconds or less are not
+            // recorded.
+            string playerPath = Path.Combine(Path.GetTempPath(), "ext-" + Guid.NewGuid().ToString("N"), "mpv.sh");
+            Directory.CreateDirectory(Path.GetDirectoryName(playerPath));
+            File.WriteAllText(playerPath, "#!/bin/sh\nsleep 11\n");
+            File.SetUnixFileMode(playerPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var store = CatPawPlayer.WinUI.App.Settings;
+            var original = store.LoadSettings();
+            var settings = store.LoadSettings();
+            settings.ExternalPlayerType = PlayerType.MpvYaozhi;
+            settings.SetPlayerPath(PlayerType.MpvYaozhi, playerPath);
+            store.SaveSettings(settings);
+            var vod = NewVod();
+            string previousSubUrl = CatPawPlayer.WinUI.App.ActiveSubUrl;
+            string subUrl = "http://127.0.0.1:1/external-" + vod.VodId + ".json";
+            CatPawPlayer.WinUI.App.ActiveSubUrl = subUrl;
+            // Another show with the same episode name was watched after this one.
+            store.AddHistoryItem(new HistoryItem { VodId = vod.VodId, VodName = vod.VodName, EpName = "第1集" }, CatPawPlayer.WinUI.App.History, subUrl);
+            store.AddHistoryItem(new HistoryItem { VodId = "other-" + vod.VodId, VodName = "OtherShow", EpName = "第1集" }, CatPawPlayer.WinUI.App.History, subUrl);
+            try
+            {
+                // As DetailPage hands an episode to the external player.
+                var episodes = new List<EpisodeItem> { new EpisodeItem { Name = "第1集", Url = "http://127.0.0.1:9/ep1.m3u8" } };
+                Assert.True(MpvLauncher.PlayEpisodes(episodes, 0, vod.VodName, null, "", episodes[0].Url, null, vod));
+
+                var saved = store.LoadHistory(subUrl);
+                for (int i = 0; i < 100 && saved.All(h => h.Progress == 0); i++)
+                {
+                    await Task.Delay(200);
+                    saved = store.LoadHistory(subUrl);
+                }
+                Assert.True(saved.Single(h => h.VodId == vod.VodId).Progress > 10);
+                Assert.Equal(0, saved.Single(h => h.VodId != vod.VodId).Progress);
+            }
+            finally
+            {
+                CatPawPlayer.WinUI.App.ActiveSubUrl = previousSubUrl;
+                store.SaveSettings(original);
+                Directory.Delete(Path.GetDirectoryName(playerPath), true);
             }
         }
 

@@ -197,6 +197,10 @@ namespace CatPawPlayer.Tests
             await MediaServerClient.Instance.ReportPlaybackProgressAsync(server.Id, "m02", 90.5);
 
             Assert.Contains(_s.Media.PlaybackReports, r => r.UserId == "u-alice" && r.ItemId == "m02" && r.PositionTicks == 905_000_000);
+
+            // A pause with its position goes to the same progress endpoint.
+            await MediaServerClient.Instance.ReportPlaybackStateAsync(server.Id, "m02", 120, 1800, true);
+            Assert.Contains(_s.Media.PlaybackReports, r => r.ItemId == "m02" && r.PositionTicks == 1_200_000_000 && r.IsPaused == true);
         }
 
         private void PointMetadataAtTmdbStandIn()

@@ -1,9 +1,9 @@
 // Stands in for an Emby-style media server as MediaServerClient (src/App/Configuration) talks to it:
 // sign-in by name, system info, the signed-in user (Users/Me), a user's libraries (Views), items of
 // a library with paging and sorting, search, one item's detail with its people, a series' seasons
-// and episodes, and the playback reports posted to Sessions/Playing. Users with their passwords and
-// tokens, libraries and items come from a data file (data/media.json); every request but sign-in
-// must carry a user's token. Playback reports are kept in memory for the tests.
+// and episodes, and the playback reports posted to Sessions/Playing/Progress. Users with their
+// passwords and tokens, libraries and items come from a data file (data/media.json); every request
+// but sign-in must carry a user's token. Playback reports are kept in memory for the tests.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -57,7 +57,7 @@ namespace CatPawPlayer.Stubs
             if (path.Equals("/Users/Me", StringComparison.OrdinalIgnoreCase))
                 return Json(UserJson(user).ToJsonString());
 
-            if (request.HttpMethod == "POST" && path.Equals("/Sessions/Playing", StringComparison.OrdinalIgnoreCase))
+            if (request.HttpMethod == "POST" && path.Equals("/Sessions/Playing/Progress", StringComparison.OrdinalIgnoreCase))
             {
                 var body = JsonNode.Parse(requestBody);
                 _reports.Enqueue(new PlaybackReport(uid, (string)body["ItemId"], (long?)body["PositionTicks"] ?? 0,

@@ -565,7 +565,7 @@ namespace App.Configuration
                     ItemId = itemId,
                     PositionTicks = ticks
                 };
-                var url = $"{baseUrl}/Sessions/Playing";
+                var url = $"{baseUrl}/Sessions/Playing/Progress";
                 var req = CreateRequest(HttpMethod.Post, url, token);
                 req.Content = new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
                 // Reports give up after 4 seconds and all errors are swallowed, so playback is
@@ -603,7 +603,7 @@ namespace App.Configuration
                     IsPaused = isPaused,
                     EventName = "TimeUpdate"
                 };
-                var url = $"{baseUrl}/Sessions/Playing";
+                var url = $"{baseUrl}/Sessions/Playing/Progress";
                 var req = CreateRequest(HttpMethod.Post, url, token);
                 req.Content = new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(4));

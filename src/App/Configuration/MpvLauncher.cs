@@ -656,10 +656,8 @@ namespace App.Configuration
                             // Sessions of 10 seconds or less leave history untouched.
                             if (elapsedSeconds > 10)
                             {
-                                // The first entry matching either the VodId against the title or
-                                // the episode name is updated. It may belong to a different item
-                                // that shares an episode name.
-                                var matchedItem = CatPawPlayer.WinUI.App.History.FirstOrDefault(h => h.VodId == title || h.EpName == playingEpisode.Name);
+                                // The entry of this item and episode is updated.
+                                var matchedItem = CatPawPlayer.WinUI.App.History.FirstOrDefault(h => h.VodId == vod?.VodId && h.EpName == playingEpisode.Name);
                                 if (matchedItem is not null)
                                 {
                                     // Progress never moves backwards.
